@@ -1,0 +1,55 @@
+using FenveTro.MVVM.Database;
+
+namespace FenveTro.MVVM
+{
+    /// <summary>
+    /// The signed-in user. Filled at login (or from the stored login) and emptied by Clear.
+    /// </summary>
+    public static class SecurityContext
+    {
+        public static int UserId { get; set; }
+        public static string UserName { get; set; }
+        public static string Email { get; set; }
+        public static string Name { get; set; }
+        public static string Nickname { get; set; }
+        public static string UserRoleType { get; set; } = string.Empty;
+        public static bool IsSignupCompleted { get; set; }
+        public static bool IsProgramFinished { get; set; }
+        public static byte[] ProfilePicture { get; set; }
+        public static int? Gender { get; set; }
+        public static int? Age { get; set; }
+        public static double? CurrentWeight { get; set; }
+        public static double? StartingWeight { get; set; }
+        public static int? TargetHRZoneLB { get; set; }
+        public static int? TargetHRZoneUB { get; set; }
+        public static bool HasHRM { get; set; }
+        public static string OrganizationName { get; set; }
+        public static bool IsMeasurementMetric { get; set; }
+        // Bearer token for the server calls.
+        internal static string Token { get; set; }
+
+        internal static void SignIn(Login login)
+        {
+            UserId = login.UserId;
+            UserName = login.UserName;
+            Email = login.Email;
+            Name = login.Name;
+            Nickname = login.Nickname;
+            UserRoleType = login.UserRoleType ?? string.Empty;
+            IsSignupCompleted = login.IsSignupCompleted;
+            ProfilePicture = login.ProfilePicture;
+            Token = login.Token;
+        }
+
+        public static void Clear()
+        {
+            UserId = 0;
+            UserName = Email = Name = Nickname = OrganizationName = Token = null;
+            UserRoleType = string.Empty;
+            IsSignupCompleted = IsProgramFinished = HasHRM = IsMeasurementMetric = false;
+            ProfilePicture = null;
+            Gender = Age = TargetHRZoneLB = TargetHRZoneUB = null;
+            CurrentWeight = StartingWeight = null;
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using FenveTro.MVVM.Models;
+using FenveTro.MVVM.Services;
+
+namespace FenveTro.MVVM
+{
+    /// <summary>
+    /// State of the running app session, shared by the view models and the views.
+    /// </summary>
+    public static class SessionContext
+    {
+        public static bool IsMaintenanceMode { get; set; }
+        public static bool IsAppVersionSupported { get; set; } = true;
+        public static bool IsVersionUpdateAvailable { get; set; }
+        public static bool IsVersionAlreadyChecked { get; set; }
+        public static DateTime? LastVersionCheck { get; set; }
+        // The app version last reported by the view; sent with the login.
+        internal static string AppVersion { get; set; }
+
+        // HTTP status of the last failed server call (0: no answer).
+        public static int StatusCode { get; set; }
+        public static bool HasCookieException { get; set; }
+        public static bool HasExpectationFailed { get; set; }
+
+        public static DeepLinkingContent DeepLinkingMessageContent { get; set; }
+        public static string DeviceType { get; set; }
+        public static string DownloadedContentBasePath { get; set; }
+        public static bool CameFromLoginActivity { get; set; }
+
+        public static bool CalendarPermissionGranted { get; set; }
+        public static bool StoragePermissionGranted { get; set; }
+        public static bool LocationPermissionGranted { get; set; }
+        public static bool IsCalendarPopupDisplayedLogin { get; set; }
+
+        public static SignalRClient PointsClient { get; set; }
+        public static bool IsRegisteredSignalRService { get; set; }
+        public static string SignalRConnectionId { get; set; }
+
+        public static bool IsWorkoutInProgress { get; set; }
+        public static bool IsSyncingInProgress { get; set; }
+        public static bool IsWorkoutSyncStarted { get; set; }
+        public static bool IsSyncingWarningShown { get; set; }
+    }
+}

@@ -1,0 +1,54 @@
+// Stand-in for Mono.Android (Android.Media, Android.Provider, Android.Bluetooth): players keep state only; no radio.
+using System;
+using Android.Content;
+
+namespace Android.Media
+{
+    public enum Stream { VoiceCall = 0, System = 1, Ring = 2, Music = 3, Alarm = 4, Notification = 5 }
+    public enum AudioFocus { Gain = 1, GainTransient = 2, GainTransientMayDuck = 3, GainTransientExclusive = 4, Loss = -1, LossTransient = -2, LossTransientCanDuck = -3, None = 0 }
+    public enum AudioFocusRequest { Failed = 0, Granted = 1, Delayed = 2 }
+
+    public class AudioManager : Java.Lang.Object
+    {
+        public interface IOnAudioFocusChangeListener { void OnAudioFocusChange(AudioFocus focusChange); }
+        public AudioFocusRequest RequestAudioFocus(IOnAudioFocusChangeListener l, Stream streamType, AudioFocus durationHint) => AudioFocusRequest.Granted;
+        public AudioFocusRequest AbandonAudioFocus(IOnAudioFocusChangeListener l) => AudioFocusRequest.Granted;
+    }
+
+    public class MediaPlayer : Java.Lang.Object
+    {
+        public Android.Net.Uri Source { get; private set; }
+        public bool IsPlaying { get; private set; }
+        public int CurrentPosition { get; private set; }
+        public int Duration => 0;
+        public static MediaPlayer Create(Context context, Android.Net.Uri uri) => new MediaPlayer { Source = uri };
+        public void SeekTo(int msec) => CurrentPosition = msec;
+        public void Start() => IsPlaying = true;
+        public void Pause() => IsPlaying = false;
+        public void Stop() => IsPlaying = false;
+        public void Release() => IsPlaying = false;
+        public void SetSurface(Android.Views.Surface surface) { }
+    }
+}
+
+namespace Android.Provider
+{
+    public static class MediaStore
+    {
+        public static class Images
+        {
+            public static class ImageColumns { public const string Title = "title"; }
+            public static class Media { public static Android.Net.Uri ExternalContentUri => Android.Net.Uri.Parse("content://media/external/images/media"); }
+        }
+    }
+}
+
+namespace Android.Bluetooth
+{
+    public class BluetoothAdapter : Java.Lang.Object
+    {
+        static readonly BluetoothAdapter adapter = new BluetoothAdapter();
+        public static BluetoothAdapter DefaultAdapter => adapter;
+        public bool IsEnabled => true;
+    }
+}

@@ -1,0 +1,82 @@
+// Stand-in for Mono.Android (Java.Lang, Java.IO bindings): plain .NET objects, no JVM behind them.
+using System;
+using Android.Runtime;
+
+namespace Java.Lang
+{
+    public class Object : IDisposable
+    {
+        public Object() { }
+        public Object(IntPtr handle, JniHandleOwnership transfer) { Handle = handle; }
+        public IntPtr Handle { get; protected set; }
+        public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
+        protected virtual void Dispose(bool disposing) { }
+        public T JavaCast<T>() where T : class => this as T;
+    }
+
+    public class Throwable : System.Exception
+    {
+        public Throwable() { }
+        public Throwable(string message) : base(message) { }
+        public Throwable(string message, System.Exception inner) : base(message, inner) { }
+    }
+
+    public class Exception : Throwable
+    {
+        public Exception() { }
+        public Exception(string message) : base(message) { }
+    }
+
+    public class RuntimeException : Exception
+    {
+        public RuntimeException() { }
+        public RuntimeException(string message) : base(message) { }
+    }
+
+    public class IllegalStateException : RuntimeException
+    {
+        public IllegalStateException() { }
+        public IllegalStateException(string message) : base(message) { }
+    }
+
+    public interface IRunnable { void Run(); }
+
+    public class Runnable : Object, IRunnable
+    {
+        readonly Action action;
+        public Runnable(Action action) { this.action = action; }
+        public virtual void Run() => action?.Invoke();
+    }
+}
+
+namespace Java.IO
+{
+    public class File : Java.Lang.Object
+    {
+        public static readonly string Separator = "/";
+        public File(string path) { Path = path; }
+        public File(File parent, string child) { Path = System.IO.Path.Combine(parent.Path, child); }
+        public File(string parent, string child) { Path = System.IO.Path.Combine(parent, child); }
+        public string Path { get; }
+        public string AbsolutePath => Path.StartsWith("//") ? Path : System.IO.Path.GetFullPath(Path);
+        public string Name => System.IO.Path.GetFileName(Path);
+        public string Parent => System.IO.Path.GetDirectoryName(Path);
+        public bool IsDirectory => System.IO.Directory.Exists(Path);
+        public bool Exists() => System.IO.File.Exists(Path) || System.IO.Directory.Exists(Path);
+        public bool Mkdirs() { System.IO.Directory.CreateDirectory(Path); return true; }
+        public bool Delete()
+        {
+            if (System.IO.File.Exists(Path)) { System.IO.File.Delete(Path); return true; }
+            if (System.IO.Directory.Exists(Path)) { System.IO.Directory.Delete(Path); return true; }
+            return false;
+        }
+        public long Length() => System.IO.File.Exists(Path) ? new System.IO.FileInfo(Path).Length : 0;
+        public override string ToString() => Path;
+    }
+
+    public class IOException : Java.Lang.Exception
+    {
+        public IOException() { }
+        public IOException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,50 @@
+// The device (not the program): does Android's part of starting the app on the stand-in (creates the
+// [Application] class, starts the MainLauncher activity), then reads one command a line from stdin.
+using System;
+using System.IO;
+using Android.StandIn;
+
+namespace FenveTro.Device
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var dataDir = Environment.GetEnvironmentVariable("FENVETRO_DATA_DIR");
+            if (string.IsNullOrEmpty(dataDir))
+            {
+                dataDir = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "data");
+            }
+            Directory.CreateDirectory(dataDir);
+            Host.Boot(typeof(FenveTro.Android.Setup).Assembly, Path.GetFullPath(dataDir));
+            string line;
+            while ((line = Console.In.ReadLine()) != null)
+            {
+                var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0) continue;
+                try
+                {
+                    switch (parts[0])
+                    {
+                        case "screen": Console.Out.WriteLine(Host.Screen().TrimEnd()); Console.Out.WriteLine(); break;
+                        case "tap": Host.Tap(parts[1]); break;
+                        case "type": Host.Type(parts[1], parts.Length > 2 ? parts[2] : string.Empty); break;
+                        case "item": Host.Item(parts[1], int.Parse(parts[2])); break;
+                        case "dialog": Host.Dialog(parts[1]); break;
+                        case "back": Host.Back(); break;
+                        case "link": Host.Link(parts[1]); break;
+                        case "wait": Host.Wait(int.Parse(parts[1])); break;
+                        case "quit": return 0;
+                        default: Console.Out.WriteLine("unknown command: " + parts[0]); break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.Out.WriteLine("error: " + ex.Message);
+                }
+                Console.Out.Flush();
+            }
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in for Xamarin.Essentials (not the program; the served package throws on this runtime): the device reports a phone.
+namespace Xamarin.Essentials
+{
+    public static class DeviceInfo
+    {
+        public static DeviceIdiom Idiom => DeviceIdiom.Phone;
+    }
+
+    public readonly struct DeviceIdiom : System.IEquatable<DeviceIdiom>
+    {
+        readonly string name;
+        DeviceIdiom(string name) { this.name = name; }
+        public static DeviceIdiom Phone { get; } = new DeviceIdiom("Phone");
+        public static DeviceIdiom TV { get; } = new DeviceIdiom("TV");
+        public bool Equals(DeviceIdiom other) => name == other.name;
+        public override bool Equals(object obj) => obj is DeviceIdiom d && Equals(d);
+        public override int GetHashCode() => name == null ? 0 : name.GetHashCode();
+        public static bool operator ==(DeviceIdiom a, DeviceIdiom b) => a.Equals(b);
+        public static bool operator !=(DeviceIdiom a, DeviceIdiom b) => !a.Equals(b);
+        public override string ToString() => name ?? string.Empty;
+    }
+}

@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+
+namespace FenveTro.Tests
+{
+    /// <summary>The device (stubs/Device) run as its own process, as the README's start command runs it.</summary>
+    public sealed class AppDevice : IDisposable
+    {
+        private readonly Process process;
+
+        public AppDevice(string dataDir, string server)
+        {
+            var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "FenveTro.Device.dll"))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+                StandardOutputEncoding = Encoding.UTF8,
+            };
+            info.Environment["FENVETRO_DATA_DIR"] = dataDir;
+            info.Environment["FENVETRO_SERVER"] = server;
+            process = Process.Start(info);
+        }
+
+        public void Send(string command) => process.StandardInput.WriteLine(command);
+
+        /// <summary>Sends `screen` and returns the dump, up to its closing blank line.</summary>
+        public string Screen()
+        {
+            Send("screen");
+            var text = new StringBuilder();
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != null && line.Length > 0)
+            {
+                text.AppendLine(line);
+            }
+            return text.ToString();
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Send("quit");
+                if (!process.WaitForExit(10000)) process.Kill(true);
+            }
+            catch (Exception)
+            {
+                process.Kill(true);
+            }
+            process.Dispose();
+        }
+    }
+}

@@ -25,6 +25,10 @@ namespace FenveTro.MVVM
         public static bool HasHRM { get; set; }
         public static string OrganizationName { get; set; }
         public static bool IsMeasurementMetric { get; set; }
+        public static int ProgramId { get; set; }
+        public static bool IsGracePeriod { get; set; }
+        // Plays the low-bandwidth renditions on mobile data.
+        public static bool LowBandwidthMobile { get; set; }
         // Bearer token for the server calls.
         internal static string Token { get; set; }
 
@@ -38,6 +42,8 @@ namespace FenveTro.MVVM
             UserRoleType = login.UserRoleType ?? string.Empty;
             IsSignupCompleted = login.IsSignupCompleted;
             ProfilePicture = login.ProfilePicture;
+            Gender = login.Gender;
+            Age = login.Age;
             Token = login.Token;
         }
 
@@ -46,7 +52,8 @@ namespace FenveTro.MVVM
             UserId = 0;
             UserName = Email = Name = Nickname = OrganizationName = Token = null;
             UserRoleType = string.Empty;
-            IsSignupCompleted = IsProgramFinished = HasHRM = IsMeasurementMetric = false;
+            IsSignupCompleted = IsProgramFinished = HasHRM = IsMeasurementMetric = IsGracePeriod = LowBandwidthMobile = false;
+            ProgramId = 0;
             ProfilePicture = null;
             Gender = Age = TargetHRZoneLB = TargetHRZoneUB = null;
             CurrentWeight = StartingWeight = null;

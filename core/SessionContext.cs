@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Models;
 using FenveTro.MVVM.Services;
 
@@ -31,6 +33,24 @@ namespace FenveTro.MVVM
         public static bool StoragePermissionGranted { get; set; }
         public static bool LocationPermissionGranted { get; set; }
         public static bool IsCalendarPopupDisplayedLogin { get; set; }
+        public static bool IsCalendarReminderOn { get; set; }
+        // Reminders go to the calendar only with the permission and the user's consent.
+        public static bool CanAccessCalendar => CalendarPermissionGranted && IsCalendarReminderOn;
+        // The program changed: its calendar reminders are made again.
+        public static bool ReprocessCalendar { get; set; }
+
+        // The sign-up's answers while RegisterView is open.
+        public static RegisterModel RegisterModel { get; set; }
+        // The store's subscription products (GetProductListBase).
+        public static List<FetchedProduct> FetchedProductList { get; set; } = new List<FetchedProduct>();
+
+        public static bool HasUserGiftSubscription { get; set; }
+        public static bool RedirectToSubscriptionTier { get; set; }
+        public static ProgramCompletionModel ProgramComletionData { get; set; }
+        public static List<ProgramModel> UpdatableProgramList { get; set; }
+        public static UnfinishedWorkout SavedWorkout { get; set; }
+        // The workout whose details are open (its download and session use it).
+        public static VideoDetailsModel WorkoutDetails { get; set; }
 
         public static SignalRClient PointsClient { get; set; }
         public static bool IsRegisteredSignalRService { get; set; }

@@ -79,7 +79,7 @@ namespace FenveTro.Android
 
         protected override IMvxApplication CreateApp()
         {
-            return new App();
+            return new FenveTro.MVVM.App();
         }
     }
 

@@ -38,14 +38,18 @@ namespace FenveTro.MVVM.Database
             lock (db) return Table<T>().Count();
         }
 
-        public T GetItem<T>(Expression<Func<T, bool>> predicate = null) where T : new()
+        public T GetItem<T>(Expression<Func<T, bool>> predicate = null) where T : class, new()
         {
             lock (db)
             {
-                var query = predicate == null ? Table<T>() : Table<T>().Where(predicate);
-                var item = query.FirstOrDefault();
-                return item == null ? new T() : item;
+                if (predicate != null) return Table<T>().Where(predicate).FirstOrDefault();
+                return Table<T>().FirstOrDefault() ?? new T();
             }
+        }
+
+        public bool Exists<T>(Expression<Func<T, bool>> predicate) where T : new()
+        {
+            lock (db) return Table<T>().Where(predicate).Count() > 0;
         }
 
         public List<T> GetItems<T>(Expression<Func<T, bool>> predicate = null) where T : new()
@@ -76,6 +80,15 @@ namespace FenveTro.MVVM.Database
             {
                 Table<T>();
                 db.Delete(item);
+            }
+        }
+
+        public void DeleteItems<T>() where T : new()
+        {
+            lock (db)
+            {
+                Table<T>();
+                db.DeleteAll<T>();
             }
         }
     }

@@ -60,6 +60,8 @@ namespace FenveTro.MVVM.Database
         public bool IsSignupCompleted { get; set; }
         public string Token { get; set; }
         public byte[] ProfilePicture { get; set; }
+        public int? Gender { get; set; }
+        public int? Age { get; set; }
     }
 
     /// <summary>The last email that logged in (the login screen's "remember me").</summary>
@@ -73,5 +75,93 @@ namespace FenveTro.MVVM.Database
     public class ProgressPicture
     {
         [PrimaryKey, AutoIncrement] public int Id { get; set; }
+    }
+
+    /// <summary>A workout interrupted while playing; the dashboard offers to resume it.</summary>
+    public class UnfinishedWorkout
+    {
+        [PrimaryKey, AutoIncrement] public int Id { get; set; }
+        [Indexed] public int UserId { get; set; }
+        public WorkoutTypes WorkoutType { get; set; }
+        public int? VideoId { get; set; }
+        public int? UserProgramVideoId { get; set; }
+        public string PreviousSection { get; set; }
+        public long Position { get; set; }
+    }
+
+    /// <summary>A calendar reminder made for a program workout (week, day, program video).</summary>
+    public class CalendarEvent
+    {
+        [PrimaryKey, AutoIncrement] public int Id { get; set; }
+        public string EventId { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime TimeStamp { get; set; }
+        public int WeekId { get; set; }
+        public int Day { get; set; }
+        public int UserProgramVideoId { get; set; }
+    }
+
+    /// <summary>The calendar the user picked for reminders.</summary>
+    public class DefaultCalendar
+    {
+        [PrimaryKey, AutoIncrement] public int Id { get; set; }
+        public string CalendarId { get; set; }
+    }
+
+    /// <summary>A downloaded workout (IsWorkoutVideo) or DDP TV video; paths of the local files.</summary>
+    public class DownloadedContent
+    {
+        [PrimaryKey, AutoIncrement] public int Id { get; set; }
+        [Indexed] public int RemoteId { get; set; }
+        public int UserId { get; set; }
+        public bool IsWorkoutVideo { get; set; }
+        public string Title { get; set; }
+        public string ImageUrl { get; set; }
+        public string VideoPath { get; set; }
+        public string PreviewPath { get; set; }
+        public long Size { get; set; }
+        public bool FavoriteForUser { get; set; }
+        public int? Difficulty { get; set; }
+        public bool SubsCanSee { get; set; }
+        public bool SubsCanWatch { get; set; }
+        public bool ExpCanSee { get; set; }
+        public bool ExpCanWatch { get; set; }
+        public bool TrialCanSee { get; set; }
+        public bool TrialCanWatch { get; set; }
+        public DateTime DownloadedOn { get; set; }
+    }
+
+    public class NutritionDownloadedContent
+    {
+        [PrimaryKey, AutoIncrement] public int Id { get; set; }
+        [Indexed] public int RemoteId { get; set; }
+        public int UserId { get; set; }
+        public NutritionType Type { get; set; }
+        public string Title { get; set; }
+        public string ImageUrl { get; set; }
+        public string VideoPath { get; set; }
+        public string InstructionsPath { get; set; }
+        public string FactsPath { get; set; }
+        public string PdfPath { get; set; }
+        public long Size { get; set; }
+        public DateTime DownloadedOn { get; set; }
+    }
+
+    /// <summary>The user's last dashboard (JSON), shown when offline.</summary>
+    public class DashboardCache
+    {
+        [PrimaryKey, AutoIncrement] public int Id { get; set; }
+        [Indexed] public int UserId { get; set; }
+        public string Data { get; set; }
+    }
+
+    /// <summary>The rate-the-app prompt: the last answer, when and in which app version, and dashboard visits since.</summary>
+    public class AppRate
+    {
+        [PrimaryKey, AutoIncrement] public int Id { get; set; }
+        public AppRateTypes Selection { get; set; }
+        public string AppVersion { get; set; }
+        public DateTime? AnsweredOn { get; set; }
+        public int Visits { get; set; }
     }
 }

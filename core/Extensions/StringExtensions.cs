@@ -2,11 +2,10 @@ using System.Text.RegularExpressions;
 
 namespace FenveTro.MVVM.Extensions
 {
-    public static class StringExtensions
+    // LoginView and WorkoutsWeekPopupView import this namespace; the email check itself is
+    // ValidationHelper.IsValidEmailAddress (an extension in FenveTro.MVVM.Helpers, as ForgotPasswordView calls it).
+    internal static class StringExtensions
     {
-        static readonly Regex Email = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s.]{2,}$", RegexOptions.Compiled);
-
-        public static bool IsValidEmailAddress(this string text) =>
-            !string.IsNullOrWhiteSpace(text) && Email.IsMatch(text.Trim());
+        internal static readonly Regex Email = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s.]{2,}$", RegexOptions.Compiled);
     }
 }

@@ -43,6 +43,8 @@ namespace FenveTro.MVVM.Models
         public string FileName { get; }
         public int BytesReceived { get; }
         public int TotalBytes { get; }
+        // Received of total, 0 to 1.
+        public double PercentComplete => TotalBytes <= 0 ? 0 : (double)BytesReceived / TotalBytes;
     }
 
     /// <summary>Answer of GET api/app/version.</summary>
@@ -73,10 +75,26 @@ namespace FenveTro.MVVM.Models
         public string Nickname { get; set; }
         public string UserRoleType { get; set; }
         public bool IsSignupCompleted { get; set; }
+        public int? Gender { get; set; }
+        public int? Age { get; set; }
     }
 
-    // Filled by the program and tracker jobs; the views name them already.
-    public class ProgramListVideoModel { }
-    public class ProgramWeekEditModel { }
+    // Filled by the tracker and nutrition jobs; the views name them already.
     public class ProgressPicModel { }
+    public class TaggedNutritionModel { }
+    public class PositionPictureModel { }
+
+    /// <summary>A calendar reminder as the calendar code lists it.</summary>
+    public class CalendarEventModel
+    {
+        public string EventId { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime TimeStamp { get; set; }
+    }
+
+    public class ReferralSourceModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
 
@@ -41,10 +40,7 @@ namespace FenveTro.MVVM.Services
         internal static Reply<T> Send<T>(HttpMethod method, string path, object body = null)
         {
             using var request = new HttpRequestMessage(method, new Uri(new Uri(ServerAddress), path));
-            if (!string.IsNullOrEmpty(SecurityContext.Token))
-            {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", SecurityContext.Token);
-            }
+            request.Headers.Authorization = Security.TokenHeader.Create();
             if (body != null)
             {
                 var json = body as string ?? JsonConvert.SerializeObject(body);

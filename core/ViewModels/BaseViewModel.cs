@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Models;
+using FenveTro.MVVM.Resources;
 using FenveTro.MVVM.Services;
 using MvvmCross;
 using MvvmCross.Commands;
@@ -18,12 +20,13 @@ namespace FenveTro.MVVM.ViewModels
     /// </summary>
     public class BaseViewModel : MvxViewModel
     {
-        protected const string ConnectionErrorText = "There is a problem connecting to the server. Please ensure your internet connection is active. If the problem persists try again later.";
-        protected const string ServerErrorText = "We are experiencing a problem. Please try again later.";
+        protected const string ConnectionErrorText = Texts.ConnectionError;
+        protected const string ServerErrorText = Texts.ServerError;
 
         IMvxNavigationService navigationService;
         IDatabaseService dbService;
         string errorBaseText;
+        bool hasException;
 
         public IMvxNavigationService NavigationService => navigationService ??= Mvx.IoCProvider.Resolve<IMvxNavigationService>();
 
@@ -33,6 +36,72 @@ namespace FenveTro.MVVM.ViewModels
         {
             get => errorBaseText;
             set => SetProperty(ref errorBaseText, value);
+        }
+
+        /// <summary>The last server call failed (no answer or a refused request).</summary>
+        public bool HasException { get => hasException; set => SetProperty(ref hasException, value); }
+
+        /// <summary>The last failure is one to show as an error (not an ended session).</summary>
+        public bool ServerError { get; protected set; }
+
+        /// <summary>
+        /// A server call that records its outcome: the answer's body when it succeeded, else null
+        /// with HasException set (and SessionContext.HasExpectationFailed when the session is no
+        /// longer valid). Blocks: call it off the main thread.
+        /// </summary>
+        protected T Call<T>(HttpMethod method, string path, object body = null) where T : class
+        {
+            try
+            {
+                var reply = ApiClient.Send<T>(method, path, body);
+                SessionContext.HasExpectationFailed = reply.Status == 401 || reply.Status == 417;
+                if (reply.Ok)
+                {
+                    HasException = ServerError = false;
+                    return reply.Body;
+                }
+            }
+            catch (Exception)
+            {
+                SessionContext.HasExpectationFailed = false;
+            }
+            ServerError = !SessionContext.HasExpectationFailed;
+            HasException = true;
+            return null;
+        }
+
+        /// <summary>
+        /// A request answered only with done or a refusal: null when done, else why not (the server's
+        /// Reason, or the connection error). Sets HasException; status is 0 without an answer. Blocks.
+        /// </summary>
+        protected string Submit(HttpMethod method, string path, object body, out int status)
+        {
+            status = 0;
+            try
+            {
+                var reply = ApiClient.Send<ReasonAnswer>(method, path, body);
+                status = reply.Status;
+                HasException = !reply.Ok;
+                return reply.Ok ? null : reply.Body?.Reason ?? ServerErrorText;
+            }
+            catch (Exception)
+            {
+                HasException = true;
+                return ConnectionErrorText;
+            }
+        }
+
+        /// <summary>The user's program weeks for calendar reminders (empty when the server does not answer).</summary>
+        public async Task<ProgramForReminderModel> GetUserProgramForCalendarReminder()
+        {
+            var program = await Task.Run(() => Call<UserProgramModel>(HttpMethod.Get, "api/program/my"));
+            var result = new ProgramForReminderModel();
+            if (program?.UserProgramWeeks != null)
+            {
+                var today = DateTime.Now.Date;
+                result.UserProgramWeeks = program.UserProgramWeeks.Where(w => w.ProgramVideos.Any(v => v.StartedOn.Date >= today)).ToList();
+            }
+            return result;
         }
 
         public IMvxCommand ShowDashboardCommand => NavigateCommand<DashboardViewModel>();
@@ -121,6 +190,51 @@ namespace FenveTro.MVVM.ViewModels
             }
             SecurityContext.Token = null;
             await NavigationService.Navigate<LoginViewModel>();
+        }
+
+        /// <summary>The server recorded the last store receipt sent.</summary>
+        public bool IsPurchaseBaseCompleted { get; protected set; }
+
+        /// <summary>The last receipt did not get through (no answer or refused; ErrorBaseText says why).</summary>
+        public bool HasReceiptBaseException { get; protected set; }
+
+        /// <summary>Sends a Google Play purchase to the server (POST api/subscription/googleplay). Blocks.</summary>
+        public void SendGooglePlayReceipt(GooglePlayRequestModel receipt) => SendReceipt("api/subscription/googleplay", receipt);
+
+        /// <summary>Sends an Amazon purchase to the server (POST api/subscription/amazon). Blocks.</summary>
+        public void SendAmazonStoreReceipt(AmazonStoreRequestModel receipt) => SendReceipt("api/subscription/amazon", receipt);
+
+        void SendReceipt(string path, object receipt)
+        {
+            IsPurchaseBaseCompleted = false;
+            HasReceiptBaseException = true;
+            try
+            {
+                var reply = ApiClient.Send<ReasonAnswer>(HttpMethod.Post, path, receipt ?? new object());
+                IsPurchaseBaseCompleted = reply.Ok;
+                HasReceiptBaseException = !reply.Ok;
+                ErrorBaseText = reply.Ok ? string.Empty : reply.Body?.Reason ?? ServerErrorText;
+            }
+            catch (Exception)
+            {
+                ErrorBaseText = ConnectionErrorText;
+            }
+        }
+
+        /// <summary>
+        /// Loads the subscription products of a store (2: Google Play) into SessionContext.FetchedProductList
+        /// (GET api/subscription/products). Blocks; throws InvalidOperationException when the server does not answer.
+        /// </summary>
+        public void GetProductListBase(int mobileType)
+        {
+            var products = Call<List<FetchedProduct>>(HttpMethod.Get, "api/subscription/products?mobileType=" + mobileType);
+            SessionContext.FetchedProductList = products ?? throw new InvalidOperationException(ServerErrorText);
+        }
+
+        // The body of a refused request.
+        protected class ReasonAnswer
+        {
+            public string Reason { get; set; }
         }
 
         /// <summary>Uploads one cached workout; it leaves the cache once the server has it.</summary>

@@ -2,8 +2,10 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using FenveTro.MVVM.Database;
+using FenveTro.MVVM.Helpers;
 using FenveTro.MVVM.Models;
 using FenveTro.MVVM.Services;
+using MvvmCross.Commands;
 
 namespace FenveTro.MVVM.ViewModels
 {
@@ -18,6 +20,31 @@ namespace FenveTro.MVVM.ViewModels
         public string Password { get => password; set => SetProperty(ref password, value); }
 
         public string ErrorText { get => errorText; set => SetProperty(ref errorText, value); }
+
+        // Forgot password: the address to send the reset to, and whether the server took it.
+        public string ForgotEmail { get; set; }
+        public bool IsSuccess { get; private set; }
+
+        /// <summary>Asks the server to send a password reset to ForgotEmail (POST api/account/forgotpassword). Blocks.</summary>
+        public IMvxCommand ForgotPassword => new MvxCommand(() =>
+        {
+            IsSuccess = false;
+            if (!ForgotEmail.IsValidEmailAddress())
+            {
+                ErrorText = "Please enter a valid email address.";
+                return;
+            }
+            try
+            {
+                var reply = ApiClient.Send<LoginResultModel>(HttpMethod.Post, "api/account/forgotpassword", new { Email = ForgotEmail.Trim() });
+                IsSuccess = reply.Ok;
+                ErrorText = reply.Ok ? string.Empty : reply.Body?.Reason ?? ServerErrorText;
+            }
+            catch (Exception)
+            {
+                ErrorText = ConnectionErrorText;
+            }
+        });
 
         /// <summary>The server's answer to the last login; null when it did not answer.</summary>
         public LoginResultModel LoginResult { get; private set; }
@@ -43,7 +70,7 @@ namespace FenveTro.MVVM.ViewModels
         public void CheckIfLoggedIn()
         {
             var login = DBService.GetItem<Login>(x => x.Token != null && x.Token != "");
-            IsAuthorized = login.Id > 0;
+            IsAuthorized = login != null;
             if (IsAuthorized)
             {
                 SecurityContext.SignIn(login);
@@ -120,7 +147,7 @@ namespace FenveTro.MVVM.ViewModels
                 DBService.InsertUpdateItem(other);
             }
             var userName = user.Email;
-            var login = DBService.GetItem<Login>(x => x.UserName == userName);
+            var login = DBService.GetItem<Login>(x => x.UserName == userName) ?? new Login();
             login.UserName = userName;
             login.UserId = user.Id;
             login.Email = user.Email;
@@ -128,6 +155,8 @@ namespace FenveTro.MVVM.ViewModels
             login.Nickname = user.Nickname;
             login.UserRoleType = user.UserRoleType;
             login.IsSignupCompleted = user.IsSignupCompleted;
+            login.Gender = user.Gender;
+            login.Age = user.Age;
             login.Token = result.Token;
             DBService.InsertUpdateItem(login);
 

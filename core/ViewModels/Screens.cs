@@ -1,6 +1,7 @@
 using System;
 using System.Net.Http;
 using FenveTro.MVVM.Services;
+using MvvmCross.ViewModels;
 
 namespace FenveTro.MVVM.ViewModels
 {
@@ -30,14 +31,41 @@ namespace FenveTro.MVVM.ViewModels
     }
 
     // Screens whose views come with later jobs; for now they are navigation targets.
-    public class RegisterViewModel : BaseViewModel { }
-    public class DashboardViewModel : BaseViewModel { }
     public class MyProgramViewModel : BaseViewModel { }
-    public class WorkoutsViewModel : BaseViewModel { }
     public class ScoreCardViewModel : BaseViewModel { }
     public class GuideViewModel : BaseViewModel { }
     public class NutritionViewModel : BaseViewModel { }
     public class DdptvViewModel : BaseViewModel { }
     public class MessagesViewModel : BaseViewModel { }
     public class SettingsViewModel : BaseViewModel { }
+    public class CustomVideoDetailViewModel : BaseViewModel { }
+    public class WorkoutsWeekPopupViewModel : BaseViewModel { }
+    public class PreferencesViewModel : BaseViewModel { }
+
+    /// <summary>A workout's details; the screen loads them with VideoId.</summary>
+    public class VideosDetailViewModel : BaseViewModel
+    {
+        public int VideoId { get; set; }
+        public int UserProgramVideoId { get; set; }
+        public string PreviousSection { get; set; }
+        public bool IsWeeklyGuide { get; set; }
+    }
+
+    public class LiveWorkoutDetailsViewModel : BaseViewModel
+    {
+        public int VideoId { get; set; }
+    }
+
+    public class ProgramSelectionViewModel : BaseViewModel
+    {
+        public bool IsFromDashboard { get; set; }
+        public System.Collections.Generic.List<Models.ProgramModel> Programs { get; set; }
+    }
+
+    /// <summary>Shown when the program is finished; the parameter says it was opened from the dashboard.</summary>
+    public class ChangeProgramViewModel : BaseViewModel, IMvxViewModel<bool>
+    {
+        public bool IsFromDashboard { get; set; }
+        public void Prepare(bool parameter) => IsFromDashboard = parameter;
+    }
 }

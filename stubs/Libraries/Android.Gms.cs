@@ -1,6 +1,9 @@
 // Stand-in for Google Play services (Xamarin.GooglePlayServices.Base/Basement) (not the program): the security provider is always up to date.
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
+using Android.Net;
 
 namespace Android.Gms.Common
 {
@@ -27,5 +30,23 @@ namespace Android.Gms.Security
     public class ProviderInstaller : Java.Lang.Object
     {
         public static void InstallIfNeeded(Context context) { }
+    }
+}
+
+namespace Android.Gms.Common.Apis
+{
+    // Awaitable as with Xamarin's Android.Gms.Extensions; completes at once here.
+    public class PendingResult : Java.Lang.Object
+    {
+        public TaskAwaiter<Java.Lang.Object> GetAwaiter() => Task.FromResult<Java.Lang.Object>(null).GetAwaiter();
+    }
+}
+
+namespace Android.Gms.Common.Images
+{
+    public class WebImage : Java.Lang.Object
+    {
+        public WebImage(Uri url) { Url = url; }
+        public Uri Url { get; }
     }
 }

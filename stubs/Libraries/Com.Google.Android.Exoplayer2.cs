@@ -1,11 +1,11 @@
 // Stand-in for ExoPlayer (Xamarin.Android.ExoPlayer) (not the program): the player keeps source, position and state and raises the listener callbacks; it decodes and draws nothing.
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Util;
+using Android.Views;
 using Android.Widget;
 using Com.Google.Android.Exoplayer2.Source;
 using Com.Google.Android.Exoplayer2.Trackselection;
@@ -13,12 +13,15 @@ using Uri = Android.Net.Uri;
 
 namespace Com.Google.Android.Exoplayer2
 {
-    public static class C
+    public abstract class CDefaultBase : Java.Lang.Object
     {
+        public const long TimeUnset = long.MinValue + 1;
         public const int TrackTypeAudio = 1;
         public const int TrackTypeVideo = 2;
         public const int TrackTypeText = 3;
     }
+
+    public sealed class C : CDefaultBase { C() { } }
 
     public interface IPlayer
     {
@@ -26,6 +29,8 @@ namespace Com.Google.Android.Exoplayer2
         public const int StateBuffering = 2;
         public const int StateReady = 3;
         public const int StateEnded = 4;
+        bool PlayWhenReady { get; set; }
+        long CurrentPosition { get; }
     }
 
     public interface IPlayerEventListener
@@ -55,13 +60,20 @@ namespace Com.Google.Android.Exoplayer2
     {
         readonly SynchronizationContext looper = SynchronizationContext.Current;
         readonly List<IPlayerEventListener> listeners = new List<IPlayerEventListener>();
-        readonly Stopwatch clock = new Stopwatch();
+        readonly System.Diagnostics.Stopwatch clock = new System.Diagnostics.Stopwatch();
         long basePosition;
         bool playWhenReady;
 
         public IMediaSource MediaSource { get; private set; }
         public int PlaybackState { get; private set; } = IPlayer.StateIdle;
         public long CurrentPosition => basePosition + clock.ElapsedMilliseconds;
+        public long Duration => C.TimeUnset;
+        public int BufferedPercentage => MediaSource == null ? 0 : 100;
+        public int AudioSessionId => 0;
+        public Surface VideoSurface { get; private set; }
+        public void SetVideoSurface(Surface surface) => VideoSurface = surface;
+        public void ClearVideoSurface() => VideoSurface = null;
+        public void ClearVideoSurfaceHolder(ISurfaceHolder holder) => VideoSurface = null;
 
         public bool PlayWhenReady
         {
@@ -126,14 +138,23 @@ namespace Com.Google.Android.Exoplayer2.UI
 {
     public class PlayerView : FrameLayout
     {
-        public PlayerView(Context context) : base(context) { }
-        public PlayerView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public PlayerView(Context context) : this(context, null) { }
+        public PlayerView(Context context, IAttributeSet attrs) : base(context, attrs) { SubtitleView = new SubtitleView(context); }
         public bool UseController { get; set; } = true;
         public bool ControllerAutoShow { get; set; } = true;
         public bool IsControllerVisible { get; private set; }
         public IPlayer Player { get; set; }
+        public bool ControllerHideOnTouch { get; set; } = true;
+        public int ControllerShowTimeoutMs { get; set; } = 5000;
+        public bool UseArtwork { get; set; } = true;
+        public SubtitleView SubtitleView { get; }
         public void ShowController() { if (UseController) IsControllerVisible = true; }
         public void HideController() => IsControllerVisible = false;
+    }
+
+    public class SubtitleView : View
+    {
+        public SubtitleView(Context context) : base(context) { }
     }
 
     public class SimpleExoPlayerView : PlayerView
@@ -254,6 +275,19 @@ namespace Com.Google.Android.Exoplayer2.Extractor
 {
     public interface IExtractorsFactory { }
     public class DefaultExtractorsFactory : Java.Lang.Object, IExtractorsFactory { }
+}
+
+namespace Com.Google.Android.Exoplayer2.Audio
+{
+    public sealed class AudioCapabilities : Java.Lang.Object { }
+
+    public sealed class AudioCapabilitiesReceiver : Java.Lang.Object
+    {
+        public interface IListener { void OnAudioCapabilitiesChanged(AudioCapabilities audioCapabilities); }
+        public AudioCapabilitiesReceiver(Context context, IListener listener) { }
+        public AudioCapabilities Register() => new AudioCapabilities();
+        public void Unregister() { }
+    }
 }
 
 namespace Com.Google.Android.Exoplayer2.Util

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.AppCenter, .Analytics and .Crashes (not the program): Start does nothing, nothing is sent.
+// Stand-in for Microsoft.AppCenter, .Analytics and .Crashes (not the program): nothing is recorded or sent.
 using System;
 
 namespace Microsoft.AppCenter
@@ -6,6 +6,13 @@ namespace Microsoft.AppCenter
     public static class AppCenter
     {
         public static void Start(string appSecret, params Type[] services) { }
+        public static void SetUserId(string userId) { }
+        public static void SetCustomProperties(CustomProperties customProperties) { }
+    }
+
+    public class CustomProperties
+    {
+        public CustomProperties Set(string key, string value) => this;
     }
 }
 

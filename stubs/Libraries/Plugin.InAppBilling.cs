@@ -1,5 +1,4 @@
-// Stand-in for Plugin.InAppBilling (not the program): the store answers unpaid (no products, no purchases,
-// purchases cancelled). Only a test's own call may set otherwise, through InAppBillingTestStore.
+// Stand-in for Plugin.InAppBilling (not the program): the store answers unpaid (no products, no purchases, purchases cancelled). Only a test's own call may set otherwise, through InAppBillingTestStore.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,7 +47,7 @@ namespace Plugin.InAppBilling
         {
             var purchase = InAppBillingTestStore.OnPurchase?.Invoke(productId, itemType, payload);
             if (purchase == null)
-                throw new InAppBillingPurchaseException(PurchaseError.UserCancelled);
+                return Task.FromException<InAppBillingPurchase>(new InAppBillingPurchaseException(PurchaseError.UserCancelled));
             lock (InAppBillingTestStore.Purchases)
                 InAppBillingTestStore.Purchases.Add((itemType, purchase));
             return Task.FromResult(purchase);
@@ -60,7 +59,7 @@ namespace Plugin.InAppBilling
             {
                 var i = InAppBillingTestStore.Purchases.FindIndex(p => p.Purchase.ProductId == productId && p.Purchase.PurchaseToken == purchaseToken);
                 if (i < 0)
-                    throw new InAppBillingPurchaseException(PurchaseError.ItemUnavailable);
+                    return Task.FromException<InAppBillingPurchase>(new InAppBillingPurchaseException(PurchaseError.ItemUnavailable));
                 var p = InAppBillingTestStore.Purchases[i].Purchase;
                 InAppBillingTestStore.Purchases.RemoveAt(i);
                 return Task.FromResult(p);

@@ -1,6 +1,7 @@
 // Replacement for the app's backend (not the program): host, settings and the HTTP API over the in-memory store.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -49,6 +50,8 @@ namespace FenveTro.Server
         }
 
         record LoginRequest(string Email, string Password, string AppVersion, string Platform);
+        record EmailRequest(string Email);
+        record ReferralRequest(int ReferralSourceId);
 
         static void MapApi(WebApplication app)
         {
@@ -83,9 +86,38 @@ namespace FenveTro.Server
                 return Results.Ok(new
                 {
                     PassedVersionControl = true, IsMostRecentVer = mostRecent, Token = store.IssueToken(user),
-                    User = new { user.Id, user.Email, user.Name, user.Nickname, UserRoleType = user.RoleType(DateTime.UtcNow), user.IsSignupCompleted, user.TrialEndDate, user.SubscriptionEndDate }
+                    User = new { user.Id, user.Email, user.Name, user.Nickname, UserRoleType = user.RoleType(DateTime.UtcNow), user.IsSignupCompleted, user.TrialEndDate, user.SubscriptionEndDate, user.Gender, Age = AccountApi.Age(user.Birthdate, DateTime.UtcNow.Date) }
                 });
             });
+
+            // A known address is sent a reset link (recorded in the store's outbox); an unknown one is refused.
+            app.MapPost("/api/account/forgotpassword", (EmailRequest req, Store store) =>
+            {
+                var user = store.FindByEmail(req?.Email);
+                if (user == null)
+                    return Results.Json(new { Reason = "There is no account with this email address." }, statusCode: 404);
+                lock (store.Outbox) store.Outbox.Add(new OutboxMail(user.Email, "Reset your password", DateTime.UtcNow));
+                return Results.Ok();
+            });
+
+            app.MapGet("/api/account/referral", (HttpRequest request, Store store) =>
+            {
+                var user = store.UserByToken(Token(request));
+                if (user == null) return Results.Unauthorized();
+                return Results.Ok(new { IsReferralSelected = user.ReferralSourceId != null, store.ReferralSources });
+            });
+
+            app.MapPost("/api/account/referral", (ReferralRequest req, HttpRequest request, Store store) =>
+            {
+                var user = store.UserByToken(Token(request));
+                if (user == null) return Results.Unauthorized();
+                if (store.ReferralSources.All(r => r.Id != req?.ReferralSourceId)) return Results.BadRequest(new { Reason = "Unknown referral source." });
+                user.ReferralSourceId = req.ReferralSourceId;
+                return Results.Ok();
+            });
+
+            ContentApi.Map(app, Token);
+            AccountApi.Map(app, Token);
 
             app.MapPost("/api/account/logout", (HttpRequest request, Store store) =>
                 store.RevokeToken(Token(request)) ? Results.Ok() : Results.Unauthorized());

@@ -12,6 +12,29 @@ namespace Java.Lang
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
         protected virtual void Dispose(bool disposing) { }
         public T JavaCast<T>() where T : class => this as T;
+
+        // Xamarin converts .NET primitives to Java objects implicitly (Java.Lang.Integer, String, ...).
+        internal virtual object Value => this;
+        public static implicit operator Object(int value) => new Boxed(value);
+        public static implicit operator Object(long value) => new Boxed(value);
+        public static implicit operator Object(bool value) => new Boxed(value);
+        public static implicit operator Object(double value) => new Boxed(value);
+        public static implicit operator Object(string value) => value == null ? null : new Boxed(value);
+        public static explicit operator int(Object value) => Convert.ToInt32(value.Value);
+        public static explicit operator long(Object value) => Convert.ToInt64(value.Value);
+        public static explicit operator bool(Object value) => (bool)value.Value;
+        public static explicit operator double(Object value) => Convert.ToDouble(value.Value);
+        public static explicit operator string(Object value) => value?.ToString();
+    }
+
+    internal sealed class Boxed : Object
+    {
+        readonly object value;
+        public Boxed(object value) { this.value = value; }
+        internal override object Value => value;
+        public override string ToString() => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        public override bool Equals(object obj) => obj is Boxed b ? Equals(b.value, value) : Equals(obj, value);
+        public override int GetHashCode() => value.GetHashCode();
     }
 
     public class Throwable : System.Exception
@@ -79,4 +102,10 @@ namespace Java.IO
         public IOException() { }
         public IOException(string message) : base(message) { }
     }
+}
+
+namespace Java.Net
+{
+    // The app only names this namespace in a using; a type is needed for it to exist.
+    internal static class JavaNetNamespace { }
 }

@@ -34,6 +34,8 @@ namespace Android.Content
         public virtual Java.IO.File CacheDir => Host.Dir("cache");
         public virtual Java.IO.File GetExternalFilesDir(string type) => Host.Dir("sdcard/Android/data/" + PackageName + "/files" + (type == null ? "" : "/" + type));
         public string GetString(int resId) => Resources.GetString(resId);
+        public virtual Context CreatePackageContext(string packageName, PackageContextFlags flags)
+            => packageName == PackageName ? this : throw new PackageManager.NameNotFoundException(packageName);
         public virtual Permission CheckSelfPermission(string permission) => Permission.Granted;
 
         public virtual Java.Lang.Object GetSystemService(string name) => Services.Get(this, name);
@@ -70,9 +72,11 @@ namespace Android.Content
 
     public class ComponentName : Java.Lang.Object
     {
-        public ComponentName(Context context, Type type) { Type = type; }
+        public ComponentName(Context context, Type type) { Type = type; PackageName = Host.PackageName; }
+        public ComponentName(string packageName, string className) { PackageName = packageName; ClassName = className; }
         public Type Type { get; }
-        public string ClassName => Type?.FullName;
+        public string PackageName { get; }
+        public string ClassName { get; }
     }
 
     public class Intent : Java.Lang.Object
@@ -111,6 +115,8 @@ namespace Android.Content
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
         public Intent SetClass(Context context, Type type) { ComponentType = type; return this; }
+        public Intent SetComponent(ComponentName component) { ComponentType = component?.Type; ExternalComponent = component?.Type == null ? component : null; return this; }
+        internal ComponentName ExternalComponent;
         public Intent AddCategory(string category) { categories.Add(category); return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
         public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }

@@ -19,6 +19,8 @@ namespace Android.Content.PM
         LayoutDirection = 8192, FontScale = 1073741824
     }
     [Flags]
+    public enum PackageContextFlags { IncludeCode = 1, IgnoreSecurity = 2, Restricted = 4 }
+    [Flags]
     public enum PackageInfoFlags { Activities = 1, MetaData = 128, Permissions = 4096 }
 
     public class PackageInfo : Java.Lang.Object
@@ -28,7 +30,11 @@ namespace Android.Content.PM
         public int VersionCode;
         public long LongVersionCode => VersionCode;
         public string[] RequestedPermissions;
+        public ActivityInfo[] Activities;
     }
+
+    public class ActivityInfo : Java.Lang.Object { public string PackageName; public string Name; }
+    public class ResolveInfo : Java.Lang.Object { public ActivityInfo ActivityInfo { get; set; } }
 
     public class PackageManager : Java.Lang.Object
     {
@@ -44,6 +50,9 @@ namespace Android.Content.PM
                 RequestedPermissions = Host.RequestedPermissions
             };
         }
+
+        // Only this app is installed.
+        public virtual System.Collections.Generic.IList<ResolveInfo> QueryIntentActivities(Intent intent, PackageInfoFlags flags) => new System.Collections.Generic.List<ResolveInfo>();
 
         public class NameNotFoundException : Java.Lang.Exception
         {

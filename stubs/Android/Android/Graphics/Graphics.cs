@@ -70,6 +70,7 @@ namespace Android.Graphics
         public int ByteCount => Width * Height * 4;
         public void Recycle() => IsRecycled = true;
         public static Bitmap CreateBitmap(int width, int height, Config config) => new Bitmap(width, height);
+        public Bitmap Copy(Config config, bool isMutable) => new Bitmap(Width, Height) { Source = Source, Origin = Origin };
         public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height) => new Bitmap(width, height) { Origin = source?.Origin };
         public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) => new Bitmap(dstWidth, dstHeight) { Source = src?.Source, Origin = src?.Origin };
         public bool Compress(CompressFormat format, int quality, Stream stream)
@@ -225,4 +226,41 @@ namespace Android.Graphics.Drawables
 namespace Android.Graphics
 {
     public static class PorterDuff { public enum Mode { Clear = 0, Src = 1, Dst = 2, SrcOver = 3, DstOver = 4, SrcIn = 5, DstIn = 6, SrcOut = 7, DstOut = 8, SrcAtop = 9, DstAtop = 10, Xor = 11, Darken = 16, Lighten = 17, Multiply = 13, Screen = 14, Add = 12, Overlay = 15 } }
+}
+
+namespace Android.Graphics
+{
+    public class Rect : Java.Lang.Object
+    {
+        public Rect() { }
+        public Rect(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+        public int Left, Top, Right, Bottom;
+        public int Width() => Right - Left;
+        public int Height() => Bottom - Top;
+    }
+
+    public class Paint : Java.Lang.Object
+    {
+        public Paint() { }
+        public bool AntiAlias { get; set; }
+        public bool FilterBitmap { get; set; }
+        public bool Dither { get; set; }
+        public Color Color { get; set; }
+        public Xfermode SetXfermode(Xfermode xfermode) => xfermode;
+    }
+
+    public class Xfermode : Java.Lang.Object { }
+    public class PorterDuffXfermode : Xfermode { public PorterDuffXfermode(PorterDuff.Mode mode) { } }
+
+    // Draws nothing; it keeps the bitmap it draws on.
+    public class Canvas : Java.Lang.Object
+    {
+        public Canvas() { }
+        public Canvas(Bitmap bitmap) { Bitmap = bitmap; }
+        public Bitmap Bitmap { get; }
+        public void DrawARGB(int a, int r, int g, int b) { }
+        public void DrawCircle(float cx, float cy, float radius, Paint paint) { }
+        public void DrawBitmap(Bitmap bitmap, float left, float top, Paint paint) { }
+        public void DrawBitmap(Bitmap bitmap, Rect src, Rect dst, Paint paint) { }
+    }
 }

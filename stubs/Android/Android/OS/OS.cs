@@ -46,14 +46,17 @@ namespace Android.OS
         public static Looper MainLooper => main;
         public static Looper MyLooper() => MainLoop.IsMainThread ? main : null;
         public static void Prepare() { }
-        public Java.Lang.Thread Thread => null;
     }
 
     public class Handler : Java.Lang.Object
     {
         public Handler() { }
         public Handler(Looper looper) { }
-        public Handler(Action<Message> handleMessage) { }
+        readonly Action<Message> callback;
+        public Handler(Action<Message> handleMessage) { callback = handleMessage; }
+        public virtual void HandleMessage(Message msg) => callback?.Invoke(msg);
+        public void DispatchMessage(Message msg) => HandleMessage(msg);
+        public bool SendMessage(Message msg) { MainLoop.Instance.Enqueue(() => DispatchMessage(msg), 0, new Token(this, msg)); return true; }
         public Looper Looper => Looper.MainLooper;
         public bool Post(Action action) { Post(action, 0); return true; }
         public bool Post(Java.Lang.IRunnable runnable) { Post(runnable.Run, 0, runnable); return true; }
@@ -66,7 +69,14 @@ namespace Android.OS
         sealed class Token { public Handler Handler; public object Key; public Token(Handler h, object k) { Handler = h; Key = k; } }
     }
 
-    public class Message : Java.Lang.Object { public int What; public Java.Lang.Object Obj; }
+    public class Message : Java.Lang.Object
+    {
+        public int What { get; set; }
+        public int Arg1 { get; set; }
+        public Java.Lang.Object Obj { get; set; }
+        public Bundle Data { get; set; } = new Bundle();
+        public static Message Obtain(Handler h, int what, Java.Lang.Object obj) => new Message { What = what, Obj = obj };
+    }
 
     public interface IBinder { }
     internal sealed class WindowToken : Java.Lang.Object, IBinder { }
@@ -123,9 +133,4 @@ namespace Android.OS
     }
 
     public enum BatteryStatus { Unknown = 1, Charging = 2, Discharging = 3, NotCharging = 4, Full = 5 }
-}
-
-namespace Java.Lang
-{
-    public class Thread : Object { }
 }

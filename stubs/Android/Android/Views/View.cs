@@ -82,6 +82,17 @@ namespace Android.Views
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<FocusChangeEventArgs> FocusChange;
+        public event EventHandler<KeyEventArgs> KeyPress;
+        internal bool DispatchKey(KeyEvent e)
+        {
+            if (KeyPress == null) return false;
+            var a = new KeyEventArgs(true, e.KeyCode, e);
+            KeyPress(this, a);
+            return a.Handled;
+        }
+        public ViewTreeObserver ViewTreeObserver => treeObserver ?? (treeObserver = new ViewTreeObserver());
+        ViewTreeObserver treeObserver;
+        protected virtual void OnDraw(Android.Graphics.Canvas canvas) { }
 
         public virtual bool PerformClick()
         {
@@ -140,6 +151,7 @@ namespace Android.Views
         internal virtual View Find(Func<View, bool> match) => match(this) ? this : null;
 
         public void Invalidate() { }
+        public void SetScrollContainer(bool isScrollContainer) { }
         public void PostInvalidate() { }
         public virtual void RequestLayout() { }
         public void ForceLayout() { }
@@ -151,9 +163,15 @@ namespace Android.Views
         public void StartAnimation(Android.Views.Animations.Animation animation) { Animation = animation; animation?.Run(this); }
         public void ClearAnimation() { Animation?.Cancel(); Animation = null; }
 
+        protected virtual void OnFinishInflate() { }
+        internal void FinishInflate() => OnFinishInflate();
         internal virtual void ApplyAttributes(IDictionary<string, string> attrs) { }
         internal virtual IEnumerable<View> ShownChildren() => Enumerable.Empty<View>();
-        internal virtual string DumpState() => "";
+        internal virtual string DumpText => null;
+        internal virtual bool DumpChecked => false;
+        internal virtual int? DumpItems => null;
+        internal virtual string DumpImage => null;
+        internal virtual bool PerformItem(int position) => false;
         internal virtual void OnAttachedChanged() { }
 
         public class LongClickEventArgs : EventArgs
@@ -176,7 +194,13 @@ namespace Android.Views
             public bool HasFocus { get; }
         }
 
-        public interface IOnClickListener { void OnClick(View v); }
+        public class KeyEventArgs : EventArgs
+        {
+            public KeyEventArgs(bool handled, Keycode keyCode, KeyEvent e) { Handled = handled; KeyCode = keyCode; Event = e; }
+            public bool Handled { get; set; }
+            public Keycode KeyCode { get; }
+            public KeyEvent Event { get; }
+        }
     }
 
     public class ViewGroup : View, IViewParent
@@ -192,6 +216,7 @@ namespace Android.Views
         public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
         public int IndexOfChild(View child) => children.IndexOf(child);
         internal IReadOnlyList<View> Children => children;
+        public DescendantFocusability DescendantFocusability { get; set; } = DescendantFocusability.BeforeDescendants;
 
         public virtual void AddView(View child) => AddView(child, -1);
         public virtual void AddView(View child, int index) => AddView(child, index, child.LayoutParameters ?? GenerateDefaultLayoutParams());

@@ -61,6 +61,7 @@ namespace Android.Views
             Decor.AddView(Content, new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
         }
         public View DecorView => Decor;
+        public WindowManagerLayoutParams Attributes { get; set; } = new WindowManagerLayoutParams();
         public View CurrentFocus => Focused;
         public WindowManagerFlags Flags { get; private set; }
         public SoftInput SoftInputMode { get; private set; }
@@ -80,6 +81,20 @@ namespace Android.Views
             if (view != null) Content.AddView(view, lp ?? view.LayoutParameters ?? new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
         }
     }
+
+    public enum WindowFeatures { OptionsPanel = 0, NoTitle = 1, Progress = 2, ActionBar = 8, ActionBarOverlay = 9 }
+
+    public class WindowManagerLayoutParams : ViewGroup.LayoutParams
+    {
+        public WindowManagerLayoutParams() : base(MatchParent, MatchParent) { }
+        public int X { get; set; }
+        public int Y { get; set; }
+        public GravityFlags Gravity { get; set; }
+        public float DimAmount { get; set; }
+        public WindowManagerFlags Flags { get; set; }
+    }
+
+    public enum DescendantFocusability { BeforeDescendants = 131072, AfterDescendants = 262144, BlockDescendants = 393216 }
 
     public class LayoutInflater : Java.Lang.Object
     {

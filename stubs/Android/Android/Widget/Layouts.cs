@@ -85,6 +85,8 @@ namespace Android.Widget
     {
         public HorizontalScrollView(Context context) : base(context) { }
         public HorizontalScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public int ScrollX { get; private set; }
+        public void ScrollTo(int x, int y) => ScrollX = x;
     }
 }
 

@@ -77,7 +77,7 @@ namespace Android.Widget
             if (a.TryGetValue("text", out var t)) text = ResourceTable.ResolveText(t);
             if (a.TryGetValue("hint", out var h)) Hint = ResourceTable.ResolveText(h);
         }
-        internal override string DumpState() => " \"" + Text.Replace("\n", "\\n") + "\"";
+        internal override string DumpText => Text;
 
         public class EditorActionEventArgs : EventArgs
         {
@@ -134,7 +134,7 @@ namespace Android.Widget
             base.ApplyAttributes(a);
             if (a.TryGetValue("checked", out var c)) isChecked = c == "true";
         }
-        internal override string DumpState() => base.DumpState() + (Checked ? " [checked]" : "");
+        internal override bool DumpChecked => Checked;
 
         public class CheckedChangeEventArgs : EventArgs
         {
@@ -206,5 +206,10 @@ namespace Android.Text
 
 namespace Android.Views
 {
-    public class KeyEvent : Java.Lang.Object { }
+    public class KeyEvent : Java.Lang.Object
+    {
+        public KeyEvent(KeyEventActions action, Keycode code) { Action = action; KeyCode = code; }
+        public KeyEventActions Action { get; }
+        public Keycode KeyCode { get; }
+    }
 }

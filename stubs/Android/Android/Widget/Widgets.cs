@@ -33,7 +33,7 @@ namespace Android.Widget
         {
             if (a.TryGetValue("src", out var s)) { var id = ResourceTable.Resolve(s); if (id != 0) Drawable = Drawable.FromResource(id); }
         }
-        internal override string DumpState() => Drawable?.Describe() is string d ? " [image=" + d + "]" : "";
+        internal override string DumpImage => Drawable?.Describe();
     }
 
     public enum ScaleType { Matrix = 0, FitXy = 1, FitStart = 2, FitCenter = 3, FitEnd = 4, Center = 5, CenterCrop = 6, CenterInside = 7 }
@@ -151,7 +151,8 @@ namespace Android.Widget
         }
         internal override IEnumerable<View> ShownChildren() { Materialize(); return itemViews.ToList(); }
         internal override View Find(Func<View, bool> match) { Materialize(); return base.Find(match); }
-        internal override string DumpState() => " [items=" + Count + "]" + (SelectedItemPosition >= 0 ? " [selected=" + SelectedItemPosition + "]" : "");
+        internal override int? DumpItems => Count;
+        internal override bool PerformItem(int position) => ClickItem(position);
 
         sealed class Observer : DataSetObserver
         {
@@ -215,6 +216,7 @@ namespace Android.Widget
     {
         public Spinner(Context context) : base(context) { }
         public Spinner(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        internal override bool PerformItem(int position) { if (position < 0 || position >= Count) throw new ArgumentOutOfRangeException(nameof(position)); SetSelection(position); return true; }
         internal override IEnumerable<View> ShownChildren() { var v = SelectedItemPosition >= 0 ? ItemViewAt(SelectedItemPosition) : null; return v == null ? Enumerable.Empty<View>() : new[] { v }; }
         public override ISpinnerAdapter Adapter { get => base.Adapter; set { base.Adapter = value; if (value != null && value.Count > 0 && SelectedItemPosition < 0) MainLoop.Instance.Enqueue(() => SetSelection(0)); } }
     }

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading.Tasks;
+using FenveTro.MVVM.Helpers;
+using FenveTro.MVVM.Mappers;
+using FenveTro.MVVM.Models;
+using MvvmCross.Commands;
+
+namespace FenveTro.MVVM.ViewModels
+{
+    /// <summary>The sign-up: its texts and choices, the checks of the email, and the register call.</summary>
+    public class RegisterViewModel : BaseViewModel
+    {
+        public RegisterBasicInfoModel RegisterBasicInfoModel { get; private set; }
+        public string PrivacyPolicy => RegisterBasicInfoModel?.PrivacyPolicy;
+        public string TermsConditions => RegisterBasicInfoModel?.TermsConditions;
+        public List<ProgramListModel> ProgramList { get; private set; } = new List<ProgramListModel>();
+        public bool HasUserGiftSubscription { get; private set; }
+
+        /// <summary>The privacy policy, terms of use and referral sources (GET api/account/registerinfo); null without an answer.</summary>
+        public async Task GetRegisterBasicData() =>
+            RegisterBasicInfoModel = await Task.Run(() => Call<RegisterBasicInfoModel>(HttpMethod.Get, "api/account/registerinfo"));
+
+        /// <summary>The address came with a partner deal: such users sign up on the web app (GET api/account/partnerdeal).</summary>
+        public async Task<bool> IsGrouponUser(string email) =>
+            (await Task.Run(() => Call<EmailAnswer>(HttpMethod.Get, "api/account/partnerdeal?email=" + Escape(email))))?.IsPartnerDeal == true;
+
+        /// <summary>An account with this address exists already (GET api/account/emailexists).</summary>
+        public async Task<bool> CheckEmailExistAsync(string email) =>
+            (await Task.Run(() => Call<EmailAnswer>(HttpMethod.Get, "api/account/emailexists?email=" + Escape(email))))?.Exists == true;
+
+        /// <summary>The programs offered at sign-up (GET api/program/signup).</summary>
+        public async Task GetPrograms() =>
+            ProgramList = await Task.Run(() => Call<List<ProgramListModel>>(HttpMethod.Get, "api/program/signup")) ?? new List<ProgramListModel>();
+
+        /// <summary>Creates the account (POST api/account/register). Blocks; HasException and ErrorBaseText tell a failure.</summary>
+        public void SendRegistrationInfo(RegisterModel model) =>
+            ErrorBaseText = Submit(HttpMethod.Post, "api/account/register", RegisterMapper.ToRequest(model), out _) ?? string.Empty;
+
+        /// <summary>Someone gave this address a subscription (GET api/account/giftsubscription). Blocks.</summary>
+        public bool CheckUserPurchasedGiftSubscription(string email)
+        {
+            var answer = Call<EmailAnswer>(HttpMethod.Get, "api/account/giftsubscription?email=" + Escape(email));
+            return HasUserGiftSubscription = SessionContext.HasUserGiftSubscription = answer?.HasGiftSubscription == true;
+        }
+
+        public void GetProductList(int mobileType) => GetProductListBase(mobileType);
+
+        static string Escape(string email) => Uri.EscapeDataString(email?.Trim() ?? string.Empty);
+
+        class EmailAnswer
+        {
+            public bool Exists { get; set; }
+            public bool IsPartnerDeal { get; set; }
+            public bool HasGiftSubscription { get; set; }
+        }
+    }
+
+    public class ChangePasswordViewModel : BaseViewModel
+    {
+        public string UserPassword { get; set; }
+        public string NewUserPassword { get; set; }
+        public string NewPasswordConfirmation { get; set; }
+        public bool IsSuccess { get; private set; }
+        // The server refused the current password.
+        public bool WrongPassword { get; private set; }
+
+        /// <summary>Changes the password (POST api/account/changepassword). Blocks.</summary>
+        public IMvxCommand ChangePassword => new MvxCommand(() =>
+        {
+            IsSuccess = WrongPassword = false;
+            var problem = ValidationHelper.CheckPasswordStrength(NewUserPassword);
+            if (problem != null)
+            {
+                ErrorBaseText = problem;
+                return;
+            }
+            problem = Submit(HttpMethod.Post, "api/account/changepassword", new { OldPassword = UserPassword, NewPassword = NewUserPassword }, out var status);
+            IsSuccess = problem == null;
+            WrongPassword = status == 403;
+            ErrorBaseText = problem ?? string.Empty;
+        });
+
+        public IMvxCommand ShowProfileCommand => new MvxCommand(() => NavigationService.Navigate<ProfileViewModel>());
+    }
+
+    /// <summary>The profile; its date picker sets the birthday.</summary>
+    public class ProfileViewModel : BaseViewModel
+    {
+        public DateTime Birthdate { get; set; }
+        public UserProfileModel UserProfile { get; set; }
+
+        public IMvxCommand ShowChangePasswordCommand => new MvxCommand(() => NavigationService.Navigate<ChangePasswordViewModel>());
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using FenveTro.MVVM.Database;
+using FenveTro.MVVM.Enums;
+using FenveTro.MVVM.Models;
+using MvvmCross.Commands;
+using Newtonsoft.Json;
+
+namespace FenveTro.MVVM.ViewModels
+{
+    /// <summary>The dashboard: tiles in the server's order, score and rank, program state, rate prompt.</summary>
+    public class DashboardViewModel : BaseViewModel
+    {
+        // The rate prompt comes after this many dashboard visits, and again this long after "ask again".
+        const int VisitsBeforeRating = 5;
+        static readonly TimeSpan AskAgainAfter = TimeSpan.FromDays(14);
+
+        public DashboardModel AllDashboardData { get; private set; }
+        public List<DashboardTileModel> DashboardTiles { get; private set; }
+        public List<int> TilesOrdinal { get; private set; }
+        public List<ProgramModel> ProgramList { get; private set; }
+
+        // What the detail commands open: the next program workout, or a live workout.
+        public int NextUpWorkoutId { get; set; }
+        public int UserProgramId { get; set; }
+        public string PreviousSection { get; set; }
+        public int LiveWorkoutId { get; set; }
+
+        public IMvxCommand ShowWorkoutDetailCommand => new MvxCommand(() => NavigationService.Navigate(
+            new VideosDetailViewModel { VideoId = NextUpWorkoutId, UserProgramVideoId = UserProgramId, PreviousSection = PreviousSection ?? "Dashboard" }));
+
+        public IMvxCommand ShowLiveWorkoutDetailCommand => new MvxCommand(() => NavigationService.Navigate(new LiveWorkoutDetailsViewModel { VideoId = LiveWorkoutId }));
+
+        /// <summary>Loads the dashboard (GET api/dashboard) and keeps it for offline use. Blocks.</summary>
+        public void GetDashboard()
+        {
+            var data = Call<DashboardModel>(HttpMethod.Get, "api/dashboard");
+            if (data == null)
+            {
+                return;
+            }
+            Use(data);
+            SecurityContext.ProgramId = data.ProgramId;
+            SecurityContext.IsGracePeriod = data.IsGracePeriod;
+            var user = SecurityContext.UserId;
+            var cache = DBService.GetItem<DashboardCache>(x => x.UserId == user) ?? new DashboardCache { UserId = user };
+            cache.Data = JsonConvert.SerializeObject(data);
+            DBService.InsertUpdateItem(cache);
+        }
+
+        void Use(DashboardModel data)
+        {
+            AllDashboardData = data;
+            DashboardTiles = data.Tiles ?? new List<DashboardTileModel>();
+            TilesOrdinal = data.TilesOrdinal;
+            var next = DashboardTiles.FirstOrDefault(x => x.Tile == TileNumbers.Workout)?.ProgramWeek?.NextUpWorkout;
+            if (next != null)
+            {
+                NextUpWorkoutId = next.VideoId;
+                UserProgramId = next.Id;
+            }
+            var live = DashboardTiles.FirstOrDefault(x => x.Tile == TileNumbers.Live)?.LiveWorkout;
+            if (live != null)
+            {
+                LiveWorkoutId = live.Id;
+            }
+        }
+
+        /// <summary>Offline: the last dashboard of this user, led by the offline tile.</summary>
+        public void LoadOrderCache()
+        {
+            var user = SecurityContext.UserId;
+            var cache = DBService.GetItem<DashboardCache>(x => x.UserId == user);
+            DashboardModel data = null;
+            try { data = cache?.Data == null ? null : JsonConvert.DeserializeObject<DashboardModel>(cache.Data); }
+            catch (JsonException) { }
+            data ??= new DashboardModel { TilesOrdinal = new List<int>() };
+            data.Tiles = (data.Tiles ?? new List<DashboardTileModel>()).Where(x => x.Tile != TileNumbers.Offline).ToList();
+            data.Tiles.Insert(0, new DashboardTileModel { Tile = TileNumbers.Offline });
+            Use(data);
+        }
+
+        /// <summary>The programs to choose from (GET api/program/list). Blocks.</summary>
+        public void GetProgramList() => ProgramList = Call<List<ProgramModel>>(HttpMethod.Get, "api/program/list");
+
+        public void DoShowProgramSelectionView() =>
+            NavigationService.Navigate(new ProgramSelectionViewModel { IsFromDashboard = true, Programs = ProgramList });
+
+        /// <summary>Counts this visit and tells whether to ask for a rating now.</summary>
+        public bool ShouldRatePopupDisplay()
+        {
+            var rate = DBService.GetItem<AppRate>();
+            rate.Visits++;
+            DBService.InsertUpdateItem(rate);
+            switch (rate.Selection)
+            {
+                case AppRateTypes.Rated:
+                case AppRateTypes.GaveFeedback:
+                    return false;
+                case AppRateTypes.AskAgain:
+                    return rate.AnsweredOn == null || DateTime.UtcNow - rate.AnsweredOn.Value >= AskAgainAfter;
+                case AppRateTypes.NotAskedAfterVersionUpdate:
+                    return rate.AppVersion != SessionContext.AppVersion;
+                default:
+                    return rate.Visits >= VisitsBeforeRating;
+            }
+        }
+
+        public void UpdateRateSelectionInfo(AppRateTypes selection)
+        {
+            var rate = DBService.GetItem<AppRate>();
+            rate.Selection = selection;
+            rate.AppVersion = SessionContext.AppVersion;
+            rate.AnsweredOn = DateTime.UtcNow;
+            rate.Visits = 0;
+            DBService.InsertUpdateItem(rate);
+        }
+    }
+}

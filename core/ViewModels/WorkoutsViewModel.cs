@@ -1,0 +1,58 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Net.Http;
+using FenveTro.MVVM.Models;
+using MvvmCross.Commands;
+
+namespace FenveTro.MVVM.ViewModels
+{
+    /// <summary>The workouts by tag with the user's favourites, and the search.</summary>
+    public class WorkoutsViewModel : BaseViewModel
+    {
+        AllWorkoutsResult allWorkouts = new AllWorkoutsResult();
+        ObservableCollection<VideoResult> searchWorkouts = new ObservableCollection<VideoResult>();
+
+        public AllWorkoutsResult AllWorkouts { get => allWorkouts; set => SetProperty(ref allWorkouts, value); }
+        public ObservableCollection<VideoResult> SearchWorkouts { get => searchWorkouts; set => SetProperty(ref searchWorkouts, value); }
+
+        // The workout a command opens (a list item, a deep link).
+        public int SelectedVideoId { get; set; }
+
+        public IMvxCommand ShowWorkoutDetail => new MvxCommand(() => NavigationService.Navigate(new VideosDetailViewModel { VideoId = SelectedVideoId, PreviousSection = "Workouts" }));
+        public IMvxCommand ShowWeeklyGuideDetail => new MvxCommand(() => NavigationService.Navigate(new VideosDetailViewModel { VideoId = SelectedVideoId, PreviousSection = "Workouts", IsWeeklyGuide = true }));
+        public IMvxCommand StartCustomWorkout => new MvxCommand(() => NavigationService.Navigate<CustomVideoDetailViewModel>());
+
+        /// <summary>Loads the workouts (GET api/workouts). Blocks.</summary>
+        public void GetVideos()
+        {
+            var result = Call<AllWorkoutsResult>(HttpMethod.Get, "api/workouts");
+            if (result == null)
+            {
+                return;
+            }
+            foreach (var video in result.CategorizedVideos.SelectMany(c => c.Videos).Concat(result.Favorites))
+            {
+                video.VideosVM = this;
+            }
+            AllWorkouts = result;
+        }
+
+        /// <summary>Workouts whose title has the text (GET api/workouts/search); empty text clears the search. Blocks.</summary>
+        public void Search(string text)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                HasException = false;
+                SearchWorkouts = new ObservableCollection<VideoResult>();
+                return;
+            }
+            var found = Call<ObservableCollection<VideoResult>>(HttpMethod.Get, "api/workouts/search?text=" + Uri.EscapeDataString(text.Trim()));
+            if (found != null)
+            {
+                foreach (var video in found) video.VideosVM = this;
+                SearchWorkouts = found;
+            }
+        }
+    }
+}

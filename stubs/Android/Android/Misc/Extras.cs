@@ -1,0 +1,294 @@
+// Stand-in for Mono.Android (more Android.* types the app's screens declare: seek bar, timers, surfaces, keys, web view, media controller, sqlite, notifications, java.nio).
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Runtime;
+using Android.StandIn;
+using Android.Util;
+using Android.Views;
+
+namespace Android.Widget
+{
+    public class SeekBar : ProgressBar
+    {
+        int progress;
+        public SeekBar(Context context) : base(context) { }
+        public SeekBar(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
+        public event EventHandler<StartTrackingTouchEventArgs> StartTrackingTouch;
+        public event EventHandler<StopTrackingTouchEventArgs> StopTrackingTouch;
+        public override int Progress
+        {
+            get => progress;
+            set { value = Math.Max(0, Math.Min(value, Max)); if (value == progress) return; progress = value; ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, value, false)); }
+        }
+        public class ProgressChangedEventArgs : EventArgs
+        {
+            public ProgressChangedEventArgs(SeekBar seekBar, int progress, bool fromUser) { SeekBar = seekBar; Progress = progress; FromUser = fromUser; }
+            public SeekBar SeekBar { get; }
+            public int Progress { get; }
+            public bool FromUser { get; }
+        }
+        public class StartTrackingTouchEventArgs : EventArgs { public StartTrackingTouchEventArgs(SeekBar seekBar) { SeekBar = seekBar; } public SeekBar SeekBar { get; } }
+        public class StopTrackingTouchEventArgs : EventArgs { public StopTrackingTouchEventArgs(SeekBar seekBar) { SeekBar = seekBar; } public SeekBar SeekBar { get; } }
+    }
+
+    public class NumberPicker : LinearLayout
+    {
+        public NumberPicker(Context context) : base(context) { }
+        public NumberPicker(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public int MinValue { get; set; }
+        public int MaxValue { get; set; }
+        public int Value { get; set; }
+        string[] displayed;
+        public void SetDisplayedValues(string[] displayedValues) => displayed = displayedValues;
+        internal override string DumpText => displayed != null && Value - MinValue >= 0 && Value - MinValue < displayed.Length ? displayed[Value - MinValue] : Value.ToString();
+        internal override int? DumpItems => MaxValue - MinValue + 1;
+        internal override bool PerformItem(int position) { if (position < 0 || position > MaxValue - MinValue) throw new ArgumentOutOfRangeException(nameof(position)); Value = MinValue + position; return true; }
+    }
+
+    public class MediaController : FrameLayout
+    {
+        public MediaController(Context context) : base(context) { }
+        public interface IMediaPlayerControl
+        {
+            int AudioSessionId { get; }
+            int BufferPercentage { get; }
+            int CurrentPosition { get; }
+            int Duration { get; }
+            bool IsPlaying { get; }
+            bool CanPause();
+            bool CanSeekBackward();
+            bool CanSeekForward();
+            void Pause();
+            void SeekTo(int pos);
+            void Start();
+        }
+    }
+}
+
+namespace Android.OS
+{
+    // Ticks on the main loop every interval until the time is up.
+    public abstract class CountDownTimer : Java.Lang.Object
+    {
+        readonly long millisInFuture, interval;
+        int generation;
+        protected CountDownTimer(long millisInFuture, long countDownInterval) { this.millisInFuture = millisInFuture; interval = Math.Max(1, countDownInterval); }
+        public abstract void OnFinish();
+        public abstract void OnTick(long millisUntilFinished);
+        public CountDownTimer Start()
+        {
+            int gen = ++generation;
+            long end = Environment.TickCount64 + millisInFuture;
+            void Tick()
+            {
+                if (gen != generation) return;
+                long left = end - Environment.TickCount64;
+                if (left <= 0) { OnFinish(); return; }
+                OnTick(left);
+                MainLoop.Instance.Enqueue(Tick, Math.Min(interval, left));
+            }
+            MainLoop.Instance.Enqueue(Tick);
+            return this;
+        }
+        public void Cancel() => generation++;
+        static class Environment { public static long TickCount64 => System.Environment.TickCount64; }
+    }
+}
+
+namespace Android.Graphics
+{
+    public enum Format { Unknown = 0, Translucent = -3, Transparent = -2, Opaque = -1, Rgba8888 = 1, Rgbx8888 = 2, Rgb888 = 3, Rgb565 = 4 }
+}
+
+namespace Android.Views
+{
+    public interface ISurfaceHolder
+    {
+        void AddCallback(ISurfaceHolderCallback callback);
+        void RemoveCallback(ISurfaceHolderCallback callback);
+        Surface Surface { get; }
+    }
+
+    public interface ISurfaceHolderCallback
+    {
+        void SurfaceChanged(ISurfaceHolder holder, [GeneratedEnum] Android.Graphics.Format format, int width, int height);
+        void SurfaceCreated(ISurfaceHolder holder);
+        void SurfaceDestroyed(ISurfaceHolder holder);
+    }
+
+    public enum Keycode { Unknown = 0, Back = 4, DpadUp = 19, DpadDown = 20, DpadLeft = 21, DpadRight = 22, DpadCenter = 23, Enter = 66, MediaPlayPause = 85, Menu = 82 }
+    public enum KeyEventActions { Down = 0, Up = 1, Multiple = 2 }
+
+    public class ViewTreeObserver : Java.Lang.Object
+    {
+        readonly List<IOnGlobalLayoutListener> layout = new List<IOnGlobalLayoutListener>();
+        readonly List<IOnScrollChangedListener> scroll = new List<IOnScrollChangedListener>();
+        public bool IsAlive => true;
+        public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener listener)
+        {
+            layout.Add(listener);
+            MainLoop.Instance.Enqueue(() => { if (layout.Contains(listener)) listener.OnGlobalLayout(); });
+        }
+        public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener listener) => layout.Remove(listener);
+        public void AddOnScrollChangedListener(IOnScrollChangedListener listener) => scroll.Add(listener);
+        public void RemoveOnScrollChangedListener(IOnScrollChangedListener listener) => scroll.Remove(listener);
+        public interface IOnGlobalLayoutListener { void OnGlobalLayout(); }
+        public interface IOnScrollChangedListener { void OnScrollChanged(); }
+    }
+}
+
+namespace Android.Webkit
+{
+    public class WebView : ViewGroup
+    {
+        public WebView(Context context) : base(context) { }
+        public WebView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public string Url { get; private set; }
+        public WebSettings Settings { get; } = new WebSettings();
+        public WebViewClient Client { get; private set; }
+        public void SetWebViewClient(WebViewClient client) => Client = client;
+        public void LoadUrl(string url) => Url = url;
+        public void LoadData(string data, string mimeType, string encoding) => Url = "data:" + mimeType;
+        internal override string DumpText => Url;
+    }
+
+    public class WebViewClient : Java.Lang.Object { }
+    public enum MixedContentHandling { AlwaysAllow = 0, NeverAllow = 1, CompatibilityMode = 2 }
+    public class WebSettings : Java.Lang.Object
+    {
+        public bool JavaScriptEnabled { get; set; }
+        public MixedContentHandling MixedContentMode { get; set; }
+    }
+}
+
+namespace Android.Database
+{
+    public interface ICursor : IDisposable
+    {
+        int Count { get; }
+        string[] GetColumnNames();
+        bool MoveToNext();
+        bool MoveToFirst();
+        string GetString(int columnIndex);
+        int GetInt(int columnIndex);
+        short GetShort(int columnIndex);
+        long GetLong(int columnIndex);
+        int GetColumnIndex(string columnName);
+        void Close();
+    }
+}
+
+namespace Android.Database.Sqlite
+{
+    [Flags] public enum DatabaseOpenFlags { OpenReadwrite = 0, OpenReadonly = 1, CreateIfNecessary = 268435456 }
+
+    // Another app's database; no other app is installed on this device, so opening one fails.
+    public class SQLiteDatabase : Java.Lang.Object
+    {
+        public static SQLiteDatabase OpenDatabase(string path, Java.Lang.Object factory, DatabaseOpenFlags flags) => throw new SQLiteException("unable to open database file: " + path);
+        public Android.Database.ICursor Query(string table, string[] columns, string selection, string[] selectionArgs, string groupBy, string having, string orderBy) => throw new SQLiteException("database is closed");
+        public void Close() { }
+    }
+
+    public class SQLiteException : Java.Lang.RuntimeException { public SQLiteException(string message) : base(message) { } }
+}
+
+namespace Android.App
+{
+    public class NotificationManager : Java.Lang.Object
+    {
+        public void Notify(int id, Notification notification) { }
+        public void Cancel(int id) { }
+        public void CancelAll() { }
+        public void CreateNotificationChannel(NotificationChannel channel) { }
+    }
+
+    public class Notification : Java.Lang.Object { }
+    public enum NotificationImportance { Unspecified = -1000, None = 0, Min = 1, Low = 2, Default = 3, High = 4, Max = 5 }
+    public class NotificationChannel : Java.Lang.Object
+    {
+        public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; Name = name; }
+        public string Id { get; }
+        public string Name { get; }
+    }
+}
+
+namespace Java.IO
+{
+    public class FileOutputStream : Java.Lang.Object
+    {
+        readonly System.IO.Stream stream;
+        public FileOutputStream(File file) : this(file.Path) { }
+        public FileOutputStream(string path) { stream = System.IO.File.Create(path); }
+        public Java.Nio.Channels.FileChannel Channel => new Java.Nio.Channels.FileChannel(stream);
+        public void Write(byte[] buffer) => stream.Write(buffer, 0, buffer.Length);
+        public void Close() => stream.Dispose();
+    }
+
+    public class FileInputStream : Java.Lang.Object
+    {
+        public FileInputStream(File file) { Channel = new Java.Nio.Channels.FileChannel(System.IO.File.OpenRead(file.Path)); }
+        public Java.Nio.Channels.FileChannel Channel { get; }
+    }
+}
+
+namespace Java.Nio.Channels
+{
+    public class FileChannel : Java.Lang.Object
+    {
+        readonly System.IO.Stream stream;
+        internal FileChannel(System.IO.Stream stream) { this.stream = stream; }
+        public long Size() => stream.Length;
+        public long TransferTo(long position, long count, FileChannel target)
+        {
+            stream.Position = position;
+            var buffer = new byte[81920];
+            long done = 0;
+            int n;
+            while (done < count && (n = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, count - done))) > 0) { target.stream.Write(buffer, 0, n); done += n; }
+            target.stream.Flush();
+            return done;
+        }
+        public void Close() => stream.Dispose();
+    }
+}
+
+namespace AndroidX.MediaRouter.App
+{
+    public class MediaRouteButton : View
+    {
+        public MediaRouteButton(Context context) : base(context) { }
+        public MediaRouteButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
+    }
+}
+
+namespace Android.Icu.Text
+{
+    public class SimpleDateFormat : Java.Lang.Object
+    {
+        readonly string pattern;
+        public SimpleDateFormat(string pattern) { this.pattern = pattern; }
+        public string Format(Java.Util.Date date) => date.Value.ToString(pattern.Replace("a", "tt"), System.Globalization.CultureInfo.InvariantCulture);
+    }
+}
+
+namespace Android.Icu.Util
+{
+    public class Calendar : Java.Lang.Object
+    {
+        public static Calendar Instance => new Calendar();
+        public long TimeInMillis { get; set; } = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+        public Java.Util.Date Time => new Java.Util.Date(DateTimeOffset.FromUnixTimeMilliseconds(TimeInMillis).LocalDateTime);
+    }
+}
+
+namespace Java.Util
+{
+    public class Date : Java.Lang.Object
+    {
+        public Date(DateTime value) { Value = value; }
+        internal DateTime Value { get; }
+    }
+}

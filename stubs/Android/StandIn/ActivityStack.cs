@@ -1,0 +1,127 @@
+// Stand-in runtime for Android's activity manager (not Android API): one task, launch modes, lifecycle order, results.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Android.App;
+using Android.Content;
+using Android.Content.PM;
+
+namespace Android.StandIn
+{
+    internal static class ActivityStack
+    {
+        public static readonly List<Activity> Stack = new List<Activity>();
+        public static Activity Top => Stack.LastOrDefault();
+        static readonly Dictionary<Activity, Action> pendingResults = new Dictionary<Activity, Action>();
+
+        public static void Start(Intent intent, Activity from, int requestCode)
+        {
+            if (intent.ComponentType == null) { Host.RecordExternal(intent); return; }
+            MainLoop.Instance.Enqueue(() => Launch(intent, from, requestCode));
+        }
+
+        public static void Finish(Activity a) => MainLoop.Instance.Enqueue(() => DoFinish(a));
+        public static void FinishAffinity(Activity a) => MainLoop.Instance.Enqueue(FinishAll);
+
+        static ActivityAttribute Attr(Type t) => t.GetCustomAttribute<ActivityAttribute>();
+
+        static void Launch(Intent intent, Activity from, int requestCode)
+        {
+            var type = intent.ComponentType;
+            var mode = Attr(type)?.LaunchMode ?? LaunchMode.Multiple;
+            bool clearTask = (intent.Flags & ActivityFlags.ClearTask) != 0 && (intent.Flags & ActivityFlags.NewTask) != 0;
+            bool clearTop = (intent.Flags & ActivityFlags.ClearTop) != 0;
+            bool singleTop = mode == LaunchMode.SingleTop || (intent.Flags & ActivityFlags.SingleTop) != 0;
+            Activity existing = null;
+            if (!clearTask)
+            {
+                if (mode == LaunchMode.SingleTask || mode == LaunchMode.SingleInstance || clearTop) existing = Stack.LastOrDefault(x => x.GetType() == type && !x.IsFinishing);
+                else if (singleTop && Top != null && Top.GetType() == type && !Top.IsFinishing) existing = Top;
+            }
+            if (existing != null)
+            {
+                foreach (var above in Stack.Skip(Stack.IndexOf(existing) + 1).Reverse().ToList()) Remove(above);
+                if (mode != LaunchMode.Multiple || singleTop)
+                {
+                    bool wasResumed = existing.State == ActivityState.Resumed;
+                    if (wasResumed) existing.PerformPause();
+                    existing.PerformNewIntent(intent);
+                    Bring(existing);
+                    return;
+                }
+                Remove(existing);
+            }
+
+            var prev = Top;
+            if (prev != null && prev.State == ActivityState.Resumed) prev.PerformPause();
+            var a = (Activity)Activator.CreateInstance(type);
+            a.Attach(Application.Current, intent);
+            if (requestCode >= 0 && from != null) { a.ResultTo = from; a.RequestCode = requestCode; }
+            Stack.Add(a);
+            a.PerformCreate(null);
+            if (!a.IsFinishing) a.PerformStart();
+            if (!a.IsFinishing) a.PerformResume();
+            if (a.IsFinishing && a.State != ActivityState.Resumed)
+            {
+                Stack.Remove(a);
+                if (a.State == ActivityState.Started) a.PerformStop();
+                a.PerformDestroy();
+                if (prev != null && Top == prev) Bring(prev);
+                return;
+            }
+            if (clearTask) foreach (var old in Stack.Where(x => x != a).Reverse().ToList()) Remove(old);
+            else if (prev != null && Stack.Contains(prev) && prev.State == ActivityState.Paused)
+            {
+                prev.PerformStop();
+                if (Attr(prev.GetType())?.NoHistory == true) Remove(prev);
+            }
+        }
+
+        // Brings an activity in the stack back to resumed, delivering a pending result first.
+        static void Bring(Activity a)
+        {
+            if (a.State == ActivityState.Stopped) { a.PerformRestart(); a.PerformStart(); }
+            else if (a.State == ActivityState.Created) a.PerformStart();
+            if (pendingResults.TryGetValue(a, out var deliver)) { pendingResults.Remove(a); deliver(); }
+            if (a.State != ActivityState.Resumed) a.PerformResume();
+        }
+
+        // Removes an activity without resuming the one below.
+        static void Remove(Activity a)
+        {
+            Stack.Remove(a);
+            if (a.State == ActivityState.Resumed) a.PerformPause();
+            if (a.State == ActivityState.Paused || a.State == ActivityState.Started) a.PerformStop();
+            if (a.State != ActivityState.Destroyed) Destroy(a);
+        }
+
+        static void Destroy(Activity a)
+        {
+            a.PerformDestroy();
+            foreach (var d in Host.OpenDialogs.Where(d => d.Context == a).ToList()) d.Leak();
+        }
+
+        static void DoFinish(Activity a)
+        {
+            if (!Stack.Contains(a)) return;
+            bool wasTop = Top == a;
+            if (a.State == ActivityState.Resumed) a.PerformPause();
+            Stack.Remove(a);
+            if (a.ResultTo != null && a.RequestCode >= 0 && Stack.Contains(a.ResultTo))
+            {
+                var to = a.ResultTo; int code = a.RequestCode; var result = a.ResultCode; var data = a.ResultData;
+                pendingResults[to] = () => to.PerformActivityResult(code, result, data);
+            }
+            if (wasTop && Top != null) Bring(Top);
+            if (a.State == ActivityState.Paused || a.State == ActivityState.Started) a.PerformStop();
+            Destroy(a);
+        }
+
+        static void FinishAll()
+        {
+            foreach (var x in Stack.ToList()) x.MarkFinishing();
+            foreach (var x in Stack.AsEnumerable().Reverse().ToList()) Remove(x);
+        }
+    }
+}

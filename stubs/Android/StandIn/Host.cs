@@ -1,0 +1,214 @@
+// Stand-in runtime host for Mono.Android (not Android API): boots the app on the main loop and acts as the device's screen and fingers.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Android.App;
+using Android.Content;
+using Android.Views;
+using Android.Widget;
+
+namespace Android.StandIn
+{
+    public static class Host
+    {
+        public static int QuietMs = 300, BusyGraceMs = 3000, TimeoutMs = 30000;
+        internal static int MaxListItems = 200;
+        public static string DataDir { get; private set; } = Path.Combine(Path.GetTempPath(), "fenvetro-standin");
+        public static string PackageName { get; set; }
+        public static bool Verbose { get; set; } = System.Environment.GetEnvironmentVariable("STANDIN_VERBOSE") == "1";
+        public static Assembly AppAssembly { get; private set; }
+        internal static string[] RequestedPermissions = new string[0];
+
+        static readonly List<Dialog> dialogs = new List<Dialog>();
+        static readonly List<string> toasts = new List<string>();
+        static readonly List<string> crashes = new List<string>();
+        static readonly List<string> opened = new List<string>();
+        static int toastsShown, crashesShown, openedShown;
+        static MainLoop loop;
+
+        internal static Java.IO.File Dir(string sub)
+        {
+            var p = Path.Combine(DataDir, sub);
+            Directory.CreateDirectory(p);
+            return new Java.IO.File(p);
+        }
+
+        public static void Boot(Assembly app, string dataDir)
+        {
+            if (loop != null) throw new InvalidOperationException("Host.Boot runs once per process");
+            DataDir = Path.GetFullPath(dataDir);
+            Directory.CreateDirectory(DataDir);
+            System.Environment.SetEnvironmentVariable("HOME", DataDir);
+            AppAssembly = app;
+            PackageName = PackageName ?? "com." + app.GetName().Name.ToLowerInvariant();
+            ResourceTable.Load(app);
+            loop = MainLoop.Start();
+            loop.Enqueue(() =>
+            {
+                var types = app.GetTypes();
+                var appType = types.FirstOrDefault(t => typeof(Application).IsAssignableFrom(t) && t.GetCustomAttribute<ApplicationAttribute>() != null)
+                    ?? types.FirstOrDefault(t => typeof(Application).IsAssignableFrom(t) && !t.IsAbstract) ?? typeof(Application);
+                var application = (Application)Activator.CreateInstance(appType);
+                Application.Current = application;
+                application.OnCreate();
+                var launcher = types.FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)
+                    ?? throw new InvalidOperationException("no [Activity(MainLauncher = true)] in " + app.GetName().Name);
+                ActivityStack.Start(LauncherIntent(launcher, null), null, -1);
+            });
+            RunUntilIdle();
+        }
+
+        static Intent LauncherIntent(Type launcher, string action)
+        {
+            var intent = new Intent(action ?? Intent.ActionMain) { ComponentType = launcher };
+            if (action == null) intent.AddCategory(Intent.CategoryLauncher);
+            intent.AddFlags(ActivityFlags.NewTask);
+            return intent;
+        }
+
+        public static bool RunUntilIdle() => loop != null && loop.WaitIdle(QuietMs, BusyGraceMs, TimeoutMs);
+
+        static T OnMain<T>(Func<T> f)
+        {
+            if (loop == null) throw new InvalidOperationException("Host.Boot first");
+            return loop.Invoke(f);
+        }
+
+        static void Act(Action a)
+        {
+            OnMain(() => { a(); return 0; });
+            RunUntilIdle();
+        }
+
+        public static Activity Foreground => loop == null ? null : OnMain(() => ActivityStack.Top);
+        public static IReadOnlyList<Dialog> Dialogs { get { lock (dialogs) return dialogs.ToList(); } }
+        public static IReadOnlyList<string> Toasts { get { lock (toasts) return toasts.ToList(); } }
+        public static IReadOnlyList<string> Crashes { get { lock (crashes) return crashes.ToList(); } }
+        internal static IReadOnlyList<Dialog> OpenDialogs => Dialogs;
+
+        internal static void DialogShown(Dialog d) { lock (dialogs) { dialogs.Remove(d); dialogs.Add(d); } }
+        internal static void DialogGone(Dialog d) { lock (dialogs) dialogs.Remove(d); }
+
+        internal static void RecordToast(Toast t)
+        {
+            var text = t.Text;
+            if (string.IsNullOrEmpty(text) && t.View != null) text = string.Join(" ", Shown(t.View).OfType<TextView>().Select(v => v.Text).Where(s => !string.IsNullOrEmpty(s)));
+            lock (toasts) toasts.Add(text ?? "");
+        }
+
+        internal static void RecordExternal(Intent intent) { lock (opened) opened.Add((intent.Action ?? "") + " " + (intent.DataString ?? "")); }
+
+        internal static void ReportCrash(Exception e)
+        {
+            lock (crashes) crashes.Add(e.GetType().FullName + ": " + e.Message);
+            Console.Error.WriteLine("crash on main thread: " + e);
+        }
+
+        static IEnumerable<View> Shown(View v)
+        {
+            if (v.Visibility != ViewStates.Visible) yield break;
+            yield return v;
+            foreach (var c in v.ShownChildren()) foreach (var d in Shown(c)) yield return d;
+        }
+
+        // The window the user can touch: the top dialog, else the foreground activity.
+        static View TouchRoot()
+        {
+            var d = Dialogs.LastOrDefault();
+            if (d != null) return d.Window.Decor;
+            return ActivityStack.Top?.Window?.Decor ?? throw new InvalidOperationException("no activity on screen");
+        }
+
+        static View FindShown(string idName)
+        {
+            int id = ResourceTable.Id("Id", idName);
+            if (id == 0) id = ResourceTable.GetIdentifier(idName, "id", "android");
+            if (id == 0) throw new ArgumentException("unknown id " + idName);
+            return Shown(TouchRoot()).FirstOrDefault(v => v.Id == id) ?? throw new InvalidOperationException("no shown view #" + idName);
+        }
+
+        public static void Tap(string idName) => Act(() =>
+        {
+            var v = FindShown(idName);
+            if (!v.Enabled) throw new InvalidOperationException("#" + idName + " is disabled");
+            v.PerformClick();
+        });
+
+        public static void Type(string idName, string text) => Act(() =>
+        {
+            var v = FindShown(idName) as TextView ?? throw new InvalidOperationException("#" + idName + " is not a text view");
+            if (!v.Enabled) throw new InvalidOperationException("#" + idName + " is disabled");
+            v.RequestFocus();
+            v.Text = text;
+        });
+
+        public static void Item(string idName, int n) => Act(() =>
+        {
+            var v = FindShown(idName);
+            if (!v.PerformItem(n)) throw new InvalidOperationException("#" + idName + " has no item " + n + " to act on");
+        });
+
+        public static void Dialog(string button) => Act(() =>
+        {
+            var d = Dialogs.LastOrDefault() ?? throw new InvalidOperationException("no dialog open");
+            if (!d.Click(button)) throw new InvalidOperationException("the dialog has no " + button + " button");
+        });
+
+        public static void Back() => Act(() =>
+        {
+            var d = Dialogs.LastOrDefault();
+            if (d != null) { if (d.Cancelable) d.Cancel(); return; }
+            ActivityStack.Top?.OnBackPressed();
+        });
+
+        public static void Link(string uri) => Act(() =>
+        {
+            var launcher = AppAssembly.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+            var intent = LauncherIntent(launcher, Intent.ActionView);
+            intent.Data = Android.Net.Uri.Parse(uri);
+            ActivityStack.Start(intent, null, -1);
+        });
+
+        public static void Wait(int ms)
+        {
+            Thread.Sleep(ms);
+            RunUntilIdle();
+        }
+
+        public static string Screen() => OnMain(() =>
+        {
+            var lines = new List<string>();
+            var top = ActivityStack.Top;
+            lines.Add("activity: " + (top?.GetType().Name ?? "(none)"));
+            if (top != null) { var shown = new HashSet<View>(Shown(top.Window.Decor)); top.DumpFragments(lines, v => shown.Contains(v)); }
+            if (top != null) foreach (var v in top.Window.Content.ShownChildren()) Dump(v, 0, lines);
+            foreach (var d in Dialogs)
+            {
+                d.DumpHeader(lines);
+                if (d.DumpRoot is View root) foreach (var v in root.ShownChildren()) Dump(v, 1, lines);
+            }
+            lock (toasts) { foreach (var t in toasts.Skip(toastsShown)) lines.Add("toast: " + t.Replace("\n", "\\n")); toastsShown = toasts.Count; }
+            lock (opened) { foreach (var o in opened.Skip(openedShown)) lines.Add("opened: " + o); openedShown = opened.Count; }
+            lock (crashes) { foreach (var c in crashes.Skip(crashesShown)) lines.Add("crash: " + c.Replace("\n", " ")); crashesShown = crashes.Count; }
+            return string.Join("\n", lines);
+        });
+
+        static void Dump(View v, int depth, List<string> lines)
+        {
+            if (v.Visibility != ViewStates.Visible) return;
+            var sb = new System.Text.StringBuilder(new string(' ', depth * 2)).Append(v.GetType().Name);
+            if (v.Id != -1 && ResourceTable.Kind(v.Id) == "Id") sb.Append(" #").Append(ResourceTable.Name(v.Id));
+            if (v.DumpText is string text) sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
+            if (!v.Enabled) sb.Append(" [disabled]");
+            if (v.DumpChecked) sb.Append(" [checked]");
+            if (v.Selected) sb.Append(" [selected]");
+            if (v.DumpItems is int n) sb.Append(" [items=").Append(n).Append(']');
+            if (v.DumpImage is string img) sb.Append(" [image=").Append(img).Append(']');
+            lines.Add(sb.ToString());
+            foreach (var c in v.ShownChildren()) Dump(c, depth + 1, lines);
+        }
+    }
+}

@@ -1,0 +1,251 @@
+// Replacement for the app's backend (not the program): the HTTP API of dashboard, programs, workouts, DDP TV and nutrition.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
+
+namespace FenveTro.Server
+{
+    public static class ContentApi
+    {
+        record WatchedRequest(string Kind, int VideoId);
+        record DdpTvWatched(int PlayedDuration, long TotalDuration);
+        record WeekVideo(int Id, int VideoId, int Day);
+        record WeekRequest(int Id, List<WeekVideo> ProgramVideos);
+
+        static object VideoResult(Video v, User user) => new
+        {
+            v.Id, v.Title, v.ImageUrl, v.Duration, v.Difficulty, IsFavorite = user.FavoriteVideos.Contains(v.Id), v.IsWeeklyGuide,
+            v.SubsCanSee, v.SubsCanWatch, v.ExpCanSee, v.ExpCanWatch, v.TrialCanSee, v.TrialCanWatch,
+            CreatedOn = v.CreatedOn.ToString("yyyy-MM-ddTHH:mm:ss"), Timestamp = v.CreatedOn.Ticks.ToString()
+        };
+
+        // A program workout; week ids are the 0-based week number + 1.
+        static object ProgramVideo(Store store, User user, UserProgramVideo pv, DateTime start, string role)
+        {
+            var v = store.FindVideo(pv.VideoId) ?? new Video { Id = pv.VideoId, Title = "Workout" };
+            return new
+            {
+                pv.Id, WeekId = pv.Week + 1, pv.Day, StartedOn = start.AddDays(7 * pv.Week + pv.Day), VideoId = v.Id, VideoName = v.Title, v.Duration,
+                ThumbnailImageUrl = v.ImageUrl, VideoDifficulty = v.Difficulty, v.IsWeeklyGuide, pv.IsCompleted, CanWatch = v.CanWatch(role),
+                v.SubsCanSee, v.SubsCanWatch, v.ExpCanSee, v.ExpCanWatch, v.TrialCanSee, v.TrialCanWatch, ProgramCreatedOn = start
+            };
+        }
+
+        static object Tile(string kind, object content, int tile) => new Dictionary<string, object> { ["Tile"] = tile, [kind] = content };
+
+        static object Media(Video v) => v == null ? null : new
+        {
+            v.Id, Name = v.Title, v.Title, v.Duration, CDNObjectName = v.VideoUrl, MobileCDNObjectName = v.MobileVideoUrl ?? v.VideoUrl,
+            ThumbnailUrl = v.ImageUrl, v.ImageUrl, v.VideoUrl, MobileVideoUrl = v.MobileVideoUrl ?? v.VideoUrl,
+            Hyperlink = v.Description, IsImage = string.IsNullOrEmpty(v.VideoUrl), IsLinkHidden = string.IsNullOrEmpty(v.Description)
+        };
+
+        public static void Map(WebApplication app, Func<HttpRequest, string> token)
+        {
+            User Auth(HttpRequest r, Store s) => s.UserByToken(token(r));
+
+            app.MapGet("/api/dashboard", (HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                var now = DateTime.UtcNow;
+                var role = user.RoleType(now);
+                var program = store.UserProgram(user);
+                var start = user.ProgramStartedOn.Value;
+                int weeks = store.ProgramWeeks(user);
+                int week = Math.Max(0, (now.Date - start).Days / 7);
+                var completed = weeks > 0 && week >= weeks;
+                var tiles = new List<object>();
+                // Next up: the first workout not done, from today on.
+                var next = program.Where(p => !p.IsCompleted && start.AddDays(7 * p.Week + p.Day) >= now.Date).OrderBy(p => p.Week).ThenBy(p => p.Day).FirstOrDefault();
+                if (next != null)
+                    tiles.Add(Tile("ProgramWeek", new { Id = next.Week + 1, WeekNumber = next.Week + 1, NextUpWorkout = ProgramVideo(store, user, next, start, role) }, 1));
+                var live = store.LiveWorkouts.Where(l => l.EventStartTime.AddSeconds(l.Duration) > now).OrderBy(l => l.EventStartTime).FirstOrDefault();
+                if (live != null)
+                    tiles.Add(Tile("LiveWorkout", new { live.Id, live.Title, live.EventStartTime, IsStarted = live.EventStartTime <= now, live.ThumbnailUrl, live.Duration }, 2));
+                var tv = store.DdpTv.OrderByDescending(v => v.CreatedOn).FirstOrDefault();
+                if (tv != null) tiles.Add(Tile("TV", Media(tv), 3));
+                var news = store.News.OrderByDescending(v => v.CreatedOn).FirstOrDefault();
+                if (news != null) tiles.Add(Tile("News", Media(news), 4));
+                var nut = store.Nutrition.Where(n => n.Type == "Video").OrderByDescending(v => v.CreatedOn).FirstOrDefault();
+                if (nut != null) tiles.Add(Tile("Nutrition", Media(nut), 5));
+                if (store.Dashboard.AlarmThumbnailUrl != null) tiles.Add(Tile("AlarmVideo", new { ThumbnailURL = store.Dashboard.AlarmThumbnailUrl }, 6));
+                var getStarted = store.Dashboard.GetStartedVideoId == null || user.WatchedGetStarted ? null : store.FindVideo(store.Dashboard.GetStartedVideoId.Value);
+                if (getStarted != null) tiles.Add(Tile("GetStarted", Media(getStarted), 8));
+                var end = user.SubscriptionEndDate;
+                return Results.Ok(new
+                {
+                    user.ProgramId,
+                    IsGracePeriod = end < now.Date && end >= now.Date.AddDays(-7),
+                    store.Dashboard.TilesOrdinal,
+                    Tiles = tiles,
+                    ScorecardInformation = new { Rank = store.Rank(user), TotalNumberOfSubscribers = store.Users.Count, TotalPoints = store.TotalPoints(user) },
+                    ProgramCompletion = new { IsProgramCompleted = completed, ProgramList = completed ? store.Programs.Select(p => new { p.Id, p.Name, p.Category, p.Weeks, p.IsTrial }) : null },
+                    user.GiftSubscriptionMessage
+                });
+            });
+
+            app.MapPost("/api/dashboard/watched", (WatchedRequest req, HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                if (req?.Kind == "getstarted") user.WatchedGetStarted = true;
+                return Results.Ok();
+            });
+
+            app.MapGet("/api/program/list", (HttpRequest request, Store store) =>
+                Auth(request, store) == null ? Results.Unauthorized() : Results.Ok(store.Programs.Select(p => new { p.Id, p.Name, p.Category, p.Weeks, p.IsTrial })));
+
+            app.MapGet("/api/program/my", (HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                var role = user.RoleType(DateTime.UtcNow);
+                var program = store.UserProgram(user);
+                var start = user.ProgramStartedOn.Value;
+                var p = store.Programs.FirstOrDefault(x => x.Id == user.ProgramId);
+                int weeks = store.ProgramWeeks(user);
+                List<object> list;
+                lock (user)
+                    list = Enumerable.Range(0, weeks).Select(w => (object)new
+                    {
+                        Id = w + 1, WeekNumber = w + 1,
+                        ProgramVideos = program.Where(v => v.Week == w).OrderBy(v => v.Day).Select(v => ProgramVideo(store, user, v, start, role)).ToList()
+                    }).ToList();
+                return Results.Ok(new
+                {
+                    Id = user.Id, user.ProgramId, ProgramName = p?.Name, CreatedOn = start,
+                    IsProgramCompleted = weeks > 0 && (DateTime.UtcNow.Date - start).Days / 7 >= weeks,
+                    IsSubscriberUsingTrialProgram = p != null && p.IsTrial && user.RoleType(DateTime.UtcNow) == "Subscriber",
+                    UserProgramWeeks = list
+                });
+            });
+
+            // Replaces a week's workouts with the ones sent; answers what was added and removed.
+            app.MapPost("/api/program/week", (WeekRequest req, HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                if (req?.ProgramVideos == null || req.Id < 1) return Results.BadRequest(new { Reason = "No week." });
+                var role = user.RoleType(DateTime.UtcNow);
+                var program = store.UserProgram(user);
+                int week = req.Id - 1;
+                lock (user)
+                {
+                    var old = program.Where(v => v.Week == week).ToList();
+                    var keep = req.ProgramVideos.Where(v => v.Id > 0).Select(v => v.Id).ToHashSet();
+                    var deleted = old.Where(v => !keep.Contains(v.Id)).ToList();
+                    program.RemoveAll(deleted.Contains);
+                    var added = new List<UserProgramVideo>();
+                    foreach (var v in req.ProgramVideos.Where(v => v.Id <= 0 && store.FindVideo(v.VideoId) != null))
+                    {
+                        var pv = new UserProgramVideo { Id = program.Select(x => x.Id).DefaultIfEmpty(0).Max() + 1, Week = week, Day = Math.Clamp(v.Day, 0, 6), VideoId = v.VideoId };
+                        program.Add(pv);
+                        added.Add(pv);
+                    }
+                    var start = user.ProgramStartedOn.Value;
+                    return Results.Ok(new
+                    {
+                        Id = req.Id,
+                        AddedVideoList = added.Select(v => ProgramVideo(store, user, v, start, role)).ToList(),
+                        DeletedVideoList = deleted.Select(v => new { v.Id, v.VideoId, v.Day }).ToList()
+                    });
+                }
+            });
+
+            app.MapGet("/api/workouts", (HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                var tags = store.Videos.SelectMany(v => v.Tags).Distinct().ToList();
+                return Results.Ok(new
+                {
+                    CategorizedVideos = tags.Select((t, i) => new
+                    {
+                        Tag = new { Id = i + 1, Name = t },
+                        Videos = store.Videos.Where(v => v.Tags.Contains(t)).Select(v => VideoResult(v, user)).ToList()
+                    }),
+                    Favorites = store.Videos.Where(v => user.FavoriteVideos.Contains(v.Id)).Select(v => VideoResult(v, user)).ToList()
+                });
+            });
+
+            app.MapGet("/api/workouts/search", (string text, HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                text = text?.Trim() ?? "";
+                return Results.Ok(store.Videos.Where(v => text.Length > 0 && v.Title.Contains(text, StringComparison.OrdinalIgnoreCase)).Select(v => VideoResult(v, user)).ToList());
+            });
+
+            app.MapGet("/api/ddptv/{id:int}", (int id, HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                var v = store.DdpTv.FirstOrDefault(x => x.Id == id);
+                if (v == null) return Results.NotFound(new { Reason = "No such video." });
+                if (!v.CanWatch(user.RoleType(DateTime.UtcNow))) return Results.Json(new { Reason = "This content is not available to your subscription." }, statusCode: 403);
+                return Results.Ok(new
+                {
+                    v.Id, v.Title, v.Description, v.Instructor, v.Duration, v.Difficulty, v.ImageUrl, v.VideoUrl, MobileVideoUrl = v.MobileVideoUrl ?? v.VideoUrl,
+                    v.LowVideoUrl, DownloadUrl = v.VideoUrl, IsFavorite = user.FavoriteVideos.Contains(v.Id),
+                    v.SubsCanSee, v.SubsCanWatch, v.ExpCanSee, v.ExpCanWatch, v.TrialCanSee, v.TrialCanWatch
+                });
+            });
+
+            // Half of a video watched earns its points, once per user; they are pushed to the user's points hub connections.
+            app.MapPost("/api/ddptv/{id:int}/watched", async (int id, DdpTvWatched req, HttpRequest request, Store store, IHubContext<PointsHub> hub) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                var v = store.DdpTv.FirstOrDefault(x => x.Id == id);
+                if (v == null) return Results.NotFound(new { Reason = "No such video." });
+                long total = req.TotalDuration > 0 ? req.TotalDuration : v.Duration;
+                bool earned = false;
+                lock (user)
+                {
+                    if (v.Points > 0 && total > 0 && req.PlayedDuration * 2 >= total && !user.WatchedDdpTv.Contains(id))
+                    {
+                        user.WatchedDdpTv.Add(id);
+                        earned = true;
+                    }
+                }
+                if (!earned) return Results.Ok(new { Points = 0 });
+                var message = "You earned " + v.Points + " points for watching " + v.Title + ".";
+                store.AddPoints(user, v.Points, "DDP TV " + v.Id);
+                await hub.Clients.Group("user-" + user.Id).SendAsync("PointsEarned", v.Points.ToString(), message);
+                return Results.Ok(new { v.Points, Message = message });
+            });
+
+            app.MapGet("/api/nutrition/{id:int}", (int id, HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                var n = store.Nutrition.FirstOrDefault(x => x.Id == id);
+                if (n == null) return Results.NotFound(new { Reason = "No such item." });
+                if (!n.CanWatch(user.RoleType(DateTime.UtcNow))) return Results.Json(new { Reason = "This content is not available to your subscription." }, statusCode: 403);
+                return Results.Ok(new
+                {
+                    n.Id, Type = n.Type == "Recipe" ? 1 : n.Type == "Pdf" ? 2 : 0, n.Title, n.Description, n.ImageUrl, n.Duration,
+                    IsFavorite = user.FavoriteNutrition.Contains(n.Id), n.VideoUrl, MobileVideoUrl = n.MobileVideoUrl ?? n.VideoUrl, n.LowVideoUrl,
+                    DownloadUrl = n.VideoUrl, n.InstructionsUrl, n.NutritionUrl, n.PdfUrl
+                });
+            });
+
+            app.MapPost("/api/nutrition/{id:int}/favorite", (int id, HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                if (store.Nutrition.All(x => x.Id != id)) return Results.NotFound(new { Reason = "No such item." });
+                lock (user)
+                {
+                    if (!user.FavoriteNutrition.Remove(id)) user.FavoriteNutrition.Add(id);
+                    return Results.Ok(new { IsFavorite = user.FavoriteNutrition.Contains(id) });
+                }
+            });
+        }
+    }
+}

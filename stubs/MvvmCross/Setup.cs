@@ -10,7 +10,6 @@ using MvvmCross.Binding.Converters;
 using MvvmCross.Converters;
 using MvvmCross.IoC;
 using MvvmCross.Navigation;
-using MvvmCross.Base;
 using MvvmCross.Plugin.Json;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.Plugin.Visibility;

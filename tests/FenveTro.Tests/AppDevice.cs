@@ -10,7 +10,7 @@ namespace FenveTro.Tests
     {
         private readonly Process process;
 
-        public AppDevice(string dataDir, string server)
+        public AppDevice(string dataDir, string server, string appVersion = "1.0.0")
         {
             var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "FenveTro.Device.dll"))
             {
@@ -21,6 +21,7 @@ namespace FenveTro.Tests
             };
             info.Environment["FENVETRO_DATA_DIR"] = dataDir;
             info.Environment["FENVETRO_SERVER"] = server;
+            info.Environment["FENVETRO_APP_VERSION"] = appVersion;
             process = Process.Start(info);
         }
 

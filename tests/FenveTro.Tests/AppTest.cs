@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using FenveTro.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace FenveTro.Tests
+{
+    /// <summary>
+    /// A fresh data folder for the app and the server replacement on a free loopback port, seeded
+    /// from its data file; the device is started against them.
+    /// </summary>
+    public abstract class AppTest : IDisposable
+    {
+        protected readonly string DataDir = Directory.CreateTempSubdirectory("fenvetro-").FullName;
+        protected readonly string Url = "http://127.0.0.1:" + FreePort() + "/";
+        private WebApplication server;
+
+        protected Store Store => server.Services.GetRequiredService<Store>();
+
+        protected void StartServer() => server = ServerHost.Start(Url, Path.Combine(AppContext.BaseDirectory, "data.json"));
+
+        protected AppDevice StartDevice(string appVersion = "1.0.0") => new AppDevice(DataDir, Url, appVersion);
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            server?.StopAsync().GetAwaiter().GetResult();
+            Directory.Delete(DataDir, true);
+        }
+    }
+}

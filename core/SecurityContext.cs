@@ -16,6 +16,8 @@ namespace FenveTro.MVVM
         public static bool IsSignupCompleted { get; set; }
         public static bool IsProgramFinished { get; set; }
         public static byte[] ProfilePicture { get; set; }
+        // The picture as picked or loaded on the profile screen.
+        public static byte[] ProfilePictureBig { get; set; }
         public static int? Gender { get; set; }
         public static int? Age { get; set; }
         public static double? CurrentWeight { get; set; }
@@ -54,7 +56,7 @@ namespace FenveTro.MVVM
             UserRoleType = string.Empty;
             IsSignupCompleted = IsProgramFinished = HasHRM = IsMeasurementMetric = IsGracePeriod = LowBandwidthMobile = false;
             ProgramId = 0;
-            ProfilePicture = null;
+            ProfilePicture = ProfilePictureBig = null;
             Gender = Age = TargetHRZoneLB = TargetHRZoneUB = null;
             CurrentWeight = StartingWeight = null;
         }

@@ -26,6 +26,8 @@ namespace FenveTro.MVVM
 
         public static DeepLinkingContent DeepLinkingMessageContent { get; set; }
         public static string DeviceType { get; set; }
+        // The screen's size class as the views name it (e.g. "SizeNormal", "FireTV").
+        public static string ScreenSize { get; set; }
         public static string DownloadedContentBasePath { get; set; }
         public static bool CameFromLoginActivity { get; set; }
 

@@ -131,6 +131,12 @@ namespace FenveTro.MVVM.Database
         public DateTime DownloadedOn { get; set; }
     }
 
+    /// <summary>A tag of downloaded content; cleared with the downloads.</summary>
+    public class DownloadedTag
+    {
+        [PrimaryKey, AutoIncrement] public int Id { get; set; }
+    }
+
     public class NutritionDownloadedContent
     {
         [PrimaryKey, AutoIncrement] public int Id { get; set; }

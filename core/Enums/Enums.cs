@@ -28,6 +28,13 @@ namespace FenveTro.MVVM.Enums
         Pdf = 2
     }
 
+    // As the server stores it (and RegisterModel.Gender): 0 male, 1 female.
+    public enum GenderType
+    {
+        Male = 0,
+        Female = 1
+    }
+
     // The user's answer to the rate-the-app prompt.
     public enum AppRateTypes
     {

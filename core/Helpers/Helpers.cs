@@ -7,6 +7,10 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using FenveTro.MVVM.Extensions;
+using FenveTro.MVVM.Messages;
+using FenveTro.MVVM.ViewModels;
+using MvvmCross;
+using MvvmCross.Plugin.Messenger;
 using FenveTro.MVVM.Resources;
 using FenveTro.MVVM.Services;
 
@@ -31,6 +35,14 @@ namespace FenveTro.MVVM.Helpers
         public static bool IsValidPhoneNumber(string text) =>
             !string.IsNullOrWhiteSpace(text) && Regex.IsMatch(text.Trim(), @"^\+?[0-9 ().-]+$") && text.Count(char.IsDigit) is >= 7 and <= 15;
 
+        // A height (inches or cm) or weight (pounds or kg) as typed: a positive number, invariant culture, up to 300 or 1000.
+        public static bool IsValidHeight(string text) => IsNumberUpTo(text, 300);
+
+        public static bool IsValidWeight(string text) => IsNumberUpTo(text, 1000);
+
+        static bool IsNumberUpTo(string text, double max) =>
+            double.TryParse(text?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && value > 0 && value <= max;
+
         /// <summary>Users must be 13 or older; a birthday in the future or before 1900 is refused.</summary>
         public static bool IsValidAge(DateTime birthDate) =>
             birthDate.Year >= 1900 && birthDate.Date <= DateTime.Today.AddYears(-13);
@@ -41,6 +53,18 @@ namespace FenveTro.MVVM.Helpers
     {
         public static void Track(string eventName, Dictionary<string, string> properties = null) =>
             Trace.WriteLine("track " + eventName + (properties == null ? "" : " " + string.Join(", ", properties.Select(p => p.Key + "=" + p.Value))));
+    }
+
+    public static class MessageHelper
+    {
+        /// <summary>The session is no longer valid: open screens close (CloseSessionMessage 2) and the user is logged out to the login screen.</summary>
+        public static async void SendLogoutMessage()
+        {
+            if (Mvx.IoCProvider.TryResolve<IMvxMessenger>(out var messenger))
+                messenger.Publish(new CloseSessionMessage(typeof(MessageHelper), 2));
+            await new BaseViewModel().Logout();
+            SecurityContext.Clear();
+        }
     }
 
     // Named by RegisterView's usings; it calls no member of it.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using FenveTro.MVVM.Enums;
 
 namespace FenveTro.MVVM.Models
 {
@@ -82,9 +83,34 @@ namespace FenveTro.MVVM.Models
         public string PackageName { get; set; }
     }
 
+    /// <summary>
+    /// The profile (GET and PUT api/account/profile). Height and weight are in cm and kg when
+    /// IsMeasurementMetric, else in inches and pounds; ProfilePic is the picture's bytes.
+    /// </summary>
     public class UserProfileModel
     {
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Email { get; set; }
+        public string Nickname { get; set; }
         public DateTime Birthdate { get; set; }
+        // The birthday as shown, month/day/year (e.g. 3/7/1990).
         public string BirthDateStr { get; set; }
+        public GenderType? Gender { get; set; }
+        public int? Height { get; set; }
+        public double? Weight { get; set; }
+        public bool IsMeasurementMetric { get; set; }
+        public int? FitnessLevelId { get; set; }
+        public List<FitnessLevelModel> FitnessLevels { get; set; } = new List<FitnessLevelModel>();
+        public byte[] ProfilePic { get; set; }
+    }
+
+    public class FitnessLevelModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+
+        // The spinner shows the name.
+        public override string ToString() => Name;
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Helpers;
 using FenveTro.MVVM.Mappers;
 using FenveTro.MVVM.Models;
@@ -85,11 +87,81 @@ namespace FenveTro.MVVM.ViewModels
         public IMvxCommand ShowProfileCommand => new MvxCommand(() => NavigationService.Navigate<ProfileViewModel>());
     }
 
-    /// <summary>The profile; its date picker sets the birthday.</summary>
+    /// <summary>The profile: loaded from and saved to the server (api/account/profile); its date picker sets the birthday.</summary>
     public class ProfileViewModel : BaseViewModel
     {
+        UserProfileModel userProfile;
+        FitnessLevelModel selectedFitnessLevel;
+
         public DateTime Birthdate { get; set; }
-        public UserProfileModel UserProfile { get; set; }
+
+        public UserProfileModel UserProfile { get => userProfile; set => SetProperty(ref userProfile, value); }
+
+        /// <summary>The fitness level picked in the spinner (bind its SelectedItem here); it becomes the profile's level.</summary>
+        public FitnessLevelModel SelectedFitnessLevel
+        {
+            get => selectedFitnessLevel;
+            set
+            {
+                SetProperty(ref selectedFitnessLevel, value);
+                if (value != null && UserProfile != null)
+                    UserProfile.FitnessLevelId = value.Id;
+            }
+        }
+
+        public string FormattedBirthDate => UserProfile?.BirthDateStr ?? string.Empty;
+
+        /// <summary>Loads the profile (GET api/account/profile). Blocks; HasException tells a failure.</summary>
+        public void GetProfile()
+        {
+            var profile = Call<UserProfileModel>(HttpMethod.Get, "api/account/profile");
+            if (profile == null)
+                return;
+            profile.FitnessLevels ??= new List<FitnessLevelModel>();
+            profile.BirthDateStr = profile.Birthdate.Month + "/" + profile.Birthdate.Day + "/" + profile.Birthdate.Year;
+            Birthdate = profile.Birthdate;
+            SecurityContext.IsMeasurementMetric = profile.IsMeasurementMetric;
+            UserProfile = profile;
+            SelectedFitnessLevel = profile.FitnessLevels.FirstOrDefault(l => l.Id == profile.FitnessLevelId);
+            RaisePropertyChanged(nameof(FormattedBirthDate));
+        }
+
+        /// <summary>Saves the profile (PUT api/account/profile); the signed-in user's name, gender, age and picture follow. Blocks.</summary>
+        public void SaveProfile(UserProfileModel profile)
+        {
+            if (profile == null)
+            {
+                HasException = true;
+                return;
+            }
+            var saved = Call<UserProfileModel>(HttpMethod.Put, "api/account/profile", new
+            {
+                profile.FirstName, profile.LastName, profile.Nickname, Birthdate = profile.Birthdate.Date, profile.Gender,
+                profile.Height, profile.Weight, profile.FitnessLevelId, profile.ProfilePic
+            });
+            if (saved == null)
+                return;
+            var today = DateTime.Today;
+            int age = today.Year - saved.Birthdate.Year - (saved.Birthdate.Date > today.AddYears(saved.Birthdate.Year - today.Year) ? 1 : 0);
+            SecurityContext.Name = saved.FirstName + " " + saved.LastName;
+            SecurityContext.Nickname = saved.Nickname;
+            SecurityContext.Gender = (int?)saved.Gender;
+            SecurityContext.Age = age;
+            SecurityContext.ProfilePicture = saved.ProfilePic ?? SecurityContext.ProfilePicture;
+            var userId = SecurityContext.UserId;
+            var login = DBService.GetItem<Login>(x => x.UserId == userId && x.Token != null);
+            if (login != null)
+            {
+                login.Name = SecurityContext.Name;
+                login.Nickname = saved.Nickname;
+                login.Gender = SecurityContext.Gender;
+                login.Age = age;
+                DBService.InsertUpdateItem(login);
+            }
+        }
+
+        // No camera here: a new picture comes from the gallery through the view.
+        public IMvxCommand TakePictureCommand => new MvxCommand(() => { });
 
         public IMvxCommand ShowChangePasswordCommand => new MvxCommand(() => NavigationService.Navigate<ChangePasswordViewModel>());
     }

@@ -114,6 +114,9 @@ namespace FenveTro.MVVM.ViewModels
         public IMvxCommand ShowMessagesCommand => NavigateCommand<MessagesViewModel>();
         public IMvxCommand ShowSettingsCommand => NavigateCommand<SettingsViewModel>();
         public IMvxCommand ShowSubscriptionCommand => NavigateCommand<SubscriptionViewModel>();
+        public IMvxCommand ShowProfileCommand => NavigateCommand<ProfileViewModel>();
+        public IMvxCommand ShowPreferencesCommand => NavigateCommand<PreferencesViewModel>();
+        public IMvxCommand ShowSupportCommand => NavigateCommand<SupportViewModel>();
 
         IMvxCommand NavigateCommand<TViewModel>() where TViewModel : IMvxViewModel =>
             new MvxCommand(() => NavigationService.Navigate<TViewModel>());

@@ -37,7 +37,9 @@ namespace FenveTro.MVVM.ViewModels
     public class NutritionViewModel : BaseViewModel { }
     public class DdptvViewModel : BaseViewModel { }
     public class MessagesViewModel : BaseViewModel { }
+    // Settings: the downloads limit (the view keeps it) and the commands to the screens behind it (in BaseViewModel).
     public class SettingsViewModel : BaseViewModel { }
+    public class SupportViewModel : BaseViewModel { }
     public class CustomVideoDetailViewModel : BaseViewModel { }
     public class WorkoutsWeekPopupViewModel : BaseViewModel { }
     public class PreferencesViewModel : BaseViewModel { }

@@ -54,7 +54,7 @@ namespace FenveTro.Android.Support
         /// no callback only dismisses the dialog. A view resource id of zero or less adds no custom
         /// view.
         /// </summary>
-        public static AppCompatDialog ShowAlertDialog(Activity activity, string title = "",
+        public static AppCompatDialog ShowAlertDialog(this Activity activity, string title = "",
                                                     string message = "",
                                                     string positiveButtonText = "OK", EventHandler<DialogClickEventArgs> positiveButtonCallback = null,
                                                     string negativeButtonText = "", EventHandler<DialogClickEventArgs> negativeButtonCallback = null,
@@ -180,7 +180,7 @@ namespace FenveTro.Android.Support
         /// </summary>
         /// <param name="activity">Activity.</param>
         /// <param name="message">Message.</param>
-        public static void ShowLoadingDialog(Activity activity, String message = "Loading")
+        public static void ShowLoadingDialog(this Activity activity, String message = "Loading")
         {
             // Any earlier loading dialog is dismissed first, so at most one is tracked. The dialog
             // cannot be cancelled by the user and stays until DismissLoadingDialog, DismissAll or
@@ -223,7 +223,7 @@ namespace FenveTro.Android.Support
         /// Dismisses the loading dialog.
         /// </summary>
         /// <param name="activity">Activity.</param>
-        public static void DismissLoadingDialog(Activity activity)
+        public static void DismissLoadingDialog(this Activity activity)
         {
             activity.RunOnUiThread(() =>
             {

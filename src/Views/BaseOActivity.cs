@@ -706,7 +706,7 @@ namespace FenveTro.Android.Views
                     string userN = string.IsNullOrEmpty(SecurityContext.Nickname) ? SecurityContext.Name : SecurityContext.Nickname;
                     // Logout needs confirmation. Only "Yes" calls TriggerLogout, and "No" has no
                     // handler.
-                    ShowAlertDialog(this, "", "Hey " + userN + "!\nDo you want to logout ?\nThis will clear your workout calendar.", "No", null, "Yes", (s, de) => { TriggerLogout(); });
+                    this.ShowAlertDialog("", "Hey " + userN + "!\nDo you want to logout ?\nThis will clear your workout calendar.", "No", null, "Yes", (s, de) => { TriggerLogout(); });
                     break;
             }
         }

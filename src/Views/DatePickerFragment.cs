@@ -27,7 +27,7 @@ namespace FenveTro.Android.Views
         public int MonthValue { get; set; }
         public int DayValue { get; set; }
 
-        public DatePickerFragment(string title, Action<DateTime> callbackOk, Action callbackCancel)
+        public DatePickerFragment(string title, Action<DateTime> callbackOk, Action callbackCancel = null)
         {
             this.title = title;
 

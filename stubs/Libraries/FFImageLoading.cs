@@ -102,3 +102,9 @@ namespace FFImageLoading.Cross
         }
     }
 }
+
+namespace FFImageLoading.Views
+{
+    // The app only names this namespace in a using; a type is needed for it to exist.
+    internal static class FFImageLoadingViewsNamespace { }
+}

@@ -23,8 +23,10 @@ namespace Plugin.InAppBilling
         public static void Reset() { Products.Clear(); Purchases.Clear(); CanConnect = true; OnPurchase = null; }
     }
 
-    class InAppBillingImplementation : IInAppBilling
+    public class InAppBillingImplementation : IInAppBilling
     {
+        // The stand-in store answers at once, so no purchase waits on an activity result.
+        public static void HandleActivityResult(int requestCode, Android.App.Result resultCode, Android.Content.Intent data) { }
         public Task<bool> ConnectAsync() => Task.FromResult(InAppBillingTestStore.CanConnect);
         public Task DisconnectAsync() => Task.CompletedTask;
 

@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Essentials (not the program; the served package throws on this runtime): the device reports a phone.
+// Stand-in for Xamarin.Essentials (not the program; the served package throws on this runtime): the device reports a phone and the app's version.
 namespace Xamarin.Essentials
 {
     public static class DeviceInfo
@@ -18,5 +18,12 @@ namespace Xamarin.Essentials
         public static bool operator ==(DeviceIdiom a, DeviceIdiom b) => a.Equals(b);
         public static bool operator !=(DeviceIdiom a, DeviceIdiom b) => !a.Equals(b);
         public override string ToString() => name ?? string.Empty;
+    }
+
+    // The app version as Plugin.DeviceInfo reports it (env FENVETRO_APP_VERSION, default "1.0.0").
+    public static class VersionTracking
+    {
+        public static void Track() { }
+        public static string CurrentVersion => Plugin.DeviceInfo.CrossDeviceInfo.Current.AppVersion;
     }
 }

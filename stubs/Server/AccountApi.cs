@@ -13,6 +13,23 @@ namespace FenveTro.Server
             string PasswordConfirmation, bool HasMarketingMailRestriction, DateTime Birthdate, bool IsHeightMetric, int Height,
             bool IsWeightMetric, double Weight, int? Gender, int? ReferralId, int? ProgramId, int? DayOff);
         record PasswordRequest(string OldPassword, string NewPassword);
+        record ProfileRequest(string FirstName, string LastName, string Nickname, DateTime? Birthdate, int? Gender, double? Height,
+            double? Weight, int? FitnessLevelId, byte[] ProfilePic);
+
+        // The profile in one unit system: metric when either measure was given metric (the other converted), else inches and pounds.
+        static object Profile(User u, Store store)
+        {
+            bool metric = u.IsHeightMetric || u.IsWeightMetric;
+            return new
+            {
+                FirstName = u.FirstName ?? u.Name?.Split(' ')[0], LastName = u.LastName ?? (u.Name?.Contains(' ') == true ? u.Name.Substring(u.Name.IndexOf(' ') + 1) : ""),
+                u.Email, u.Nickname, Birthdate = u.Birthdate ?? new DateTime(1990, 1, 1), u.Gender,
+                Height = metric && !u.IsHeightMetric && u.Height != null ? (int)Math.Round(u.Height.Value * 2.54) : u.Height,
+                Weight = metric && !u.IsWeightMetric && u.Weight != null ? Math.Round(u.Weight.Value * 0.45359237, 1) : u.Weight,
+                IsMeasurementMetric = metric, FitnessLevelId = u.FitnessLevelId ?? store.FitnessLevels.FirstOrDefault()?.Id,
+                FitnessLevels = store.FitnessLevels, ProfilePic = u.ProfilePicture
+            };
+        }
 
         static IResult Refuse(int status, string reason) => Results.Json(new { Reason = reason }, statusCode: status);
 
@@ -94,6 +111,42 @@ namespace FenveTro.Server
                 if (problem != null) return Refuse(400, problem);
                 user.Password = r.NewPassword;
                 return Results.Ok();
+            });
+
+            app.MapGet("/api/account/profile", (HttpRequest request, Store store) =>
+            {
+                var user = store.UserByToken(token(request));
+                return user == null ? Results.Unauthorized() : Results.Ok(Profile(user, store));
+            });
+
+            // Height and weight come in the profile's unit system (IsMeasurementMetric of GET); a picture replaces the stored one.
+            app.MapPut("/api/account/profile", (ProfileRequest r, HttpRequest request, Store store) =>
+            {
+                var user = store.UserByToken(token(request));
+                if (user == null) return Results.Unauthorized();
+                if (r == null || string.IsNullOrWhiteSpace(r.FirstName) || string.IsNullOrWhiteSpace(r.LastName))
+                    return Refuse(400, "Please enter your first and last name.");
+                var today = DateTime.UtcNow.Date;
+                if (r.Birthdate is DateTime b && (b.Year < 1900 || b.Date > today.AddYears(-13)))
+                    return Refuse(400, "Users must be 13 or above to have an account.");
+                if (r.Gender is not (null or 0 or 1)) return Refuse(400, "Unknown gender.");
+                if (r.Height is <= 0 or > 300 || r.Weight is <= 0 or > 1000) return Refuse(400, "Please enter a valid height and weight.");
+                if (r.FitnessLevelId != null && store.FitnessLevels.All(l => l.Id != r.FitnessLevelId)) return Refuse(400, "Unknown fitness level.");
+                lock (user)
+                {
+                    bool metric = user.IsHeightMetric || user.IsWeightMetric;
+                    user.FirstName = r.FirstName.Trim();
+                    user.LastName = r.LastName.Trim();
+                    user.Name = user.FirstName + " " + user.LastName;
+                    user.Nickname = r.Nickname?.Trim() ?? "";
+                    user.Birthdate = r.Birthdate?.Date ?? user.Birthdate;
+                    user.Gender = r.Gender ?? user.Gender;
+                    if (r.Height != null) { user.Height = (int)Math.Round(r.Height.Value); user.IsHeightMetric = metric; }
+                    if (r.Weight != null) { user.Weight = r.Weight; user.IsWeightMetric = metric; }
+                    user.FitnessLevelId = r.FitnessLevelId ?? user.FitnessLevelId;
+                    if (r.ProfilePic is { Length: > 0 }) user.ProfilePicture = r.ProfilePic;
+                    return Results.Ok(Profile(user, store));
+                }
             });
 
             app.MapGet("/api/subscription/products", (int? mobileType, Store store) =>

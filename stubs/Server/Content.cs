@@ -121,6 +121,7 @@ namespace FenveTro.Server
         public List<LiveWorkout> LiveWorkouts { get; set; } = new List<LiveWorkout>();
         public List<FitnessProgram> Programs { get; set; } = new List<FitnessProgram>();
         public List<NamedItem> ReferralSources { get; set; } = new List<NamedItem>();
+        public List<NamedItem> FitnessLevels { get; set; } = new List<NamedItem>();
 
         public Video FindVideo(int id) => Videos.FirstOrDefault(v => v.Id == id);
 

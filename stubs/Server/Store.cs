@@ -46,6 +46,7 @@ namespace FenveTro.Server
         public DateTime? ProgramStartedOn { get; set; }
         public List<UserProgramVideo> ProgramVideos { get; set; }
         public int? ReferralSourceId { get; set; }
+        public int? FitnessLevelId { get; set; }
         public bool WatchedGetStarted { get; set; }
         public string GiftSubscriptionMessage { get; set; }
         public List<PointsEntry> Points { get; set; } = new List<PointsEntry>();

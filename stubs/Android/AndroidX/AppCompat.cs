@@ -1,4 +1,4 @@
-// Stand-in for AndroidX.AppCompat and AndroidX.Core (AppCompatActivity, AppCompatDialog, AlertDialog, ContextCompat, ActivityCompat).
+// Stand-in for AndroidX.AppCompat and AndroidX.Core (AppCompatActivity, AppCompatDialog, AlertDialog, ContextCompat, ActivityCompat, HtmlCompat, Insets).
 using System;
 using Android.App;
 using Android.Content;
@@ -99,4 +99,31 @@ namespace AndroidX.AppCompat.Widget
 {
     // The app only names this namespace in a using; a type is needed for it to exist.
     internal static class AppCompatWidgetNamespace { }
+}
+
+namespace AndroidX.Core.Text
+{
+    public static class HtmlCompat
+    {
+        public const int FromHtmlModeLegacy = 0;
+        // Keeps the text, drops the markup (nothing is styled here).
+        public static Android.Text.ISpanned FromHtml(string source, int flags)
+        {
+            var s = System.Text.RegularExpressions.Regex.Replace(source ?? "", @"<br\s*/?>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            s = System.Text.RegularExpressions.Regex.Replace(s, "<[^>]*>", "");
+            return new Android.Text.SpannedString(System.Net.WebUtility.HtmlDecode(s));
+        }
+    }
+}
+
+namespace AndroidX.Core.Graphics
+{
+    // The app only names it in a using alias.
+    public sealed class Insets : Java.Lang.Object { Insets() { } }
+}
+
+namespace AndroidX.Core.Widget
+{
+    // The app only names this namespace in a using; a type is needed for it to exist.
+    internal static class CoreWidgetNamespace { }
 }

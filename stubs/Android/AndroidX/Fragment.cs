@@ -94,6 +94,8 @@ namespace AndroidX.Fragment.App
         internal readonly Fragment Parent;
         readonly List<Fragment> added = new List<Fragment>();
         readonly List<List<Op>> backStack = new List<List<Op>>();
+        readonly List<string> backStackNames = new List<string>();
+        public const int PopBackStackInclusive = 1;
         readonly List<FragmentTransaction> pending = new List<FragmentTransaction>();
         ActivityState hostState = ActivityState.Created;
 
@@ -121,12 +123,24 @@ namespace AndroidX.Fragment.App
             return any;
         }
 
+        public bool PopBackStackImmediate(string name, int flags)
+        {
+            ExecutePendingTransactions();
+            int keep = backStack.Count - 1;
+            if (name != null) { keep = backStackNames.LastIndexOf(name); if (keep < 0) return false; }
+            if ((flags & PopBackStackInclusive) != 0) keep = name == null ? 0 : keep; else if (name != null) keep++;
+            if (keep < 0 || keep >= backStack.Count) return false;
+            while (backStack.Count > keep) PopBackStackImmediate();
+            return true;
+        }
+
         public bool PopBackStackImmediate()
         {
             ExecutePendingTransactions();
             if (backStack.Count == 0) return false;
             var record = backStack[backStack.Count - 1];
             backStack.RemoveAt(backStack.Count - 1);
+            backStackNames.RemoveAt(backStackNames.Count - 1);
             foreach (var op in record.AsEnumerable().Reverse())
             {
                 switch (op.Cmd)
@@ -175,7 +189,7 @@ namespace AndroidX.Fragment.App
                 }
                 record.Add(op);
             }
-            if (t.BackStack) backStack.Add(record);
+            if (t.BackStack) { backStack.Add(record); backStackNames.Add(t.BackStackName); }
         }
 
         void Add(Fragment f, int container, string tag)
@@ -286,6 +300,7 @@ namespace AndroidX.Fragment.App
         readonly FragmentManager manager;
         internal readonly List<FragmentManager.Op> Ops = new List<FragmentManager.Op>();
         internal bool BackStack;
+        internal string BackStackName;
         bool committed;
         internal FragmentTransaction(FragmentManager manager) { this.manager = manager; }
 
@@ -304,7 +319,7 @@ namespace AndroidX.Fragment.App
         public FragmentTransaction Show(Fragment fragment) => Op(FragmentManager.Cmd.Show, fragment);
         public FragmentTransaction Detach(Fragment fragment) => Op(FragmentManager.Cmd.Detach, fragment);
         public FragmentTransaction Attach(Fragment fragment) => Op(FragmentManager.Cmd.Attach, fragment);
-        public FragmentTransaction AddToBackStack(string name) { BackStack = true; return this; }
+        public FragmentTransaction AddToBackStack(string name) { BackStack = true; BackStackName = name; return this; }
         public FragmentTransaction SetCustomAnimations(int enter, int exit) => this;
         public FragmentTransaction SetCustomAnimations(int enter, int exit, int popEnter, int popExit) => this;
         public FragmentTransaction SetTransition(int transit) => this;

@@ -12,6 +12,7 @@ namespace Java.Lang
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
         protected virtual void Dispose(bool disposing) { }
         public T JavaCast<T>() where T : class => this as T;
+        public Class Class => new Class(GetType());
 
         // Xamarin converts .NET primitives to Java objects implicitly (Java.Lang.Integer, String, ...).
         internal virtual object Value => this;
@@ -62,7 +63,15 @@ namespace Java.Lang
         public IllegalStateException(string message) : base(message) { }
     }
 
+    public sealed class Class : Object
+    {
+        readonly Type type;
+        internal Class(Type type) { this.type = type; }
+        public string SimpleName => type.Name;
+    }
+
     public interface IRunnable { void Run(); }
+    public interface ICharSequence { }
 
     public class Runnable : Object, IRunnable
     {

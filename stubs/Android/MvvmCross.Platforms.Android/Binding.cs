@@ -27,6 +27,7 @@ namespace MvvmCross.Platforms.Android.Binding.Target
             r.RegisterCustomBindingFactory<View>("Visibility", v => new VisibilityBinding(v, false));
             r.RegisterCustomBindingFactory<View>("Click", v => new ClickBinding(v));
             r.RegisterCustomBindingFactory<CompoundButton>("Checked", v => new CheckedBinding(v));
+            r.RegisterCustomBindingFactory<MvvmCross.Platforms.Android.Binding.Views.MvxSpinner>("SelectedItem", v => new SpinnerSelectedItemBinding(v));
         }
     }
 
@@ -77,6 +78,23 @@ namespace MvvmCross.Platforms.Android.Binding.Target
         void Changed(object sender, CompoundButton.CheckedChangeEventArgs e) => FireValueChanged(e.IsChecked);
         protected override void SetValueImpl(object target, object value) => ((CompoundButton)target).Checked = value is bool b && b;
         protected override void Dispose(bool isDisposing) { if (Target is CompoundButton c) c.CheckedChange -= Changed; }
+    }
+    // As MvvmCross's MvxSpinnerSelectedItemBinding: the bound item <-> the spinner's selection.
+    internal sealed class SpinnerSelectedItemBinding : MvxAndroidTargetBinding
+    {
+        public SpinnerSelectedItemBinding(MvvmCross.Platforms.Android.Binding.Views.MvxSpinner view) : base(view) { }
+        MvvmCross.Platforms.Android.Binding.Views.MvxSpinner Spinner => Target as MvvmCross.Platforms.Android.Binding.Views.MvxSpinner;
+        public override Type TargetType => typeof(object);
+        public override MvxBindingMode DefaultMode => MvxBindingMode.TwoWay;
+        public override void SubscribeToEvents() { if (Spinner != null) Spinner.ItemSelected += Changed; }
+        void Changed(object sender, AdapterView.ItemSelectedEventArgs e) => FireValueChanged(Spinner.Adapter?.GetRawItem(e.Position));
+        protected override void SetValueImpl(object target, object value)
+        {
+            var s = (MvvmCross.Platforms.Android.Binding.Views.MvxSpinner)target;
+            int i = 0;
+            foreach (var item in s.ItemsSource ?? new object[0]) { if (Equals(item, value)) { if (s.SelectedItemPosition != i) s.SetSelection(i); return; } i++; }
+        }
+        protected override void Dispose(bool isDisposing) { if (Spinner != null) Spinner.ItemSelected -= Changed; }
     }
 }
 

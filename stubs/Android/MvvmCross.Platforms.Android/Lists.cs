@@ -1,4 +1,4 @@
-// Stand-in for MvvmCross.Platforms.Android.Binding.Views (MvxListView, MvxAdapter, MvxListItemView), AndroidX.RecyclerView and MvvmCross.DroidX.RecyclerView.
+// Stand-in for MvvmCross.Platforms.Android.Binding.Views (MvxListView, MvxSpinner, MvxAdapter, MvxListItemView), AndroidX.RecyclerView and MvvmCross.DroidX.RecyclerView.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -72,6 +72,7 @@ namespace MvvmCross.Platforms.Android.Binding.Views
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
             var item = GetRawItem(position);
+            if (ItemTemplateId == 0) return new TextView(Context) { Text = item?.ToString() };
             if (convertView is MvxListItemView reuse) { reuse.DataContext = item; return reuse; }
             return new MvxListItemView(Context, ItemTemplateId, item);
         }
@@ -97,6 +98,21 @@ namespace MvvmCross.Platforms.Android.Binding.Views
             var item = Adapter?.GetRawItem(position);
             if (command != null && command.CanExecute(item)) command.Execute(item);
         }
+    }
+
+    public class MvxSpinner : Spinner
+    {
+        public MvxSpinner(Context context, IAttributeSet attrs) : this(context, attrs, new MvxAdapter(context)) { }
+        public MvxSpinner(Context context, IAttributeSet attrs, MvxAdapter adapter) : base(context, attrs)
+        {
+            adapter.ItemTemplateId = MvxTemplates.Read(attrs, LayoutAttributes);
+            Adapter = adapter;
+            ItemSelected += (s, e) => { var item = Adapter?.GetRawItem(e.Position); if (HandleItemSelected != null && HandleItemSelected.CanExecute(item)) HandleItemSelected.Execute(item); };
+        }
+        public new MvxAdapter Adapter { get => base.Adapter as MvxAdapter; set => base.Adapter = value; }
+        public IEnumerable ItemsSource { get => Adapter?.ItemsSource; set { if (Adapter != null) Adapter.ItemsSource = value; } }
+        public int ItemTemplateId { get => Adapter?.ItemTemplateId ?? 0; set { if (Adapter != null) Adapter.ItemTemplateId = value; } }
+        public ICommand HandleItemSelected { get; set; }
     }
 }
 

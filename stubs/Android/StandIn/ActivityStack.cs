@@ -23,6 +23,7 @@ namespace Android.StandIn
 
         public static void Finish(Activity a) => MainLoop.Instance.Enqueue(() => DoFinish(a));
         public static void FinishAffinity(Activity a) => MainLoop.Instance.Enqueue(FinishAll);
+        public static void FinishStartedBy(Activity from, int requestCode) { foreach (var x in Stack.Where(x => x.ResultTo == from && x.RequestCode == requestCode).ToList()) x.Finish(); }
 
         static ActivityAttribute Attr(Type t) => t.GetCustomAttribute<ActivityAttribute>();
 

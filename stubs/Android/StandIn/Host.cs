@@ -134,13 +134,19 @@ namespace Android.StandIn
         {
             var v = FindShown(idName);
             if (!v.Enabled) throw new InvalidOperationException("#" + idName + " is disabled");
-            v.PerformClick();
+            // As a touch does: a view that takes no clicks passes it to the nearest ancestor that does.
+            var target = v;
+            while (!target.Clickable && !target.HasOnClickListeners && target.ParentGroup != null) target = target.ParentGroup;
+            if (!target.Clickable && !target.HasOnClickListeners) target = v;
+            if (target.Enabled) target.PerformClick();
         });
 
         public static void Type(string idName, string text) => Act(() =>
         {
-            var v = FindShown(idName) as TextView ?? throw new InvalidOperationException("#" + idName + " is not a text view");
-            if (!v.Enabled) throw new InvalidOperationException("#" + idName + " is disabled");
+            var shown = FindShown(idName);
+            if (!shown.Enabled) throw new InvalidOperationException("#" + idName + " is disabled");
+            if (shown.SetTypedText(text)) return;
+            var v = shown as TextView ?? throw new InvalidOperationException("#" + idName + " is not a text view");
             v.RequestFocus();
             v.Text = text;
         });

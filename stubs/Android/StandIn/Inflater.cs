@@ -89,6 +89,7 @@ namespace Android.StandIn
             if (a.TryGetValue("id", out var id)) v.Id = ResourceTable.Resolve(id) is int i && i != 0 ? i : -1;
             if (a.TryGetValue("visibility", out var vis)) v.Visibility = vis == "gone" ? ViewStates.Gone : vis == "invisible" ? ViewStates.Invisible : ViewStates.Visible;
             if (a.TryGetValue("enabled", out var en)) v.Enabled = en != "false";
+            if (a.TryGetValue("tag", out var tag)) v.Tag = ResourceTable.ResolveText(tag);
             if (a.TryGetValue("clickable", out var cl)) v.Clickable = cl == "true";
             if (a.TryGetValue("focusable", out var fo)) v.Focusable = fo != "false";
             if (a.TryGetValue("background", out var bg))

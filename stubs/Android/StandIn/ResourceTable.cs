@@ -21,7 +21,7 @@ namespace Android.StandIn
         {
             { "Id/content", Android.Resource.Id.Content }, { "Id/message", Android.Resource.Id.Message }, { "Id/button1", Android.Resource.Id.Button1 },
             { "Id/button2", Android.Resource.Id.Button2 }, { "Id/button3", Android.Resource.Id.Button3 }, { "Id/custom", Android.Resource.Id.Custom },
-            { "Id/alertTitle", Android.App.AlertController.AlertTitleId }, { "Color/black", Android.Resource.Color.Black }, { "Color/transparent", Android.Resource.Color.Transparent },
+            { "Id/alertTitle", Android.App.AlertController.AlertTitleId }, { "Id/datePicker", Android.App.DatePickerDialog.DatePickerId }, { "Color/black", Android.Resource.Color.Black }, { "Color/transparent", Android.Resource.Color.Transparent },
             { "Color/background_dark", Android.Resource.Color.BackgroundDark }, { "Color/holo_red_dark", Android.Resource.Color.HoloRedDark }, { "Drawable/star_big_on", Android.Resource.Drawable.StarBigOn }
         };
         static readonly Dictionary<int, string> frameworkColors = new Dictionary<int, string> { { Android.Resource.Color.Black, "#FF000000" }, { Android.Resource.Color.Transparent, "#00000000" }, { Android.Resource.Color.BackgroundDark, "#FF000000" }, { Android.Resource.Color.HoloRedDark, "#FFCC0000" } };

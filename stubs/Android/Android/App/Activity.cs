@@ -163,6 +163,7 @@ namespace Android.App
 
         public virtual void Finish() { finishing = true; ActivityStack.Finish(this); }
         public void FinishAffinity() { finishing = true; ActivityStack.FinishAffinity(this); }
+        public virtual void FinishActivity(int requestCode) => ActivityStack.FinishStartedBy(this, requestCode);
         internal void MarkFinishing() => finishing = true;
 
         public virtual void SetContentView(int layoutResID)

@@ -183,7 +183,7 @@ namespace Android.App
             if (list != null && int.TryParse(which, out var item)) return list.PerformItem(item);
             int w = which == "positive" ? Positive : which == "negative" ? Negative : which == "neutral" ? Neutral : 0;
             var b = GetButton(w);
-            if (b == null) return false;
+            if (b == null || !b.IsShown) return false;
             b.PerformClick();
             return true;
         }
@@ -192,7 +192,7 @@ namespace Android.App
         {
             var parts = new List<string>();
             foreach (var kv in new[] { ("positive", Positive), ("negative", Negative), ("neutral", Neutral) })
-                if (buttons.TryGetValue(kv.Item2, out var b)) parts.Add(kv.Item1 + "=" + b.Text);
+                if (buttons.TryGetValue(kv.Item2, out var b) && b.IsShown) parts.Add(kv.Item1 + "=" + b.Text);
             lines.Add("dialog: " + (Title ?? "") + " | " + (Message ?? "").Replace("\n", "\\n") + " | " + string.Join(", ", parts));
             if (list != null) lines.Add("  items: " + string.Join("; ", (list.Adapter as StringAdapter).Items));
         }

@@ -53,3 +53,9 @@ namespace Android.App
         public Android.Content.Res.UiMode CurrentModeType => Android.Content.Res.UiMode.TypeNormal;
     }
 }
+
+namespace Android.App.Admin
+{
+    // The app only names this namespace in a using; a type is needed for it to exist.
+    internal static class AdminNamespace { }
+}

@@ -87,6 +87,7 @@ namespace Android.Content
         public const string CategoryDefault = "android.intent.category.DEFAULT";
         public const string ActionBatteryChanged = "android.intent.action.BATTERY_CHANGED";
         public const string ActionSend = "android.intent.action.SEND";
+        public const string ActionGetContent = "android.intent.action.GET_CONTENT";
 
         readonly List<string> categories = new List<string>();
         Bundle extras;
@@ -113,6 +114,8 @@ namespace Android.Content
         Bundle Ex => extras ?? (extras = new Bundle());
 
         public Intent SetAction(string action) { Action = action; return this; }
+        public string Type { get; set; }
+        public Intent SetType(string type) { Type = type; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
         public Intent SetClass(Context context, Type type) { ComponentType = type; return this; }
         public Intent SetComponent(ComponentName component) { ComponentType = component?.Type; ExternalComponent = component?.Type == null ? component : null; return this; }

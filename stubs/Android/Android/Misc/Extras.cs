@@ -37,14 +37,30 @@ namespace Android.Widget
     {
         public NumberPicker(Context context) : base(context) { }
         public NumberPicker(Context context, IAttributeSet attrs) : base(context, attrs) { }
-        public int MinValue { get; set; }
-        public int MaxValue { get; set; }
-        public int Value { get; set; }
+        int min, max, value;
+        public int MinValue { get => min; set { min = value; if (max < min) max = min; Value = this.value; } }
+        public int MaxValue { get => max; set { max = value; if (min > max) min = max; Value = this.value; } }
+        public int Value { get => value; set => this.value = Math.Max(min, Math.Min(max, value)); }
+        public event EventHandler<ValueChangeEventArgs> ValueChanged;
         string[] displayed;
         public void SetDisplayedValues(string[] displayedValues) => displayed = displayedValues;
         internal override string DumpText => displayed != null && Value - MinValue >= 0 && Value - MinValue < displayed.Length ? displayed[Value - MinValue] : Value.ToString();
         internal override int? DumpItems => MaxValue - MinValue + 1;
-        internal override bool PerformItem(int position) { if (position < 0 || position > MaxValue - MinValue) throw new ArgumentOutOfRangeException(nameof(position)); Value = MinValue + position; return true; }
+        internal override bool PerformItem(int position)
+        {
+            if (position < 0 || position > MaxValue - MinValue) throw new ArgumentOutOfRangeException(nameof(position));
+            int old = value;
+            Value = MinValue + position;
+            if (old != value) ValueChanged?.Invoke(this, new ValueChangeEventArgs(this, old, value));
+            return true;
+        }
+        public class ValueChangeEventArgs : EventArgs
+        {
+            public ValueChangeEventArgs(NumberPicker picker, int oldVal, int newVal) { Picker = picker; OldVal = oldVal; NewVal = newVal; }
+            public NumberPicker Picker { get; }
+            public int OldVal { get; }
+            public int NewVal { get; }
+        }
     }
 
     public class MediaController : FrameLayout
@@ -134,6 +150,8 @@ namespace Android.Views
         public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener listener) => layout.Remove(listener);
         public void AddOnScrollChangedListener(IOnScrollChangedListener listener) => scroll.Add(listener);
         public void RemoveOnScrollChangedListener(IOnScrollChangedListener listener) => scroll.Remove(listener);
+        public event EventHandler ScrollChanged;
+        internal void DispatchScrollChanged() { foreach (var l in scroll.ToArray()) l.OnScrollChanged(); ScrollChanged?.Invoke(this, EventArgs.Empty); }
         public interface IOnGlobalLayoutListener { void OnGlobalLayout(); }
         public interface IOnScrollChangedListener { void OnScrollChanged(); }
     }

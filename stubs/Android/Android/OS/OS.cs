@@ -75,7 +75,15 @@ namespace Android.OS
         public int Arg1 { get; set; }
         public Java.Lang.Object Obj { get; set; }
         public Bundle Data { get; set; } = new Bundle();
+        public static Message Obtain() => new Message();
         public static Message Obtain(Handler h, int what, Java.Lang.Object obj) => new Message { What = what, Obj = obj };
+    }
+
+    public sealed class Messenger : Java.Lang.Object
+    {
+        readonly Handler target;
+        public Messenger(Handler target) { this.target = target; }
+        public void Send(Message message) => target.SendMessage(message);
     }
 
     public interface IBinder { }

@@ -79,6 +79,13 @@ namespace Android.Views
         public void SetBackgroundDrawable(Drawable d) => Background = d;
 
         public event EventHandler Click;
+        public bool HasOnClickListeners => Click != null;
+        int? left, top, right, bottom;
+        public int Left => left ?? 0;
+        public int Top => top ?? 0;
+        public int Right => right ?? Left + Width;
+        public int Bottom => bottom ?? Top + Height;
+        public void Layout(int l, int t, int r, int b) { left = l; top = t; right = r; bottom = b; }
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<FocusChangeEventArgs> FocusChange;
@@ -172,6 +179,7 @@ namespace Android.Views
         internal virtual int? DumpItems => null;
         internal virtual string DumpImage => null;
         internal virtual bool PerformItem(int position) => false;
+        internal virtual bool SetTypedText(string text) => false;
         internal virtual void OnAttachedChanged() { }
 
         public class LongClickEventArgs : EventArgs

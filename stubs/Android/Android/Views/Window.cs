@@ -73,6 +73,7 @@ namespace Android.Views
         public void SetBackgroundDrawable(Drawable drawable) => BackgroundDrawable = drawable;
         public void SetBackgroundDrawableResource(int resId) => BackgroundDrawable = Drawable.FromResource(resId);
         public void SetLayout(int width, int height) { }
+        public bool RequestFeature(WindowFeatures featureId) => true;
         public void SetGravity(GravityFlags gravity) { }
         public View FindViewById(int id) => Decor.FindViewById(id);
         internal void SetContent(View view, ViewGroup.LayoutParams lp)

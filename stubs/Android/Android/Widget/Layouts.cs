@@ -75,7 +75,8 @@ namespace Android.Widget
         public ScrollView(Context context) : base(context) { }
         public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public ScrollView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
-        public int ScrollY { get; private set; }
+        int scrollY;
+        public int ScrollY { get => scrollY; private set { if (scrollY == value) return; scrollY = value; ViewTreeObserver.DispatchScrollChanged(); } }
         public void ScrollTo(int x, int y) => ScrollY = y;
         public void SmoothScrollTo(int x, int y) => ScrollY = y;
         public bool FullScroll(FocusSearchDirection direction) { ScrollY = direction == FocusSearchDirection.Up ? 0 : int.MaxValue; return true; }

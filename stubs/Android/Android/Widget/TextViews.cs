@@ -39,6 +39,7 @@ namespace Android.Widget
             }
         }
         public void SetText(string value, BufferType type) => Text = value;
+        public Java.Lang.ICharSequence TextFormatted { get => new SpannedString(text); set => Text = value?.ToString(); }
         public void Append(string value) => Text = text + value;
         public virtual string Hint { get; set; }
         public Typeface Typeface { get; private set; }
@@ -179,6 +180,15 @@ namespace Android.Text
     }
 
     public interface IEditable { int Length(); }
+    public interface ISpanned : Java.Lang.ICharSequence { }
+    public class EditableFactory : Java.Lang.Object { }
+
+    internal sealed class SpannedString : Java.Lang.Object, ISpanned
+    {
+        readonly string text;
+        public SpannedString(string text) { this.text = text ?? ""; }
+        public override string ToString() => text;
+    }
 
     internal sealed class Editable : IEditable
     {
@@ -212,4 +222,10 @@ namespace Android.Views
         public KeyEventActions Action { get; }
         public Keycode KeyCode { get; }
     }
+}
+
+namespace Android.Text.Method
+{
+    // The app only names this namespace in a using; a type is needed for it to exist.
+    internal static class TextMethodNamespace { }
 }

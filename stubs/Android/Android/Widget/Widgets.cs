@@ -29,6 +29,7 @@ namespace Android.Widget
         public ScaleType ScaleType { get; set; } = ScaleType.FitCenter;
         public void SetScaleType(ScaleType scaleType) => ScaleType = scaleType;
         public void SetColorFilter(Color color) { }
+        public void ClearColorFilter() { }
         internal override void ApplyAttributes(IDictionary<string, string> a)
         {
             if (a.TryGetValue("src", out var s)) { var id = ResourceTable.Resolve(s); if (id != 0) Drawable = Drawable.FromResource(id); }
@@ -103,8 +104,11 @@ namespace Android.Widget
         public virtual void SetSelection(int position)
         {
             SelectedItemPosition = position;
-            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, ItemViewAt(position), position, RawAdapter?.GetItemId(position) ?? position));
+            RaiseItemSelected(position);
         }
+        internal void Select(int position) => SelectedItemPosition = position;
+        internal void RaiseItemSelected(int position) => ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, ItemViewAt(position), position, RawAdapter?.GetItemId(position) ?? position));
+        internal virtual void OnDataChanged() { }
 
         public virtual bool PerformItemClick(View view, int position, long id)
         {
@@ -158,8 +162,8 @@ namespace Android.Widget
         {
             readonly AdapterView view;
             public Observer(AdapterView view) { this.view = view; }
-            public override void OnChanged() => view.dirty = true;
-            public override void OnInvalidated() => view.dirty = true;
+            public override void OnChanged() { view.dirty = true; view.OnDataChanged(); }
+            public override void OnInvalidated() { view.dirty = true; view.OnDataChanged(); }
         }
 
         public class ItemClickEventArgs : EventArgs
@@ -216,9 +220,30 @@ namespace Android.Widget
     {
         public Spinner(Context context) : base(context) { }
         public Spinner(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        int notified = -1;
+        bool posted;
         internal override bool PerformItem(int position) { if (position < 0 || position >= Count) throw new ArgumentOutOfRangeException(nameof(position)); SetSelection(position); return true; }
         internal override IEnumerable<View> ShownChildren() { var v = SelectedItemPosition >= 0 ? ItemViewAt(SelectedItemPosition) : null; return v == null ? Enumerable.Empty<View>() : new[] { v }; }
-        public override ISpinnerAdapter Adapter { get => base.Adapter; set { base.Adapter = value; if (value != null && value.Count > 0 && SelectedItemPosition < 0) MainLoop.Instance.Enqueue(() => SetSelection(0)); } }
+        public override ISpinnerAdapter Adapter { get => base.Adapter; set { base.Adapter = value; OnDataChanged(); } }
+        // As on Android, the listener hears about a new selection at the next layout pass, once.
+        public override void SetSelection(int position)
+        {
+            Select(position < Count ? position : -1);
+            if (posted) return;
+            posted = true;
+            MainLoop.Instance.Enqueue(() =>
+            {
+                posted = false;
+                if (SelectedItemPosition == notified) return;
+                notified = SelectedItemPosition;
+                if (notified >= 0) RaiseItemSelected(notified);
+            });
+        }
+        internal override void OnDataChanged()
+        {
+            if (Count > 0 && (SelectedItemPosition < 0 || SelectedItemPosition >= Count)) SetSelection(0);
+            else if (Count == 0) { Select(-1); notified = -1; }
+        }
     }
 
     public enum ToastLength { Short = 0, Long = 1 }

@@ -1,0 +1,6 @@
+namespace FenveTro.Android.Support
+{
+    public static class Constants
+    {
+    }
+}

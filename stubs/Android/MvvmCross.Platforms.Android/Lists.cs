@@ -163,7 +163,8 @@ namespace AndroidX.RecyclerView.Widget
             var h = HolderAt(position) ?? throw new ArgumentOutOfRangeException(nameof(position), "no item " + position);
             return ClickItem(h, position);
         }
-        internal virtual bool ClickItem(ViewHolder holder, int position) => holder.ItemView.PerformClick();
+        // A touch on the item lands on its first view that takes clicks, else on the item itself.
+        internal virtual bool ClickItem(ViewHolder holder, int position) => (holder.ItemView.Find(v => v.HasOnClickListeners) ?? holder.ItemView).PerformClick();
 
         public abstract class ViewHolder : Java.Lang.Object
         {

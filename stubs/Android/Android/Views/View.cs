@@ -233,6 +233,13 @@ namespace Android.Views
         public virtual void AddView(View child, int index, LayoutParams lp)
         {
             if (child.ParentGroup != null) throw new Java.Lang.IllegalStateException("The specified child already has a parent. You must call removeView() on the child's parent first.");
+            // As Android does, params of another layout's kind are turned into this layout's own.
+            var own = GenerateLayoutParams(lp.Width, lp.Height);
+            if (!own.GetType().IsInstanceOfType(lp))
+            {
+                if (lp is MarginLayoutParams m && own is MarginLayoutParams o) o.SetMargins(m.LeftMargin, m.TopMargin, m.RightMargin, m.BottomMargin);
+                lp = own;
+            }
             child.LayoutParameters = lp;
             child.ParentGroup = this;
             if (index < 0 || index > children.Count) children.Add(child); else children.Insert(index, child);

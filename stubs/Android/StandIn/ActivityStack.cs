@@ -22,7 +22,13 @@ namespace Android.StandIn
         }
 
         public static void Finish(Activity a) => MainLoop.Instance.Enqueue(() => DoFinish(a));
-        public static void FinishAffinity(Activity a) => MainLoop.Instance.Enqueue(FinishAll);
+        // The activity and those below it in the task, as they stand now; one started above it stays.
+        public static void FinishAffinity(Activity a)
+        {
+            var below = Stack.Take(Stack.IndexOf(a) + 1).ToList();
+            foreach (var x in below) x.MarkFinishing();
+            MainLoop.Instance.Enqueue(() => { foreach (var x in Enumerable.Reverse(below)) Remove(x); });
+        }
         public static void FinishStartedBy(Activity from, int requestCode) { foreach (var x in Stack.Where(x => x.ResultTo == from && x.RequestCode == requestCode).ToList()) x.Finish(); }
 
         static ActivityAttribute Attr(Type t) => t.GetCustomAttribute<ActivityAttribute>();
@@ -117,12 +123,6 @@ namespace Android.StandIn
             if (wasTop && Top != null) Bring(Top);
             if (a.State == ActivityState.Paused || a.State == ActivityState.Started) a.PerformStop();
             Destroy(a);
-        }
-
-        static void FinishAll()
-        {
-            foreach (var x in Stack.ToList()) x.MarkFinishing();
-            foreach (var x in Stack.AsEnumerable().Reverse().ToList()) Remove(x);
         }
     }
 }

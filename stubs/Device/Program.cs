@@ -16,6 +16,9 @@ namespace FenveTro.Device
                 dataDir = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "data");
             }
             Directory.CreateDirectory(dataDir);
+            // What the app itself prints goes to stderr; stdout carries only the device's answers.
+            var output = Console.Out;
+            Console.SetOut(Console.Error);
             Host.Boot(typeof(FenveTro.Android.Setup).Assembly, Path.GetFullPath(dataDir));
             string line;
             while ((line = Console.In.ReadLine()) != null)
@@ -26,7 +29,7 @@ namespace FenveTro.Device
                 {
                     switch (parts[0])
                     {
-                        case "screen": Console.Out.WriteLine(Host.Screen().TrimEnd()); Console.Out.WriteLine(); break;
+                        case "screen": output.WriteLine(Host.Screen().TrimEnd()); output.WriteLine(); break;
                         case "tap": Host.Tap(parts[1]); break;
                         case "type": Host.Type(parts[1], parts.Length > 2 ? parts[2] : string.Empty); break;
                         case "item": Host.Item(parts[1], int.Parse(parts[2])); break;
@@ -35,14 +38,14 @@ namespace FenveTro.Device
                         case "link": Host.Link(parts[1]); break;
                         case "wait": Host.Wait(int.Parse(parts[1])); break;
                         case "quit": return 0;
-                        default: Console.Out.WriteLine("unknown command: " + parts[0]); break;
+                        default: output.WriteLine("unknown command: " + parts[0]); break;
                     }
                 }
                 catch (Exception ex)
                 {
-                    Console.Out.WriteLine("error: " + ex.Message);
+                    output.WriteLine("error: " + ex.Message);
                 }
-                Console.Out.Flush();
+                output.Flush();
             }
             return 0;
         }

@@ -16,6 +16,7 @@ namespace FenveTro.Tests
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
                 UseShellExecute = false,
                 StandardOutputEncoding = Encoding.UTF8,
             };
@@ -23,9 +24,13 @@ namespace FenveTro.Tests
             info.Environment["FENVETRO_SERVER"] = server;
             info.Environment["FENVETRO_APP_VERSION"] = appVersion;
             process = Process.Start(info);
+            process.BeginErrorReadLine();
         }
 
-        public void Send(string command) => process.StandardInput.WriteLine(command);
+        public void Send(params string[] commands)
+        {
+            foreach (var command in commands) process.StandardInput.WriteLine(command);
+        }
 
         /// <summary>Sends `screen` and returns the dump, up to its closing blank line.</summary>
         public string Screen()

@@ -24,6 +24,13 @@ namespace FenveTro.Tests
 
         protected AppDevice StartDevice(string appVersion = "1.0.0") => new AppDevice(DataDir, Url, appVersion);
 
+        /// <summary>As a new install: the next start is a first launch.</summary>
+        protected void ClearAppData()
+        {
+            Directory.Delete(DataDir, true);
+            Directory.CreateDirectory(DataDir);
+        }
+
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

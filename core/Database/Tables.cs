@@ -142,7 +142,7 @@ namespace FenveTro.MVVM.Database
         [PrimaryKey, AutoIncrement] public int Id { get; set; }
         [Indexed] public int RemoteId { get; set; }
         public int UserId { get; set; }
-        public NutritionType Type { get; set; }
+        public NutritionType NutritionType { get; set; }
         public string Title { get; set; }
         public string ImageUrl { get; set; }
         public string VideoPath { get; set; }
@@ -150,6 +150,13 @@ namespace FenveTro.MVVM.Database
         public string FactsPath { get; set; }
         public string PdfPath { get; set; }
         public long Size { get; set; }
+        public bool FavoriteForUser { get; set; }
+        public bool SubsCanSee { get; set; }
+        public bool SubsCanWatch { get; set; }
+        public bool ExpCanSee { get; set; }
+        public bool ExpCanWatch { get; set; }
+        public bool TrialCanSee { get; set; }
+        public bool TrialCanWatch { get; set; }
         public DateTime DownloadedOn { get; set; }
     }
 
@@ -159,15 +166,5 @@ namespace FenveTro.MVVM.Database
         [PrimaryKey, AutoIncrement] public int Id { get; set; }
         [Indexed] public int UserId { get; set; }
         public string Data { get; set; }
-    }
-
-    /// <summary>The rate-the-app prompt: the last answer, when and in which app version, and dashboard visits since.</summary>
-    public class AppRate
-    {
-        [PrimaryKey, AutoIncrement] public int Id { get; set; }
-        public AppRateTypes Selection { get; set; }
-        public string AppVersion { get; set; }
-        public DateTime? AnsweredOn { get; set; }
-        public int Visits { get; set; }
     }
 }

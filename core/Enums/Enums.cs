@@ -25,7 +25,8 @@ namespace FenveTro.MVVM.Enums
     {
         Video = 0,
         Recipe = 1,
-        Pdf = 2
+        Pdf = 2,
+        PDF = Pdf
     }
 
     // As the server stores it (and RegisterModel.Gender): 0 male, 1 female.

@@ -45,6 +45,13 @@ namespace FenveTro.MVVM.Messages
         public SaveWeeksMyProgramPopupMessage(object sender) : base(sender) { }
     }
 
+    // A message picked in the messages list (also sent again before it is deleted).
+    public class ItemSelectedMessage : MvxMessage
+    {
+        public ItemSelectedMessage(object sender, MessageModel videoToAdd) : base(sender) { VideoToAdd = videoToAdd; }
+        public MessageModel VideoToAdd { get; }
+    }
+
     // A subscription product chosen on the sign-up's subscription step.
     public class BuyProductMessage : MvxMessage
     {

@@ -2,8 +2,11 @@ using System;
 using System.Collections.ObjectModel;
 using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Enums;
+using FenveTro.MVVM.Messages;
 using FenveTro.MVVM.ViewModels;
 using MvvmCross;
+using MvvmCross.Commands;
+using MvvmCross.Plugin.Messenger;
 using Newtonsoft.Json;
 
 namespace FenveTro.MVVM.Models
@@ -44,8 +47,27 @@ namespace FenveTro.MVVM.Models
         public bool TrialCanWatch { get; set; }
         public string CreatedOn { get; set; }
         public string Timestamp { get; set; }
-        // The list's view model, for the item's commands.
+        // The list's view model (workouts or DDP TV), for the item's commands.
         [JsonIgnore] public WorkoutsViewModel VideosVM { get; set; }
+        [JsonIgnore] public DdptvViewModel DdpTvVM { get; set; }
+
+        /// <summary>Opens the video's details, or asks to subscribe when the user's role may not watch it.</summary>
+        [JsonIgnore] public IMvxCommand ShowDetailCommand => new MvxCommand(() =>
+        {
+            if (!ContentAccess.CanWatch(SubsCanWatch, TrialCanWatch, ExpCanWatch))
+            {
+                Mvx.IoCProvider.Resolve<IMvxMessenger>().Publish(new AlertMessage(this, SecurityContext.UserRoleType));
+            }
+            else if (DdpTvVM != null)
+            {
+                DdpTvVM.ShowDDPTvDetail.Execute(this);
+            }
+            else if (VideosVM != null)
+            {
+                VideosVM.SelectedVideoId = Id;
+                (IsWeeklyGuide ? VideosVM.ShowWeeklyGuideDetail : VideosVM.ShowWorkoutDetail).Execute();
+            }
+        });
 
         public string FormattedTitle => Title?.ToUpperInvariant();
         public string FormattedDuration => Formatting.Duration(Duration);
@@ -116,13 +138,36 @@ namespace FenveTro.MVVM.Models
     public class NutritionModel
     {
         public int Id { get; set; }
-        public NutritionType Type { get; set; }
+        public NutritionType NutritionType { get; set; }
         public string Title { get; set; }
         public string Description { get; set; }
         public string ImageUrl { get; set; }
         public int Duration { get; set; }
         public bool IsFavorite { get; set; }
+        public bool IsLiked { get; set; }
         public bool IsDownloaded { get; set; }
+        public bool SubsCanSee { get; set; }
+        public bool SubsCanWatch { get; set; }
+        public bool ExpCanSee { get; set; }
+        public bool ExpCanWatch { get; set; }
+        public bool TrialCanSee { get; set; }
+        public bool TrialCanWatch { get; set; }
+        // The list's view model, for the item's command.
+        [JsonIgnore] public NutritionViewModel NutritionVM { get; set; }
+
+        /// <summary>Opens the item's details by its kind, or asks to subscribe when the user's role may not open it.</summary>
+        [JsonIgnore] public IMvxCommand ShowDetailCommand => new MvxCommand(() =>
+        {
+            if (!ContentAccess.CanWatch(SubsCanWatch, TrialCanWatch, ExpCanWatch))
+            {
+                Mvx.IoCProvider.Resolve<IMvxMessenger>().Publish(new AlertMessage(this, SecurityContext.UserRoleType));
+            }
+            else if (NutritionVM != null)
+            {
+                (NutritionType == NutritionType.Recipe ? NutritionVM.ShowNutritionRecipe
+                    : NutritionType == NutritionType.Pdf ? NutritionVM.ShowNutritionPdf : NutritionVM.ShowNutritionVideo).Execute(this);
+            }
+        });
 
         public string FormattedTitle => Title?.ToUpperInvariant();
         public string FormattedDuration => Formatting.Duration(Duration);
@@ -134,8 +179,12 @@ namespace FenveTro.MVVM.Models
             var row = db.GetItem<NutritionDownloadedContent>(x => x.RemoteId == id && x.UserId == user) ?? new NutritionDownloadedContent();
             row.RemoteId = Id;
             row.UserId = user;
-            row.Type = Type;
+            row.NutritionType = NutritionType;
             row.Title = Title;
+            row.FavoriteForUser = IsFavorite;
+            row.SubsCanSee = SubsCanSee; row.SubsCanWatch = SubsCanWatch;
+            row.ExpCanSee = ExpCanSee; row.ExpCanWatch = ExpCanWatch;
+            row.TrialCanSee = TrialCanSee; row.TrialCanWatch = TrialCanWatch;
             row.DownloadedOn = DateTime.UtcNow;
             fill(row);
             db.InsertUpdateItem(row);
@@ -163,6 +212,11 @@ namespace FenveTro.MVVM.Models
     public class NutritionRecipeModel : NutritionModel
     {
         public string VideoUrl { get; set; }
+        public string MobileVideoUrl { get; set; }
+        public string LowVideoUrl { get; set; }
+        public long Size { get; set; }
+        // The picture shown in the right tab (instructions or nutrition facts).
+        [JsonIgnore] public string TabImageUrl { get; set; }
         public string InstructionsUrl { get; set; }
         public string NutritionUrl { get; set; }
 
@@ -178,13 +232,15 @@ namespace FenveTro.MVVM.Models
     public class NutritionPdfModel : NutritionModel
     {
         public string PdfUrl { get; set; }
-        // The PDF itself (read from PdfUrl when the details load).
+        // The downloaded file's path (empty: the PDF is read from Content).
+        [JsonIgnore] public string VideoUrl { get; set; }
+        // The PDF itself (from the server when the details load).
         [JsonIgnore] public byte[] Content { get; set; }
 
         public void StoreInternally(string previewPath, string pdfPath, string thumbnailPath)
         {
             Store(r => { r.PdfPath = pdfPath; r.ImageUrl = thumbnailPath; });
-            PdfUrl = pdfPath;
+            VideoUrl = pdfPath;
         }
     }
 }

@@ -22,6 +22,8 @@ namespace FenveTro.MVVM.Models
         public DashboardVideoModel PreRequisite { get; set; }
         public string GiftSubscriptionMessage { get; set; }
         public string GrouponSubscriptionMessage { get; set; }
+        // The server counted this visit and says it is time to ask for a rating.
+        public bool ShowRatePrompt { get; set; }
     }
 
     public class DashboardTileModel
@@ -68,6 +70,16 @@ namespace FenveTro.MVVM.Models
             try { ApiClient.Send<object>(HttpMethod.Post, "api/dashboard/watched", new { Kind = kind, VideoId = Id }); }
             catch (Exception) { }
         });
+    }
+
+    /// <summary>A day of the program week on the dashboard (IsCompleted as in ProgramListVideoModel).</summary>
+    public class DashboardProgramVideoModel
+    {
+        public int Day { get; set; }
+        public int IsCompleted { get; set; }
+        public bool SubsCanWatch { get; set; }
+        public bool TrialCanWatch { get; set; }
+        public bool ExpCanWatch { get; set; }
     }
 
     public class DashboardCustomTileModel : DashboardVideoModel { }

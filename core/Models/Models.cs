@@ -81,7 +81,6 @@ namespace FenveTro.MVVM.Models
 
     // Filled by the tracker and nutrition jobs; the views name them already.
     public class ProgressPicModel { }
-    public class TaggedNutritionModel { }
     public class PositionPictureModel { }
 
     /// <summary>A calendar reminder as the calendar code lists it.</summary>

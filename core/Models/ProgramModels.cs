@@ -35,8 +35,10 @@ namespace FenveTro.MVVM.Models
         public int Duration { get; set; }
         public string ThumbnailImageUrl { get; set; }
         public int? VideoDifficulty { get; set; }
+        public int WeekNumber { get; set; }
         public bool IsWeeklyGuide { get; set; }
-        public bool IsCompleted { get; set; }
+        // -1 rest day (no workout), 0 not done, 1 partly done, 2 done.
+        public int IsCompleted { get; set; }
         public bool CanWatch { get; set; }
         public bool SubsCanSee { get; set; }
         public bool SubsCanWatch { get; set; }

@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Models;
+using FenveTro.MVVM.Services;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 
@@ -89,20 +91,30 @@ namespace FenveTro.MVVM.ViewModels
         }
 
         /// <summary>Adds or removes the video from the favourites (POST api/nutrition/{id}/favorite). Blocks.</summary>
-        public IMvxCommand ToggleFavoriteCommand => new MvxCommand(() =>
-        {
-            if (NutritionVideo == null) return;
-            var answer = Call<FavoriteAnswer>(HttpMethod.Post, "api/nutrition/" + NutritionVideo.Id + "/favorite");
-            if (answer != null)
-            {
-                NutritionVideo.IsFavorite = answer.IsFavorite;
-                RaisePropertyChanged(nameof(NutritionVideo));
-            }
-        });
+        public IMvxCommand ToggleFavoriteCommand => new MvxCommand(() => this.Toggle(NutritionVideo, "favorite", nameof(NutritionVideo)));
+    }
 
-        class FavoriteAnswer
+    static class NutritionToggle
+    {
+        // Flips the item's favourite or like on the server (POST api/nutrition/{id}/{what}) and keeps the answer. Blocks.
+        internal static void Toggle(this BaseViewModel vm, NutritionModel item, string what, string property)
+        {
+            if (item == null) return;
+            ApiClient.Reply<ToggleAnswer> reply = null;
+            try { reply = ApiClient.Send<ToggleAnswer>(HttpMethod.Post, "api/nutrition/" + item.Id + "/" + what); }
+            catch (Exception) { }
+            var answer = reply?.Ok == true ? reply.Body : null;
+            vm.HasException = answer == null;
+            if (answer == null) return;
+            item.IsFavorite = answer.IsFavorite;
+            item.IsLiked = answer.IsLiked;
+            vm.RaisePropertyChanged(property);
+        }
+
+        class ToggleAnswer
         {
             public bool IsFavorite { get; set; }
+            public bool IsLiked { get; set; }
         }
     }
 
@@ -128,10 +140,16 @@ namespace FenveTro.MVVM.ViewModels
                 recipe.IsDownloaded = true;
                 recipe.InstructionsUrl = local.InstructionsPath;
                 recipe.NutritionUrl = local.FactsPath;
-                recipe.VideoUrl = string.IsNullOrEmpty(local.VideoPath) ? recipe.VideoUrl : local.VideoPath;
+                if (!string.IsNullOrEmpty(local.VideoPath)) recipe.VideoUrl = recipe.MobileVideoUrl = local.VideoPath;
             }
             NutritionRecipe = recipe;
         }
+
+        /// <summary>Adds or removes the recipe from the favourites. Blocks.</summary>
+        public IMvxCommand ToggleFavoriteCommand => new MvxCommand(() => this.Toggle(NutritionRecipe, "favorite", nameof(NutritionRecipe)));
+
+        /// <summary>Likes the recipe or takes the like back (POST api/nutrition/{id}/like).</summary>
+        public IMvxCommand ToggleLikeCommand => new MvxCommand(() => Task.Run(() => this.Toggle(NutritionRecipe, "like", nameof(NutritionRecipe))));
     }
 
     public class NutritionPdfDetailsViewModel : BaseViewModel, IMvxViewModel<int>
@@ -140,5 +158,37 @@ namespace FenveTro.MVVM.ViewModels
         public NutritionPdfModel NutritionPdf { get; set; }
 
         public void Prepare(int parameter) => NutritionId = parameter;
+
+        /// <summary>Loads the item (GET api/nutrition/{id}) and its PDF (a downloaded file, else GET api/nutrition/{id}/pdf). Blocks.</summary>
+        public void GetNutritionPdfDetails(int id)
+        {
+            var pdf = Call<NutritionPdfModel>(HttpMethod.Get, "api/nutrition/" + id);
+            if (pdf == null)
+            {
+                return;
+            }
+            int user = SecurityContext.UserId;
+            var local = DBService.GetItem<NutritionDownloadedContent>(x => x.RemoteId == id && x.UserId == user);
+            if (local != null && File.Exists(local.PdfPath))
+            {
+                pdf.IsDownloaded = true;
+                pdf.VideoUrl = local.PdfPath;
+            }
+            else
+            {
+                try
+                {
+                    var reply = ApiClient.Send<object>(HttpMethod.Get, "api/nutrition/" + id + "/pdf");
+                    HasException = !reply.Ok;
+                    pdf.Content = reply.Bytes;
+                }
+                catch (Exception)
+                {
+                    HasException = true;
+                }
+                if (HasException) return;
+            }
+            NutritionPdf = pdf;
+        }
     }
 }

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Enums;
 using FenveTro.MVVM.Models;
+using FenveTro.MVVM.Services;
 using MvvmCross.Commands;
 using Newtonsoft.Json;
 
@@ -13,10 +15,6 @@ namespace FenveTro.MVVM.ViewModels
     /// <summary>The dashboard: tiles in the server's order, score and rank, program state, rate prompt.</summary>
     public class DashboardViewModel : BaseViewModel
     {
-        // The rate prompt comes after this many dashboard visits, and again this long after "ask again".
-        const int VisitsBeforeRating = 5;
-        static readonly TimeSpan AskAgainAfter = TimeSpan.FromDays(14);
-
         public DashboardModel AllDashboardData { get; private set; }
         public List<DashboardTileModel> DashboardTiles { get; private set; }
         public List<int> TilesOrdinal { get; private set; }
@@ -36,7 +34,7 @@ namespace FenveTro.MVVM.ViewModels
         /// <summary>Loads the dashboard (GET api/dashboard) and keeps it for offline use. Blocks.</summary>
         public void GetDashboard()
         {
-            var data = Call<DashboardModel>(HttpMethod.Get, "api/dashboard");
+            var data = Call<DashboardModel>(HttpMethod.Get, "api/dashboard?version=" + Uri.EscapeDataString(SessionContext.AppVersion ?? string.Empty));
             if (data == null)
             {
                 return;
@@ -77,6 +75,7 @@ namespace FenveTro.MVVM.ViewModels
             try { data = cache?.Data == null ? null : JsonConvert.DeserializeObject<DashboardModel>(cache.Data); }
             catch (JsonException) { }
             data ??= new DashboardModel { TilesOrdinal = new List<int>() };
+            data.ShowRatePrompt = false;
             data.Tiles = (data.Tiles ?? new List<DashboardTileModel>()).Where(x => x.Tile != TileNumbers.Offline).ToList();
             data.Tiles.Insert(0, new DashboardTileModel { Tile = TileNumbers.Offline });
             Use(data);
@@ -88,34 +87,23 @@ namespace FenveTro.MVVM.ViewModels
         public void DoShowProgramSelectionView() =>
             NavigationService.Navigate(new ProgramSelectionViewModel { IsFromDashboard = true, Programs = ProgramList });
 
-        /// <summary>Counts this visit and tells whether to ask for a rating now.</summary>
+        /// <summary>Whether to ask for a rating now: the server counts dashboard visits and keeps the last answer. Asks once per load.</summary>
         public bool ShouldRatePopupDisplay()
         {
-            var rate = DBService.GetItem<AppRate>();
-            rate.Visits++;
-            DBService.InsertUpdateItem(rate);
-            switch (rate.Selection)
-            {
-                case AppRateTypes.Rated:
-                case AppRateTypes.GaveFeedback:
-                    return false;
-                case AppRateTypes.AskAgain:
-                    return rate.AnsweredOn == null || DateTime.UtcNow - rate.AnsweredOn.Value >= AskAgainAfter;
-                case AppRateTypes.NotAskedAfterVersionUpdate:
-                    return rate.AppVersion != SessionContext.AppVersion;
-                default:
-                    return rate.Visits >= VisitsBeforeRating;
-            }
+            var show = AllDashboardData?.ShowRatePrompt == true;
+            if (show) AllDashboardData.ShowRatePrompt = false;
+            return show;
         }
 
+        /// <summary>Sends the answer to the rate prompt (POST api/app/rate) in the background.</summary>
         public void UpdateRateSelectionInfo(AppRateTypes selection)
         {
-            var rate = DBService.GetItem<AppRate>();
-            rate.Selection = selection;
-            rate.AppVersion = SessionContext.AppVersion;
-            rate.AnsweredOn = DateTime.UtcNow;
-            rate.Visits = 0;
-            DBService.InsertUpdateItem(rate);
+            var body = new { Selection = selection, SessionContext.AppVersion };
+            Task.Run(() =>
+            {
+                try { ApiClient.Send<object>(HttpMethod.Post, "api/app/rate", body); }
+                catch (Exception) { }
+            });
         }
     }
 }

@@ -17,7 +17,7 @@ namespace FenveTro.Android.Support
         /// view, then the content view. If none has a token, nothing happens. The activity must not
         /// be null, because the first line dereferences it.
         /// </summary>
-        public static void HideSoftInput(Activity activity, View view = null)
+        public static void HideSoftInput(this Activity activity, View view = null)
         {
             var im = (InputMethodManager)activity.GetSystemService(Context.InputMethodService);
             IBinder token = null;
@@ -52,7 +52,7 @@ namespace FenveTro.Android.Support
                 im.HideSoftInputFromWindow(token, 0);
             }
         }
-        public static void ShowSoftInput(Activity activity, View view = null)
+        public static void ShowSoftInput(this Activity activity, View view = null)
         {
             var im = (InputMethodManager)activity.GetSystemService(Context.InputMethodService);
             // When no view is passed, a view is picked but the keyboard is not shown in this call.

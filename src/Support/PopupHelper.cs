@@ -416,7 +416,7 @@ namespace FenveTro.Android.Support
         /// Neither button handler is required. Both close the dialog before calling back, so a
         /// handler that opens another popup is not hidden behind this one.
         /// </summary>
-        public static void ShowDeleteMessageDialog(Activity activity, EventHandler BtnYes_Click, EventHandler BtnNo_Click)
+        public static void ShowDeleteMessageDialog(Activity activity, EventHandler BtnYes_Click, EventHandler BtnNo_Click = null)
         {
             activity.RunOnUiThread(() =>
             {

@@ -6,7 +6,7 @@ using Android.Provider;
 using Android.Widget;
 using FenveTro.Android.Adapters;
 using FenveTro.Android.Support;
-using FenveTro.Android.Support.VideoPlayer;
+using static FenveTro.Android.Support.VideoPlayer;
 using FenveTro.MVVM;
 using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Models;

@@ -421,7 +421,7 @@ namespace FenveTro.Android.Views
         /// </summary>
         private void btnSupport_Click(object sender, EventArgs e)
         {
-            aal.ShowSupportCommand.Execute(null);
+            vm.ShowSupportCommand.Execute(null);
 
             this.Finish();
         }

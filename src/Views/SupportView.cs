@@ -31,6 +31,7 @@ namespace FenveTro.Android.Views
     public class SupportView : BaseOActivity
     {
         Button btnDownloadNav, btnSubs, btnPref, btnProfile, btnSupport;
+        SupportViewModel aal;
 
         protected override void OnCreate(Bundle bundle)
         {

@@ -97,6 +97,25 @@ namespace Android.Gms.Cast.Framework
         };
     }
 
+    public interface IOptionsProvider
+    {
+        CastOptions GetCastOptions(Context appContext);
+        IList<SessionProvider> GetAdditionalSessionProviders(Context appContext);
+    }
+
+    public abstract class SessionProvider : Java.Lang.Object { }
+
+    public class CastOptions : Java.Lang.Object
+    {
+        public string ReceiverApplicationId { get; private set; }
+        public class Builder : Java.Lang.Object
+        {
+            readonly CastOptions o = new CastOptions();
+            public Builder SetReceiverApplicationId(string receiverApplicationId) { o.ReceiverApplicationId = receiverApplicationId; return this; }
+            public CastOptions Build() => o;
+        }
+    }
+
     public interface ICastStateListener { void OnCastStateChanged(int newState); }
 
     public interface ISessionManagerListener

@@ -103,6 +103,8 @@ namespace FenveTro.Server
         public List<int> TilesOrdinal { get; set; } = new List<int> { 1, 2, 3, 4, 5, 6 };
         public int? GetStartedVideoId { get; set; }
         public string AlarmThumbnailUrl { get; set; }
+        // Points for a program week whose workouts were all done, given once the week is over.
+        public int WeekBonusPoints { get; set; } = 100;
     }
 
     public class NamedItem
@@ -145,6 +147,25 @@ namespace FenveTro.Server
             Math.Max(Programs.FirstOrDefault(p => p.Id == user.ProgramId)?.Weeks ?? 0, UserProgram(user).Select(v => v.Week + 1).DefaultIfEmpty(0).Max());
 
         public int TotalPoints(User user) { lock (user) return user.Points.Sum(p => p.Points); }
+
+        // The first finished week (0-based, before currentWeek) with every workout done and no bonus yet: its bonus is added and returned.
+        public (int Week, int Points)? AwardWeekBonus(User user, int currentWeek)
+        {
+            if (Dashboard.WeekBonusPoints <= 0) return null;
+            var program = UserProgram(user);
+            lock (user)
+            {
+                var done = Enumerable.Range(0, currentWeek).Where(w => program.Any(p => p.Week == w) && program.Where(p => p.Week == w).All(p => p.IsCompleted));
+                foreach (var w in done)
+                {
+                    var reason = "Week " + (w + 1) + " completed";
+                    if (user.Points.Any(p => p.Reason == reason)) continue;
+                    user.Points.Add(new PointsEntry { Date = DateTime.UtcNow, Points = Dashboard.WeekBonusPoints, Reason = reason });
+                    return (w, Dashboard.WeekBonusPoints);
+                }
+            }
+            return null;
+        }
 
         // 1 + the number of users with more points.
         public int Rank(User user)

@@ -16,7 +16,7 @@ namespace FenveTro.Server
         record WeekVideo(int Id, int VideoId, int Day);
         record WeekRequest(int Id, List<WeekVideo> ProgramVideos);
 
-        static object VideoResult(Video v, User user) => new
+        internal static object VideoResult(Video v, User user) => new
         {
             v.Id, v.Title, v.ImageUrl, v.Duration, v.Difficulty, IsFavorite = user.FavoriteVideos.Contains(v.Id), v.IsWeeklyGuide,
             v.SubsCanSee, v.SubsCanWatch, v.ExpCanSee, v.ExpCanWatch, v.TrialCanSee, v.TrialCanWatch,
@@ -29,8 +29,8 @@ namespace FenveTro.Server
             var v = store.FindVideo(pv.VideoId) ?? new Video { Id = pv.VideoId, Title = "Workout" };
             return new
             {
-                pv.Id, WeekId = pv.Week + 1, pv.Day, StartedOn = start.AddDays(7 * pv.Week + pv.Day), VideoId = v.Id, VideoName = v.Title, v.Duration,
-                ThumbnailImageUrl = v.ImageUrl, VideoDifficulty = v.Difficulty, v.IsWeeklyGuide, pv.IsCompleted, CanWatch = v.CanWatch(role),
+                pv.Id, WeekId = pv.Week + 1, WeekNumber = pv.Week + 1, pv.Day, StartedOn = start.AddDays(7 * pv.Week + pv.Day), VideoId = v.Id, VideoName = v.Title, v.Duration,
+                ThumbnailImageUrl = v.ImageUrl, VideoDifficulty = v.Difficulty, v.IsWeeklyGuide, IsCompleted = pv.IsCompleted ? 2 : 0, CanWatch = v.CanWatch(role),
                 v.SubsCanSee, v.SubsCanWatch, v.ExpCanSee, v.ExpCanWatch, v.TrialCanSee, v.TrialCanWatch, ProgramCreatedOn = start
             };
         }
@@ -48,7 +48,7 @@ namespace FenveTro.Server
         {
             User Auth(HttpRequest r, Store s) => s.UserByToken(token(r));
 
-            app.MapGet("/api/dashboard", (HttpRequest request, Store store) =>
+            app.MapGet("/api/dashboard", (string version, HttpRequest request, Store store) =>
             {
                 var user = Auth(request, store);
                 if (user == null) return Results.Unauthorized();
@@ -77,6 +77,7 @@ namespace FenveTro.Server
                 var getStarted = store.Dashboard.GetStartedVideoId == null || user.WatchedGetStarted ? null : store.FindVideo(store.Dashboard.GetStartedVideoId.Value);
                 if (getStarted != null) tiles.Add(Tile("GetStarted", Media(getStarted), 8));
                 var end = user.SubscriptionEndDate;
+                var bonus = completed ? null : store.AwardWeekBonus(user, week);
                 return Results.Ok(new
                 {
                     user.ProgramId,
@@ -85,7 +86,9 @@ namespace FenveTro.Server
                     Tiles = tiles,
                     ScorecardInformation = new { Rank = store.Rank(user), TotalNumberOfSubscribers = store.Users.Count, TotalPoints = store.TotalPoints(user) },
                     ProgramCompletion = new { IsProgramCompleted = completed, ProgramList = completed ? store.Programs.Select(p => new { p.Id, p.Name, p.Category, p.Weeks, p.IsTrial }) : null },
-                    user.GiftSubscriptionMessage
+                    user.GiftSubscriptionMessage,
+                    ProgramCompletionBonus = bonus == null ? null : new { Score = bonus.Value.Points, Message = "You completed week " + (bonus.Value.Week + 1) + " of your program!" },
+                    ShowRatePrompt = store.CountVisitAndAskRating(user, version, now)
                 });
             });
 
@@ -227,12 +230,7 @@ namespace FenveTro.Server
                 var n = store.Nutrition.FirstOrDefault(x => x.Id == id);
                 if (n == null) return Results.NotFound(new { Reason = "No such item." });
                 if (!n.CanWatch(user.RoleType(DateTime.UtcNow))) return Results.Json(new { Reason = "This content is not available to your subscription." }, statusCode: 403);
-                return Results.Ok(new
-                {
-                    n.Id, Type = n.Type == "Recipe" ? 1 : n.Type == "Pdf" ? 2 : 0, n.Title, n.Description, n.ImageUrl, n.Duration,
-                    IsFavorite = user.FavoriteNutrition.Contains(n.Id), n.VideoUrl, MobileVideoUrl = n.MobileVideoUrl ?? n.VideoUrl, n.LowVideoUrl,
-                    DownloadUrl = n.VideoUrl, n.InstructionsUrl, n.NutritionUrl, n.PdfUrl
-                });
+                return Results.Ok(LibraryApi.Nutrition(n, user, store));
             });
 
             app.MapPost("/api/nutrition/{id:int}/favorite", (int id, HttpRequest request, Store store) =>
@@ -243,7 +241,7 @@ namespace FenveTro.Server
                 lock (user)
                 {
                     if (!user.FavoriteNutrition.Remove(id)) user.FavoriteNutrition.Add(id);
-                    return Results.Ok(new { IsFavorite = user.FavoriteNutrition.Contains(id) });
+                    return Results.Ok(new { IsFavorite = user.FavoriteNutrition.Contains(id), IsLiked = store.Likes(user, id) });
                 }
             });
         }

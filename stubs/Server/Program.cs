@@ -117,7 +117,11 @@ namespace FenveTro.Server
             });
 
             ContentApi.Map(app, Token);
+            MessagesApi.Map(app, Token);
+            LibraryApi.Map(app, Token);
             AccountApi.Map(app, Token);
+            PreferencesApi.Map(app, Token);
+            SubscriptionApi.Map(app, Token);
 
             app.MapPost("/api/account/logout", (HttpRequest request, Store store) =>
                 store.RevokeToken(Token(request)) ? Results.Ok() : Results.Unauthorized());

@@ -17,7 +17,7 @@ namespace FenveTro.Server
 
     public record OutboxMail(string To, string Subject, DateTime SentOn);
 
-    public class User
+    public partial class User
     {
         public int Id { get; set; }
         public string Email { get; set; }

@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android (Java.Util.Calendar, Org.Json): a calendar over DateTime, and org.json over System.Text.Json.
+// Stand-in for Mono.Android (Java.Util.Calendar, Java.Util.Concurrent.IFuture, Org.Json): a calendar over DateTime, and org.json over System.Text.Json.
 using System;
 using System.Text.Json.Nodes;
 
@@ -27,6 +27,11 @@ namespace Java.Util
             }
         }
     }
+}
+
+namespace Java.Util.Concurrent
+{
+    public interface IFuture { Java.Lang.Object Get(); }
 }
 
 namespace Org.Json

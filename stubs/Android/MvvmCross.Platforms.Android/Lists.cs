@@ -120,6 +120,7 @@ namespace AndroidX.RecyclerView.Widget
 {
     public class RecyclerView : ViewGroup
     {
+        public const int Horizontal = 0, Vertical = 1;
         Adapter adapter;
         readonly List<ViewHolder> holders = new List<ViewHolder>();
         bool dirty = true;
@@ -187,6 +188,8 @@ namespace AndroidX.RecyclerView.Widget
 
         public abstract class LayoutManager : Java.Lang.Object { }
     }
+
+    public abstract class OrientationHelper : Java.Lang.Object { public const int Horizontal = 0, Vertical = 1; }
 
     public class LinearLayoutManager : RecyclerView.LayoutManager
     {

@@ -123,6 +123,9 @@ namespace Android.App
 
         public Intent Intent { get; set; }
         public Window Window => window;
+        public IWindowManager WindowManager => windowManager ??= new DisplayWindowManager(new Display(Resources));
+        IWindowManager windowManager;
+        sealed class DisplayWindowManager : Java.Lang.Object, IWindowManager { public DisplayWindowManager(Display d) { DefaultDisplay = d; } public Display DefaultDisplay { get; } }
         public Application Application => Application.Current;
         public override Context ApplicationContext => Application.Current;
         public LayoutInflater LayoutInflater => new LayoutInflater(this);
@@ -144,6 +147,7 @@ namespace Android.App
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
         public virtual void OnBackPressed() => Finish();
         public virtual bool OnTouchEvent(MotionEvent e) => false;
+        public virtual bool DispatchTouchEvent(MotionEvent ev) => (window?.Decor.DispatchTouch(ev) ?? false) || OnTouchEvent(ev);
         public virtual bool OnKeyDown([GeneratedEnum] Keycode keyCode, KeyEvent e) { if (keyCode == Keycode.Back) { OnBackPressed(); return true; } return false; }
         public virtual void OnWindowFocusChanged(bool hasFocus) { }
         public virtual void OnConfigurationChanged(Android.Content.Res.Configuration newConfig) { }

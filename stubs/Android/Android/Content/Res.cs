@@ -9,7 +9,7 @@ namespace Android.Content.Res
     [Flags]
     public enum ScreenLayout
     {
-        SizeUndefined = 0, SizeSmall = 1, SizeNormal = 2, SizeLarge = 3, SizeXlarge = 4, SizeMask = 15,
+        SizeUndefined = 0, SizeSmall = 1, SizeNormal = 2, SizeLarge = 3, SizeXlarge = 4, SizeMask = 15, Normal = 2, Large = 3,
         LongNo = 16, LongYes = 32, LongMask = 48, LayoutdirLtr = 64, LayoutdirRtl = 128, LayoutdirMask = 192
     }
 

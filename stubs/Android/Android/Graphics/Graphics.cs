@@ -230,6 +230,14 @@ namespace Android.Graphics
 
 namespace Android.Graphics
 {
+    public class Point : Java.Lang.Object
+    {
+        public Point() { }
+        public Point(int x, int y) { X = x; Y = y; }
+        public int X { get; set; }
+        public int Y { get; set; }
+    }
+
     public class Rect : Java.Lang.Object
     {
         public Rect() { }

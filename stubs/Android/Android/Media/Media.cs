@@ -33,6 +33,13 @@ namespace Android.Media
 
 namespace Android.Provider
 {
+    // The app names it only in using static directives; its events go through Plugin.Calendars.
+    public sealed class CalendarContract : Java.Lang.Object
+    {
+        CalendarContract() { }
+        public sealed class Events : Java.Lang.Object { Events() { } }
+    }
+
     public static class MediaStore
     {
         public static class Images

@@ -63,6 +63,30 @@ namespace Android.Widget
         }
     }
 
+    // Keeps source, position and state; nothing is decoded, so the length is unknown (-1) and playback never ends on its own.
+    public class VideoView : View, MediaController.IMediaPlayerControl
+    {
+        public VideoView(Context context) : base(context) { }
+        public VideoView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public Android.Net.Uri Source { get; private set; }
+        public bool IsPlaying { get; private set; }
+        public int CurrentPosition { get; private set; }
+        public int Duration => Source == null ? 0 : -1;
+        public int AudioSessionId => 0;
+        public int BufferPercentage => 0;
+        public event EventHandler Completion;
+        public void SetVideoURI(Android.Net.Uri uri) { Source = uri; CurrentPosition = 0; IsPlaying = false; }
+        public void SetVideoPath(string path) => SetVideoURI(Android.Net.Uri.Parse(path));
+        public void Start() { if (Source != null) IsPlaying = true; }
+        public void Pause() => IsPlaying = false;
+        public void StopPlayback() { IsPlaying = false; CurrentPosition = 0; }
+        public void SeekTo(int msec) => CurrentPosition = Math.Max(0, msec);
+        public bool CanPause() => true;
+        public bool CanSeekBackward() => true;
+        public bool CanSeekForward() => true;
+        internal override string DumpText => Source?.ToString();
+    }
+
     public class MediaController : FrameLayout
     {
         public MediaController(Context context) : base(context) { }
@@ -167,9 +191,21 @@ namespace Android.Webkit
         public WebSettings Settings { get; } = new WebSettings();
         public WebViewClient Client { get; private set; }
         public void SetWebViewClient(WebViewClient client) => Client = client;
-        public void LoadUrl(string url) => Url = url;
-        public void LoadData(string data, string mimeType, string encoding) => Url = "data:" + mimeType;
-        internal override string DumpText => Url;
+        public void LoadUrl(string url) { Url = url; Html = null; }
+        public void LoadData(string data, string mimeType, string encoding) { Url = "data:" + mimeType; Html = data; }
+        public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) { Url = string.IsNullOrEmpty(baseUrl) ? "about:blank" : baseUrl; Html = data; }
+        // The page as shown: the html's text (tags dropped, breaks kept), else the url.
+        internal string Html { get; private set; }
+        internal override string DumpText => Html == null ? Url : PageText(Html);
+        static string PageText(string html)
+        {
+            const System.Text.RegularExpressions.RegexOptions o = System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline;
+            var s = System.Text.RegularExpressions.Regex.Replace(html, @"<(style|script|head)\b[^>]*>.*?</\1>", "", o);
+            s = System.Text.RegularExpressions.Regex.Replace(s, @"\s+", " ");
+            s = System.Text.RegularExpressions.Regex.Replace(s, @"<(br|/p|/div|/h\d|/li|/tr)\b[^>]*>", "\n", o);
+            s = System.Text.RegularExpressions.Regex.Replace(s, "<[^>]*>", "");
+            return System.Text.RegularExpressions.Regex.Replace(System.Net.WebUtility.HtmlDecode(s), @" *\n[ \n]*", "\n").Trim();
+        }
     }
 
     public class WebViewClient : Java.Lang.Object { }
@@ -177,6 +213,9 @@ namespace Android.Webkit
     public class WebSettings : Java.Lang.Object
     {
         public bool JavaScriptEnabled { get; set; }
+        public bool BuiltInZoomControls { get; set; }
+        public bool DisplayZoomControls { get; set; } = true;
+        public bool DomStorageEnabled { get; set; }
         public MixedContentHandling MixedContentMode { get; set; }
     }
 }

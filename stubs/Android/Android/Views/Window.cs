@@ -48,6 +48,57 @@ namespace Android.Views
         public float GetY() => Y;
     }
 
+    // Turns down / move / up into the listener's calls; a fling's speed comes from the wall clock between down and up.
+    public class GestureDetector : Java.Lang.Object
+    {
+        readonly IOnGestureListener listener;
+        MotionEvent down, last;
+        long downAt;
+        public GestureDetector(Context context, IOnGestureListener listener) { this.listener = listener; }
+        public bool OnTouchEvent(MotionEvent e)
+        {
+            switch (e.ActionMasked)
+            {
+                case MotionEventActions.Down:
+                    down = last = e; downAt = System.Environment.TickCount64;
+                    return listener.OnDown(e);
+                case MotionEventActions.Move:
+                    if (down == null) return false;
+                    var prev = last; last = e;
+                    return listener.OnScroll(down, e, prev.X - e.X, prev.Y - e.Y);
+                case MotionEventActions.Up:
+                    if (down == null) return false;
+                    var start = down; down = null;
+                    float dx = e.X - start.X, dy = e.Y - start.Y;
+                    if (dx * dx + dy * dy < 64) return listener.OnSingleTapUp(e);
+                    float secs = System.Math.Max(10, System.Environment.TickCount64 - downAt) / 1000f;
+                    return listener.OnFling(start, e, dx / secs, dy / secs);
+                default:
+                    down = null;
+                    return false;
+            }
+        }
+
+        public interface IOnGestureListener
+        {
+            bool OnDown(MotionEvent e);
+            bool OnFling(MotionEvent e1, MotionEvent e2, float velocityX, float velocityY);
+            void OnLongPress(MotionEvent e);
+            bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY);
+            void OnShowPress(MotionEvent e);
+            bool OnSingleTapUp(MotionEvent e);
+        }
+    }
+
+    public interface IWindowManager { Display DefaultDisplay { get; } }
+
+    public class Display : Java.Lang.Object
+    {
+        readonly Android.Content.Res.Resources resources;
+        internal Display(Android.Content.Res.Resources resources) { this.resources = resources; }
+        public void GetSize(Android.Graphics.Point outSize) { outSize.X = resources.DisplayMetrics.WidthPixels; outSize.Y = resources.DisplayMetrics.HeightPixels; }
+    }
+
     public class Window : Java.Lang.Object
     {
         internal readonly IBinder Token = new WindowToken();

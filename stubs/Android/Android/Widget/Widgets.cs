@@ -25,9 +25,12 @@ namespace Android.Widget
         public virtual void SetImageDrawable(Drawable drawable) => Drawable = drawable;
         public virtual void SetImageBitmap(Bitmap bm) => Drawable = bm == null ? null : new BitmapDrawable(Resources, bm);
         public virtual void SetImageURI(Android.Net.Uri uri) => Drawable = uri == null ? null : new BitmapDrawable(uri.ToString());
-        public ScaleType GetScaleType() => ScaleType;
-        public ScaleType ScaleType { get; set; } = ScaleType.FitCenter;
-        public void SetScaleType(ScaleType scaleType) => ScaleType = scaleType;
+        ScaleType scaleType = ScaleType.FitCenter;
+        public ScaleType GetScaleType() => scaleType;
+        public void SetScaleType(ScaleType scaleType) => this.scaleType = scaleType;
+        bool adjustViewBounds;
+        public void SetAdjustViewBounds(bool adjustViewBounds) => this.adjustViewBounds = adjustViewBounds;
+        public enum ScaleType { Matrix = 0, FitXy = 1, FitStart = 2, FitCenter = 3, FitEnd = 4, Center = 5, CenterCrop = 6, CenterInside = 7 }
         public void SetColorFilter(Color color) { }
         public void ClearColorFilter() { }
         internal override void ApplyAttributes(IDictionary<string, string> a)
@@ -36,8 +39,6 @@ namespace Android.Widget
         }
         internal override string DumpImage => Drawable?.Describe();
     }
-
-    public enum ScaleType { Matrix = 0, FitXy = 1, FitStart = 2, FitCenter = 3, FitEnd = 4, Center = 5, CenterCrop = 6, CenterInside = 7 }
 
     public class ImageButton : ImageView
     {

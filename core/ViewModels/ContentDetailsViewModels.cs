@@ -17,7 +17,8 @@ namespace FenveTro.MVVM.ViewModels
         readonly Stopwatch watch = new Stopwatch();
 
         public int Id { get; set; }
-        public VideoDetailsModel TvDetails { get; private set; }
+        private VideoDetailsModel tvDetails;
+        public VideoDetailsModel TvDetails { get => tvDetails; private set => SetProperty(ref tvDetails, value); }
         // Seconds watched (the timer's and those reported by the full-screen player).
         public int PlayedDuration { get; set; }
         // The video's length in seconds.
@@ -68,7 +69,8 @@ namespace FenveTro.MVVM.ViewModels
     public class NutritionVideoDetailsViewModel : BaseViewModel, IMvxViewModel<int>
     {
         public int NutritionId { get; set; }
-        public NutritionVideoModel NutritionVideo { get; private set; }
+        private NutritionVideoModel nutritionVideo;
+        public NutritionVideoModel NutritionVideo { get => nutritionVideo; private set => SetProperty(ref nutritionVideo, value); }
 
         public void Prepare(int parameter) => NutritionId = parameter;
 
@@ -121,7 +123,8 @@ namespace FenveTro.MVVM.ViewModels
     public class NutritionDetailsViewModel : BaseViewModel, IMvxViewModel<int>
     {
         public int NutritionId { get; set; }
-        public NutritionRecipeModel NutritionRecipe { get; private set; }
+        private NutritionRecipeModel nutritionRecipe;
+        public NutritionRecipeModel NutritionRecipe { get => nutritionRecipe; private set => SetProperty(ref nutritionRecipe, value); }
 
         public void Prepare(int parameter) => NutritionId = parameter;
 
@@ -155,7 +158,8 @@ namespace FenveTro.MVVM.ViewModels
     public class NutritionPdfDetailsViewModel : BaseViewModel, IMvxViewModel<int>
     {
         public int NutritionId { get; set; }
-        public NutritionPdfModel NutritionPdf { get; set; }
+        private NutritionPdfModel nutritionPdf;
+        public NutritionPdfModel NutritionPdf { get => nutritionPdf; set => SetProperty(ref nutritionPdf, value); }
 
         public void Prepare(int parameter) => NutritionId = parameter;
 

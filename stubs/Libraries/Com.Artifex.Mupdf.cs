@@ -10,21 +10,29 @@ namespace Com.Artifex.Mupdf.Fitz
     public class Document : Java.Lang.Object
     {
         readonly List<Rect> pages = new List<Rect>();
-        readonly string name;
-
-        Document(byte[] data, string name)
+        Document(byte[] data)
         {
-            this.name = name;
             var text = Encoding.Latin1.GetString(data ?? Array.Empty<byte>());
             if (!text.StartsWith("%PDF")) throw new Java.Lang.RuntimeException("cannot recognize document format");
             text += ObjectStreams(text);
-            var box = new Rect(0, 0, 612, 792);
-            var root = Regex.Match(text, @"/MediaBox\s*\[([^\]]*)\]");
-            foreach (Match m in Regex.Matches(text, @"<<((?:(?!>>).)*?/Type\s*/Page(?![a-zA-Z])(?:(?!>>).)*)", RegexOptions.Singleline))
+            // Each dictionary's own keys (nested dictionaries and streams left out): pages, and the page tree's inherited media box.
+            Rect inherited = null;
+            var open = new Stack<int>();
+            for (int i = 0; i + 1 < text.Length; i++)
             {
-                var mb = Regex.Match(m.Groups[1].Value, @"/MediaBox\s*\[([^\]]*)\]");
-                pages.Add(mb.Success ? Box(mb.Groups[1].Value) : root.Success ? Box(root.Groups[1].Value) : box);
+                if (text[i] == '<' && text[i + 1] == '<') { open.Push(i); i++; continue; }
+                if (text[i] != '>' || text[i + 1] != '>' || open.Count == 0) continue;
+                int start = open.Pop();
+                var own = text.Substring(start + 2, i - start - 2);
+                while (Regex.IsMatch(own, "<<(?:(?!<<|>>).)*>>", RegexOptions.Singleline)) own = Regex.Replace(own, "<<(?:(?!<<|>>).)*>>", " ", RegexOptions.Singleline);
+                var mb = Regex.Match(own, @"/MediaBox\s*\[([^\]]*)\]");
+                if (Regex.IsMatch(own, @"/Type\s*/Page(?![a-zA-Z])")) pages.Add(mb.Success ? Box(mb.Groups[1].Value) : null);
+                else if (mb.Success && Regex.IsMatch(own, @"/Type\s*/Pages\b") && inherited == null) inherited = Box(mb.Groups[1].Value);
+                i++;
+                var after = Regex.Match(text.Substring(i + 1, Math.Min(12, text.Length - i - 1)), @"^\s*stream\r?\n");
+                if (open.Count == 0 && after.Success) { int end = text.IndexOf("endstream", i, StringComparison.Ordinal); if (end > 0) i = end; }
             }
+            for (int p = 0; p < pages.Count; p++) pages[p] ??= inherited ?? new Rect(0, 0, 612, 792);
             if (pages.Count == 0) throw new Java.Lang.RuntimeException("cannot find page tree");
         }
 
@@ -57,10 +65,10 @@ namespace Com.Artifex.Mupdf.Fitz
         public static Document OpenDocument(string filename)
         {
             if (!System.IO.File.Exists(filename)) throw new Java.Lang.RuntimeException("cannot open " + filename + ": No such file or directory");
-            return new Document(System.IO.File.ReadAllBytes(filename), System.IO.Path.GetFileName(filename));
+            return new Document(System.IO.File.ReadAllBytes(filename));
         }
 
-        public static Document OpenDocument(byte[] buffer, string magic) => new Document(buffer, "buffer");
+        public static Document OpenDocument(byte[] buffer, string magic) => new Document(buffer);
 
         public int CountPages() => pages.Count;
 

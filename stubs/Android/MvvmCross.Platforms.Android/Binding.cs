@@ -27,6 +27,8 @@ namespace MvvmCross.Platforms.Android.Binding.Target
             r.RegisterCustomBindingFactory<View>("Visibility", v => new VisibilityBinding(v, false));
             r.RegisterCustomBindingFactory<View>("Click", v => new ClickBinding(v));
             r.RegisterCustomBindingFactory<CompoundButton>("Checked", v => new CheckedBinding(v));
+            r.RegisterCustomBindingFactory<ImageView>("Bitmap", v => new ImageViewBitmapBinding(v));
+            r.RegisterCustomBindingFactory<ImageView>("DrawableId", v => new ImageViewDrawableIdBinding(v));
             r.RegisterCustomBindingFactory<MvvmCross.Platforms.Android.Binding.Views.MvxSpinner>("SelectedItem", v => new SpinnerSelectedItemBinding(v));
         }
     }
@@ -67,6 +69,20 @@ namespace MvvmCross.Platforms.Android.Binding.Target
             if (Target is View v) v.Click -= OnClick;
             if (command != null) command.CanExecuteChanged -= OnCanExecuteChanged;
         }
+    }
+
+    internal sealed class ImageViewBitmapBinding : MvxAndroidTargetBinding
+    {
+        public ImageViewBitmapBinding(ImageView view) : base(view) { }
+        public override Type TargetType => typeof(global::Android.Graphics.Bitmap);
+        protected override void SetValueImpl(object target, object value) => ((ImageView)target).SetImageBitmap((global::Android.Graphics.Bitmap)value);
+    }
+
+    internal sealed class ImageViewDrawableIdBinding : MvxAndroidTargetBinding
+    {
+        public ImageViewDrawableIdBinding(ImageView view) : base(view) { }
+        public override Type TargetType => typeof(int);
+        protected override void SetValueImpl(object target, object value) => ((ImageView)target).SetImageResource(value is int id ? id : 0);
     }
 
     internal sealed class CheckedBinding : MvxAndroidTargetBinding

@@ -147,8 +147,11 @@ namespace Android.StandIn
             if (!shown.Enabled) throw new InvalidOperationException("#" + idName + " is disabled");
             if (shown.SetTypedText(text)) return;
             var v = shown as TextView ?? throw new InvalidOperationException("#" + idName + " is not a text view");
+            // A text ending in \n (backslash, n) then presses the keyboard's action key: the editor action, else Enter down and up.
+            bool enter = text.EndsWith("\\n");
             v.RequestFocus();
-            v.Text = text;
+            v.Text = enter ? text.Substring(0, text.Length - 2) : text;
+            if (enter && !v.OnEditorAction(v.ImeOptions)) { v.DispatchKey(new KeyEvent(KeyEventActions.Down, Keycode.Enter)); v.DispatchKey(new KeyEvent(KeyEventActions.Up, Keycode.Enter)); }
         });
 
         public static void Item(string idName, int n) => Act(() =>

@@ -194,7 +194,7 @@ namespace Android.App
             foreach (var kv in new[] { ("positive", Positive), ("negative", Negative), ("neutral", Neutral) })
                 if (buttons.TryGetValue(kv.Item2, out var b) && b.IsShown) parts.Add(kv.Item1 + "=" + b.Text);
             lines.Add("dialog: " + (Title ?? "") + " | " + (Message ?? "").Replace("\n", "\\n") + " | " + string.Join(", ", parts));
-            if (list != null) lines.Add("  items: " + string.Join("; ", (list.Adapter as StringAdapter).Items));
+            if (list != null) lines.Add("  items: " + string.Join("; ", (list.Adapter as StringAdapter).Items).Replace("\n", "\\n"));
         }
     }
 

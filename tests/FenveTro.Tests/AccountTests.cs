@@ -17,9 +17,6 @@ namespace FenveTro.Tests
             "tap rlReferralSources", "item picker 2", "dialog positive",
         };
 
-        private static void LogIn(AppDevice device, string email, string password) =>
-            device.Send("tap backToLogin", "type et_login_email " + email, "type et_login_password " + password, "tap btn_login_login");
-
         [Fact]
         public void LogInLowersTheEmailShowsTheServersReasonAndIsKeptAcrossRestarts()
         {

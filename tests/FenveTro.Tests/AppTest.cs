@@ -20,7 +20,15 @@ namespace FenveTro.Tests
 
         protected Store Store => server.Services.GetRequiredService<Store>();
 
-        protected void StartServer() => server = ServerHost.Start(Url, Path.Combine(AppContext.BaseDirectory, "data.json"));
+        /// <summary>The rate-the-app prompt waits for more dashboard visits than a test makes, unless a test sets it.</summary>
+        protected void StartServer()
+        {
+            server = ServerHost.Start(Url, Path.Combine(AppContext.BaseDirectory, "data.json"));
+            Store.Rate.VisitsBeforeAsking = 1000;
+        }
+
+        protected static void LogIn(AppDevice device, string email, string password) =>
+            device.Send("tap backToLogin", "type et_login_email " + email, "type et_login_password " + password, "tap btn_login_login");
 
         protected AppDevice StartDevice(string appVersion = "1.0.0") => new AppDevice(DataDir, Url, appVersion);
 

@@ -1,0 +1,92 @@
+using System.Linq;
+using Xunit;
+
+namespace FenveTro.Tests
+{
+    public class SectionTests : AppTest
+    {
+        private AppDevice LoggedInDevice()
+        {
+            StartServer();
+            var device = StartDevice();
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            return device;
+        }
+
+        [Fact]
+        public void DashboardShowsTheProgramTilesAndDeepLinksOpenTheirSection()
+        {
+            using var device = LoggedInDevice();
+            var dashboard = device.Screen();
+            Assert.StartsWith("activity: DashboardView", dashboard);
+            Assert.Contains("#tvOverlayText \"ENERGY FLOW\"", dashboard);
+            Assert.Contains("#tvScorePoints \"225\"", dashboard);
+
+            device.Send("link https://fenvetronow/ddptv");
+            Assert.StartsWith("activity: DdptvView", device.Screen());
+        }
+
+        [Fact]
+        public void RatePromptAsksOnDashboardAndKeepsTheAnswer()
+        {
+            StartServer();
+            Store.Rate.VisitsBeforeAsking = 1;
+            using var device = StartDevice();
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            Assert.Contains("dialog: Do You Love Our App?", device.Screen());
+            device.Send("dialog positive", "dialog neutral");
+            Assert.DoesNotContain("dialog:", device.Screen());
+            Assert.Equal(4, Store.RateStates[Store.FindByEmail("anna@example.com").Id].Selection);
+        }
+
+        [Fact]
+        public void MessagesShowTheUnreadCountOpenAndDelete()
+        {
+            using var device = LoggedInDevice();
+            device.Send("item LlSideMenu 7");
+            var list = device.Screen();
+            Assert.Contains("#messageList [items=3]", list);
+            Assert.Contains("TextView \"2\"", list);
+
+            device.Send("item messageList 1");
+            var opened = device.Screen();
+            Assert.Contains("#tvSubject \"New recipes\"", opened);
+            Assert.Contains("TextView \"1\"", opened);
+
+            device.Send("tap btnDeleteMsg", "tap btnYesPoup");
+            Assert.Contains("#messageList [items=2]", device.Screen());
+            Assert.True(Store.Messages.Single(m => m.Subject == "New recipes").IsDeleted);
+        }
+
+        [Fact]
+        public void DdpTvAndNutritionListsOpenTheirDetails()
+        {
+            using var device = LoggedInDevice();
+            device.Send("item LlSideMenu 6");
+            Assert.Contains("#tvVideoTitle \"NEVER GIVE UP\"", device.Screen());
+            device.Send("tap ivVideoThumbnail");
+            var details = device.Screen();
+            Assert.StartsWith("activity: DdptvDetailsView", details);
+            Assert.Contains("#tvDetailsTitle \"NEVER GIVE UP\"", details);
+
+            device.Send("link https://fenvetronow/nutritions", "tap ivNutritionThumbnail");
+            var recipe = device.Screen();
+            Assert.StartsWith("activity: NutritionDetailsView", recipe);
+            Assert.Contains("#tvTitle \"OVERNIGHT OATS\"", recipe);
+        }
+
+        [Fact]
+        public void PreferencesAreSavedAndSubscriptionShowsTheStatusFromDates()
+        {
+            using var device = LoggedInDevice();
+            device.Send("item LlSideMenu 8", "tap btnPreferencesHome", "tap cbMetric", "tap btnSave");
+            Assert.Contains("toast: Preferences saved.", device.Screen());
+            Assert.True(Store.FindByEmail("anna@example.com").IsHeightMetric);
+
+            device.Send("tap llSubscriptionButton");
+            var subscription = device.Screen();
+            Assert.Contains("#txtStatus \"Active\"", subscription);
+            Assert.Contains("#txtRenew \"Renews on 12/31/2099\"", subscription);
+        }
+    }
+}

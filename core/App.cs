@@ -5,7 +5,7 @@ namespace FenveTro.MVVM
     /// <summary>
     /// The core's MvvmCross application. The Android side starts the first screen itself (SplashScreen).
     /// </summary>
-    public class App : MvxApplication
+    public class CoreApp : MvxApplication
     {
     }
 }

@@ -8,6 +8,8 @@ namespace FenveTro.MVVM
     public static class SecurityContext
     {
         public static int UserId { get; set; }
+        // When the user joined (the stats' weekly charts count weeks from it; set with the stats).
+        public static System.DateTime CreatedOn { get; set; } = System.DateTime.Today;
         public static string UserName { get; set; }
         public static string Email { get; set; }
         public static string Name { get; set; }
@@ -24,6 +26,8 @@ namespace FenveTro.MVVM
         public static double? StartingWeight { get; set; }
         public static int? TargetHRZoneLB { get; set; }
         public static int? TargetHRZoneUB { get; set; }
+        // Points for pairing a heart rate monitor were given.
+        public static bool PairedHRM { get; set; }
         public static bool HasHRM { get; set; }
         public static string OrganizationName { get; set; }
         public static bool IsMeasurementMetric { get; set; }
@@ -54,7 +58,7 @@ namespace FenveTro.MVVM
             UserId = 0;
             UserName = Email = Name = Nickname = OrganizationName = Token = null;
             UserRoleType = string.Empty;
-            IsSignupCompleted = IsProgramFinished = HasHRM = IsMeasurementMetric = IsGracePeriod = LowBandwidthMobile = false;
+            IsSignupCompleted = IsProgramFinished = HasHRM = IsMeasurementMetric = IsGracePeriod = LowBandwidthMobile = PairedHRM = false;
             ProgramId = 0;
             ProfilePicture = ProfilePictureBig = null;
             Gender = Age = TargetHRZoneLB = TargetHRZoneUB = null;

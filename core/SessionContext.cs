@@ -28,6 +28,8 @@ namespace FenveTro.MVVM
         public static string DeviceType { get; set; }
         // The screen's size class as the views name it (e.g. "SizeNormal", "FireTV").
         public static string ScreenSize { get; set; }
+        // The progress picture shown full size (its details view model saves it).
+        public static ProgressPicModel SelectedProgressPic { get; set; }
         public static string DownloadedContentBasePath { get; set; }
         public static bool CameFromLoginActivity { get; set; }
 
@@ -53,6 +55,18 @@ namespace FenveTro.MVVM
         public static UnfinishedWorkout SavedWorkout { get; set; }
         // The workout whose details are open (its download and session use it).
         public static VideoDetailsModel WorkoutDetails { get; set; }
+        // The live workout whose details were loaded last.
+        public static LiveWorkoutDetailModel LiveWorkout { get; set; }
+        // The finished workout between the session, the rating and the summary (logged from the summary).
+        public static CachedWorkoutModel CachedWorkout { get; set; }
+        // The user's custom workout types; the first entry adds a new type.
+        public static System.Collections.ObjectModel.ObservableCollection<WorkoutTypesCache> CachedWorkoutTypes { get; set; }
+        // No network when the summary was left: the workout waits in WorkoutsCache.
+        public static bool IsOfflineMode { get; set; }
+        // The last session had no heart rate monitor.
+        public static bool WithoutHRM { get; set; }
+        // The logged workout unlocked the prize wheel.
+        public static bool PrwhCanShowPopup { get; set; }
 
         public static SignalRClient PointsClient { get; set; }
         public static bool IsRegisteredSignalRService { get; set; }
@@ -62,5 +76,12 @@ namespace FenveTro.MVVM
         public static bool IsSyncingInProgress { get; set; }
         public static bool IsWorkoutSyncStarted { get; set; }
         public static bool IsSyncingWarningShown { get; set; }
+
+        // Redeemable points last shown on the leaderboard (its counter runs from here to the new total).
+        public static int AvailablePoints { get; set; }
+        // The prize wheel's spin as the server drew it (PrizeWheel.Spin): where the wheel stops, the bonus, the points before it.
+        public static double? PrwhPointAngle { get; set; }
+        public static int PrwhBonusPts { get; set; }
+        public static int PrwhRedeemablePts { get; set; }
     }
 }

@@ -79,7 +79,7 @@ namespace FenveTro.Android
 
         protected override IMvxApplication CreateApp()
         {
-            return new FenveTro.MVVM.App();
+            return new CoreApp();
         }
     }
 

@@ -1,6 +1,6 @@
 namespace FenveTro.MVVM.Constants
 {
-    public static class Defaults
+    public static partial class Defaults
     {
         // RegisterModel.ReferralId before a source is chosen.
         public const int UnknownReferralId = -1;

@@ -49,7 +49,7 @@ namespace FenveTro.MVVM.Helpers
     }
 
     /// <summary>Events of the sign-up for the app's trace (no analytics service in the core).</summary>
-    public static class Logger
+    public static partial class Logger
     {
         public static void Track(string eventName, Dictionary<string, string> properties = null) =>
             Trace.WriteLine("track " + eventName + (properties == null ? "" : " " + string.Join(", ", properties.Select(p => p.Key + "=" + p.Value))));
@@ -65,12 +65,15 @@ namespace FenveTro.MVVM.Helpers
             await new BaseViewModel().Logout();
             SecurityContext.Clear();
         }
+
+        /// <summary>Credits the bonus of the last prize wheel spin to the user (POST api/prizes/wheel/claim). Blocks.</summary>
+        public static void SendPrizeWheelPts() => PrizeWheel.Claim();
     }
 
     // Named by RegisterView's usings; it calls no member of it.
     public static class StringHelper { }
 
-    public static class CalculationHelper
+    public static partial class CalculationHelper
     {
         public static string CalculateWeightLoss(double? startingWeight, double? currentWeight) =>
             Difference(startingWeight, currentWeight);
@@ -90,6 +93,15 @@ namespace FenveTro.MVVM.Helpers
     public static class DownloadHelper
     {
         static readonly string[] Units = { "bytes", "KB", "MB", "GB", "TB" };
+
+        /// <summary>All the bytes of a stream (null for no stream).</summary>
+        public static byte[] ReadFully(System.IO.Stream input)
+        {
+            if (input == null) return null;
+            using var ms = new System.IO.MemoryStream();
+            input.CopyTo(ms);
+            return ms.ToArray();
+        }
 
         /// <summary>A byte count for people, e.g. 1536 -> "1.5 KB".</summary>
         public static string SizeSuffix(long bytes)

@@ -19,13 +19,15 @@ namespace FenveTro.MVVM.Messages
 
     public class ErrorOccuredMessage : MvxMessage
     {
-        public ErrorOccuredMessage(object sender) : base(sender) { }
+        public ErrorOccuredMessage(object sender, bool isOpen = false) : base(sender) { IsOpen = isOpen; }
+        public bool IsOpen { get; }
     }
 
     public class DetailOpenedMessage : MvxMessage
     {
         public DetailOpenedMessage(object sender, bool isOpened) : base(sender) { IsOpened = isOpened; }
         public bool IsOpened { get; }
+        public bool IsOpen => IsOpened;
     }
 
     // Opens the "add to my program" pop-up for a workout.

@@ -24,13 +24,16 @@ namespace FenveTro.MVVM.Models
         public ObservableCollection<VideoResult> Videos { get; set; } = new ObservableCollection<VideoResult>();
     }
 
-    public class TagResult
+    public class TagResult : ViewModelWithOrdinal
     {
         public int Id { get; set; }
         public string Name { get; set; }
+        // Shown in the user's list (a custom list's item can be turned off).
+        public bool IsActive { get; set; } = true;
+        public string FormattedName => Name?.ToUpperInvariant();
     }
 
-    public class VideoResult
+    public class VideoResult : IViewPermissions
     {
         public int Id { get; set; }
         public string Title { get; set; }
@@ -74,7 +77,7 @@ namespace FenveTro.MVVM.Models
     }
 
     /// <summary>A workout or DDP TV video's details; once downloaded its URLs point to the local files.</summary>
-    public class VideoDetailsModel
+    public class VideoDetailsModel : IViewPermissions
     {
         public int Id { get; set; }
         public string Title { get; set; }
@@ -98,6 +101,10 @@ namespace FenveTro.MVVM.Models
         public bool ExpCanWatch { get; set; }
         public bool TrialCanSee { get; set; }
         public bool TrialCanWatch { get; set; }
+        // Workouts: the intro can be skipped to QuickStartDuration (seconds); the preview clip of the details screen.
+        public bool HasQuickStart { get; set; }
+        public int QuickStartDuration { get; set; }
+        public string MobileVideoPreviewUrl { get; set; }
 
         public string FormattedTitle => Title?.ToUpperInvariant();
         public string FormattedDuration => Formatting.Duration(Duration);

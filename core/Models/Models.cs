@@ -79,10 +79,6 @@ namespace FenveTro.MVVM.Models
         public int? Age { get; set; }
     }
 
-    // Filled by the tracker and nutrition jobs; the views name them already.
-    public class ProgressPicModel { }
-    public class PositionPictureModel { }
-
     /// <summary>A calendar reminder as the calendar code lists it.</summary>
     public class CalendarEventModel
     {

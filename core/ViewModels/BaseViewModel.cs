@@ -117,6 +117,12 @@ namespace FenveTro.MVVM.ViewModels
         public IMvxCommand ShowProfileCommand => NavigateCommand<ProfileViewModel>();
         public IMvxCommand ShowPreferencesCommand => NavigateCommand<PreferencesViewModel>();
         public IMvxCommand ShowSupportCommand => NavigateCommand<SupportViewModel>();
+        public IMvxCommand ShowMeasureCommand => NavigateCommand<MeasurementsViewModel>();
+        public IMvxCommand ShowStatsCommand => NavigateCommand<StatsViewModel>();
+        public IMvxCommand ShowProgressPicsCommand => NavigateCommand<ProgressPicsViewModel>();
+        public IMvxCommand ShowLeaderboardCommand => NavigateCommand<LeaderboardViewModel>();
+        public IMvxCommand ShowPrizesCommand => NavigateCommand<PrizesViewModel>();
+        public IMvxCommand ShowPrizesBaseCommand => NavigateCommand<PrizesViewModel>();
 
         IMvxCommand NavigateCommand<TViewModel>() where TViewModel : IMvxViewModel =>
             new MvxCommand(() => NavigationService.Navigate<TViewModel>());

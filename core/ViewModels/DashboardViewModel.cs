@@ -56,7 +56,7 @@ namespace FenveTro.MVVM.ViewModels
             var next = DashboardTiles.FirstOrDefault(x => x.Tile == TileNumbers.Workout)?.ProgramWeek?.NextUpWorkout;
             if (next != null)
             {
-                NextUpWorkoutId = next.VideoId;
+                NextUpWorkoutId = next.VideoId ?? 0;
                 UserProgramId = next.Id;
             }
             var live = DashboardTiles.FirstOrDefault(x => x.Tile == TileNumbers.Live)?.LiveWorkout;

@@ -470,7 +470,7 @@ namespace FenveTro.Android.Views
                 lblWeekNumber.SetTypeface(Session.FontDcc, TypefaceStyle.Normal);
                 lblWeekNumber.Text = weekModel.Name;
 
-                week1_list.Adapter = new DraggableListAdapter(this, weekModel.ProgramVideos, UserTagOrderFor.Calendar);
+                week1_list.Adapter = new DraggableListAdapter(this, weekModel.ProgramVideos, UserTagOrderFor.MyProgram, null);
 
                 // On TV a tap opens the workout detail, since the list is navigated by remote
                 // rather than dragged.

@@ -410,7 +410,7 @@ namespace FenveTro.Android.Views
 
             // The first selection event is only used to clear the flag, so a real state pick is
             // read from the adapter only from the second call on.
-            var state = (State)spinnerState.Adapter.GetRawItem(e.Position);
+            var state = (FenveTro.MVVM.Models.State)spinnerState.Adapter.GetRawItem(e.Position);
 
             if (state != null)
             {

@@ -704,7 +704,7 @@ namespace FenveTro.Android.Views
 
             string externalStorage = global::Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
             string filePath = System.IO.Path.Combine(externalStorage, "Download/workoutshare.jpg");
-            Stream stream = null;
+            System.IO.Stream stream = null;
             try
             {
                 stream = new FileStream(filePath, FileMode.Create);

@@ -30,7 +30,6 @@ using static Android.App.DatePickerDialog;
 using Android.Content;
 using AndroidX.RecyclerView.Widget;
 using AndroidX.Activity;
-using FenveTro.Android.Support.Calendar;
 using FenveTro.MVVM.ViewModels.Base;
 using MvvmCross.DroidX.RecyclerView;
 using FenveTro.Android.Support.Program;
@@ -38,8 +37,6 @@ using Plugin.Calendars.Abstractions;
 using Calendar = Plugin.Calendars.Abstractions.ICalendar;
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 using FenveTro.MVVM.Database.User.Models;
-using FenveTro.Android.Support.Calendar.Constants;
-using FenveTro.Android.Support.Calendar.Events;
 using FenveTro.MVVM.Extensions;
 using FenveTro.MVVM.Database;
 
@@ -453,7 +450,7 @@ namespace FenveTro.Android.Views
         private async void btnSave_Click(object sender, EventArgs e)
         {
             PopupHelper.ShowLoadingDialog(this, "Saving");
-            analyticsService.LogClick(buttonName: "EditProgramSaveButton");
+            analyticsService.LogClick(itemName: "EditProgramSaveButton");
             ProgramWeekEditModel result = null;
             Session.FromSelection = true;
             DBService = Mvx.IoCProvider.Resolve<IDatabaseService>();

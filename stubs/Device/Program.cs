@@ -37,6 +37,8 @@ namespace FenveTro.Device
                         case "back": Host.Back(); break;
                         case "link": Host.Link(parts[1]); break;
                         case "wait": Host.Wait(int.Parse(parts[1])); break;
+                        case "picture": Host.PickPicture(parts[1]); break;
+                        case "sensor": Host.RaiseSensor(Enum.Parse<global::Android.Hardware.SensorType>(parts[1]), Array.ConvertAll((parts.Length > 2 ? parts[2] : "0").Split(' ', StringSplitOptions.RemoveEmptyEntries), v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture))); break;
                         case "quit": return 0;
                         default: output.WriteLine("unknown command: " + parts[0]); break;
                     }

@@ -33,6 +33,15 @@ namespace Com.Google.Android.Exoplayer2
         long CurrentPosition { get; }
     }
 
+    // Java interface constants, as the binding exposes them.
+    public static class Player
+    {
+        public const int StateIdle = IPlayer.StateIdle;
+        public const int StateBuffering = IPlayer.StateBuffering;
+        public const int StateReady = IPlayer.StateReady;
+        public const int StateEnded = IPlayer.StateEnded;
+    }
+
     public interface IPlayerEventListener
     {
         void OnLoadingChanged(bool p0);
@@ -48,7 +57,10 @@ namespace Com.Google.Android.Exoplayer2
     }
 
     public class PlaybackParameters : Java.Lang.Object { }
-    public class ExoPlaybackException : Java.Lang.Exception { }
+    public class ExoPlaybackException : Java.Lang.Exception
+    {
+        public Java.IO.IOException SourceException { get; internal set; }
+    }
     public abstract class Timeline : Java.Lang.Object { }
 
     public static class ExoPlayerFactory
@@ -142,14 +154,29 @@ namespace Com.Google.Android.Exoplayer2.UI
         public PlayerView(Context context, IAttributeSet attrs) : base(context, attrs) { SubtitleView = new SubtitleView(context); }
         public bool UseController { get; set; } = true;
         public bool ControllerAutoShow { get; set; } = true;
-        public bool IsControllerVisible { get; private set; }
+        public bool IsControllerVisible => controller != null && controller.Visibility == ViewStates.Visible;
+        FrameLayout controller;
+
+        // As PlayerControlView: the controller layout (controller_layout_id, else the app's exo_player_control_view /
+        // exo_playback_control_view) is inflated inside the player view, hidden until shown.
+        protected override void OnFinishInflate()
+        {
+            base.OnFinishInflate();
+            var layout = LayoutAttributes.TryGetValue("controller_layout_id", out var id) ? global::Android.StandIn.ResourceTable.Resolve(id) : 0;
+            if (layout == 0) layout = global::Android.StandIn.ResourceTable.Resolve("@layout/exo_player_control_view");
+            if (layout == 0) layout = global::Android.StandIn.ResourceTable.Resolve("@layout/exo_playback_control_view");
+            if (layout == 0) return;
+            controller = new FrameLayout(Context) { Visibility = ViewStates.Gone };
+            global::Android.StandIn.Inflater.Inflate(Context, layout, controller, true, null);
+            AddView(controller);
+        }
         public IPlayer Player { get; set; }
         public bool ControllerHideOnTouch { get; set; } = true;
         public int ControllerShowTimeoutMs { get; set; } = 5000;
         public bool UseArtwork { get; set; } = true;
         public SubtitleView SubtitleView { get; }
-        public void ShowController() { if (UseController) IsControllerVisible = true; }
-        public void HideController() => IsControllerVisible = false;
+        public void ShowController() { if (UseController && controller != null) controller.Visibility = ViewStates.Visible; }
+        public void HideController() { if (controller != null) controller.Visibility = ViewStates.Gone; }
     }
 
     public class SubtitleView : View
@@ -269,6 +296,18 @@ namespace Com.Google.Android.Exoplayer2.Source.Hls
         public HlsMediaSource(Uri manifestUri, Upstream.IDataSourceFactory dataSourceFactory, Handler eventHandler, IMediaSourceEventListener eventListener) { Uri = manifestUri; }
         public Uri Uri { get; }
     }
+}
+
+namespace Com.Google.Android.Exoplayer2.Source.Hls.Playlist
+{
+    // The app only names this namespace in a using; a type is needed for it to exist.
+    internal static class HlsPlaylistNamespace { }
+}
+
+namespace Com.Google.Android.Exoplayer2.Drm
+{
+    // No DRM content is ever played here, so this is never thrown.
+    public class UnsupportedDrmException : Java.Lang.Exception { UnsupportedDrmException() { } }
 }
 
 namespace Com.Google.Android.Exoplayer2.Extractor

@@ -64,6 +64,9 @@ namespace Plugin.Calendars.Abstractions
         Task<bool> DeleteEventAsync(Calendar calendar, CalendarEvent calendarEvent);
     }
 
+    // The app only names this type in a using alias.
+    public interface ICalendar { }
+
     public class Calendar
     {
         public string Name { get; set; }

@@ -26,4 +26,7 @@ namespace Xamarin.Essentials
         public static void Track() { }
         public static string CurrentVersion => Plugin.DeviceInfo.CrossDeviceInfo.Current.AppVersion;
     }
+
+    // The app only names this class in a using alias.
+    public static class Platform { }
 }

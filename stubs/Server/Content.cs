@@ -51,7 +51,7 @@ namespace FenveTro.Server
         public string PdfUrl { get; set; }
     }
 
-    public class LiveWorkout
+    public partial class LiveWorkout
     {
         public int Id { get; set; }
         public string Title { get; set; }

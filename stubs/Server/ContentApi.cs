@@ -13,8 +13,6 @@ namespace FenveTro.Server
     {
         record WatchedRequest(string Kind, int VideoId);
         record DdpTvWatched(int PlayedDuration, long TotalDuration);
-        record WeekVideo(int Id, int VideoId, int Day);
-        record WeekRequest(int Id, List<WeekVideo> ProgramVideos);
 
         internal static object VideoResult(Video v, User user) => new
         {
@@ -103,62 +101,7 @@ namespace FenveTro.Server
             app.MapGet("/api/program/list", (HttpRequest request, Store store) =>
                 Auth(request, store) == null ? Results.Unauthorized() : Results.Ok(store.Programs.Select(p => new { p.Id, p.Name, p.Category, p.Weeks, p.IsTrial })));
 
-            app.MapGet("/api/program/my", (HttpRequest request, Store store) =>
-            {
-                var user = Auth(request, store);
-                if (user == null) return Results.Unauthorized();
-                var role = user.RoleType(DateTime.UtcNow);
-                var program = store.UserProgram(user);
-                var start = user.ProgramStartedOn.Value;
-                var p = store.Programs.FirstOrDefault(x => x.Id == user.ProgramId);
-                int weeks = store.ProgramWeeks(user);
-                List<object> list;
-                lock (user)
-                    list = Enumerable.Range(0, weeks).Select(w => (object)new
-                    {
-                        Id = w + 1, WeekNumber = w + 1,
-                        ProgramVideos = program.Where(v => v.Week == w).OrderBy(v => v.Day).Select(v => ProgramVideo(store, user, v, start, role)).ToList()
-                    }).ToList();
-                return Results.Ok(new
-                {
-                    Id = user.Id, user.ProgramId, ProgramName = p?.Name, CreatedOn = start,
-                    IsProgramCompleted = weeks > 0 && (DateTime.UtcNow.Date - start).Days / 7 >= weeks,
-                    IsSubscriberUsingTrialProgram = p != null && p.IsTrial && user.RoleType(DateTime.UtcNow) == "Subscriber",
-                    UserProgramWeeks = list
-                });
-            });
-
-            // Replaces a week's workouts with the ones sent; answers what was added and removed.
-            app.MapPost("/api/program/week", (WeekRequest req, HttpRequest request, Store store) =>
-            {
-                var user = Auth(request, store);
-                if (user == null) return Results.Unauthorized();
-                if (req?.ProgramVideos == null || req.Id < 1) return Results.BadRequest(new { Reason = "No week." });
-                var role = user.RoleType(DateTime.UtcNow);
-                var program = store.UserProgram(user);
-                int week = req.Id - 1;
-                lock (user)
-                {
-                    var old = program.Where(v => v.Week == week).ToList();
-                    var keep = req.ProgramVideos.Where(v => v.Id > 0).Select(v => v.Id).ToHashSet();
-                    var deleted = old.Where(v => !keep.Contains(v.Id)).ToList();
-                    program.RemoveAll(deleted.Contains);
-                    var added = new List<UserProgramVideo>();
-                    foreach (var v in req.ProgramVideos.Where(v => v.Id <= 0 && store.FindVideo(v.VideoId) != null))
-                    {
-                        var pv = new UserProgramVideo { Id = program.Select(x => x.Id).DefaultIfEmpty(0).Max() + 1, Week = week, Day = Math.Clamp(v.Day, 0, 6), VideoId = v.VideoId };
-                        program.Add(pv);
-                        added.Add(pv);
-                    }
-                    var start = user.ProgramStartedOn.Value;
-                    return Results.Ok(new
-                    {
-                        Id = req.Id,
-                        AddedVideoList = added.Select(v => ProgramVideo(store, user, v, start, role)).ToList(),
-                        DeletedVideoList = deleted.Select(v => new { v.Id, v.VideoId, v.Day }).ToList()
-                    });
-                }
-            });
+            // api/program/my and api/program/week: ProgramApi.
 
             app.MapGet("/api/workouts", (HttpRequest request, Store store) =>
             {

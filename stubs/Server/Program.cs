@@ -117,11 +117,15 @@ namespace FenveTro.Server
             });
 
             ContentApi.Map(app, Token);
+            ProgramApi.Map(app, Token);
             MessagesApi.Map(app, Token);
             LibraryApi.Map(app, Token);
             AccountApi.Map(app, Token);
             PreferencesApi.Map(app, Token);
             SubscriptionApi.Map(app, Token);
+            WorkoutSessionApi.Map(app, Token);
+            TrackerApi.Map(app, Token);
+            PrizesApi.Map(app, Token);
 
             app.MapPost("/api/account/logout", (HttpRequest request, Store store) =>
                 store.RevokeToken(Token(request)) ? Results.Ok() : Results.Unauthorized());
@@ -131,16 +135,6 @@ namespace FenveTro.Server
                 var user = store.UserByToken(Token(request));
                 if (user == null) return Results.Unauthorized();
                 return user.ProfilePicture == null ? Results.NotFound() : Results.Bytes(user.ProfilePicture, "image/jpeg");
-            });
-
-            // A cached workout uploaded by the app; kept as sent, with the user it came from.
-            app.MapPost("/api/workouts/session", async (HttpRequest request, Store store) =>
-            {
-                var user = store.UserByToken(Token(request));
-                if (user == null) return Results.Unauthorized();
-                var body = await JsonSerializer.DeserializeAsync<JsonElement>(request.Body);
-                lock (store.WorkoutSessions) store.WorkoutSessions.Add(JsonSerializer.SerializeToElement(new { UserId = user.Id, Session = body }));
-                return Results.Ok();
             });
 
             // Receipts are never accepted, so no non-renewable purchase is ever recorded as consumed.

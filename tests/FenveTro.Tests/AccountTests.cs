@@ -68,8 +68,9 @@ namespace FenveTro.Tests
                 Assert.Contains("fragment: SignUpSubscriptionView", device.Screen());
                 device.Send("item rvSubscriptions 0");
                 Assert.Contains("toast: There was a problem with the purchase", device.Screen());
+                // Logged in, the new user on the sign-up program (the seven-day challenge) is asked to choose a program.
                 device.Send("tap textView20");
-                Assert.StartsWith("activity: DashboardView", device.Screen());
+                Assert.StartsWith("activity: ProgramSelectionView", device.Screen());
             }
             var user = Store.FindByEmail("carla@example.com");
             Assert.Equal("Trial", user.RoleType(System.DateTime.UtcNow));

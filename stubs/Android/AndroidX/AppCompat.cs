@@ -1,4 +1,4 @@
-// Stand-in for AndroidX.AppCompat and AndroidX.Core (AppCompatActivity, AppCompatDialog, AlertDialog, ContextCompat, ActivityCompat, HtmlCompat, Insets).
+// Stand-in for AndroidX.AppCompat and AndroidX.Core (AppCompatActivity, AppCompatDialog, AlertDialog, ContextCompat, ActivityCompat, NotificationCompat, HtmlCompat, Insets).
 using System;
 using Android.App;
 using Android.Content;
@@ -70,9 +70,9 @@ namespace AndroidX.Core.App
 {
     public static class ActivityCompat
     {
-        public static void FinishAffinity(Activity activity) => activity.FinishAffinity();
-        public static void RequestPermissions(Activity activity, string[] permissions, int requestCode) => activity.RequestPermissions(permissions, requestCode);
-        public static bool ShouldShowRequestPermissionRationale(Activity activity, string permission) => false;
+        public static void FinishAffinity(Android.App.Activity activity) => activity.FinishAffinity();
+        public static void RequestPermissions(Android.App.Activity activity, string[] permissions, int requestCode) => activity.RequestPermissions(permissions, requestCode);
+        public static bool ShouldShowRequestPermissionRationale(Android.App.Activity activity, string permission) => false;
     }
 }
 
@@ -90,15 +90,42 @@ namespace AndroidX.Core.App
             public Builder SetVisibility(int visibility) => this;
             public Builder SetPriority(int priority) => this;
             public Builder SetProgress(int max, int progress, bool indeterminate) => this;
+            public Builder SetContentIntent(PendingIntent intent) => this;
+            public Builder SetOngoing(bool ongoing) => this;
+            public Builder SetSound(Android.Net.Uri sound) => this;
+            public Builder AddAction(Action action) => this;
             public Notification Build() => new Notification();
         }
+
+        public class Action : Java.Lang.Object
+        {
+            Action() { }
+            public class Builder : Java.Lang.Object
+            {
+                public Builder(int icon, string title, PendingIntent intent) { }
+                public Action Build() => new Action();
+            }
+        }
+    }
+}
+
+namespace AndroidX.Core.App
+{
+    public sealed class NotificationManagerCompat : Java.Lang.Object
+    {
+        NotificationManagerCompat() { }
+        public static NotificationManagerCompat From(Context context) => new NotificationManagerCompat();
+        public void Notify(int id, Notification notification) { }
     }
 }
 
 namespace AndroidX.AppCompat.Widget
 {
-    // The app only names this namespace in a using; a type is needed for it to exist.
-    internal static class AppCompatWidgetNamespace { }
+    public class SwitchCompat : CompoundButton
+    {
+        public SwitchCompat(Context context) : base(context) { }
+        public SwitchCompat(Context context, Android.Util.IAttributeSet attrs) : base(context, attrs) { }
+    }
 }
 
 namespace AndroidX.Core.Text

@@ -11,7 +11,7 @@ using Android.Views;
 
 namespace AndroidX.Fragment.App
 {
-    public class FragmentActivity : Activity
+    public class FragmentActivity : Android.App.Activity
     {
         FragmentManager fragments;
         public FragmentActivity() { }

@@ -140,3 +140,9 @@ namespace MvvmCross.Platforms.Android.Binding.BindingContext
             => ((IMvxAndroidBindingContext)owner.BindingContext).BindingInflate(resourceId, viewGroup, attachToRoot);
     }
 }
+
+namespace MvvmCross.Platforms.Android.Binding.ResourceHelpers
+{
+    // The app only names this namespace in a using; a type is needed for it to exist.
+    internal static class ResourceHelpersNamespace { }
+}

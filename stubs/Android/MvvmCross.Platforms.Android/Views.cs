@@ -105,6 +105,8 @@ namespace MvvmCross.Platforms.Android.Views.Fragments
         public object DataContext { get => BindingContext.DataContext; set => BindingContext.DataContext = value; }
         public IMvxViewModel ViewModel { get => viewModel; set { viewModel = value; DataContext = value; OnViewModelSet(); } }
         public virtual void OnViewModelSet() { }
+        // Also an instance member here, as some fragments call it without importing the extension's namespace.
+        public View BindingInflate(int resourceId, ViewGroup viewGroup) => ((IMvxAndroidBindingContext)BindingContext).BindingInflate(resourceId, viewGroup);
 
         public override void OnCreate(Bundle savedInstanceState)
         {

@@ -17,8 +17,16 @@ namespace Android.StandIn
 
         public static void Start(Intent intent, Activity from, int requestCode)
         {
-            if (intent.ComponentType == null) { Host.RecordExternal(intent); return; }
+            if (intent.ComponentType == null) { Host.RecordExternal(intent); if (from != null && requestCode >= 0) ExternalResult(intent, from, requestCode); return; }
             MainLoop.Instance.Enqueue(() => Launch(intent, from, requestCode));
+        }
+
+        // Another app's screen answers at once: a picture picker with the picture a test gave (Host.PickPicture), else cancelled.
+        static void ExternalResult(Intent intent, Activity from, int requestCode)
+        {
+            var picture = intent.Action == Intent.ActionPick || intent.Action == Intent.ActionGetContent ? Host.TakePickedPicture() : null;
+            var data = picture == null ? null : new Intent { Data = Android.Net.Uri.FromFile(new Java.IO.File(picture)) };
+            MainLoop.Instance.Enqueue(() => from.PerformActivityResult(requestCode, data == null ? Result.Canceled : Result.Ok, data));
         }
 
         public static void Finish(Activity a) => MainLoop.Instance.Enqueue(() => DoFinish(a));

@@ -181,6 +181,12 @@ namespace Android.StandIn
             ActivityStack.Start(intent, null, -1);
         });
 
+        // Sensors and the camera report nothing unless a test says so.
+        static string pickedPicture;
+        public static void PickPicture(string path) => pickedPicture = path;
+        internal static string TakePickedPicture() { var p = pickedPicture; pickedPicture = null; return p; }
+        public static void RaiseSensor(Android.Hardware.SensorType type, params float[] values) => Act(() => Android.Hardware.SensorManager.Instance.Raise(type, values));
+
         public static void Wait(int ms)
         {
             Thread.Sleep(ms);

@@ -22,6 +22,7 @@ namespace Android.StandIn
                     case Context.ConnectivityService: made = new Android.Net.ConnectivityManager(); break;
                     case Context.DownloadService: made = new Android.App.DownloadManager(); break;
                     case Context.UiModeService: made = new Android.App.UiModeManager(); break;
+                    case Context.NotificationService: made = new Android.App.NotificationManager(); break;
                     case Context.AudioService: made = new Android.Media.AudioManager(); break;
                 }
                 if (made != null) shared[name] = made;

@@ -29,6 +29,7 @@ namespace Android.App
             public short GetShort(int columnIndex) => 0;
             public long GetLong(int columnIndex) => 0;
             public int GetColumnIndex(string columnName) => Array.IndexOf(GetColumnNames(), columnName);
+            public int GetColumnIndexOrThrow(string columnName) => GetColumnIndex(columnName);
             public void Close() { }
         }
         readonly Dictionary<long, Request> queued = new Dictionary<long, Request>();

@@ -45,6 +45,9 @@ namespace Android.Content
         public virtual void StartActivity(Intent intent) => ActivityStack.Start(intent, this as Android.App.Activity, -1);
         public virtual void StartActivity(Type type) => StartActivity(new Intent(this, type));
 
+        public virtual ComponentName StartService(Intent service) => Android.App.Service.Start(service);
+        public virtual bool StopService(Intent name) => Android.App.Service.Stop(name);
+
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => Broadcasts.Register(this, receiver, filter);
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) => Broadcasts.Unregister(receiver);
         public virtual void SendBroadcast(Intent intent) => Broadcasts.Send(this, intent);
@@ -88,6 +91,8 @@ namespace Android.Content
         public const string ActionBatteryChanged = "android.intent.action.BATTERY_CHANGED";
         public const string ActionSend = "android.intent.action.SEND";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
+        public const string ActionPick = "android.intent.action.PICK";
+        public const string ExtraStream = "android.intent.extra.STREAM";
 
         readonly List<string> categories = new List<string>();
         Bundle extras;
@@ -131,6 +136,7 @@ namespace Android.Content
         public Intent PutExtra(string name, float value) { Ex.Put(name, value); return this; }
         public Intent PutExtra(string name, string[] value) { Ex.Put(name, value); return this; }
         public Intent PutExtra(string name, Bundle value) { Ex.Put(name, value); return this; }
+        public Intent PutExtra(string name, Android.Net.Uri value) { Ex.Put(name, value); return this; }
         public Intent PutExtras(Bundle bundle) { if (bundle != null) foreach (var kv in bundle.Values) Ex.Put(kv.Key, kv.Value); return this; }
         public bool HasExtra(string name) => extras != null && extras.ContainsKey(name);
         public string GetStringExtra(string name) => extras?.GetString(name);
@@ -300,6 +306,25 @@ namespace Android.Content
             => Android.Net.Uri.FromFile(new Java.IO.File(Path.Combine(Host.Dir("media").Path, Guid.NewGuid().ToString("N"))));
         public Stream OpenOutputStream(Android.Net.Uri uri) => File.Create(uri.Path);
         public Stream OpenInputStream(Android.Net.Uri uri) => File.OpenRead(uri.Path);
+        // Only files are content here: one row whose "_data" column is the file's path.
+        public Android.Database.ICursor Query(Android.Net.Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)
+            => uri != null && File.Exists(uri.Path) ? new FileCursor(uri.Path) : null;
+        sealed class FileCursor : Java.Lang.Object, Android.Database.ICursor
+        {
+            readonly string path; int pos = -1;
+            public FileCursor(string path) { this.path = path; }
+            public int Count => 1;
+            public string[] GetColumnNames() => new[] { "_data" };
+            public bool MoveToNext() => ++pos == 0;
+            public bool MoveToFirst() { pos = 0; return true; }
+            public string GetString(int columnIndex) => pos == 0 && columnIndex == 0 ? path : null;
+            public int GetInt(int columnIndex) => 0;
+            public short GetShort(int columnIndex) => 0;
+            public long GetLong(int columnIndex) => 0;
+            public int GetColumnIndex(string columnName) => columnName == "_data" ? 0 : -1;
+            public int GetColumnIndexOrThrow(string columnName) => GetColumnIndex(columnName) is int i && i >= 0 ? i : throw new ArgumentException("column '" + columnName + "' does not exist");
+            public void Close() { }
+        }
         public int Delete(Android.Net.Uri uri, string where, string[] selectionArgs)
         {
             if (uri != null && File.Exists(uri.Path)) { File.Delete(uri.Path); return 1; }

@@ -72,6 +72,8 @@ namespace Android.Graphics
         public static Bitmap CreateBitmap(int width, int height, Config config) => new Bitmap(width, height);
         public Bitmap Copy(Config config, bool isMutable) => new Bitmap(Width, Height) { Source = Source, Origin = Origin };
         public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height) => new Bitmap(width, height) { Origin = source?.Origin };
+        public static Bitmap CreateBitmap(Bitmap source, int x, int y, int width, int height, Matrix m, bool filter) => m != null && m.Rotation % 180 != 0 ? new Bitmap(height, width) { Source = source?.Source, Origin = source?.Origin } : new Bitmap(width, height) { Source = source?.Source, Origin = source?.Origin };
+        public Task<bool> CompressAsync(CompressFormat format, int quality, Stream stream) => Task.FromResult(Compress(format, quality, stream));
         public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) => new Bitmap(dstWidth, dstHeight) { Source = src?.Source, Origin = src?.Origin };
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
@@ -104,6 +106,7 @@ namespace Android.Graphics
             return Finish(new Bitmap(100, 100) { Origin = name }, opts);
         }
         public static Task<Bitmap> DecodeResourceAsync(Resources res, int id, Options opts) => Task.FromResult(DecodeResource(res, id, opts));
+        public static Task<Bitmap> DecodeResourceAsync(Resources res, int id) => DecodeResourceAsync(res, id, null);
 
         public static Bitmap DecodeByteArray(byte[] data, int offset, int length) => DecodeByteArray(data, offset, length, null);
         public static Bitmap DecodeByteArray(byte[] data, int offset, int length, Options opts)
@@ -114,6 +117,7 @@ namespace Android.Graphics
             return Finish(new Bitmap(w, h) { Source = copy }, opts);
         }
         public static Task<Bitmap> DecodeByteArrayAsync(byte[] data, int offset, int length, Options opts) => Task.FromResult(DecodeByteArray(data, offset, length, opts));
+        public static Task<Bitmap> DecodeByteArrayAsync(byte[] data, int offset, int length) => DecodeByteArrayAsync(data, offset, length, null);
         public static Bitmap DecodeFile(string pathName) => File.Exists(pathName) ? DecodeByteArray(File.ReadAllBytes(pathName), 0, (int)new FileInfo(pathName).Length) : null;
         public static Bitmap DecodeStream(Stream stream)
         {
@@ -236,6 +240,20 @@ namespace Android.Graphics
         public Point(int x, int y) { X = x; Y = y; }
         public int X { get; set; }
         public int Y { get; set; }
+    }
+
+    public class Matrix : Java.Lang.Object
+    {
+        internal float Rotation;
+        public void SetRotate(float degrees) => Rotation = degrees;
+    }
+
+    [Flags] public enum PaintFlags { AntiAlias = 1, UnderlineText = 8 }
+
+    public class PointF : Java.Lang.Object
+    {
+        public PointF(float x, float y) { X = x; Y = y; }
+        public float X, Y;
     }
 
     public class Rect : Java.Lang.Object

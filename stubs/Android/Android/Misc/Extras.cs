@@ -191,7 +191,17 @@ namespace Android.Webkit
         public WebSettings Settings { get; } = new WebSettings();
         public WebViewClient Client { get; private set; }
         public void SetWebViewClient(WebViewClient client) => Client = client;
-        public void LoadUrl(string url) { Url = url; Html = null; }
+        public void SetWebChromeClient(WebChromeClient client) { }
+        readonly List<string> history = new List<string>();
+        int at = -1;
+        public bool CanGoBack() => at > 0;
+        public bool CanGoForward() => at < history.Count - 1;
+        public void GoBack() { if (CanGoBack()) { Url = history[--at]; Html = null; Loaded(); } }
+        public void GoForward() { if (CanGoForward()) { Url = history[++at]; Html = null; Loaded(); } }
+        public void Reload() => Loaded();
+        public void StopLoading() { }
+        public void LoadUrl(string url) { Url = url; Html = null; history.RemoveRange(at + 1, history.Count - at - 1); history.Add(url); at++; Loaded(); }
+        void Loaded() { var c = Client; var u = Url; if (c != null) MainLoop.Instance.Enqueue(() => c.OnPageFinished(this, u)); }
         public void LoadData(string data, string mimeType, string encoding) { Url = "data:" + mimeType; Html = data; }
         public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl) { Url = string.IsNullOrEmpty(baseUrl) ? "about:blank" : baseUrl; Html = data; }
         // The page as shown: the html's text (tags dropped, breaks kept), else the url.
@@ -208,10 +218,13 @@ namespace Android.Webkit
         }
     }
 
-    public class WebViewClient : Java.Lang.Object { }
+    // The page finishes loading on the next turn of the looper (nothing is fetched).
+    public class WebViewClient : Java.Lang.Object { public virtual void OnPageFinished(WebView view, string url) { } }
     public enum MixedContentHandling { AlwaysAllow = 0, NeverAllow = 1, CompatibilityMode = 2 }
+    public class WebChromeClient : Java.Lang.Object { }
     public class WebSettings : Java.Lang.Object
     {
+        public bool MediaPlaybackRequiresUserGesture { get; set; } = true;
         public bool JavaScriptEnabled { get; set; }
         public bool BuiltInZoomControls { get; set; }
         public bool DisplayZoomControls { get; set; } = true;
@@ -233,6 +246,7 @@ namespace Android.Database
         short GetShort(int columnIndex);
         long GetLong(int columnIndex);
         int GetColumnIndex(string columnName);
+        int GetColumnIndexOrThrow(string columnName);
         void Close();
     }
 }
@@ -269,7 +283,13 @@ namespace Android.App
         public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; Name = name; }
         public string Id { get; }
         public string Name { get; }
+        public string Description { get; set; }
+        public NotificationVisibility LockscreenVisibility { get; set; }
+        public int LightColor { get; set; }
+        public void EnableLights(bool lights) { }
+        public void SetSound(Android.Net.Uri sound, Android.Media.AudioAttributes audioAttributes) { }
     }
+    public enum NotificationVisibility { Public = 1 }
 }
 
 namespace Java.IO
@@ -348,4 +368,10 @@ namespace Java.Util
         public Date(DateTime value) { Value = value; }
         internal DateTime Value { get; }
     }
+}
+
+namespace Android.Telephony
+{
+    // The app only names this namespace in a using; a type is needed for it to exist.
+    internal static class TelephonyNamespace { }
 }

@@ -133,6 +133,18 @@ namespace Android.OS
         public long FreeBlocksLong => AvailableBlocksLong;
     }
 
+    // Nothing checks policies here.
+    public sealed class StrictMode : Java.Lang.Object
+    {
+        StrictMode() { }
+        public static void SetVmPolicy(VmPolicy policy) { }
+        public sealed class VmPolicy : Java.Lang.Object
+        {
+            VmPolicy() { }
+            public sealed class Builder : Java.Lang.Object { public VmPolicy Build() => new VmPolicy(); }
+        }
+    }
+
     public static class BatteryManager
     {
         public const string ExtraLevel = "level";

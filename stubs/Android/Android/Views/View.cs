@@ -16,6 +16,9 @@ namespace Android.Views
 
     public interface IViewParent { }
 
+    // Nothing moves here; the app only starts one and never sets anything on it.
+    public sealed class ViewPropertyAnimator : Java.Lang.Object { internal ViewPropertyAnimator() { } }
+
     public class View : Java.Lang.Object
     {
         public View(Context context) { Context = context; }
@@ -51,6 +54,8 @@ namespace Android.Views
         public virtual ViewGroup.LayoutParams LayoutParameters { get => layoutParams; set => layoutParams = value; }
         public int Width => LayoutParameters != null && LayoutParameters.Width > 0 ? LayoutParameters.Width : (ParentGroup?.Width ?? Resources.DisplayMetrics.WidthPixels);
         public int Height => LayoutParameters != null && LayoutParameters.Height > 0 ? LayoutParameters.Height : 0;
+        public void Measure(int widthMeasureSpec, int heightMeasureSpec) { }
+        public void Draw(Android.Graphics.Canvas canvas) => OnDraw(canvas);
         public int MeasuredWidth => Width;
         public int MeasuredHeight => Height;
         public float Alpha { get; set; } = 1f;
@@ -118,8 +123,12 @@ namespace Android.Views
             return e.Handled;
         }
 
+        public interface IOnTouchListener : IJavaObject, IDisposable { bool OnTouch(View v, MotionEvent e); }
+        IOnTouchListener touchListener;
+        public void SetOnTouchListener(IOnTouchListener listener) => touchListener = listener;
         internal bool DispatchTouch(MotionEvent e)
         {
+            if (touchListener != null && Enabled && touchListener.OnTouch(this, e)) return true;
             if (Touch != null) { var a = new TouchEventArgs(true, e); Touch(this, a); if (a.Handled) return true; }
             return OnTouchEvent(e);
         }
@@ -166,8 +175,10 @@ namespace Android.Views
         public bool Post(Action action) { MainLoop.Instance.Enqueue(action); return true; }
         public bool PostDelayed(Action action, long delayMillis) { MainLoop.Instance.Enqueue(action, delayMillis); return true; }
 
-        public Android.Views.Animations.Animation Animation { get; private set; }
+        Android.Views.Animations.Animation animation;
+        public Android.Views.Animations.Animation Animation { get => animation; set { animation = value; if (value != null) value.Target = this; } }
         public void StartAnimation(Android.Views.Animations.Animation animation) { Animation = animation; animation?.Run(this); }
+        public ViewPropertyAnimator Animate() => new ViewPropertyAnimator();
         public void ClearAnimation() { Animation?.Cancel(); Animation = null; }
 
         protected virtual void OnFinishInflate() { }

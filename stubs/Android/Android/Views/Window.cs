@@ -96,6 +96,7 @@ namespace Android.Views
     {
         readonly Android.Content.Res.Resources resources;
         internal Display(Android.Content.Res.Resources resources) { this.resources = resources; }
+        public void GetMetrics(DisplayMetrics outMetrics) { outMetrics.WidthPixels = resources.DisplayMetrics.WidthPixels; outMetrics.HeightPixels = resources.DisplayMetrics.HeightPixels; outMetrics.Density = resources.DisplayMetrics.Density; }
         public void GetSize(Android.Graphics.Point outSize) { outSize.X = resources.DisplayMetrics.WidthPixels; outSize.Y = resources.DisplayMetrics.HeightPixels; }
     }
 
@@ -220,6 +221,9 @@ namespace Android.Views.Animations
         public long Duration { get; set; }
         public long StartOffset { get; set; }
         public bool FillAfter { get; set; }
+        public bool FillBefore { get; set; }
+        public bool FillEnabled { get; set; }
+        public void SetInterpolator(Context context, int resId) { }
         public int RepeatCount { get; set; }
         public IInterpolator Interpolator { get; set; }
         public event EventHandler<AnimationStartEventArgs> AnimationStart;
@@ -231,6 +235,8 @@ namespace Android.Views.Animations
         public virtual bool WillChangeBounds() => false;
         public void SetDuration(long duration) => Duration = duration;
         public void Cancel() => cancelled = true;
+        internal View Target;
+        public void Start() { if (Target != null) Run(Target); }
         internal void Run(View view)
         {
             cancelled = false;
@@ -247,6 +253,18 @@ namespace Android.Views.Animations
         public class AnimationStartEventArgs : EventArgs { public AnimationStartEventArgs(Animation a) { Animation = a; } public Animation Animation { get; } }
         public class AnimationEndEventArgs : EventArgs { public AnimationEndEventArgs(Animation a) { Animation = a; } public Animation Animation { get; } }
         public class AnimationRepeatEventArgs : EventArgs { public AnimationRepeatEventArgs(Animation a) { Animation = a; } public Animation Animation { get; } }
+    }
+
+    public enum Dimension { RelativeToSelf = 1 }
+
+    public class RotateAnimation : Animation
+    {
+        public RotateAnimation(float fromDegrees, float toDegrees, Dimension pivotXType, float pivotXValue, Dimension pivotYType, float pivotYValue) { }
+    }
+
+    public class DecelerateInterpolator : Java.Lang.Object, IInterpolator
+    {
+        public float GetInterpolation(float input) => 1f - (1f - input) * (1f - input);
     }
 
     public static class AnimationUtils

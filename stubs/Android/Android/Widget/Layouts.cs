@@ -88,6 +88,7 @@ namespace Android.Widget
         public HorizontalScrollView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public int ScrollX { get; private set; }
         public void ScrollTo(int x, int y) => ScrollX = x;
+        public void SmoothScrollTo(int x, int y) => ScrollX = x;
     }
 }
 

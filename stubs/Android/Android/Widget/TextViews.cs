@@ -43,6 +43,8 @@ namespace Android.Widget
         public void Append(string value) => Text = text + value;
         public virtual string Hint { get; set; }
         public Typeface Typeface { get; private set; }
+        public PaintFlags PaintFlags { get; set; } = PaintFlags.AntiAlias;
+        public void SetShadowLayer(float radius, float dx, float dy, Color color) { }
         public TypefaceStyle TypefaceStyle { get; private set; }
         public virtual void SetTypeface(Typeface tf, TypefaceStyle style) { Typeface = tf; TypefaceStyle = style; }
         public void SetTypeface(Typeface tf) => SetTypeface(tf, TypefaceStyle.Normal);

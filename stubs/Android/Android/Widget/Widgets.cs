@@ -53,19 +53,11 @@ namespace Android.Widget
         public ProgressBar(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
         public virtual int Progress { get; set; }
         public virtual int Max { get; set; } = 100;
+        public virtual int Min { get; set; }
         public bool Indeterminate { get; set; }
         public void SetProgress(int progress, bool animate) => Progress = progress;
     }
 
-    public interface IAdapter
-    {
-        int Count { get; }
-        Java.Lang.Object GetItem(int position);
-        long GetItemId(int position);
-        View GetView(int position, View convertView, ViewGroup parent);
-        void RegisterDataSetObserver(DataSetObserver observer);
-        void UnregisterDataSetObserver(DataSetObserver observer);
-    }
     public interface IListAdapter : IAdapter { }
     public interface ISpinnerAdapter : IAdapter { }
 
@@ -201,6 +193,40 @@ namespace Android.Widget
     {
         protected AbsListView(Context context) : base(context) { }
         protected AbsListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public bool ScrollingCacheEnabled { get; set; } = true;
+        // Nothing scrolls here, so these are never raised.
+        public event EventHandler<ScrollEventArgs> Scroll;
+        public event EventHandler<ScrollStateChangedEventArgs> ScrollStateChanged;
+        public class ScrollEventArgs : EventArgs { }
+        public class ScrollStateChangedEventArgs : EventArgs { }
+    }
+
+    // Typing into it sets the query and raises QueryTextChange, as each keystroke does on Android.
+    public class SearchView : LinearLayout
+    {
+        public SearchView(Context context) : base(context) { }
+        public SearchView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+        public string Query { get; private set; } = "";
+        public event EventHandler<QueryTextChangeEventArgs> QueryTextChange;
+        internal override bool SetTypedText(string text)
+        {
+            Query = text ?? "";
+            QueryTextChange?.Invoke(this, new QueryTextChangeEventArgs(true, Query));
+            return true;
+        }
+        internal override string DumpText => Query;
+        public class QueryTextChangeEventArgs : EventArgs
+        {
+            public QueryTextChangeEventArgs(bool handled, string newText) { Handled = handled; NewText = newText; }
+            public bool Handled { get; set; }
+            public string NewText { get; }
+        }
+    }
+
+    public class ExpandableListView : ListView
+    {
+        public ExpandableListView(Context context) : base(context) { }
+        public ExpandableListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
     }
 
     public class ListView : AbsListView
@@ -209,6 +235,7 @@ namespace Android.Widget
         public ListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public ListView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
         public void SetItemChecked(int position, bool value) { if (value) SetSelection(position); }
+        public int DividerHeight { get; set; }
     }
 
     public class GridView : AbsListView
@@ -271,5 +298,19 @@ namespace Android.Database
     {
         public virtual void OnChanged() { }
         public virtual void OnInvalidated() { }
+    }
+}
+
+namespace Android.StandIn
+{
+    // Android.Widget.IAdapter, kept out of Android.Widget: the app names Plugin.BLE's IAdapter in files that also use Android.Widget, and never Android's.
+    public interface IAdapter
+    {
+        int Count { get; }
+        Java.Lang.Object GetItem(int position);
+        long GetItemId(int position);
+        Android.Views.View GetView(int position, Android.Views.View convertView, Android.Views.ViewGroup parent);
+        void RegisterDataSetObserver(Android.Database.DataSetObserver observer);
+        void UnregisterDataSetObserver(Android.Database.DataSetObserver observer);
     }
 }

@@ -1,0 +1,5 @@
+namespace FenveTro.Android.CS.ViewModels
+{
+    // LeaderboardView imports this namespace; it calls no member of it.
+    internal static class ViewModelsNamespace { }
+}

@@ -1,0 +1,56 @@
+using System.Linq;
+using Xunit;
+
+namespace FenveTro.Tests
+{
+    public class TrackerTests : AppTest
+    {
+        private AppDevice TrackerDevice()
+        {
+            StartServer();
+            var device = StartDevice();
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            // Tracker opens the scorecard; the prize level passed since the last visit comes first.
+            device.Send("item LlSideMenu 3");
+            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
+            return device;
+        }
+
+        [Fact]
+        public void ScorecardAndWorkoutLogsComeFromTheStore()
+        {
+            using var device = TrackerDevice();
+            var scorecard = device.Screen();
+            Assert.StartsWith("activity: ScoreCardView", scorecard);
+            Assert.Contains("#txtReward \"225\"", scorecard);
+            Assert.Contains("#txtInTimePercentSuffix \"ST\"", scorecard);
+
+            device.Send("tap btnStats", "item workoutList 1");
+            var stats = device.Screen();
+            Assert.StartsWith("activity: StatsView", stats);
+            Assert.Contains("#txtHeader \"ENERGY FLOW - 01/10/2024\"", stats);
+            Assert.Contains("#txtCal \"210\"", stats);
+            Assert.Contains("#txtHr \"128 bpm\"", stats);
+        }
+
+        [Fact]
+        public void WeighInAndBloodPressureAreStoredAndReadBack()
+        {
+            using var device = TrackerDevice();
+            device.Send("tap btnMeasurement");
+            var weight = device.Screen();
+            Assert.StartsWith("activity: MeasurementsView", weight);
+            Assert.Contains("#txtStartWeight \"145\"", weight);
+            Assert.Contains("#txtCurWeight \"140\"", weight);
+
+            device.Send("tap btnWeightIn", "type etCurWeight 138.5\\n");
+            Assert.Contains("#txtCurWeight \"138.5\"", device.Screen());
+            var anna = Store.FindByEmail("anna@example.com");
+            Assert.Equal(138.5, anna.Measurements.Last(m => m.MeasurementTypeId == 31).Value);
+
+            device.Send("item listViewMenuList 3", "tap btnUpdateSyst", "type etSystEdit 121", "tap btnUpdateSyst");
+            Assert.Contains("#etSystEdit \"121\"", device.Screen());
+            Assert.Equal(121, anna.Measurements.Last(m => m.MeasurementTypeId == 2).Value);
+        }
+    }
+}

@@ -11,7 +11,8 @@ namespace FenveTro.MVVM.ViewModels
     public class LiveWorkoutDetailsViewModel : BaseViewModel
     {
         public int VideoId { get; set; }
-        public LiveWorkoutDetailModel LiveWorkoutDetails { get; private set; }
+        private LiveWorkoutDetailModel liveWorkoutDetails;
+        public LiveWorkoutDetailModel LiveWorkoutDetails { get => liveWorkoutDetails; private set => SetProperty(ref liveWorkoutDetails, value); }
 
         /// <summary>GET api/live/{id}; kept in SessionContext.LiveWorkout. Blocks.</summary>
         public void GetLiveWorkoutDetails(int id)

@@ -707,7 +707,7 @@ namespace FenveTro.Android.Views
 
 			// Chart data is loaded off the UI thread. After the await, execution resumes on the UI
 			// thread, where the monthly chart is drawn as the default view.
-			await Task.Run(() => vm.GetChartData(Enums.MeasurementType.Weight));
+			await Task.Run(() => vm.GetChartData(MVVM.Enums.MeasurementType.Weight));
 
 			btnMonth_Click(this, new EventArgs());
 		}

@@ -28,11 +28,30 @@ namespace Java.Lang
         public static explicit operator string(Object value) => value?.ToString();
     }
 
-    internal sealed class Boxed : Object
+    // Like Xamarin's Java.Lang.Integer, String, ...: Convert.ToInt32(tag) and the like work on it.
+    internal sealed class Boxed : Object, IConvertible
     {
         readonly object value;
         public Boxed(object value) { this.value = value; }
         internal override object Value => value;
+        IConvertible V => (IConvertible)value;
+        public TypeCode GetTypeCode() => V.GetTypeCode();
+        public bool ToBoolean(IFormatProvider p) => V.ToBoolean(p);
+        public byte ToByte(IFormatProvider p) => V.ToByte(p);
+        public char ToChar(IFormatProvider p) => V.ToChar(p);
+        public DateTime ToDateTime(IFormatProvider p) => V.ToDateTime(p);
+        public decimal ToDecimal(IFormatProvider p) => V.ToDecimal(p);
+        public double ToDouble(IFormatProvider p) => V.ToDouble(p);
+        public short ToInt16(IFormatProvider p) => V.ToInt16(p);
+        public int ToInt32(IFormatProvider p) => V.ToInt32(p);
+        public long ToInt64(IFormatProvider p) => V.ToInt64(p);
+        public sbyte ToSByte(IFormatProvider p) => V.ToSByte(p);
+        public float ToSingle(IFormatProvider p) => V.ToSingle(p);
+        public string ToString(IFormatProvider p) => V.ToString(p);
+        public object ToType(Type t, IFormatProvider p) => V.ToType(t, p);
+        public ushort ToUInt16(IFormatProvider p) => V.ToUInt16(p);
+        public uint ToUInt32(IFormatProvider p) => V.ToUInt32(p);
+        public ulong ToUInt64(IFormatProvider p) => V.ToUInt64(p);
         public override string ToString() => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
         public override bool Equals(object obj) => obj is Boxed b ? Equals(b.value, value) : Equals(obj, value);
         public override int GetHashCode() => value.GetHashCode();

@@ -1,5 +1,6 @@
 // Stand-in for Mono.Android (more Android.* types the app's screens declare: seek bar, timers, surfaces, keys, web view, media controller, sqlite, notifications, java.nio).
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using Android.Content;
 using Android.Runtime;
@@ -169,9 +170,24 @@ namespace Android.Views
         public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener listener)
         {
             layout.Add(listener);
-            MainLoop.Instance.Enqueue(() => { if (layout.Contains(listener)) listener.OnGlobalLayout(); });
+            listening.Add(this);
+            ScheduleLayoutPass();
         }
-        public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener listener) => layout.Remove(listener);
+        public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener listener) { layout.Remove(listener); if (layout.Count == 0) listening.Remove(this); }
+
+        // A layout pass follows each change of a view tree, as on Android: one a looper turn.
+        static readonly HashSet<ViewTreeObserver> listening = new HashSet<ViewTreeObserver>();
+        static bool layoutPassPending;
+        internal static void ScheduleLayoutPass()
+        {
+            if (layoutPassPending || listening.Count == 0) return;
+            layoutPassPending = true;
+            MainLoop.Instance.Enqueue(() =>
+            {
+                layoutPassPending = false;
+                foreach (var observer in listening.ToArray()) foreach (var l in observer.layout.ToArray()) if (observer.layout.Contains(l)) l.OnGlobalLayout();
+            });
+        }
         public void AddOnScrollChangedListener(IOnScrollChangedListener listener) => scroll.Add(listener);
         public void RemoveOnScrollChangedListener(IOnScrollChangedListener listener) => scroll.Remove(listener);
         public event EventHandler ScrollChanged;

@@ -255,6 +255,7 @@ namespace Android.Views
             child.ParentGroup = this;
             if (index < 0 || index > children.Count) children.Add(child); else children.Insert(index, child);
             if (IsAttachedToWindow) child.NotifyAttached();
+            ViewTreeObserver.ScheduleLayoutPass();
         }
         public virtual void RemoveView(View child)
         {
@@ -262,6 +263,7 @@ namespace Android.Views
             var w = child.WindowOf;
             child.ParentGroup = null;
             if (w != null) { if (w.Focused != null && (w.Focused == child || child.Find(v => v == w.Focused) != null)) w.Focused = null; child.NotifyAttached(); }
+            ViewTreeObserver.ScheduleLayoutPass();
         }
         public void RemoveViewAt(int index) { if (index >= 0 && index < children.Count) RemoveView(children[index]); }
         public virtual void RemoveAllViews() { foreach (var c in children.ToList()) RemoveView(c); }

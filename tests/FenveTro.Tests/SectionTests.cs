@@ -88,5 +88,45 @@ namespace FenveTro.Tests
             Assert.Contains("#txtStatus \"Active\"", subscription);
             Assert.Contains("#txtRenew \"Renews on 12/31/2099\"", subscription);
         }
+
+        [Fact]
+        public void MyProgramShowsItsWeeksAndEditOpensTheWeekPopup()
+        {
+            using var device = LoggedInDevice();
+            device.Send("item LlSideMenu 1", "tap btnOK");
+            var program = device.Screen();
+            Assert.StartsWith("activity: MyProgramView", program);
+            Assert.Contains("#lblWeekNumber \"WEEK 1\"", program);
+            Assert.Contains("#textView2 \"Energy Flow\"", program);
+
+            device.Send("tap btnOpenWeek");
+            var week = device.Screen();
+            Assert.StartsWith("activity: WorkoutsWeekPopupView", week);
+            Assert.Contains("#listView1 [items=7]", week);
+        }
+
+        [Fact]
+        public void LiveTileOpensTheLiveWorkoutDetails()
+        {
+            using var device = LoggedInDevice();
+            device.Send("tap ivLiveThumbnail");
+            var live = device.Screen();
+            Assert.StartsWith("activity: LiveWorkoutDetailsView", live);
+            Assert.Contains("#tvSessionTitle \"LIVE FLOW\"", live);
+        }
+
+        [Fact]
+        public void ClaimingAPrizeNeedsTheShippingAddressAndSpendsThePoints()
+        {
+            using var device = LoggedInDevice();
+            device.Send("item LlSideMenu 3", "tap buttonClose", "tap btnLeaderboard", "tap btnRedeem", "item lvPrizes 1");
+            Assert.Contains("#txtPrize \"TEAM T-SHIRT\"", device.Screen());
+
+            device.Send("tap btnRedeem", "type txtName Anna Berg", "type txtCity Springfield", "type txtZip 12345", "tap btnSubmit");
+            Assert.Contains("toast: Please enter your address.", device.Screen());
+            device.Send("type txtAd1 1 Main St", "tap btnSubmit");
+            Assert.Contains("#successLayout", device.Screen());
+            Assert.Equal(25, Store.RedeemablePoints(Store.FindByEmail("anna@example.com")));
+        }
     }
 }

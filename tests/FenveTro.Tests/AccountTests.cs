@@ -88,10 +88,8 @@ namespace FenveTro.Tests
         [Fact]
         public void ChangePasswordChecksTheOldOneAndTheNewOneLogsIn()
         {
-            StartServer();
-            using (var device = StartDevice())
+            using (var device = LoggedInDevice())
             {
-                LogIn(device, "anna@example.com", "Passw0rd!");
                 device.Send("item LlSideMenu 8", "tap btnProfileHome", "tap btnChangePassword",
                     "type changepassword_et_oldpass wrongOld1!", "type changepassword_et_newpass NewPassw0rd!",
                     "type changepassword_et_confpass NewPassw0rd!", "tap changepassword_btn_save");
@@ -113,10 +111,8 @@ namespace FenveTro.Tests
         [Fact]
         public void LogOutFromTheSideMenuAsksThenReturnsToTheLoginScreen()
         {
-            StartServer();
-            using (var device = StartDevice())
+            using (var device = LoggedInDevice())
             {
-                LogIn(device, "anna@example.com", "Passw0rd!");
                 device.Send("item LlSideMenu 9");
                 Assert.Contains("Do you want to logout ?", device.Screen());
                 device.Send("dialog negative");

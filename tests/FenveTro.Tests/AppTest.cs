@@ -30,6 +30,15 @@ namespace FenveTro.Tests
         protected static void LogIn(AppDevice device, string email, string password) =>
             device.Send("tap backToLogin", "type et_login_email " + email, "type et_login_password " + password, "tap btn_login_login");
 
+        /// <summary>The server started and a subscriber logged in on a first launch.</summary>
+        protected AppDevice LoggedInDevice()
+        {
+            StartServer();
+            var device = StartDevice();
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            return device;
+        }
+
         protected AppDevice StartDevice(string appVersion = "1.0.0") => new AppDevice(DataDir, Url, appVersion);
 
         /// <summary>As a new install: the next start is a first launch.</summary>

@@ -5,14 +5,6 @@ namespace FenveTro.Tests
 {
     public class SectionTests : AppTest
     {
-        private AppDevice LoggedInDevice()
-        {
-            StartServer();
-            var device = StartDevice();
-            LogIn(device, "anna@example.com", "Passw0rd!");
-            return device;
-        }
-
         [Fact]
         public void DashboardShowsTheProgramTilesAndDeepLinksOpenTheirSection()
         {

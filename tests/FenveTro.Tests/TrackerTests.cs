@@ -7,9 +7,7 @@ namespace FenveTro.Tests
     {
         private AppDevice TrackerDevice()
         {
-            StartServer();
-            var device = StartDevice();
-            LogIn(device, "anna@example.com", "Passw0rd!");
+            var device = LoggedInDevice();
             // Tracker opens the scorecard; the prize level passed since the last visit comes first.
             device.Send("item LlSideMenu 3");
             if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");

@@ -7,9 +7,7 @@ namespace FenveTro.Tests
         [Fact]
         public void WorkoutDetailsOpenFromTheWorkoutsList()
         {
-            StartServer();
-            using var device = StartDevice();
-            LogIn(device, "anna@example.com", "Passw0rd!");
+            using var device = LoggedInDevice();
             device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail");
             var details = device.Screen();
             Assert.StartsWith("activity: VideosDetailView", details);

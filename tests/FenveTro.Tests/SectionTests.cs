@@ -11,7 +11,7 @@ namespace FenveTro.Tests
             using var device = LoggedInDevice();
             var dashboard = device.Screen();
             Assert.StartsWith("activity: DashboardView", dashboard);
-            Assert.Contains("#tvOverlayText \"ENERGY FLOW\"", dashboard);
+            Assert.Contains("#tvOverlayText \"MORNING STRETCH\"", dashboard);
             Assert.Contains("#tvScorePoints \"225\"", dashboard);
 
             device.Send("link https://fenvetronow/ddptv");
@@ -55,16 +55,16 @@ namespace FenveTro.Tests
         {
             using var device = LoggedInDevice();
             device.Send("item LlSideMenu 6");
-            Assert.Contains("#tvVideoTitle \"NEVER GIVE UP\"", device.Screen());
+            Assert.Contains("#tvVideoTitle \"SLOW START\"", device.Screen());
             device.Send("tap ivVideoThumbnail");
             var details = device.Screen();
             Assert.StartsWith("activity: DdptvDetailsView", details);
-            Assert.Contains("#tvDetailsTitle \"NEVER GIVE UP\"", details);
+            Assert.Contains("#tvDetailsTitle \"SLOW START\"", details);
 
             device.Send("link https://fenvetronow/nutritions", "tap ivNutritionThumbnail");
             var recipe = device.Screen();
             Assert.StartsWith("activity: NutritionDetailsView", recipe);
-            Assert.Contains("#tvTitle \"OVERNIGHT OATS\"", recipe);
+            Assert.Contains("#tvTitle \"OAT PORRIDGE\"", recipe);
         }
 
         [Fact]
@@ -89,7 +89,7 @@ namespace FenveTro.Tests
             var program = device.Screen();
             Assert.StartsWith("activity: MyProgramView", program);
             Assert.Contains("#lblWeekNumber \"WEEK 1\"", program);
-            Assert.Contains("#textView2 \"Energy Flow\"", program);
+            Assert.Contains("#textView2 \"Morning Stretch\"", program);
 
             device.Send("tap btnOpenWeek");
             var week = device.Screen();
@@ -104,7 +104,7 @@ namespace FenveTro.Tests
             device.Send("tap ivLiveThumbnail");
             var live = device.Screen();
             Assert.StartsWith("activity: LiveWorkoutDetailsView", live);
-            Assert.Contains("#tvSessionTitle \"LIVE FLOW\"", live);
+            Assert.Contains("#tvSessionTitle \"LIVE STRETCH\"", live);
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace FenveTro.Tests
             device.Send("tap btnStats", "item workoutList 1");
             var stats = device.Screen();
             Assert.StartsWith("activity: StatsView", stats);
-            Assert.Contains("#txtHeader \"ENERGY FLOW - 01/10/2024\"", stats);
+            Assert.Contains("#txtHeader \"MORNING STRETCH - 01/10/2024\"", stats);
             Assert.Contains("#txtCal \"210\"", stats);
             Assert.Contains("#txtHr \"128 bpm\"", stats);
         }

@@ -11,7 +11,7 @@ namespace FenveTro.Tests
             device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail");
             var details = device.Screen();
             Assert.StartsWith("activity: VideosDetailView", details);
-            Assert.Contains("#tvVideoDetailsTitle \"ENERGY FLOW\"", details);
+            Assert.Contains("#tvVideoDetailsTitle \"MORNING STRETCH\"", details);
             Assert.Contains("#tvVideoDetailsSubTitle \"25:00\"", details);
         }
     }

@@ -22,6 +22,7 @@ namespace FenveTro.MVVM
         public static byte[] ProfilePictureBig { get; set; }
         public static int? Gender { get; set; }
         public static int? Age { get; set; }
+        // In pounds, as the calorie formulas take it.
         public static double? CurrentWeight { get; set; }
         public static double? StartingWeight { get; set; }
         public static int? TargetHRZoneLB { get; set; }
@@ -50,8 +51,12 @@ namespace FenveTro.MVVM
             ProfilePicture = login.ProfilePicture;
             Gender = login.Gender;
             Age = login.Age;
+            CurrentWeight = login.Weight;
             Token = login.Token;
         }
+
+        /// <summary>A weight in pounds (from kilograms when metric).</summary>
+        internal static double? Pounds(double? weight, bool metric) => metric ? weight / 0.45359237 : weight;
 
         public static void Clear()
         {

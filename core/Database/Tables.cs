@@ -62,6 +62,8 @@ namespace FenveTro.MVVM.Database
         public byte[] ProfilePicture { get; set; }
         public int? Gender { get; set; }
         public int? Age { get; set; }
+        // In pounds.
+        public double? Weight { get; set; }
     }
 
     /// <summary>The last email that logged in (the login screen's "remember me").</summary>

@@ -77,6 +77,8 @@ namespace FenveTro.MVVM.Models
         public bool IsSignupCompleted { get; set; }
         public int? Gender { get; set; }
         public int? Age { get; set; }
+        // The user's current weight in pounds.
+        public double? Weight { get; set; }
     }
 
     /// <summary>A calendar reminder as the calendar code lists it.</summary>

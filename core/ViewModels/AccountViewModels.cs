@@ -121,6 +121,7 @@ namespace FenveTro.MVVM.ViewModels
             profile.BirthDateStr = profile.Birthdate.Month + "/" + profile.Birthdate.Day + "/" + profile.Birthdate.Year;
             Birthdate = profile.Birthdate;
             SecurityContext.IsMeasurementMetric = profile.IsMeasurementMetric;
+            SecurityContext.CurrentWeight = SecurityContext.Pounds(profile.Weight, profile.IsMeasurementMetric) ?? SecurityContext.CurrentWeight;
             UserProfile = profile;
             SelectedFitnessLevel = profile.FitnessLevels.FirstOrDefault(l => l.Id == profile.FitnessLevelId);
             RaisePropertyChanged(nameof(FormattedBirthDate));
@@ -147,6 +148,7 @@ namespace FenveTro.MVVM.ViewModels
             SecurityContext.Nickname = saved.Nickname;
             SecurityContext.Gender = (int?)saved.Gender;
             SecurityContext.Age = age;
+            SecurityContext.CurrentWeight = SecurityContext.Pounds(saved.Weight, saved.IsMeasurementMetric) ?? SecurityContext.CurrentWeight;
             SecurityContext.ProfilePicture = saved.ProfilePic ?? SecurityContext.ProfilePicture;
             var userId = SecurityContext.UserId;
             var login = DBService.GetItem<Login>(x => x.UserId == userId && x.Token != null);
@@ -156,6 +158,7 @@ namespace FenveTro.MVVM.ViewModels
                 login.Nickname = saved.Nickname;
                 login.Gender = SecurityContext.Gender;
                 login.Age = age;
+                login.Weight = SecurityContext.CurrentWeight;
                 DBService.InsertUpdateItem(login);
             }
         }

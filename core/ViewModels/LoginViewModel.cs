@@ -157,6 +157,7 @@ namespace FenveTro.MVVM.ViewModels
             login.IsSignupCompleted = user.IsSignupCompleted;
             login.Gender = user.Gender;
             login.Age = user.Age;
+            login.Weight = user.Weight;
             login.Token = result.Token;
             DBService.InsertUpdateItem(login);
 

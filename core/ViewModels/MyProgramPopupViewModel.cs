@@ -30,7 +30,7 @@ namespace FenveTro.MVVM.ViewModels
         {
             var week = Week(PresentedWeekNumber);
             if (week == null || WorkoutToAddProgram == null) return;
-            var start = ProgramModel.CreatedOn.Date.AddDays(7 * PresentedWeekNumber + day);
+            var start = ProgramWeeks.DateOf(ProgramModel.CreatedOn, PresentedWeekNumber, day);
             if (start < DateTime.Now.Date) return;
             var w = WorkoutToAddProgram;
             week.ProgramVideos.Add(new ProgramListVideoModel
@@ -52,7 +52,7 @@ namespace FenveTro.MVVM.ViewModels
             {
                 return;
             }
-            var current = (DateTime.Now.Date - ProgramModel.CreatedOn.Date).Days / 7;
+            var current = (DateTime.Now.Date - ProgramWeeks.DateOf(ProgramModel.CreatedOn, 0, 0)).Days / 7;
             PresentedWeekNumber = Math.Clamp(current, 0, ProgramWeekCount - 1);
             ProgramVideos = GetProgramVideos(PresentedWeekNumber);
         }

@@ -126,10 +126,10 @@ namespace FenveTro.MVVM.ViewModels
         {
             var list = await Task.Run(() => Call<List<State>>(HttpMethod.Get, "api/prizes/states"));
             if (list == null) return false;
-            States = list;
-            var mine = list.Where(s => s.Value?.CountryId == ShippingInfo.CountryId).ToList();
-            var saved = mine.FirstOrDefault(s => string.Equals(s.Value.Name, ShippingInfo.StateName, StringComparison.OrdinalIgnoreCase));
-            FilteredStates = saved == null ? mine : new[] { saved }.Concat(mine.Where(s => s != saved)).ToList();
+            var saved = list.FirstOrDefault(s => s.Value?.CountryId == ShippingInfo.CountryId && string.Equals(s.Value.Name, ShippingInfo.StateName, StringComparison.OrdinalIgnoreCase));
+            // The saved state comes first, also when the view filters the states by country again.
+            States = saved == null ? list : new[] { saved }.Concat(list.Where(s => s != saved)).ToList();
+            FilteredStates = States.Where(s => s.Value?.CountryId == ShippingInfo.CountryId).ToList();
             if (FilteredStates.Count > 0 && saved == null) ShippingInfo.StateName = FilteredStates[0].Value.Name;
             return true;
         }

@@ -23,7 +23,11 @@ namespace FenveTro.MVVM.ViewModels
 
     public static class ProgramWeeks
     {
-        public const string DayOff = "DAY OFF";
+        // As strings.xml's dayoff, which SwapItems matches rest days by.
+        public const string DayOff = "Day off";
+
+        /// <summary>The date of a day (weekday, Sunday = 0) of a week (0-based): week 0 is the calendar week, Sunday first, of the program's start.</summary>
+        public static DateTime DateOf(DateTime programStart, int week, int day) => programStart.Date.AddDays(7 * week + day - (int)programStart.DayOfWeek);
 
         /// <summary>Fills in the week: its number, label and start, each day without a workout as a rest day, ordinals by day.</summary>
         public static void Complete(ProgramListWeekModel week, DateTime programStart)

@@ -99,7 +99,7 @@ namespace FenveTro.MVVM.ViewModels
         void SetWeight(WeightMeasurementModel model)
         {
             WeightModel = model;
-            SecurityContext.CurrentWeight = model.Measurement?.CurrentValue;
+            SecurityContext.CurrentWeight = SecurityContext.Pounds(model.Measurement?.CurrentValue, model.IsMetric);
             SecurityContext.StartingWeight = (double?)model.StartingWeight;
         }
 
@@ -223,11 +223,20 @@ namespace FenveTro.MVVM.ViewModels
             RaisePropertyChanged(screen == 1 ? nameof(A1CModel) : nameof(BloodSugarModel));
         }
 
-        /// <summary>The history of one type, oldest first, into ChartValues (and the current measurement's).</summary>
+        /// <summary>
+        /// The history of one type, oldest first, into ChartValues (and the current measurement's);
+        /// blood pressure brings the diastolic history too, as BpView draws both from it.
+        /// </summary>
         public void GetChartData(MeasurementType type)
         {
             var answer = Call<List<MeasurementChartValueModel>>(HttpMethod.Get, "api/measurements/chart/" + (int)type);
             if (answer == null) return;
+            if (type == MeasurementType.BLOOD_PRESSURE)
+            {
+                var diastolic = Call<List<MeasurementChartValueModel>>(HttpMethod.Get, "api/measurements/chart/" + (int)MeasurementType.BLOOD_PRESSURE_2);
+                if (diastolic == null) return;
+                answer.AddRange(diastolic);
+            }
             ChartValues = answer.OrderBy(v => v.CreatedOn).ToList();
             if (CurrentMeasurement?.Measurement != null && CurrentMeasurement.Measurement.MeasurementTypeId == (int)type)
                 CurrentMeasurement.ChartValues = ChartValues;

@@ -100,6 +100,30 @@ namespace FenveTro.MVVM.ViewModels
             }
         }
 
+        class FavoriteAnswer { public bool IsFavorite { get; set; } }
+
+        /// <summary>Adds the workout to the favourites or takes it out (POST api/workouts/{id}/favorite).</summary>
+        public IMvxCommand ToggleFavoriteCommand => new MvxCommand(() => System.Threading.Tasks.Task.Run(() =>
+        {
+            var details = WorkoutDetails;
+            var answer = details == null ? null : Call<FavoriteAnswer>(HttpMethod.Post, "api/workouts/" + details.Id + "/favorite", new { });
+            if (answer == null) return;
+            details.IsFavorite = answer.IsFavorite;
+            RaisePropertyChanged(nameof(WorkoutDetails));
+        }));
+
+        /// <summary>Asks the screen below to open the pop-up that adds this workout to a day of the program (MyProgramPopupView).</summary>
+        public IMvxCommand AddToMyProgramCommand => new MvxCommand(() =>
+        {
+            var d = WorkoutDetails;
+            if (d == null) return;
+            Mvx.IoCProvider.Resolve<IMvxMessenger>().Publish(new ShowMyProgramPopupMessage(this, new VideoResult
+            {
+                Id = d.Id, Title = d.Title, ImageUrl = d.ImageUrl, Duration = d.Duration, Difficulty = d.Difficulty, IsFavorite = d.IsFavorite, IsWeeklyGuide = IsWeeklyGuide,
+                SubsCanSee = d.SubsCanSee, SubsCanWatch = d.SubsCanWatch, ExpCanSee = d.ExpCanSee, ExpCanWatch = d.ExpCanWatch, TrialCanSee = d.TrialCanSee, TrialCanWatch = d.TrialCanWatch
+            }));
+        });
+
         /// <summary>Opens the player for this workout.</summary>
         public IMvxCommand StartSession => new MvxCommand(() => NavigationService.Navigate(new WorkoutSessionViewModel
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net.Http;
+using FenveTro.MVVM.Enums;
 using FenveTro.MVVM.Models;
 using MvvmCross.Commands;
 
@@ -22,6 +23,8 @@ namespace FenveTro.MVVM.ViewModels
         public IMvxCommand ShowWorkoutDetail => new MvxCommand(() => NavigationService.Navigate(new VideosDetailViewModel { VideoId = SelectedVideoId, PreviousSection = "Workouts" }));
         public IMvxCommand ShowWeeklyGuideDetail => new MvxCommand(() => NavigationService.Navigate(new VideosDetailViewModel { VideoId = SelectedVideoId, PreviousSection = "Workouts", IsWeeklyGuide = true }));
         public IMvxCommand StartCustomWorkout => new MvxCommand(() => NavigationService.Navigate<CustomVideoDetailViewModel>());
+        // EDIT: the pop-up that orders the workout categories and turns them on or off.
+        public IMvxCommand EditCategoriesCommand => new MvxCommand(() => NavigationService.Navigate<PopupCategoryViewModel, UserTagOrderFor>(UserTagOrderFor.Workout));
 
         /// <summary>Loads the workouts (GET api/workouts). Blocks.</summary>
         public void GetVideos()

@@ -405,11 +405,11 @@ namespace FenveTro.Android.Views
                     fragment = SignUpGenderView.NewInstance();
                     break;
                 case SignUpViews.ReferralSource:
-                    // With no referral options, the referral screen is skipped and registration
-                    // starts directly.
+                    // With no referral options, the referral screen is skipped for the program
+                    // step, whose choice starts registration.
                     if (this.viewModel?.RegisterBasicInfoModel?.ReferralList == null || this.viewModel.RegisterBasicInfoModel.ReferralList.Count <= 0)
                     {
-                        this.DoSignUp();
+                        this.GoTo(SignUpViews.Program);
                     }
                     else
                     {

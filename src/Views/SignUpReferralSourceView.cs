@@ -128,7 +128,7 @@ namespace FenveTro.Android.Views
             // Writes the current selection again in case the model changed since the dialog
             // closed.
             UpdateUserData();
-            activity.DoSignUp();
+            activity.GoTo(SignUpViews.Program);
         }
 
         private void IvBack_Click(object sender, EventArgs e)

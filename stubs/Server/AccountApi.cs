@@ -90,6 +90,7 @@ namespace FenveTro.Server
                         Role = "Member", IsSignupCompleted = true, CreatedOn = DateTime.UtcNow,
                         TrialEndDate = today.AddDays(store.Signup.TrialDays),
                         SubscriptionEndDate = gift == null ? null : today.AddDays(gift.Days),
+                        GiftSubscriptionMessage = gift == null ? null : "Someone gave you a " + gift.Days + "-day subscription: every workout is yours until " + today.AddDays(gift.Days).ToString("MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture) + ".",
                         Birthdate = r.Birthdate.Date, Gender = r.Gender is 0 or 1 ? r.Gender : null,
                         Height = r.Height > 0 ? r.Height : null, IsHeightMetric = r.IsHeightMetric,
                         Weight = r.Weight > 0 ? r.Weight : null, IsWeightMetric = r.IsWeightMetric,

@@ -77,11 +77,14 @@ namespace FenveTro.Server
         // Shown when a program is chosen at sign-up (ImageUrl relative to the server).
         public string Description { get; set; }
         public string ImageUrl { get; set; }
+        // The program's preview clip (the selection screen's Preview).
+        public string VideoUrl { get; set; }
+        public string MobileVideoUrl { get; set; }
         public int Difficulty { get; set; }
         public List<ProgramWorkout> Schedule { get; set; } = new List<ProgramWorkout>();
     }
 
-    // A workout of the user's own program (Week 0-based, Day 0-6 from the start date).
+    // A workout of the user's own program (Week 0-based, Day the weekday, Sunday = 0; see Store.ProgramDate).
     public class UserProgramVideo
     {
         public int Id { get; set; }
@@ -142,6 +145,11 @@ namespace FenveTro.Server
                 return user.ProgramVideos;
             }
         }
+
+        // As the app reads a program: week 0 is the calendar week (Sunday first) of the start, Day the weekday.
+        public static DateTime ProgramDate(DateTime start, int week, int day) => start.Date.AddDays(7 * week + day - (int)start.DayOfWeek);
+
+        public static int ProgramWeek(DateTime start, DateTime today) => Math.Max(0, (today.Date - ProgramDate(start, 0, 0)).Days / 7);
 
         public int ProgramWeeks(User user) =>
             Math.Max(Programs.FirstOrDefault(p => p.Id == user.ProgramId)?.Weeks ?? 0, UserProgram(user).Select(v => v.Week + 1).DefaultIfEmpty(0).Max());

@@ -27,7 +27,7 @@ namespace FenveTro.Server
             var v = store.FindVideo(pv.VideoId) ?? new Video { Id = pv.VideoId, Title = "Workout" };
             return new
             {
-                pv.Id, WeekId = pv.Week + 1, WeekNumber = pv.Week + 1, pv.Day, StartedOn = start.AddDays(7 * pv.Week + pv.Day), VideoId = v.Id, VideoName = v.Title, v.Duration,
+                pv.Id, WeekId = pv.Week + 1, WeekNumber = pv.Week + 1, pv.Day, StartedOn = Store.ProgramDate(start, pv.Week, pv.Day), VideoId = v.Id, VideoName = v.Title, v.Duration,
                 ThumbnailImageUrl = v.ImageUrl, VideoDifficulty = v.Difficulty, v.IsWeeklyGuide, IsCompleted = pv.IsCompleted ? 2 : 0, CanWatch = v.CanWatch(role),
                 v.SubsCanSee, v.SubsCanWatch, v.ExpCanSee, v.ExpCanWatch, v.TrialCanSee, v.TrialCanWatch, ProgramCreatedOn = start
             };
@@ -55,11 +55,11 @@ namespace FenveTro.Server
                 var program = store.UserProgram(user);
                 var start = user.ProgramStartedOn.Value;
                 int weeks = store.ProgramWeeks(user);
-                int week = Math.Max(0, (now.Date - start).Days / 7);
+                int week = Store.ProgramWeek(start, now);
                 var completed = weeks > 0 && week >= weeks;
                 var tiles = new List<object>();
                 // Next up: the first workout not done, from today on.
-                var next = program.Where(p => !p.IsCompleted && start.AddDays(7 * p.Week + p.Day) >= now.Date).OrderBy(p => p.Week).ThenBy(p => p.Day).FirstOrDefault();
+                var next = program.Where(p => !p.IsCompleted && Store.ProgramDate(start, p.Week, p.Day) >= now.Date).OrderBy(p => p.Week).ThenBy(p => p.Day).FirstOrDefault();
                 if (next != null)
                     tiles.Add(Tile("ProgramWeek", new { Id = next.Week + 1, WeekNumber = next.Week + 1, NextUpWorkout = ProgramVideo(store, user, next, start, role) }, 1));
                 var live = store.LiveWorkouts.Where(l => l.EventStartTime.AddSeconds(l.Duration) > now).OrderBy(l => l.EventStartTime).FirstOrDefault();
@@ -75,6 +75,9 @@ namespace FenveTro.Server
                 var getStarted = store.Dashboard.GetStartedVideoId == null || user.WatchedGetStarted ? null : store.FindVideo(store.Dashboard.GetStartedVideoId.Value);
                 if (getStarted != null) tiles.Add(Tile("GetStarted", Media(getStarted), 8));
                 var end = user.SubscriptionEndDate;
+                // A gift's message is told once.
+                string gift;
+                lock (user) { gift = user.GiftSubscriptionMessage; user.GiftSubscriptionMessage = null; }
                 var bonus = completed ? null : store.AwardWeekBonus(user, week);
                 return Results.Ok(new
                 {
@@ -84,7 +87,7 @@ namespace FenveTro.Server
                     Tiles = tiles,
                     ScorecardInformation = new { Rank = store.Rank(user), TotalNumberOfSubscribers = store.Users.Count, TotalPoints = store.TotalPoints(user) },
                     ProgramCompletion = new { IsProgramCompleted = completed, ProgramList = completed ? store.Programs.Select(p => new { p.Id, p.Name, p.Category, p.Weeks, p.IsTrial }) : null },
-                    user.GiftSubscriptionMessage,
+                    GiftSubscriptionMessage = gift,
                     ProgramCompletionBonus = bonus == null ? null : new { Score = bonus.Value.Points, Message = "You completed week " + (bonus.Value.Week + 1) + " of your program!" },
                     ShowRatePrompt = store.CountVisitAndAskRating(user, version, now)
                 });
@@ -107,12 +110,13 @@ namespace FenveTro.Server
             {
                 var user = Auth(request, store);
                 if (user == null) return Results.Unauthorized();
+                // The categories the user keeps on, in the user's order (PUT api/tags/order).
                 var tags = store.Videos.SelectMany(v => v.Tags).Distinct().ToList();
                 return Results.Ok(new
                 {
-                    CategorizedVideos = tags.Select((t, i) => new
+                    CategorizedVideos = ProgramApi.UserTags(store, user, "workout").Where(c => c.IsActive).Select(c => c.Name).Select(t => new
                     {
-                        Tag = new { Id = i + 1, Name = t },
+                        Tag = new { Id = tags.IndexOf(t) + 1, Name = t },
                         Videos = store.Videos.Where(v => v.Tags.Contains(t)).Select(v => VideoResult(v, user)).ToList()
                     }),
                     Favorites = store.Videos.Where(v => user.FavoriteVideos.Contains(v.Id)).Select(v => VideoResult(v, user)).ToList()

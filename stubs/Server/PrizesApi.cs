@@ -67,6 +67,8 @@ namespace FenveTro.Server
         public List<string> StockNotifications { get; set; } = new List<string>();
         // A drawn spin waiting to be credited.
         public int? PendingWheelBonus { get; set; }
+        // A completed workout earned one spin of the wheel.
+        public bool WheelSpinDue { get; set; }
     }
 
     public partial class Store
@@ -178,13 +180,15 @@ namespace FenveTro.Server
                 return Results.Ok(new { RedeemablePoints = store.RedeemablePoints(u) });
             });
 
-            // The server draws the section; the angle is its middle, the bonus doubled with a heart-rate monitor.
+            // The spin a completed workout earned: the server draws the section; the angle is its middle, the bonus doubled with a heart-rate monitor.
             app.MapPost("/api/prizes/wheel/spin", (SpinRequest req, HttpRequest request, Store store) =>
             {
                 var u = store.UserByToken(token(request));
                 if (u == null) return Results.Unauthorized();
                 var sections = store.PrizeWheel.Sections;
-                if (sections.Count == 0)
+                bool due;
+                lock (u) { due = u.WheelSpinDue; u.WheelSpinDue = false; }
+                if (sections.Count == 0 || !due)
                     return Results.Ok(new { CanShowPopup = false, PointAngle = 0.0, BonusPoints = 0, RedeemablePoints = store.RedeemablePoints(u) });
                 var i = Random.Shared.Next(sections.Count);
                 var bonus = sections[i] * (req?.WithHrm == true ? 2 : 1);

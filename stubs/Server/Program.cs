@@ -86,7 +86,8 @@ namespace FenveTro.Server
                 return Results.Ok(new
                 {
                     PassedVersionControl = true, IsMostRecentVer = mostRecent, Token = store.IssueToken(user),
-                    User = new { user.Id, user.Email, user.Name, user.Nickname, UserRoleType = user.RoleType(DateTime.UtcNow), user.IsSignupCompleted, user.TrialEndDate, user.SubscriptionEndDate, user.Gender, Age = AccountApi.Age(user.Birthdate, DateTime.UtcNow.Date) }
+                    User = new { user.Id, user.Email, user.Name, user.Nickname, UserRoleType = user.RoleType(DateTime.UtcNow), user.IsSignupCompleted, user.TrialEndDate, user.SubscriptionEndDate, user.Gender, Age = AccountApi.Age(user.Birthdate, DateTime.UtcNow.Date),
+                        Weight = user.IsWeightMetric ? user.Weight / 0.45359237 : user.Weight }
                 });
             });
 

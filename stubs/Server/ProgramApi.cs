@@ -49,7 +49,7 @@ namespace FenveTro.Server
             var v = store.FindVideo(pv.VideoId) ?? new Video { Id = pv.VideoId, Title = "Workout" };
             return new
             {
-                pv.Id, WeekId = pv.Week + 1, WeekNumber = pv.Week + 1, pv.Day, Ordinal = ordinal, StartedOn = start.AddDays(7 * pv.Week + pv.Day), VideoId = v.Id, VideoName = v.Title, v.Duration,
+                pv.Id, WeekId = pv.Week + 1, WeekNumber = pv.Week + 1, pv.Day, Ordinal = ordinal, StartedOn = Store.ProgramDate(start, pv.Week, pv.Day), VideoId = v.Id, VideoName = v.Title, v.Duration,
                 ThumbnailImageUrl = v.ImageUrl, VideoDifficulty = v.Difficulty, v.IsWeeklyGuide, IsCompleted = pv.IsCompleted ? 2 : 0, CanWatch = v.CanWatch(role),
                 v.SubsCanSee, v.SubsCanWatch, v.ExpCanSee, v.ExpCanWatch, v.TrialCanSee, v.TrialCanWatch, ProgramCreatedOn = start
             };
@@ -60,7 +60,7 @@ namespace FenveTro.Server
             program.Where(v => v.Week == week).GroupBy(v => v.Day).OrderBy(g => g.Key)
                 .SelectMany(g => g.Select((v, i) => Item(store, v, i, start, role))).ToList();
 
-        static int CurrentWeek(User user) => Math.Max(0, (DateTime.UtcNow.Date - user.ProgramStartedOn.Value).Days / 7);
+        static int CurrentWeek(User user) => Store.ProgramWeek(user.ProgramStartedOn.Value, DateTime.UtcNow);
 
         static string ListName(string name) => (name ?? "workout").ToLowerInvariant() switch { "nutrition" => "nutrition", "ddptv" => "ddptv", _ => "workout" };
 
@@ -71,17 +71,23 @@ namespace FenveTro.Server
             _ => store.Videos.SelectMany(v => v.Tags).Distinct().ToList()
         };
 
-        // The list's tags in the user's order (new tags at the end), with whether each is on; ids are 1-based places in the plain list.
-        static List<object> TagList(Store store, User user, string list)
+        // The list's tags in the user's order (new tags at the end), with whether each is on.
+        internal static List<(string Name, bool IsActive)> UserTags(Store store, User user, string list)
         {
             var tags = Tags(store, list);
             lock (user)
             {
                 var order = user.TagOrder.TryGetValue(list, out var o) ? o : new List<string>();
                 var off = user.TagsOff.TryGetValue(list, out var f) ? f : new HashSet<string>();
-                return tags.OrderBy(t => order.IndexOf(t) < 0 ? int.MaxValue : order.IndexOf(t)).ThenBy(t => tags.IndexOf(t))
-                    .Select((t, i) => (object)new { Id = tags.IndexOf(t) + 1, Name = t, Ordinal = i, IsActive = !off.Contains(t) }).ToList();
+                return tags.OrderBy(t => order.IndexOf(t) < 0 ? int.MaxValue : order.IndexOf(t)).ThenBy(t => tags.IndexOf(t)).Select(t => (t, !off.Contains(t))).ToList();
             }
+        }
+
+        // Ids are 1-based places in the plain list.
+        static List<object> TagList(Store store, User user, string list)
+        {
+            var tags = Tags(store, list);
+            return UserTags(store, user, list).Select((t, i) => (object)new { Id = tags.IndexOf(t.Name) + 1, t.Name, Ordinal = i, t.IsActive }).ToList();
         }
 
         static object Live(LiveWorkout l, string role, DateTime now) => new
@@ -182,7 +188,7 @@ namespace FenveTro.Server
                     Categories = store.Programs.GroupBy(p => p.Category).Select(g => new
                     {
                         Name = g.Key,
-                        Programs = g.Select(p => new { p.Id, p.Name, p.Description, p.Weeks, p.ImageUrl, FitnessLevelDifficulty = p.Difficulty })
+                        Programs = g.Select(p => new { p.Id, p.Name, p.Description, p.Weeks, p.ImageUrl, p.VideoUrl, p.MobileVideoUrl, FitnessLevelDifficulty = p.Difficulty })
                     })
                 });
             });

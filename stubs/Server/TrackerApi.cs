@@ -86,11 +86,12 @@ namespace FenveTro.Server
         static object Notes(User u, int type) =>
             u.MeasurementNotes.Where(n => n.MeasurementTypeId == type).OrderBy(n => n.CreatedOn).Select(n => new { n.Id, n.MeasurementTypeId, n.Note, n.CreatedOn }).ToList();
 
-        // The saved types of a group, each with its notes; pain types with notes only come too (value 0).
-        static object Group(User u, int[] types, object extra = null)
+        // The saved types of a group, each with its notes; pain types with notes only come too (value 0);
+        // every type of the group with all (the app reads each blood pressure and blood sugar type).
+        static object Group(User u, int[] types, bool all = false)
         {
             var items = types.Select(t => new { t, m = Measurement(u, t) })
-                .Where(x => x.m != null || u.MeasurementNotes.Any(n => n.MeasurementTypeId == x.t))
+                .Where(x => all || x.m != null || u.MeasurementNotes.Any(n => n.MeasurementTypeId == x.t))
                 .Select(x => new { Measurement = x.m ?? new { Id = 0, MeasurementTypeId = x.t, StartingValue = 0.0, CurrentValue = 0.0, CreatedOn = DateTime.UtcNow, UpdatedOn = (DateTime?)null }, NoteList = Notes(u, x.t) })
                 .ToList();
             return new { IsMetric = IsMetric(u), Measurements = items, u.DiabetesType };
@@ -120,8 +121,8 @@ namespace FenveTro.Server
             "weight" => WeightModel(u),
             "body" => Group(u, Body),
             "pain" => Group(u, Pain),
-            "bloodpressure" => Group(u, BloodPressure),
-            "bloodsugar" => Group(u, BloodSugar),
+            "bloodpressure" => Group(u, BloodPressure, true),
+            "bloodsugar" => Group(u, BloodSugar, true),
             "a1c" => A1CModel(u),
             _ => null
         };
@@ -249,7 +250,7 @@ namespace FenveTro.Server
                 {
                     calories = user.Workouts.Sum(w => w.CaloriesBurned ?? 0);
                     var start = user.ProgramStartedOn ?? today;
-                    var due = program.Where(p => start.AddDays(7 * p.Week + p.Day) <= today).ToList();
+                    var due = program.Where(p => Store.ProgramDate(start, p.Week, p.Day) <= today).ToList();
                     consistency = due.Count == 0 ? 0 : (int)Math.Round(100.0 * due.Count(p => p.IsCompleted) / due.Count);
                     earned = costs.Where(c => c > user.ScorecardSeenPoints && c <= total).DefaultIfEmpty(0).Max();
                     user.ScorecardSeenPoints = total;

@@ -101,6 +101,19 @@ namespace FenveTro.Server
                 return v == null ? Results.NotFound(new { Reason = "No such workout." }) : Results.Ok(new { CanWatch = v.CanWatch(user.RoleType(DateTime.UtcNow)) });
             });
 
+            // Adds the workout to the user's favourites, or takes it out.
+            app.MapPost("/api/workouts/{id:int}/favorite", (int id, HttpRequest request, Store store) =>
+            {
+                var user = Auth(request, store);
+                if (user == null) return Results.Unauthorized();
+                if (store.FindVideo(id) == null) return Results.NotFound(new { Reason = "No such workout." });
+                lock (user)
+                {
+                    if (!user.FavoriteVideos.Remove(id)) user.FavoriteVideos.Add(id);
+                    return Results.Ok(new { IsFavorite = user.FavoriteVideos.Contains(id) });
+                }
+            });
+
             app.MapGet("/api/workouts/types", (HttpRequest request, Store store) =>
             {
                 var user = Auth(request, store);
@@ -188,12 +201,15 @@ namespace FenveTro.Server
                         if (pv != null && played * 2 >= video.Duration) { programDone = !pv.IsCompleted; pv.IsCompleted = true; }
                     }
                 }
+                // A workout played to its half (a video's) or that earned points (a custom or live one) earns a spin of the prize wheel.
+                bool wheel = store.PrizeWheel.Sections.Count > 0 && points > 0 && (type != 0 || played * 2 >= videoDuration);
+                if (wheel) lock (user) user.WheelSpinDue = true;
                 if (points > 0)
                 {
                     store.AddPoints(user, points, "Workout " + logged.Id + " " + logged.Name);
                     await hub.Clients.Group("user-" + user.Id).SendAsync("PointsEarned", points.ToString(), "You earned " + points + " points for " + logged.Name + ".");
                 }
-                return Results.Ok(new { PointsEarned = points, TotalPoints = store.TotalPoints(user), CanShowPrizeWheel = false, IsProgramVideoCompleted = programDone, WorkoutId = logged.Id });
+                return Results.Ok(new { PointsEarned = points, TotalPoints = store.TotalPoints(user), CanShowPrizeWheel = wheel, IsProgramVideoCompleted = programDone, WorkoutId = logged.Id });
             });
 
             // The user's logged workouts, newest first, with their stats.

@@ -7,7 +7,9 @@ using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Helpers;
 using FenveTro.MVVM.Mappers;
 using FenveTro.MVVM.Models;
+using MvvmCross;
 using MvvmCross.Commands;
+using MvvmCross.Plugin.PictureChooser;
 
 namespace FenveTro.MVVM.ViewModels
 {
@@ -163,8 +165,21 @@ namespace FenveTro.MVVM.ViewModels
             }
         }
 
-        // No camera here: a new picture comes from the gallery through the view.
-        public IMvxCommand TakePictureCommand => new MvxCommand(() => { });
+        /// <summary>
+        /// A new picture from the camera (the picture chooser); as one from the gallery, it becomes the profile's and
+        /// the signed-in user's picture, stored with the next save.
+        /// </summary>
+        public IMvxCommand TakePictureCommand => new MvxCommand(() =>
+        {
+            if (!Mvx.IoCProvider.TryResolve<IMvxPictureChooserTask>(out var camera)) return;
+            camera.TakePicture(Constants.Defaults.ProfilePicturePixels, 90, stream =>
+            {
+                var picture = DownloadHelper.ReadFully(stream);
+                SecurityContext.ProfilePictureBig = SecurityContext.ProfilePicture = picture;
+                if (UserProfile != null) UserProfile.ProfilePic = picture;
+                RaisePropertyChanged(nameof(UserProfile));
+            }, () => { });
+        });
 
         public IMvxCommand ShowChangePasswordCommand => new MvxCommand(() => NavigationService.Navigate<ChangePasswordViewModel>());
     }

@@ -35,6 +35,7 @@ namespace MvvmCross.Core
             {
                 InitializeIoC();
                 InitializeFirstChance();
+                LoadPlugins();
                 App = CreateApp();
                 Mvx.IoCProvider.RegisterSingleton<IMvxApplication>(App);
                 App?.Initialize();
@@ -68,6 +69,16 @@ namespace MvvmCross.Core
         }
 
         protected virtual void InitializeFirstChance() { }
+
+        // Loads the plugins of the assemblies the app refers to (each class marked MvxPlugin).
+        void LoadPlugins()
+        {
+            var mvx = typeof(MvxSetup).Assembly.GetName().Name;
+            var referenced = GetViewAssemblies().SelectMany(a => a.GetReferencedAssemblies()).Select(Assembly.Load)
+                .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == mvx));
+            foreach (var type in referenced.SelectMany(a => a.GetExportedTypes()).Where(t => t.GetCustomAttribute<MvvmCross.Plugin.MvxPluginAttribute>() != null))
+                ((MvvmCross.Plugin.IMvxPlugin)Activator.CreateInstance(type)).Load();
+        }
 
         protected abstract IMvxApplication CreateApp();
 

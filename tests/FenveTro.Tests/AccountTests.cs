@@ -64,7 +64,7 @@ namespace FenveTro.Tests
                 Assert.Contains("#tvValidationError", device.Screen());
 
                 device.Send(SignUpToReferral.Skip(2).ToArray());
-                device.Send("tap btncontinue");
+                device.Send("tap btncontinue", "item rvPrograms 0");
                 Assert.Contains("fragment: SignUpSubscriptionView", device.Screen());
                 device.Send("item rvSubscriptions 0");
                 Assert.Contains("toast: There was a problem with the purchase", device.Screen());

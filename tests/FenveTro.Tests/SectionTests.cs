@@ -8,7 +8,12 @@ namespace FenveTro.Tests
         [Fact]
         public void DashboardShowsTheProgramTilesAndDeepLinksOpenTheirSection()
         {
-            using var device = LoggedInDevice();
+            // Program days are weekdays (Sunday = 0): a program starting on the coming Sunday (or today, a Sunday) is next up on its first day.
+            StartServer();
+            var today = System.DateTime.UtcNow.Date;
+            Store.FindByEmail("anna@example.com").ProgramStartedOn = today.AddDays((7 - (int)today.DayOfWeek) % 7);
+            using var device = StartDevice();
+            LogIn(device, "anna@example.com", "Passw0rd!");
             var dashboard = device.Screen();
             Assert.StartsWith("activity: DashboardView", dashboard);
             Assert.Contains("#tvOverlayText \"MORNING STRETCH\"", dashboard);

@@ -1,0 +1,168 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace FenveTro.Tests
+{
+    /// <summary>Jobs that stopped in the core or the server: prize wheel, measurements, shipping, program days, previews, gifts, categories, favourites.</summary>
+    public class JobTests : AppTest
+    {
+        private static string[] SignUp(string email) => new[]
+        {
+            "item introPager 3", "tap introPageButton2",
+            "type etFirstName Gina", "type etLastName Ford", "type etNickName Gee", "type etPhoneNumber 5551234567", "tap btnContinue",
+            "type signup_step2_email_edittext " + email, "type signup_step2_password_edittext Str0ngPass!",
+            "type signup_step2_passwordconfirm_edittext Str0ngPass!", "tap signup_step2_continue_button", "tap btnYesMarketingEmail",
+            "type datePicker 1990-03-07", "dialog positive", "tap signup_birth_continue_button",
+            "tap tvMeasurement0", "item number_picker_0 5", "item number_picker_1 7", "dialog positive", "tap btnContinue",
+            "type et_measurement 150", "tap btn_continue", "tap llGenderFemale",
+            "tap rlReferralSources", "item picker 2", "dialog positive", "tap btncontinue",
+        };
+
+        // The tracker opens on the scorecard, after the pop-up of a prize level passed since the last visit.
+        private static string Scorecard(AppDevice device)
+        {
+            device.Send("item LlSideMenu 3");
+            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
+            return device.Screen();
+        }
+
+        [Fact]
+        public void ACompletedWorkoutEarnsASpinWhosePointsReachTheScorecard()
+        {
+            using var device = LoggedInDevice();
+            var anna = Store.FindByEmail("anna@example.com");
+            using var http = new HttpClient { BaseAddress = new Uri(Url) };
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Store.IssueToken(anna));
+            JsonElement Post(string path, object body) => http.PostAsJsonAsync(path, body, new JsonSerializerOptions()).Result.Content.ReadFromJsonAsync<JsonElement>().Result;
+
+            Assert.False(Post("api/workouts/session", new { WorkoutType = 0, VideoId = 1, WorkoutDuration = 300 }).GetProperty("CanShowPrizeWheel").GetBoolean());
+            Assert.True(Post("api/workouts/session", new { WorkoutType = 0, VideoId = 1, WorkoutDuration = 1500 }).GetProperty("CanShowPrizeWheel").GetBoolean());
+            var bonus = Post("api/prizes/wheel/spin", new { WithHrm = false }).GetProperty("BonusPoints").GetInt32();
+            Post("api/prizes/wheel/claim", new { });
+            Assert.False(Post("api/prizes/wheel/spin", new { WithHrm = false }).GetProperty("CanShowPopup").GetBoolean());
+
+            Assert.Contains("#txtReward \"" + (225 + 10 + 50 + bonus) + "\"", Scorecard(device));
+        }
+
+        [Fact]
+        public void FirstBloodSugarAndPressureValuesSaveAndBothPressureGraphsHavePoints()
+        {
+            using var device = LoggedInDevice();
+            Scorecard(device);
+            device.Send("tap btnMeasurement", "item listViewMenuList 4", "tap btnUpdateBefore", "type etBeforeEdit 120\\n");
+            var sugar = device.Screen();
+            Assert.Contains("#etBeforeEdit \"120\"", sugar);
+            Assert.DoesNotContain("crash", sugar);
+
+            device.Send("item listViewMenuList 3", "tap btnUpdateSyst", "type etSystEdit 121", "tap btnUpdateSyst",
+                "tap btnUpdateDias", "type etDiasEdit 81", "tap btnUpdateDias", "item listViewMenuList 0", "item listViewMenuList 3");
+            var pressure = device.Screen();
+            Assert.Contains("#graphView \"plot: series=1 points=1", pressure);
+            Assert.Contains("#graphView2 \"plot: series=1 points=1", pressure);
+            var anna = Store.FindByEmail("anna@example.com");
+            Assert.Equal(new[] { 120.0, 121, 81 }, new[] { 4, 2, 3 }.Select(t => anna.Measurements.Last(m => m.MeasurementTypeId == t).Value));
+        }
+
+        [Fact]
+        public void TheNextClaimShowsTheSavedState()
+        {
+            using var device = LoggedInDevice();
+            Scorecard(device);
+            device.Send("tap btnLeaderboard", "tap btnRedeem", "item lvPrizes 0", "tap btnRedeem", "type txtName Anna Berg", "type txtAd1 1 Main St",
+                "type txtCity Springfield", "type txtZip 12345", "item spinnerState 1", "tap btnSubmit", "tap btnBackToLeader",
+                "tap btnRedeem", "item lvPrizes 0", "tap btnRedeem");
+            var form = device.Screen();
+            Assert.Contains("#spinnerState [items=2]\n                MvxListItemView\n                  TextView \"Texas\"", form.Replace("\r", ""));
+            Assert.Equal("Texas", Store.FindByEmail("anna@example.com").Shipping.StateName);
+        }
+
+        [Fact]
+        public void TheDashboardsNextWorkoutIsTheOneMyProgramShowsForToday()
+        {
+            StartServer();
+            var today = DateTime.UtcNow.Date;
+            var anna = Store.FindByEmail("anna@example.com");
+            anna.ProgramStartedOn = today.AddDays(-7);
+            var week2 = Store.UserProgram(anna).Where(p => p.Week == 1).ToList();
+            var chair = week2.First(p => p.VideoId == 2);
+            chair.Day = (int)today.DayOfWeek;
+            foreach (var p in week2.Where(p => p != chair && p.Day == chair.Day)) p.IsCompleted = true;
+            using var device = StartDevice();
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            Assert.Contains("#tvOverlayText \"CHAIR STRENGTH\"", device.Screen());
+
+            device.Send("item LlSideMenu 1", "tap btnOK");
+            var lines = device.Screen().Split('\n');
+            var todayRow = Array.FindIndex(lines, l => l.Contains("OrangeLineBKD"));
+            Assert.Contains("#textView2 \"Chair Strength\"", lines.Skip(todayRow).First(l => l.Contains("#textView2")));
+        }
+
+        [Fact]
+        public void PreviewPlaysOnTheSelectionScreen()
+        {
+            using var device = LoggedInDevice();
+            device.Send("item LlSideMenu 1", "tap btnOK", "tap btnProgramSelection");
+            Assert.Contains("#btnPreviewProgram \"PREVIEW\"", device.Screen());
+            device.Send("tap btnPreviewProgram");
+            Assert.StartsWith("activity: VideoPlayer", device.Screen());
+        }
+
+        [Fact]
+        public void GiftSignUpChoosesItsProgramAndShowsItsMessageOnce()
+        {
+            StartServer();
+            using var device = StartDevice();
+            device.Send(SignUp("gift@example.com"));
+            Assert.Contains("fragment: SignUpProgramView", device.Screen());
+            device.Send("item rvPrograms 1");
+            Assert.Contains("dialog: Congratulations! | Someone gave you a 365-day subscription", device.Screen());
+            device.Send("dialog positive", "item LlSideMenu 1", "tap btnOK", "item LlSideMenu 0");
+            var dashboard = device.Screen();
+            Assert.StartsWith("activity: DashboardView", dashboard);
+            Assert.DoesNotContain("Congratulations!", dashboard);
+            Assert.Equal(2, Store.FindByEmail("gift@example.com").ProgramId);
+        }
+
+        [Fact]
+        public void EditTurnsAWorkoutCategoryOffAndTheListFollows()
+        {
+            using var device = LoggedInDevice();
+            device.Send("link https://fenvetronow/workouts", "tap btnEdit");
+            Assert.StartsWith("activity: PopupCategoryView", device.Screen());
+            device.Send("tap myProgramListCheckBox", "tap btnSave");
+            var list = device.Screen();
+            Assert.StartsWith("activity: WorkoutsView", list);
+            Assert.DoesNotContain("TextView \"Beginner\"", list);
+            Assert.Contains("TextView \"Strength\"", list);
+            Assert.Contains("Beginner", Store.FindByEmail("anna@example.com").TagsOff["workout"]);
+        }
+
+        [Fact]
+        public void AWorkoutIsAddedToMyProgramFromItsDetails()
+        {
+            using var device = LoggedInDevice();
+            device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail", "tap img_addtomyprogram");
+            var popup = device.Screen();
+            Assert.StartsWith("activity: MyProgramPopupView", popup);
+            Assert.Contains("#tvWeekName \"WEEK 1\"", popup);
+        }
+
+        [Fact]
+        public void AWorkoutsFavouriteIsKeptAfterReopening()
+        {
+            using var device = LoggedInDevice();
+            device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail");
+            Assert.Contains("#btnFavorite [image=ic_dislike_textual]", device.Screen());
+            device.Send("tap btnFavorite", "wait 500");
+            Assert.Contains("#btnFavorite [image=ic_like_textual]", device.Screen());
+            Assert.Contains(1, Store.FindByEmail("anna@example.com").FavoriteVideos);
+            device.Send("tap btnClose", "tap ivVideoThumbnail");
+            Assert.Contains("#btnFavorite [image=ic_like_textual]", device.Screen());
+        }
+    }
+}

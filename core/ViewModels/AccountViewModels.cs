@@ -7,7 +7,9 @@ using FenveTro.MVVM.Database;
 using FenveTro.MVVM.Helpers;
 using FenveTro.MVVM.Mappers;
 using FenveTro.MVVM.Models;
+using MvvmCross;
 using MvvmCross.Commands;
+using MvvmCross.Plugin.PictureChooser;
 
 namespace FenveTro.MVVM.ViewModels
 {
@@ -121,6 +123,7 @@ namespace FenveTro.MVVM.ViewModels
             profile.BirthDateStr = profile.Birthdate.Month + "/" + profile.Birthdate.Day + "/" + profile.Birthdate.Year;
             Birthdate = profile.Birthdate;
             SecurityContext.IsMeasurementMetric = profile.IsMeasurementMetric;
+            SecurityContext.CurrentWeight = SecurityContext.Pounds(profile.Weight, profile.IsMeasurementMetric) ?? SecurityContext.CurrentWeight;
             UserProfile = profile;
             SelectedFitnessLevel = profile.FitnessLevels.FirstOrDefault(l => l.Id == profile.FitnessLevelId);
             RaisePropertyChanged(nameof(FormattedBirthDate));
@@ -147,6 +150,7 @@ namespace FenveTro.MVVM.ViewModels
             SecurityContext.Nickname = saved.Nickname;
             SecurityContext.Gender = (int?)saved.Gender;
             SecurityContext.Age = age;
+            SecurityContext.CurrentWeight = SecurityContext.Pounds(saved.Weight, saved.IsMeasurementMetric) ?? SecurityContext.CurrentWeight;
             SecurityContext.ProfilePicture = saved.ProfilePic ?? SecurityContext.ProfilePicture;
             var userId = SecurityContext.UserId;
             var login = DBService.GetItem<Login>(x => x.UserId == userId && x.Token != null);
@@ -156,12 +160,26 @@ namespace FenveTro.MVVM.ViewModels
                 login.Nickname = saved.Nickname;
                 login.Gender = SecurityContext.Gender;
                 login.Age = age;
+                login.Weight = SecurityContext.CurrentWeight;
                 DBService.InsertUpdateItem(login);
             }
         }
 
-        // No camera here: a new picture comes from the gallery through the view.
-        public IMvxCommand TakePictureCommand => new MvxCommand(() => { });
+        /// <summary>
+        /// A new picture from the camera (the picture chooser); as one from the gallery, it becomes the profile's and
+        /// the signed-in user's picture, stored with the next save.
+        /// </summary>
+        public IMvxCommand TakePictureCommand => new MvxCommand(() =>
+        {
+            if (!Mvx.IoCProvider.TryResolve<IMvxPictureChooserTask>(out var camera)) return;
+            camera.TakePicture(Constants.Defaults.ProfilePicturePixels, 90, stream =>
+            {
+                var picture = DownloadHelper.ReadFully(stream);
+                SecurityContext.ProfilePictureBig = SecurityContext.ProfilePicture = picture;
+                if (UserProfile != null) UserProfile.ProfilePic = picture;
+                RaisePropertyChanged(nameof(UserProfile));
+            }, () => { });
+        });
 
         public IMvxCommand ShowChangePasswordCommand => new MvxCommand(() => NavigationService.Navigate<ChangePasswordViewModel>());
     }

@@ -1251,6 +1251,8 @@ namespace FenveTro.Android.Views
             wvDash.Visibility = ViewStates.Visible;
             ibCloseWeb.Visibility = ViewStates.Visible;
             btnNewsBack.Visibility = btnNewsForward.Visibility = ViewStates.Visible;
+            ibCloseWeb.Click -= IbCloseWeb_Click;
+            ibCloseWeb.Click += IbCloseWeb_Click;
 
             // A plain WebViewClient keeps link navigation inside the web view instead of handing
             // it to an outside browser.

@@ -191,6 +191,9 @@ namespace FenveTro.MVVM.ViewModels
 
         public LeaderboardResult LbResult { get => lbResult; set => SetProperty(ref lbResult, value); }
 
+        // The user's name, as the scorecard shows it.
+        public string Name => !string.IsNullOrEmpty(SecurityContext.Name) ? SecurityContext.Name : SecurityContext.Nickname;
+
         /// <summary>Loads the leaderboard (GET api/leaderboard). Blocks.</summary>
         public void GetLeaderboard()
         {

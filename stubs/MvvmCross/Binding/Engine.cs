@@ -255,6 +255,8 @@ namespace MvvmCross.Binding.Bindings
         private readonly object _root;
         private readonly string[] _parts;
         private readonly List<INotifyPropertyChanged> _hooked = new List<INotifyPropertyChanged>();
+        // The path part each hooked object owns (objects without change notice are skipped).
+        private readonly List<int> _hookedPart = new List<int>();
 
         public PathNode(object root, string path)
         {
@@ -269,7 +271,7 @@ namespace MvvmCross.Binding.Bindings
             var o = _root;
             for (int i = 0; i < _parts.Length && o != null; i++)
             {
-                if (o is INotifyPropertyChanged npc) { npc.PropertyChanged += OnPropertyChanged; _hooked.Add(npc); }
+                if (o is INotifyPropertyChanged npc) { npc.PropertyChanged += OnPropertyChanged; _hooked.Add(npc); _hookedPart.Add(i); }
                 var p = MvxValueHelper.FindProperty(o.GetType(), _parts[i]);
                 if (p == null || i == _parts.Length - 1) break;
                 o = p.GetValue(o);
@@ -280,12 +282,14 @@ namespace MvvmCross.Binding.Bindings
         {
             foreach (var n in _hooked) n.PropertyChanged -= OnPropertyChanged;
             _hooked.Clear();
+            _hookedPart.Clear();
         }
 
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            var idx = _hooked.IndexOf(sender as INotifyPropertyChanged);
-            if (idx < 0) return;
+            var hooked = _hooked.IndexOf(sender as INotifyPropertyChanged);
+            if (hooked < 0) return;
+            var idx = _hookedPart[hooked];
             if (!string.IsNullOrEmpty(e.PropertyName) && e.PropertyName != _parts[idx]) return;
             if (idx < _parts.Length - 1) Hook();
             OnChanged();

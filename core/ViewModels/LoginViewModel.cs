@@ -166,8 +166,16 @@ namespace FenveTro.MVVM.ViewModels
             DBService.InsertUpdateItem(latest);
 
             SecurityContext.SignIn(login);
-            // The points hub learns the user from the connection's token: connect again.
-            SessionContext.IsRegisteredSignalRService = false;
+            // The points hub learns the user from the connection's token: the session's client connects
+            // again with its handler; only a failed connect leaves the next screen to register it anew.
+            try
+            {
+                SessionContext.PointsClient?.Connect().Wait();
+            }
+            catch (Exception)
+            {
+                SessionContext.IsRegisteredSignalRService = false;
+            }
         }
 
         public Task NavigateToDashboard() => NavigationService.Navigate<DashboardViewModel>();

@@ -192,6 +192,7 @@ namespace FenveTro.Android.Views
         private DashboardCustomTileModel androidCustom;
         protected override async void OnCreate(Bundle bundle)
         {
+            doSkipProcessDeepLinking = SessionContext.DeepLinkingMessageContent?.ContentType?.ToLower() == "live";
             base.OnCreate(bundle);
             DBService = MvvmCross.Mvx.IoCProvider.Resolve<IDatabaseService>();
             SetContentView(Resource.Layout.dashboard_layout);

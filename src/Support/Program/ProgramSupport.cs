@@ -11,25 +11,69 @@ using FenveTro.MVVM.Models;
 namespace FenveTro.Android.Adapters
 {
     /// <summary>
-    /// A list whose rows the user moves: MoveItem walks the row from one place to another one
-    /// step at a time, so the adapter (IDraggableListAdapter) swaps each pair as a drag would.
+    /// A list whose rows the user moves: a long press on a row picks it up, and as the finger
+    /// passes over the next row up or down the adapter (IDraggableListAdapter) swaps the two.
+    /// Rows of passed days (MyProgramListViewHolder's tags) neither move nor take a row.
     /// </summary>
     public class DraggableListView : ListView
     {
+        const int LongPressMs = 500;
+        int downPosition = InvalidPosition, pressCount;
+        float downY;
+        bool dragging;
+
         public DraggableListView(Context context) : base(context) { }
         public DraggableListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public DraggableListView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle) { }
 
-        public void MoveItem(int from, int to)
+        public override bool OnTouchEvent(MotionEvent e)
         {
-            if (!(Adapter is IDraggableListAdapter adapter) || from == to) return;
-            int step = to > from ? 1 : -1;
-            for (int i = from; i != to; i += step)
+            var adapter = Adapter as IDraggableListAdapter;
+            switch (e.ActionMasked)
             {
-                adapter.mMobileCellPosition = i;
-                adapter.SwapItems(i, i + step);
+                case MotionEventActions.Down:
+                    downY = e.GetY();
+                    downPosition = PointToPosition((int)e.GetX(), (int)downY);
+                    if (adapter == null || !Movable(downPosition) || IsTagged(GetChildAt(downPosition), Resource.Id.isLocked)) return false;
+                    int press = ++pressCount;
+                    PostDelayed(() =>
+                    {
+                        if (press != pressCount) return;
+                        dragging = true;
+                        adapter.mMobileCellPosition = downPosition;
+                    }, LongPressMs);
+                    return true;
+                case MotionEventActions.Move:
+                    if (!dragging)
+                    {
+                        // A finger that moves before the long press scrolls rather than drags.
+                        if (Math.Abs(e.GetY() - downY) > 8 * Resources.DisplayMetrics.Density) pressCount++;
+                        return true;
+                    }
+                    int over = PointToPosition((int)e.GetX(), (int)e.GetY());
+                    int from = adapter.mMobileCellPosition;
+                    if (over != InvalidPosition && over != from && from >= 0 && from < Count)
+                    {
+                        int to = from + Math.Sign(over - from);
+                        if (Movable(to)) adapter.SwapItems(from, to);
+                    }
+                    return true;
+                default:
+                    pressCount++;
+                    if (dragging && adapter != null) adapter.mMobileCellPosition = int.MinValue;
+                    dragging = false;
+                    return true;
             }
         }
+
+        // A row of a day gone by stays where it is; a rest day (locked) takes a workout but is not picked up.
+        bool Movable(int position)
+        {
+            var row = position == InvalidPosition ? null : GetChildAt(position);
+            return row != null && !IsTagged(row, Resource.Id.isPassed);
+        }
+
+        static bool IsTagged(View row, int key) => row.GetTag(key) is Java.Lang.Object tag && (bool)tag;
     }
 }
 

@@ -33,6 +33,8 @@ namespace AndroidX.Fragment.App
         internal string TagName;
         internal ActivityState State = ActivityState.New;
         internal bool Added, Detached, Hidden;
+        // The typed text of its views with ids, kept while the view is gone (back stack, detach), as Android saves view state.
+        internal Dictionary<int, string> SavedText;
         FragmentManager children;
         bool userVisibleHint = true;
 
@@ -273,6 +275,9 @@ namespace AndroidX.Fragment.App
                 f.OnViewCreated(view, null);
             }
             f.OnActivityCreated(null);
+            if (view != null && f.SavedText != null)
+                foreach (var kv in f.SavedText) if (view.FindViewById(kv.Key) is Android.Widget.EditText e) e.Text = kv.Value;
+            f.SavedText = null;
             f.AfterViewCreated();
         }
 
@@ -280,9 +285,16 @@ namespace AndroidX.Fragment.App
         {
             if (f.View == null && !(f is DialogFragment)) return;
             f.OnDestroyViewDialog();
+            if (f.View != null) { f.SavedText = new Dictionary<int, string>(); SaveText(f.View, f.SavedText); }
             f.OnDestroyView();
             f.View?.ParentGroup?.RemoveView(f.View);
             f.View = null;
+        }
+
+        static void SaveText(View v, Dictionary<int, string> into)
+        {
+            if (v is Android.Widget.EditText e && e.Id != -1) into[e.Id] = e.Text;
+            if (v is ViewGroup g) foreach (var c in g.Children) SaveText(c, into);
         }
 
         internal void Dump(List<string> lines, Func<View, bool> isShown, int depth = 0)

@@ -14,17 +14,28 @@ namespace Android.StandIn
         public static readonly List<Activity> Stack = new List<Activity>();
         public static Activity Top => Stack.LastOrDefault();
         static readonly Dictionary<Activity, Action> pendingResults = new Dictionary<Activity, Action>();
+        // Launches asked for and not yet made: an activity that finishes while one is queued hands the screen to it, not to the one below.
+        static int queuedLaunches;
 
         public static void Start(Intent intent, Activity from, int requestCode)
         {
             if (intent.ComponentType == null) { Host.RecordExternal(intent); if (from != null && requestCode >= 0) ExternalResult(intent, from, requestCode); return; }
-            MainLoop.Instance.Enqueue(() => Launch(intent, from, requestCode));
+            System.Threading.Interlocked.Increment(ref queuedLaunches);
+            MainLoop.Instance.Enqueue(() => { System.Threading.Interlocked.Decrement(ref queuedLaunches); Launch(intent, from, requestCode); });
         }
 
-        // Another app's screen answers at once: a picture picker with the picture a test gave (Host.PickPicture), else cancelled.
+        // Another app's screen answers at once: a picture picker with the picture the device gave (Host.PickPicture), the camera
+        // with its picture (Host.CameraPicture) written where the caller asked (MediaStore.ExtraOutput) or to a new file; else cancelled.
         static void ExternalResult(Intent intent, Activity from, int requestCode)
         {
             var picture = intent.Action == Intent.ActionPick || intent.Action == Intent.ActionGetContent ? Host.TakePickedPicture() : null;
+            if (intent.Action == Android.Provider.MediaStore.ActionImageCapture && Host.TakeCameraPicture() is string shot)
+            {
+                var output = intent.GetExtraObject(Android.Provider.MediaStore.ExtraOutput) as Android.Net.Uri
+                    ?? ContentResolver.Instance.Insert(Android.Provider.MediaStore.Images.Media.ExternalContentUri, null);
+                System.IO.File.Copy(shot, output.Path, true);
+                picture = output.Path;
+            }
             var data = picture == null ? null : new Intent { Data = Android.Net.Uri.FromFile(new Java.IO.File(picture)) };
             MainLoop.Instance.Enqueue(() => from.PerformActivityResult(requestCode, data == null ? Result.Canceled : Result.Ok, data));
         }
@@ -82,7 +93,7 @@ namespace Android.StandIn
                 Stack.Remove(a);
                 if (a.State == ActivityState.Started) a.PerformStop();
                 a.PerformDestroy();
-                if (prev != null && Top == prev) Bring(prev);
+                if (prev != null && Top == prev && queuedLaunches == 0) Bring(prev);
                 return;
             }
             if (clearTask) foreach (var old in Stack.Where(x => x != a).Reverse().ToList()) Remove(old);
@@ -92,6 +103,15 @@ namespace Android.StandIn
                 if (Attr(prev.GetType())?.NoHistory == true) Remove(prev);
             }
         }
+
+        // The home key sends the app's screen to the background; the app's icon brings it back.
+        public static void Home()
+        {
+            var a = Top;
+            if (a?.State == ActivityState.Resumed) a.PerformPause();
+            if (a?.State == ActivityState.Paused) a.PerformStop();
+        }
+        public static void Return() { if (Top != null) Bring(Top); }
 
         // Brings an activity in the stack back to resumed, delivering a pending result first.
         static void Bring(Activity a)
@@ -114,7 +134,7 @@ namespace Android.StandIn
         static void Destroy(Activity a)
         {
             a.PerformDestroy();
-            foreach (var d in Host.OpenDialogs.Where(d => d.Context == a).ToList()) d.Leak();
+            foreach (var d in Host.OpenDialogs.Where(d => Host.Owner(d) == a).ToList()) d.Leak();
         }
 
         static void DoFinish(Activity a)
@@ -128,7 +148,7 @@ namespace Android.StandIn
                 var to = a.ResultTo; int code = a.RequestCode; var result = a.ResultCode; var data = a.ResultData;
                 pendingResults[to] = () => to.PerformActivityResult(code, result, data);
             }
-            if (wasTop && Top != null) Bring(Top);
+            if (wasTop && Top != null && queuedLaunches == 0) Bring(Top);
             if (a.State == ActivityState.Paused || a.State == ActivityState.Started) a.PerformStop();
             Destroy(a);
         }

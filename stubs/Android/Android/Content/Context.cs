@@ -178,6 +178,20 @@ namespace Android.Content
         public bool AutoVerify { get; set; }
     }
 
+    // Providers start as the app's process does, before Application.OnCreate (the stand-in starts each one marked so).
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ContentProviderAttribute : Attribute
+    {
+        public ContentProviderAttribute(string[] authorities) { Authorities = authorities; }
+        public string[] Authorities { get; }
+    }
+
+    public abstract class ContentProvider : Java.Lang.Object
+    {
+        public Context Context { get; internal set; }
+        public abstract bool OnCreate();
+    }
+
     public abstract class BroadcastReceiver : Java.Lang.Object
     {
         public abstract void OnReceive(Context context, Intent intent);

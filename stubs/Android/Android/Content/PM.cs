@@ -34,6 +34,7 @@ namespace Android.Content.PM
     }
 
     public class ActivityInfo : Java.Lang.Object { public string PackageName; public string Name; }
+    public class ApplicationInfo : Java.Lang.Object { public string PackageName; public Android.OS.Bundle MetaData; }
     public class ResolveInfo : Java.Lang.Object { public ActivityInfo ActivityInfo { get; set; } }
 
     public class PackageManager : Java.Lang.Object
@@ -50,6 +51,17 @@ namespace Android.Content.PM
                 RequestedPermissions = Host.RequestedPermissions
             };
         }
+
+        // The <meta-data> of the manifest's <application>.
+        public virtual ApplicationInfo GetApplicationInfo(string packageName, PackageInfoFlags flags)
+        {
+            if (packageName != Host.PackageName) throw new NameNotFoundException(packageName);
+            var info = new ApplicationInfo { PackageName = packageName, MetaData = new Android.OS.Bundle() };
+            foreach (var (name, value) in Host.ManifestMetaData()) info.MetaData.PutString(name, value);
+            return info;
+        }
+
+        public virtual Intent GetLaunchIntentForPackage(string packageName) => packageName == Host.PackageName ? Host.LaunchIntent(null) : null;
 
         // Only this app is installed.
         public virtual System.Collections.Generic.IList<ResolveInfo> QueryIntentActivities(Intent intent, PackageInfoFlags flags) => new System.Collections.Generic.List<ResolveInfo>();

@@ -71,6 +71,7 @@ namespace Android.Provider
 
     public static class MediaStore
     {
+        public const string ActionImageCapture = "android.media.action.IMAGE_CAPTURE", ExtraOutput = "output";
         public static class Images
         {
             public static class ImageColumns { public const string Title = "title"; public const string Data = "_data"; }

@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android (Android.Net): Uri, and a ConnectivityManager that always has a network.
+// Stand-in for Mono.Android (Android.Net): Uri, and a ConnectivityManager whose Wi-Fi the device turns off and on.
 using System;
 using System.Linq;
 
@@ -86,8 +86,9 @@ namespace Android.Net
     public class ConnectivityManager : Java.Lang.Object
     {
         static readonly Network network = new Network();
-        public NetworkInfo ActiveNetworkInfo => new NetworkInfo();
-        public Network ActiveNetwork => network;
+        internal static bool Connected = true;
+        public NetworkInfo ActiveNetworkInfo => Connected ? new NetworkInfo() : null;
+        public Network ActiveNetwork => Connected ? network : null;
         public NetworkCapabilities GetNetworkCapabilities(Network network) => network == null ? null : new NetworkCapabilities();
     }
 }

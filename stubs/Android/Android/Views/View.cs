@@ -126,14 +126,22 @@ namespace Android.Views
         public interface IOnTouchListener : IJavaObject, IDisposable { bool OnTouch(View v, MotionEvent e); }
         IOnTouchListener touchListener;
         public void SetOnTouchListener(IOnTouchListener listener) => touchListener = listener;
-        internal bool DispatchTouch(MotionEvent e)
+        // The views under the finger of the gesture the device makes (none: it lands on the window itself).
+        internal static HashSet<View> TouchPath = new HashSet<View>();
+        internal virtual bool DispatchTouch(MotionEvent e)
         {
             if (touchListener != null && Enabled && touchListener.OnTouch(this, e)) return true;
-            if (Touch != null) { var a = new TouchEventArgs(true, e); Touch(this, a); if (a.Handled) return true; }
+            if (Touch != null && Enabled) { var a = new TouchEventArgs(true, e); Touch(this, a); if (a.Handled) return true; }
             return OnTouchEvent(e);
         }
 
-        public virtual bool OnTouchEvent(MotionEvent e) => false;
+        // As Android's: a view that takes clicks takes the whole touch, and lifting the finger on it is a click.
+        public virtual bool OnTouchEvent(MotionEvent e)
+        {
+            if (!Clickable && !HasOnClickListeners && !LongClickable) return false;
+            if (e.ActionMasked == MotionEventActions.Up && Enabled) PerformClick();
+            return true;
+        }
 
         public bool IsFocused => WindowOf?.Focused == this;
         public virtual bool HasFocus => IsFocused;
@@ -279,6 +287,26 @@ namespace Android.Views
             return null;
         }
         internal override IEnumerable<View> ShownChildren() => children.ToList();
+
+        // Down goes to the child under the finger; the child that takes it gets the rest of the gesture, else this group does.
+        View touchTarget;
+        internal bool TookTouch => touchTarget != null;
+        internal override bool DispatchTouch(MotionEvent e)
+        {
+            if (e.ActionMasked == MotionEventActions.Down)
+            {
+                touchTarget = null;
+                var child = children.LastOrDefault(c => c.Visibility == ViewStates.Visible && TouchPath.Contains(c));
+                if (child != null && child.DispatchTouch(e.Offset(-child.Left, -child.Top))) touchTarget = child;
+            }
+            else if (touchTarget != null)
+            {
+                var target = touchTarget;
+                if (e.ActionMasked == MotionEventActions.Up || e.ActionMasked == MotionEventActions.Cancel) touchTarget = null;
+                return target.DispatchTouch(e.Offset(-target.Left, -target.Top));
+            }
+            return touchTarget != null || base.DispatchTouch(e);
+        }
 
         public class LayoutParams : Java.Lang.Object
         {

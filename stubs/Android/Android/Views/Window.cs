@@ -38,6 +38,9 @@ namespace Android.Views
     public class MotionEvent : Java.Lang.Object
     {
         public MotionEvent(MotionEventActions action, float x = 0, float y = 0) { Action = action; RawX = X = x; RawY = Y = y; }
+        MotionEvent(MotionEventActions action, float x, float y, float rawX, float rawY) { Action = action; X = x; Y = y; RawX = rawX; RawY = rawY; }
+        // The same event in a child's coordinates, as a view group hands it down.
+        internal MotionEvent Offset(float dx, float dy) => new MotionEvent(Action, X + dx, Y + dy, RawX, RawY);
         public MotionEventActions Action { get; }
         public MotionEventActions ActionMasked => Action & MotionEventActions.Mask;
         public float X { get; }
@@ -237,18 +240,23 @@ namespace Android.Views.Animations
         public void Cancel() => cancelled = true;
         internal View Target;
         public void Start() { if (Target != null) Run(Target); }
+        // As on Android, the animation starts with the next frame, so listeners added just after StartAnimation hear its start.
         internal void Run(View view)
         {
             cancelled = false;
-            Initialize(view.Width, view.Height, view.ParentGroup?.Width ?? 0, view.ParentGroup?.Height ?? 0);
-            AnimationStart?.Invoke(this, new AnimationStartEventArgs(this));
-            ApplyTransformation(0f, new Transformation());
             MainLoop.Instance.Enqueue(() =>
             {
                 if (cancelled) return;
-                ApplyTransformation(1f, new Transformation());
-                AnimationEnd?.Invoke(this, new AnimationEndEventArgs(this));
-            }, StartOffset + Duration);
+                Initialize(view.Width, view.Height, view.ParentGroup?.Width ?? 0, view.ParentGroup?.Height ?? 0);
+                AnimationStart?.Invoke(this, new AnimationStartEventArgs(this));
+                ApplyTransformation(0f, new Transformation());
+                MainLoop.Instance.Enqueue(() =>
+                {
+                    if (cancelled) return;
+                    ApplyTransformation(1f, new Transformation());
+                    AnimationEnd?.Invoke(this, new AnimationEndEventArgs(this));
+                }, StartOffset + Duration);
+            });
         }
         public class AnimationStartEventArgs : EventArgs { public AnimationStartEventArgs(Animation a) { Animation = a; } public Animation Animation { get; } }
         public class AnimationEndEventArgs : EventArgs { public AnimationEndEventArgs(Animation a) { Animation = a; } public Animation Animation { get; } }

@@ -137,15 +137,22 @@ namespace Android.Widget
             itemViews.Clear();
             var a = RawAdapter;
             int n = Math.Min(a?.Count ?? 0, Host.MaxListItems);
+            // Rows stand one under the other, a row whose height is not fixed taking a list row's usual 48dp.
+            int top = 0, rowHeight = (int)(48 * Resources.DisplayMetrics.Density);
             for (int i = 0; i < n; i++)
             {
                 var v = a.GetView(i, i < old.Count ? old[i] : null, this);
                 if (v == null) continue;
                 if (v.ParentGroup != null && v.ParentGroup != this) (v.ParentGroup).RemoveView(v);
                 if (v.ParentGroup == null) AddView(v);
+                int h = v.Height > 0 ? v.Height : rowHeight;
+                v.Layout(0, top, Width, top + h);
+                top += h;
                 itemViews.Add(v);
             }
         }
+        public const int InvalidPosition = -1;
+        public int PointToPosition(int x, int y) { Materialize(); return itemViews.FindIndex(v => y >= v.Top && y < v.Bottom); }
         internal override IEnumerable<View> ShownChildren() { Materialize(); return itemViews.ToList(); }
         internal override View Find(Func<View, bool> match) { Materialize(); return base.Find(match); }
         internal override int? DumpItems => Count;

@@ -5,7 +5,7 @@ namespace FenveTro.Tests
 {
     public class AccountTests : AppTest
     {
-        private static readonly string[] SignUpToReferral =
+        internal static readonly string[] SignUpToReferral =
         {
             "item introPager 3", "tap introPageButton2",
             "type etFirstName Carla", "type etLastName Diaz", "type etNickName Cee", "type etPhoneNumber 5551234567", "tap btnContinue",

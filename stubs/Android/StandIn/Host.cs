@@ -196,14 +196,14 @@ namespace Android.StandIn
             var v = FindShown(idName, n);
             if (!v.Enabled) throw new InvalidOperationException("#" + idName + " is disabled");
             // Down and up on the view: its touch handlers see them, and the view that takes clicks (it or the nearest above it)
-            // clicks; where none takes the touch, the view is clicked as the device's own widgets are.
+            // clicks; where no view takes the touch, the view's own PerformClick runs (stand-in widgets that click untouched).
             var (x, y) = Middle(v);
             bool taken = Touch(v, MotionEventActions.Down, x, y);
             Touch(v, MotionEventActions.Up, x, y);
             if (!taken) v.PerformClick();
         });
 
-        public const int LongPressMs = 500;
+        const int LongPressMs = 500;
 
         // Presses the view, holds it past a long press, moves the finger by dx, dy in small steps and lifts it.
         public static void Drag(string idName, int n, float dx, float dy)

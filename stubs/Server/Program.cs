@@ -3,11 +3,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Logging;
 
 namespace FenveTro.Server
@@ -34,13 +37,37 @@ namespace FenveTro.Server
             dataFile ??= Environment.GetEnvironmentVariable("FENVETRO_DATA") ?? Path.Combine(AppContext.BaseDirectory, "data.json");
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Services.AddSingleton(Store.Load(dataFile));
-            builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
+            builder.Services.ConfigureHttpJsonOptions(o =>
+            {
+                o.SerializerOptions.PropertyNamingPolicy = null;
+                o.SerializerOptions.Converters.Add(new MediaAddress(url));
+            });
             builder.Services.AddSignalR().AddJsonProtocol(o => o.PayloadSerializerOptions.PropertyNamingPolicy = null);
 
             var app = builder.Build();
+            // The media host: the small files of the media folder (videos whose header gives their length, HLS
+            // playlists, thumbnails, documents) at this server's own address.
+            var mediaTypes = new FileExtensionContentTypeProvider();
+            mediaTypes.Mappings[".m3u8"] = "application/vnd.apple.mpegurl";
+            app.UseStaticFiles(new StaticFileOptions
+            {
+                FileProvider = new PhysicalFileProvider(Path.Combine(AppContext.BaseDirectory, "media")),
+                RequestPath = "/media",
+                ContentTypeProvider = mediaTypes
+            });
             MapApi(app);
             app.MapHub<PointsHub>("/hubs/points");
             return app;
+        }
+
+        // The data file names media by their path on the media host ("/media/..."); answers give them at the server's address.
+        sealed class MediaAddress : JsonConverter<string>
+        {
+            readonly string root;
+            public MediaAddress(string serverUrl) => root = serverUrl.TrimEnd('/');
+            public override string Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options) => reader.GetString();
+            public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options) =>
+                writer.WriteStringValue(value.StartsWith("/media/", StringComparison.Ordinal) ? root + value : value);
         }
 
         static string Token(HttpRequest request)

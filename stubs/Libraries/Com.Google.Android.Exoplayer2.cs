@@ -1,6 +1,13 @@
-// Stand-in for ExoPlayer (Xamarin.Android.ExoPlayer) (not the program): the player keeps source, position and state and raises the listener callbacks; it decodes and draws nothing.
+// Stand-in for ExoPlayer (Xamarin.Android.ExoPlayer) (not the program): the player reads the media's header from the
+// media host or a local file to learn its length (an MP4's movie header, an HLS playlist's segments), its position runs
+// on the device's clock while it plays, and StateEnded comes at the end; the player view's controls drive it. It decodes
+// and draws nothing.
+using System;
 using System.Collections.Generic;
-using System.Threading;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -31,6 +38,11 @@ namespace Com.Google.Android.Exoplayer2
         public const int StateEnded = 4;
         bool PlayWhenReady { get; set; }
         long CurrentPosition { get; }
+        long Duration { get; }
+        int PlaybackState { get; }
+        void SeekTo(long positionMs);
+        void AddListener(IPlayerEventListener listener);
+        void RemoveListener(IPlayerEventListener listener);
     }
 
     // Java interface constants, as the binding exposes them.
@@ -59,7 +71,8 @@ namespace Com.Google.Android.Exoplayer2
     public class PlaybackParameters : Java.Lang.Object { }
     public class ExoPlaybackException : Java.Lang.Exception
     {
-        public Java.IO.IOException SourceException { get; internal set; }
+        internal ExoPlaybackException(Java.IO.IOException source) : base(source.Message) { SourceException = source; }
+        public Java.IO.IOException SourceException { get; }
     }
     public abstract class Timeline : Java.Lang.Object { }
 
@@ -68,19 +81,83 @@ namespace Com.Google.Android.Exoplayer2
         public static SimpleExoPlayer NewSimpleInstance(Context context, TrackSelector trackSelector) => new SimpleExoPlayer();
     }
 
+    // What a media file's header says of its length: an MP4's movie header (mvhd), or the sum of an HLS playlist's
+    // segments (#EXTINF). Read over HTTP, or from a local file.
+    internal static class MediaLength
+    {
+        public static long Read(string uri)
+        {
+            byte[] data;
+            var scheme = Uri.Parse(uri).Scheme;
+            if (scheme == "http" || scheme == "https")
+            {
+                try { data = Square.OkHttp3.OkHttpClient.Http.GetByteArrayAsync(uri).GetAwaiter().GetResult(); }
+                catch (Exception e) { throw new Java.IO.IOException("Unable to connect to " + uri + ": " + e.Message); }
+            }
+            else
+            {
+                try { data = System.IO.File.ReadAllBytes(scheme == "file" ? Uri.Parse(uri).Path : uri); }
+                catch (Exception e) { throw new Java.IO.IOException(e.Message); }
+            }
+            return Parse(data) ?? throw new Java.IO.IOException("None of the available extractors could read the stream: " + uri);
+        }
+
+        static long? Parse(byte[] data)
+        {
+            var text = Encoding.UTF8.GetString(data);
+            if (text.StartsWith("#EXTM3U"))
+            {
+                return (long)(text.Split('\n').Where(l => l.StartsWith("#EXTINF:"))
+                    .Sum(l => double.Parse(l.Substring(8).Split(',')[0], CultureInfo.InvariantCulture)) * 1000);
+            }
+            var moov = Box(data, 0, data.Length, "moov");
+            var mvhd = moov == null ? null : Box(data, moov.Value.Start, moov.Value.End, "mvhd");
+            if (mvhd == null) return null;
+            int at = mvhd.Value.Start;
+            bool v1 = data[at] == 1;
+            long timescale = (long)BigEndian(data, at + (v1 ? 20 : 12), 4);
+            long duration = (long)BigEndian(data, at + (v1 ? 24 : 16), v1 ? 8 : 4);
+            return timescale > 0 ? duration * 1000 / timescale : null;
+        }
+
+        // The body (start, end) of the first box of that type between start and end.
+        static (int Start, int End)? Box(byte[] data, int start, int end, string type)
+        {
+            for (int at = start; at + 8 <= end;)
+            {
+                int size = (int)BigEndian(data, at, 4);
+                if (size < 8 || at + size > end) return null;
+                if (Encoding.ASCII.GetString(data, at + 4, 4) == type) return (at + 8, at + size);
+                at += size;
+            }
+            return null;
+        }
+
+        static ulong BigEndian(byte[] data, int at, int count)
+        {
+            ulong v = 0;
+            for (int i = 0; i < count; i++) v = v << 8 | data[at + i];
+            return v;
+        }
+    }
+
     public class SimpleExoPlayer : Java.Lang.Object, IPlayer
     {
-        readonly SynchronizationContext looper = SynchronizationContext.Current;
+        readonly Handler handler = new Handler(Looper.MainLooper);
         readonly List<IPlayerEventListener> listeners = new List<IPlayerEventListener>();
-        readonly System.Diagnostics.Stopwatch clock = new System.Diagnostics.Stopwatch();
-        long basePosition;
-        bool playWhenReady;
+        readonly Action end;
+        long basePosition, startedAt, duration = C.TimeUnset;
+        bool playWhenReady, running;
+        int loads;
 
+        public SimpleExoPlayer() { end = () => { basePosition = duration; SetState(IPlayer.StateEnded); }; }
+
+        static long Now => global::Android.StandIn.MainLoop.Instance?.Now ?? System.Environment.TickCount64;
         public IMediaSource MediaSource { get; private set; }
         public int PlaybackState { get; private set; } = IPlayer.StateIdle;
-        public long CurrentPosition => basePosition + clock.ElapsedMilliseconds;
-        public long Duration => C.TimeUnset;
-        public int BufferedPercentage => MediaSource == null ? 0 : 100;
+        public long CurrentPosition => running ? Math.Min(basePosition + Now - startedAt, duration) : basePosition;
+        public long Duration => duration;
+        public int BufferedPercentage => PlaybackState == IPlayer.StateReady || PlaybackState == IPlayer.StateEnded ? 100 : 0;
         public int AudioSessionId => 0;
         public Surface VideoSurface { get; private set; }
         public void SetVideoSurface(Surface surface) => VideoSurface = surface;
@@ -99,23 +176,40 @@ namespace Com.Google.Android.Exoplayer2
             }
         }
 
-        public void AddListener(IPlayerEventListener listener) { if (listener != null) listeners.Add(listener); }
+        public void AddListener(IPlayerEventListener listener) { if (listener != null && !listeners.Contains(listener)) listeners.Add(listener); }
+        public void RemoveListener(IPlayerEventListener listener) => listeners.Remove(listener);
 
+        // Buffering while the media's header is read, then Ready with its length; a source that can't be read is an
+        // error, and the player falls back to Idle.
         public void Prepare(IMediaSource mediaSource)
         {
             MediaSource = mediaSource;
-            PlaybackState = IPlayer.StateBuffering;
-            Raise(l => l.OnPlayerStateChanged(playWhenReady, IPlayer.StateBuffering));
-            PlaybackState = IPlayer.StateReady;
-            UpdateClock();
-            Raise(l => l.OnPlayerStateChanged(playWhenReady, IPlayer.StateReady));
+            int load = ++loads;
+            duration = C.TimeUnset;
+            SetState(IPlayer.StateBuffering);
+            var uri = mediaSource.Uri.ToString();
+            Task.Run(() => MediaLength.Read(uri)).ContinueWith(t => handler.Post(() =>
+            {
+                if (load != loads) return;
+                if (t.Exception?.InnerException is Java.IO.IOException error)
+                {
+                    var e = new ExoPlaybackException(error);
+                    Raise(l => l.OnPlayerError(e));
+                    SetState(IPlayer.StateIdle);
+                    return;
+                }
+                duration = t.Result;
+                basePosition = Math.Min(basePosition, duration);
+                SetState(IPlayer.StateReady);
+            }));
         }
 
         public void SeekTo(long positionMs)
         {
-            basePosition = positionMs < 0 ? 0 : positionMs;
-            clock.Reset();
-            UpdateClock();
+            basePosition = Math.Max(0, duration == C.TimeUnset ? positionMs : Math.Min(positionMs, duration));
+            startedAt = Now;
+            if (PlaybackState == IPlayer.StateEnded && basePosition < duration) SetState(IPlayer.StateReady);
+            else UpdateClock();
             Raise(l => l.OnPositionDiscontinuity(1));
             Raise(l => l.OnSeekProcessed());
         }
@@ -124,25 +218,33 @@ namespace Com.Google.Android.Exoplayer2
 
         public void Release()
         {
+            loads++;
             basePosition = CurrentPosition;
-            clock.Reset();
+            running = false;
+            handler.RemoveCallbacks(end);
             PlaybackState = IPlayer.StateIdle;
             listeners.Clear();
         }
 
-        void UpdateClock()
+        void SetState(int state)
         {
-            if (playWhenReady && PlaybackState == IPlayer.StateReady) clock.Start();
-            else clock.Stop();
+            PlaybackState = state;
+            UpdateClock();
+            Raise(l => l.OnPlayerStateChanged(playWhenReady, state));
         }
 
-        void Raise(System.Action<IPlayerEventListener> call)
+        // The position runs while the player is ready and set to play; the end is due when the rest has played.
+        void UpdateClock()
         {
-            var targets = listeners.ToArray();
-            if (targets.Length == 0) return;
-            void Run(object _) { foreach (var l in targets) call(l); }
-            if (looper != null) looper.Post(Run, null); else Run(null);
+            basePosition = CurrentPosition;
+            startedAt = Now;
+            running = playWhenReady && PlaybackState == IPlayer.StateReady;
+            handler.RemoveCallbacks(end);
+            if (running) handler.PostDelayed(end, Math.Max(0, duration - basePosition));
         }
+
+        // Listeners hear of a change on the main looper, after the call that made it.
+        void Raise(Action<IPlayerEventListener> call) => handler.Post(() => { foreach (var l in listeners.ToArray()) call(l); });
     }
 }
 
@@ -150,15 +252,31 @@ namespace Com.Google.Android.Exoplayer2.UI
 {
     public class PlayerView : FrameLayout
     {
+        const int FastForwardMs = 15000, RewindMs = 5000;
+        readonly Handler handler = new Handler(Looper.MainLooper);
+        readonly Action tick;
+        readonly ControlsListener listener;
+        FrameLayout controller;
+        View play, pause;
+        TextView position, length;
+        SeekBar progress;
+        IPlayer player;
+        bool scrubbing;
+
         public PlayerView(Context context) : this(context, null) { }
-        public PlayerView(Context context, IAttributeSet attrs) : base(context, attrs) { SubtitleView = new SubtitleView(context); }
+        public PlayerView(Context context, IAttributeSet attrs) : base(context, attrs)
+        {
+            SubtitleView = new SubtitleView(context);
+            listener = new ControlsListener(this);
+            tick = UpdateProgress;
+        }
         public bool UseController { get; set; } = true;
         public bool ControllerAutoShow { get; set; } = true;
         public bool IsControllerVisible => controller != null && controller.Visibility == ViewStates.Visible;
-        FrameLayout controller;
 
         // As PlayerControlView: the controller layout (controller_layout_id, else the app's exo_player_control_view /
-        // exo_playback_control_view) is inflated inside the player view, hidden until shown.
+        // exo_playback_control_view) is inflated inside the player view, hidden until shown. Its exo_play, exo_pause,
+        // exo_ffwd, exo_rew and exo_progress drive the player; exo_position, exo_duration and exo_progress follow it.
         protected override void OnFinishInflate()
         {
             base.OnFinishInflate();
@@ -169,14 +287,120 @@ namespace Com.Google.Android.Exoplayer2.UI
             controller = new FrameLayout(Context) { Visibility = ViewStates.Gone };
             global::Android.StandIn.Inflater.Inflate(Context, layout, controller, true, null);
             AddView(controller);
+            play = Control("exo_play");
+            pause = Control("exo_pause");
+            position = Control("exo_position") as TextView;
+            length = Control("exo_duration") as TextView;
+            progress = Control("exo_progress") as SeekBar;
+            if (play != null) play.Click += (s, e) =>
+            {
+                if (player == null) return;
+                if (player.PlaybackState == IPlayer.StateEnded) player.SeekTo(0);
+                player.PlayWhenReady = true;
+            };
+            if (pause != null) pause.Click += (s, e) => { if (player != null) player.PlayWhenReady = false; };
+            if (Control("exo_ffwd") is View ffwd) ffwd.Click += (s, e) => SeekBy(FastForwardMs);
+            if (Control("exo_rew") is View rew) rew.Click += (s, e) => SeekBy(-RewindMs);
+            if (progress != null)
+            {
+                progress.StartTrackingTouch += (s, e) => scrubbing = true;
+                progress.ProgressChanged += (s, e) => { if (e.FromUser && position != null) position.Text = Time(e.Progress); };
+                progress.StopTrackingTouch += (s, e) => { scrubbing = false; player?.SeekTo(progress.Progress); };
+            }
+            UpdateControls();
         }
-        public IPlayer Player { get; set; }
+
+        View Control(string name) => controller.FindViewById(global::Android.StandIn.ResourceTable.Id("Id", name));
+
+        public IPlayer Player
+        {
+            get => player;
+            set
+            {
+                if (player == value) return;
+                player?.RemoveListener(listener);
+                player = value;
+                player?.AddListener(listener);
+                UpdateControls();
+            }
+        }
         public bool ControllerHideOnTouch { get; set; } = true;
+        // The controller shows until the app or the user hides it: no timeout is run.
         public int ControllerShowTimeoutMs { get; set; } = 5000;
         public bool UseArtwork { get; set; } = true;
         public SubtitleView SubtitleView { get; }
-        public void ShowController() { if (UseController && controller != null) controller.Visibility = ViewStates.Visible; }
-        public void HideController() { if (controller != null) controller.Visibility = ViewStates.Gone; }
+
+        public void ShowController()
+        {
+            if (!UseController || controller == null) return;
+            controller.Visibility = ViewStates.Visible;
+            UpdateControls();
+        }
+
+        public void HideController()
+        {
+            if (controller != null) controller.Visibility = ViewStates.Gone;
+            handler.RemoveCallbacks(tick);
+        }
+
+        bool Playing => player != null && player.PlayWhenReady && player.PlaybackState != IPlayer.StateEnded && player.PlaybackState != IPlayer.StateIdle;
+
+        void SeekBy(long ms)
+        {
+            if (player == null) return;
+            long to = Math.Max(0, player.CurrentPosition + ms);
+            player.SeekTo(player.Duration == C.TimeUnset ? to : Math.Min(to, player.Duration));
+        }
+
+        void UpdateControls()
+        {
+            if (play != null) play.Visibility = Playing ? ViewStates.Gone : ViewStates.Visible;
+            if (pause != null) pause.Visibility = Playing ? ViewStates.Visible : ViewStates.Gone;
+            UpdateProgress();
+        }
+
+        // The position and length as mm:ss (h:mm:ss from an hour), the time bar on the same scale; each second of the
+        // device's clock while the controller shows and the player plays.
+        void UpdateProgress()
+        {
+            handler.RemoveCallbacks(tick);
+            if (controller == null) return;
+            long at = player?.CurrentPosition ?? 0, of = player == null || player.Duration == C.TimeUnset ? 0 : player.Duration;
+            if (length != null) length.Text = Time(of);
+            if (!scrubbing)
+            {
+                if (position != null) position.Text = Time(at);
+                if (progress != null) { progress.Max = (int)of; progress.Progress = (int)at; }
+            }
+            if (Playing && IsControllerVisible) handler.PostDelayed(tick, 1000 - global::Android.StandIn.MainLoop.Instance.Now % 1000);
+        }
+
+        static string Time(long ms)
+        {
+            var t = TimeSpan.FromMilliseconds(Math.Max(0, ms));
+            return t.TotalHours >= 1 ? string.Format(CultureInfo.InvariantCulture, "{0}:{1:00}:{2:00}", (int)t.TotalHours, t.Minutes, t.Seconds)
+                : string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:00}", t.Minutes, t.Seconds);
+        }
+
+        sealed class ControlsListener : Java.Lang.Object, IPlayerEventListener
+        {
+            readonly PlayerView view;
+            public ControlsListener(PlayerView view) { this.view = view; }
+            public void OnPlayerStateChanged(bool playWhenReady, int playbackState)
+            {
+                view.UpdateControls();
+                if (!view.Playing && view.ControllerAutoShow) view.ShowController();
+            }
+            public void OnPositionDiscontinuity(int reason) => view.UpdateProgress();
+            public void OnLoadingChanged(bool isLoading) { }
+            public void OnPlaybackParametersChanged(PlaybackParameters parameters) { }
+            public void OnPlayerError(ExoPlaybackException error) { }
+            public void OnRepeatModeChanged(int repeatMode) { }
+            public void OnSeekProcessed() { }
+            public void OnShuffleModeEnabledChanged(bool enabled) { }
+            public void OnTimelineChanged(Timeline timeline, Java.Lang.Object manifest, int reason) { }
+            public void OnTracksChanged(TrackGroupArray groups, TrackSelectionArray selections) { }
+        }
     }
 
     public class SubtitleView : View

@@ -23,6 +23,15 @@ namespace Android.Widget
             get => progress;
             set { value = Math.Max(0, Math.Min(value, Max)); if (value == progress) return; progress = value; ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, value, false)); }
         }
+        // The device's `item ID N`: the user drags the thumb to N.
+        internal override bool PerformItem(int position)
+        {
+            StartTrackingTouch?.Invoke(this, new StartTrackingTouchEventArgs(this));
+            position = Math.Max(0, Math.Min(position, Max));
+            if (position != progress) { progress = position; ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, position, true)); }
+            StopTrackingTouch?.Invoke(this, new StopTrackingTouchEventArgs(this));
+            return true;
+        }
         public class ProgressChangedEventArgs : EventArgs
         {
             public ProgressChangedEventArgs(SeekBar seekBar, int progress, bool fromUser) { SeekBar = seekBar; Progress = progress; FromUser = fromUser; }

@@ -1,4 +1,4 @@
-// Stand-in for Plugin.BLE (not the program): no radio; a scan finds only the devices a test adds through BleTestDevices, and a connected heart-rate monitor sends the values the test pushes. Events arrive on the main looper.
+// Stand-in for Plugin.BLE (not the program): no radio; a scan finds only the devices a test adds through BleTestDevices, and a connected heart-rate monitor sends its bpm about once a second while the app is subscribed (and what a test pushes). Events arrive on the main looper.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +23,7 @@ namespace Plugin.BLE
     }
 
     // Test hook (not part of the plugin): the devices in radio range and how long a scan lasts.
-    // A device process takes them from env FENVETRO_BLE_DEVICES ("Name[=bpm],..."): each sends its bpm once when the app subscribes.
+    // A device process takes them from env FENVETRO_BLE_DEVICES ("Name[=bpm],..."): each sends its bpm every second while the app is subscribed.
     public static class BleTestDevices
     {
         internal static readonly List<TestDevice> InRange = new List<TestDevice>();
@@ -33,7 +33,7 @@ namespace Plugin.BLE
             foreach (var entry in (Environment.GetEnvironmentVariable("FENVETRO_BLE_DEVICES") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 var parts = entry.Split('=');
-                Add(parts[0]).InitialHeartRate = parts.Length > 1 && int.TryParse(parts[1], out var bpm) ? bpm : 0;
+                Add(parts[0]).Bpm = parts.Length > 1 && int.TryParse(parts[1], out var bpm) ? bpm : 0;
             }
         }
         public static int ScanTimeoutMs { get; set; } = 10000;
@@ -57,10 +57,10 @@ namespace Plugin.BLE
             ((TestAdapter)CrossBluetoothLE.Current.Adapter).Lose(device);
         }
 
-        internal static void OnMain(Action a)
+        internal static void OnMain(Action a, long delayMs = 0)
         {
             var loop = Android.StandIn.MainLoop.Instance;
-            if (loop != null) loop.Enqueue(a); else a();
+            if (loop != null) loop.Enqueue(a, delayMs); else if (delayMs == 0) a();
         }
     }
 
@@ -83,8 +83,8 @@ namespace Plugin.BLE
         // When false, a connect attempt fails.
         public bool Connectable { get; set; } = true;
         internal HeartRateService HeartRate { get; }
-        // Sent once, a second after the app subscribes (0: none).
-        public int InitialHeartRate { get; set; }
+        // Sent about once a second on the device's clock while the app is subscribed (0: none).
+        public int Bpm { get; set; }
 
         public Task<IReadOnlyList<IService>> GetServicesAsync(CancellationToken cancellationToken = default)
             => Task.FromResult<IReadOnlyList<IService>>(new IService[] { HeartRate });
@@ -121,15 +121,24 @@ namespace Plugin.BLE
         public byte[] Value { get; private set; } = new byte[0];
         public IService Service { get; }
         internal bool Updating;
+        int notifications;
 
         public Task StartUpdatesAsync()
         {
             if (((TestDevice)Service.Device).State != DeviceState.Connected) throw new CharacteristicReadException("device not connected");
+            if (!Updating) Notify(++notifications);
             Updating = true;
-            var bpm = ((TestDevice)Service.Device).InitialHeartRate;
-            if (bpm > 0) Task.Delay(1000).ContinueWith(_ => ((TestDevice)Service.Device).PushHeartRate(bpm));
             return Task.CompletedTask;
         }
+
+        // A measurement at each second of the device's clock until the app unsubscribes or the device goes.
+        void Notify(int run) => BleTestDevices.OnMain(() =>
+        {
+            var device = (TestDevice)Service.Device;
+            if (run != notifications || !Updating || device.State != DeviceState.Connected) return;
+            if (device.Bpm > 0) device.PushHeartRate(device.Bpm);
+            Notify(run);
+        }, 1000 - (Android.StandIn.MainLoop.Instance?.Now ?? 0) % 1000);
         public Task StopUpdatesAsync() { Updating = false; return Task.CompletedTask; }
 
         internal void Push(byte[] value)

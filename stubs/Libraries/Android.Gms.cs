@@ -35,10 +35,13 @@ namespace Android.Gms.Security
 
 namespace Android.Gms.Common.Apis
 {
-    // Awaitable as with Xamarin's Android.Gms.Extensions; completes at once here.
+    // Awaitable as with Xamarin's Android.Gms.Extensions; completes when the call's work is done.
     public class PendingResult : Java.Lang.Object
     {
-        public TaskAwaiter<Java.Lang.Object> GetAwaiter() => Task.FromResult<Java.Lang.Object>(null).GetAwaiter();
+        readonly Task<Java.Lang.Object> result;
+        public PendingResult() : this(Task.FromResult<Java.Lang.Object>(null)) { }
+        internal PendingResult(Task<Java.Lang.Object> result) { this.result = result; }
+        public TaskAwaiter<Java.Lang.Object> GetAwaiter() => result.GetAwaiter();
     }
 }
 

@@ -10,7 +10,8 @@ namespace FenveTro.Tests
     {
         private readonly Process process;
 
-        public AppDevice(string dataDir, string server, string appVersion = "1.0.0")
+        /// <summary>environment: the device's settings, NAME=value (FENVETRO_BLE_DEVICES, FENVETRO_CAST_DEVICES).</summary>
+        public AppDevice(string dataDir, string server, string appVersion = "1.0.0", params string[] environment)
         {
             var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "FenveTro.Device.dll"))
             {
@@ -23,6 +24,11 @@ namespace FenveTro.Tests
             info.Environment["FENVETRO_DATA_DIR"] = dataDir;
             info.Environment["FENVETRO_SERVER"] = server;
             info.Environment["FENVETRO_APP_VERSION"] = appVersion;
+            foreach (var setting in environment)
+            {
+                var parts = setting.Split('=', 2);
+                info.Environment[parts[0]] = parts[1];
+            }
             process = Process.Start(info);
             process.BeginErrorReadLine();
         }

@@ -39,7 +39,7 @@ namespace FenveTro.Tests
             return device;
         }
 
-        protected AppDevice StartDevice(string appVersion = "1.0.0") => new AppDevice(DataDir, Url, appVersion);
+        protected AppDevice StartDevice(string appVersion = "1.0.0", params string[] environment) => new AppDevice(DataDir, Url, appVersion, environment);
 
         /// <summary>As a new install: the next start is a first launch.</summary>
         protected void ClearAppData()

@@ -2,7 +2,7 @@
 // range are a device setting (env FENVETRO_CAST_DEVICES="Name,..."; none by default). The route button offers them;
 // picking one starts a session, whose receiver reads the media's length from the media host, plays it on the device's
 // clock, pauses, seeks, stops and ends, and tells the status callbacks of each change. While casting, the route button
-// offers to stop casting, which ends the session. Nothing is drawn or sent over a network.
+// offers to stop casting, which ends the session. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -278,7 +278,7 @@ namespace Android.Gms.Cast.Framework.Media
             return new PendingResult(loaded.Task);
         }
 
-        public void Play() { if (MediaStatus != null && duration >= 0) Change(MediaStatus.PlayerStatePlaying, 0); }
+        public void Play() { if (HasMediaSession) Change(MediaStatus.PlayerStatePlaying, 0); }
         public void Pause() { if (HasMediaSession) Change(MediaStatus.PlayerStatePaused, 0); }
         public void Stop() { if (HasMediaSession) Change(MediaStatus.PlayerStateIdle, MediaStatus.IdleReasonCanceled); }
 

@@ -185,8 +185,8 @@ namespace Com.Google.Android.Exoplayer2
         {
             MediaSource = mediaSource;
             int load = ++loads;
-            duration = C.TimeUnset;
             SetState(IPlayer.StateBuffering);
+            duration = C.TimeUnset;
             var uri = mediaSource.Uri.ToString();
             Task.Run(() => MediaLength.Read(uri)).ContinueWith(t => handler.Post(() =>
             {

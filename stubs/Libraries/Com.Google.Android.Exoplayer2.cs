@@ -92,7 +92,10 @@ namespace Com.Google.Android.Exoplayer2
             if (scheme == "http" || scheme == "https")
             {
                 try { data = Square.OkHttp3.OkHttpClient.Http.GetByteArrayAsync(uri).GetAwaiter().GetResult(); }
-                catch (Exception e) { throw new Java.IO.IOException("Unable to connect to " + uri + ": " + e.Message); }
+                catch (System.Net.Http.HttpRequestException e)
+                {
+                    throw new Java.IO.IOException(e.StatusCode is System.Net.HttpStatusCode code ? "Response code: " + (int)code : "Unable to connect to " + uri);
+                }
             }
             else
             {
@@ -191,9 +194,10 @@ namespace Com.Google.Android.Exoplayer2
             Task.Run(() => MediaLength.Read(uri)).ContinueWith(t => handler.Post(() =>
             {
                 if (load != loads) return;
-                if (t.Exception?.InnerException is Java.IO.IOException error)
+                if (t.IsFaulted)
                 {
-                    var e = new ExoPlaybackException(error);
+                    var error = t.Exception.InnerException;
+                    var e = new ExoPlaybackException(error as Java.IO.IOException ?? new Java.IO.IOException(error.Message));
                     Raise(l => l.OnPlayerError(e));
                     SetState(IPlayer.StateIdle);
                     return;

@@ -91,6 +91,8 @@ namespace Com.Google.Android.Exoplayer2
             var scheme = Uri.Parse(uri).Scheme;
             if (scheme == "http" || scheme == "https")
             {
+                // The device's network switch (`network off`) cuts the player off from the media host.
+                if (!global::Android.Net.ConnectivityManager.Connected) throw new Java.IO.IOException("Unable to connect to " + uri);
                 try { data = Square.OkHttp3.OkHttpClient.Http.GetByteArrayAsync(uri).GetAwaiter().GetResult(); }
                 catch (System.Net.Http.HttpRequestException e)
                 {

@@ -41,6 +41,14 @@ namespace FenveTro.Tests
 
         protected AppDevice StartDevice(string appVersion = "1.0.0", params string[] environment) => new AppDevice(DataDir, Url, appVersion, environment);
 
+        /// <summary>A picture file of that size (a PNG's signature and header) for the gallery or the camera to hand over.</summary>
+        protected string Picture(string name, byte width, byte height)
+        {
+            var path = Path.Combine(DataDir, name);
+            File.WriteAllBytes(path, new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 0, width, 0, 0, 0, height });
+            return path;
+        }
+
         /// <summary>As a new install: the next start is a first launch.</summary>
         protected void ClearAppData()
         {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -127,6 +128,17 @@ namespace FenveTro.Tests
             var video = device.Screen();
             Assert.StartsWith("activity: DdptvDetailsView", video);
             Assert.Contains("#tvDetailsTitle \"HILL WALK\"", video);
+        }
+
+        [Fact]
+        public void ACameraPictureIsSavedWithTheProfile()
+        {
+            using var device = LoggedInDevice();
+            device.Send("item LlSideMenu 8", "tap btnProfileHome", "tap imgProfilePicture", "camera " + Picture("me.png", 40, 30), "tap btnTakePhoto");
+            Assert.Contains("#imgProfilePicture [image=bitmap40x30]", device.Screen());
+            device.Send("tap btnSave", "wait 1000");
+            Assert.Contains("toast: Profile saved successfully.", device.Screen());
+            Assert.Equal(File.ReadAllBytes(Path.Combine(DataDir, "me.png")), Store.FindByEmail("anna@example.com").ProfilePicture);
         }
 
         [Fact]

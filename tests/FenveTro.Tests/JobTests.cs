@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace FenveTro.Tests
@@ -32,21 +29,24 @@ namespace FenveTro.Tests
         }
 
         [Fact]
-        public void ACompletedWorkoutEarnsASpinWhosePointsReachTheScorecard()
+        public void AWorkoutPlayedToItsEndOpensThePrizeWheelWhoseSpinReachesTheScorecard()
         {
             using var device = LoggedInDevice();
+            // A workout short enough to play to its end: the media host's 30-second clip.
+            var video = Store.FindVideo(1);
+            (video.Duration, video.VideoUrl, video.MobileVideoUrl) = (30, "/media/hls/program1-preview.m3u8", "/media/mp4/w1-preview.mp4");
+            device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail", "tap btnStartSession", "dialog negative", "wait 32000",
+                "tap rate_workout_button3", "tap btnComplete");
+            Assert.StartsWith("activity: PrizeWheelView", device.Screen());
+
+            device.Send("swipe 300 400 300 1000", "wait 8000");
+            var won = Regex.Match(device.Screen(), "#prizePointLabel \"(\\d+)\"");
+            Assert.True(won.Success);
+            device.Send("tap continue_button", "wait 1000");
+            var scorecard = Scorecard(device);
             var anna = Store.FindByEmail("anna@example.com");
-            using var http = new HttpClient { BaseAddress = new Uri(Url) };
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Store.IssueToken(anna));
-            JsonElement Post(string path, object body) => http.PostAsJsonAsync(path, body, new JsonSerializerOptions()).Result.Content.ReadFromJsonAsync<JsonElement>().Result;
-
-            Assert.False(Post("api/workouts/session", new { WorkoutType = 0, VideoId = 1, WorkoutDuration = 300 }).GetProperty("CanShowPrizeWheel").GetBoolean());
-            Assert.True(Post("api/workouts/session", new { WorkoutType = 0, VideoId = 1, WorkoutDuration = 1500 }).GetProperty("CanShowPrizeWheel").GetBoolean());
-            var bonus = Post("api/prizes/wheel/spin", new { WithHrm = false }).GetProperty("BonusPoints").GetInt32();
-            Post("api/prizes/wheel/claim", new { });
-            Assert.False(Post("api/prizes/wheel/spin", new { WithHrm = false }).GetProperty("CanShowPopup").GetBoolean());
-
-            Assert.Contains("#txtReward \"" + (225 + 10 + 50 + bonus) + "\"", Scorecard(device));
+            Assert.Equal(int.Parse(won.Groups[1].Value), anna.Points.Last(p => p.Reason == "Prize wheel").Points);
+            Assert.Contains("#txtReward \"" + Store.RedeemablePoints(anna) + "\"", scorecard);
         }
 
         [Fact]
@@ -129,17 +129,18 @@ namespace FenveTro.Tests
         }
 
         [Fact]
-        public void EditTurnsAWorkoutCategoryOffAndTheListFollows()
+        public void EditReordersTheWorkoutCategoriesAndTurnsOneOffAndTheListFollows()
         {
             using var device = LoggedInDevice();
             device.Send("link https://fenvetronow/workouts", "tap btnEdit");
             Assert.StartsWith("activity: PopupCategoryView", device.Screen());
-            device.Send("tap myProgramListCheckBox", "tap btnSave");
+            // Beginner is dragged two rows down, below Strength; Guides is turned off.
+            device.Send("drag myCategoryItemsPreferenceTextView 0 0 300", "tap myProgramListCheckBox 3", "tap btnSave");
             var list = device.Screen();
             Assert.StartsWith("activity: WorkoutsView", list);
-            Assert.DoesNotContain("TextView \"Beginner\"", list);
-            Assert.Contains("TextView \"Strength\"", list);
-            Assert.Contains("Beginner", Store.FindByEmail("anna@example.com").TagsOff["workout"]);
+            var categories = Regex.Matches(list, "^            TextView \"(.*)\"$", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
+            Assert.Equal(new[] { "Flexibility", "Strength", "Beginner" }, categories);
+            Assert.Contains("Guides", Store.FindByEmail("anna@example.com").TagsOff["workout"]);
         }
 
         [Fact]
@@ -150,6 +151,9 @@ namespace FenveTro.Tests
             var popup = device.Screen();
             Assert.StartsWith("activity: MyProgramPopupView", popup);
             Assert.Contains("#tvWeekName \"WEEK 1\"", popup);
+            device.Send("tap btnAddOnDay 6", "tap btnSave");
+            Assert.StartsWith("activity: VideosDetailView", device.Screen());
+            Assert.Contains(Store.UserProgram(Store.FindByEmail("anna@example.com")), v => v.Week == 0 && v.Day == 6 && v.VideoId == 1);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace FenveTro.Tests
@@ -53,6 +54,14 @@ namespace FenveTro.Tests
             Assert.Contains("#btnRemoveWorkout \"REMOVE DOWNLOAD\"", device.Screen());
             var files = Directory.GetFiles(Path.Combine(DataDir, "files")).Select(Path.GetExtension).OrderBy(e => e);
             Assert.Equal(new[] { ".jpg", ".mp4", ".mp4" }, files);
+
+            // Offline, the list holds the download alone, and it plays from its file.
+            device.Send("tap btnClose", "network off", "item LlSideMenu 0", "item LlSideMenu 2");
+            var offline = device.Screen();
+            Assert.Contains("TextView \"Downloaded\"", offline);
+            Assert.Single(Regex.Matches(offline, "#ivVideoThumbnail"));
+            device.Send("tap ivVideoThumbnail", "tap btnStartSession", "dialog negative", "wait 2000", "tap simpleExoPlayerView");
+            Assert.Contains("#exo_duration \"25:00\"", device.Screen());
         }
 
         [Fact]

@@ -141,9 +141,7 @@ namespace FenveTro.Tests
         public void ProgressPictureIsUploadedAndDeleted()
         {
             using var device = TrackerDevice();
-            var png = new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 0, 64, 0, 0, 0, 48 };
-            var path = Path.Combine(DataDir, "side.png");
-            File.WriteAllBytes(path, png);
+            var path = Picture("side.png", 64, 48);
             var anna = Store.FindByEmail("anna@example.com");
             device.Send("tap btnProgPic", "picture " + path, "tap btnUploadPicture", "wait 1500");
             Assert.Contains("ImageView #ivDeletePicture", device.Screen());

@@ -54,6 +54,7 @@ namespace Android.StandIn
 
         static void Launch(Intent intent, Activity from, int requestCode)
         {
+            if (Host.Verbose) Console.Error.WriteLine("launch " + intent.ComponentType.Name + " from " + from?.GetType().Name + " data " + intent.DataString);
             var type = intent.ComponentType;
             var mode = Attr(type)?.LaunchMode ?? LaunchMode.Multiple;
             bool clearTask = (intent.Flags & ActivityFlags.ClearTask) != 0 && (intent.Flags & ActivityFlags.NewTask) != 0;
@@ -139,6 +140,7 @@ namespace Android.StandIn
 
         static void DoFinish(Activity a)
         {
+            if (Host.Verbose) Console.Error.WriteLine("finish " + a.GetType().Name + " top " + Top?.GetType().Name);
             if (!Stack.Contains(a)) return;
             bool wasTop = Top == a;
             if (a.State == ActivityState.Resumed) a.PerformPause();

@@ -8,7 +8,8 @@ namespace Android.StandIn
 {
     internal sealed class MainLoop : SynchronizationContext
     {
-        sealed class Msg { public long Due, Seq; public Action Run; public object Token; }
+        // A Tick is a timer's periodic step: it doesn't keep the loop from being idle.
+        sealed class Msg { public long Due, Seq; public Action Run; public object Token; public bool Tick; }
 
         public static MainLoop Instance;
         public static bool IsMainThread => Instance != null && Thread.CurrentThread == Instance.thread;
@@ -52,20 +53,20 @@ namespace Android.StandIn
                 finally
                 {
                     SetSynchronizationContext(this);
-                    lock (gate) { executing = false; lastActivity = Now; Monitor.PulseAll(gate); }
+                    lock (gate) { executing = false; if (!next.Tick) lastActivity = Now; Monitor.PulseAll(gate); }
                 }
             }
         }
 
-        public void Enqueue(Action run, long delayMs = 0, object token = null)
+        public void Enqueue(Action run, long delayMs = 0, object token = null, bool tick = false)
         {
             lock (gate)
             {
-                var m = new Msg { Due = Now + Math.Max(0, delayMs), Seq = ++seq, Run = run, Token = token };
+                var m = new Msg { Due = Now + Math.Max(0, delayMs), Seq = ++seq, Run = run, Token = token, Tick = tick };
                 int i = queue.Count;
                 while (i > 0 && queue[i - 1].Due > m.Due) i--;
                 queue.Insert(i, m);
-                lastActivity = Now;
+                if (!tick) lastActivity = Now;
                 Monitor.PulseAll(gate);
             }
         }
@@ -115,7 +116,7 @@ namespace Android.StandIn
             return result;
         }
 
-        // Idle: nothing running, nothing due soon, and quiet for a while (longer while async void work is still pending).
+        // Idle: nothing running, nothing but timer ticks due soon, and quiet for a while (longer while async void work is still pending).
         public bool WaitIdle(int quietMs, int busyGraceMs, int timeoutMs)
         {
             if (IsMainThread) return false;
@@ -125,7 +126,7 @@ namespace Android.StandIn
                 while (true)
                 {
                     var now = Now;
-                    bool dueSoon = queue.Count > 0 && queue[0].Due <= now + quietMs;
+                    bool dueSoon = queue.Exists(m => !m.Tick && m.Due <= now + quietMs);
                     long quiet = now - lastActivity;
                     if (!executing && !dueSoon && quiet >= quietMs && (Volatile.Read(ref operations) <= 0 || quiet >= busyGraceMs)) return true;
                     if (now - start > timeoutMs) return false;

@@ -137,7 +137,7 @@ namespace Android.OS
                 long left = end - Environment.TickCount64;
                 if (left <= 0) { OnFinish(); return; }
                 OnTick(left);
-                MainLoop.Instance.Enqueue(Tick, Math.Min(interval, left));
+                MainLoop.Instance.Enqueue(Tick, Math.Min(interval, left), tick: true);
             }
             MainLoop.Instance.Enqueue(Tick);
             return this;

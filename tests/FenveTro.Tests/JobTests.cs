@@ -29,27 +29,6 @@ namespace FenveTro.Tests
         }
 
         [Fact]
-        public void AWorkoutPlayedToItsEndOpensThePrizeWheelWhoseSpinReachesTheScorecard()
-        {
-            using var device = LoggedInDevice();
-            // A workout short enough to play to its end: the media host's 30-second clip.
-            var video = Store.FindVideo(1);
-            (video.Duration, video.VideoUrl, video.MobileVideoUrl) = (30, "/media/hls/program1-preview.m3u8", "/media/mp4/w1-preview.mp4");
-            device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail", "tap btnStartSession", "dialog negative", "wait 32000",
-                "tap rate_workout_button3", "tap btnComplete");
-            Assert.StartsWith("activity: PrizeWheelView", device.Screen());
-
-            device.Send("swipe 300 400 300 1000", "wait 8000");
-            var won = Regex.Match(device.Screen(), "#prizePointLabel \"(\\d+)\"");
-            Assert.True(won.Success);
-            device.Send("tap continue_button", "wait 1000");
-            var scorecard = Scorecard(device);
-            var anna = Store.FindByEmail("anna@example.com");
-            Assert.Equal(int.Parse(won.Groups[1].Value), anna.Points.Last(p => p.Reason == "Prize wheel").Points);
-            Assert.Contains("#txtReward \"" + Store.RedeemablePoints(anna) + "\"", scorecard);
-        }
-
-        [Fact]
         public void FirstBloodSugarAndPressureValuesSaveAndBothPressureGraphsHavePoints()
         {
             using var device = LoggedInDevice();

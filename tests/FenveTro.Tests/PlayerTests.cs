@@ -17,13 +17,18 @@ namespace FenveTro.Tests
         }
 
         [Fact]
-        public void WorkoutPausesResumesAndEndsWithThePairedMonitorsHeartRateInTheSummary()
+        public void WorkoutPausesResumesAndPlayedToItsEndShowsTheMonitorsHeartRateAndOpensThePrizeWheel()
         {
-            using var device = WorkoutDetails("FENVETRO_BLE_DEVICES=Pulse=130");
-            device.Send("wait 10500", "item lvDevice 0", "wait 1500", "tap btnStartSession", "dialog negative", "wait 9000",
-                "tap simpleExoPlayerView", "tap exo_pause");
+            StartServer();
+            // A workout short enough to play to its end: the media host's 30-second clip.
+            var video = Store.FindVideo(1);
+            (video.Duration, video.VideoUrl, video.MobileVideoUrl) = (30, "/media/hls/program1-preview.m3u8", "/media/mp4/w1-preview.mp4");
+            using var device = StartDevice("1.0.0", "FENVETRO_BLE_DEVICES=Pulse=130");
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail", "wait 10500", "item lvDevice 0", "wait 1500",
+                "tap btnStartSession", "dialog negative", "wait 4000", "tap simpleExoPlayerView", "tap exo_pause");
             var paused = device.Screen();
-            Assert.Contains("#exo_duration \"25:00\"", paused);
+            Assert.Contains("#exo_duration \"00:30\"", paused);
             Assert.Contains("#btnComplete \"COMPLETE\"", paused);
             Assert.Contains("#imageButton1", paused);
 
@@ -32,12 +37,26 @@ namespace FenveTro.Tests
             Assert.Contains("#exo_pause", playing);
             Assert.DoesNotContain("#btnComplete", playing);
 
-            device.Send("item exo_progress 1497000", "wait 4000");
+            device.Send("wait 28000");
             Assert.StartsWith("activity: RateWorkoutView", device.Screen());
-            device.Send("tap rate_workout_button3", "wait 8000");
+            device.Send("tap rate_workout_button3", "wait 3000");
             var summary = device.Screen();
             Assert.Contains("#txtAvgHr \"130\"", summary);
             Assert.Contains("#txtInZone \"100%\"", summary);
+
+            // COMPLETE sends the session, which earns a spin of the prize wheel; its bonus reaches the scorecard.
+            device.Send("tap btnComplete");
+            Assert.StartsWith("activity: PrizeWheelView", device.Screen());
+            device.Send("swipe 300 400 300 1000", "wait 8000");
+            var won = Regex.Match(device.Screen(), "#prizePointLabel \"(\\d+)\"");
+            Assert.True(won.Success);
+            device.Send("tap continue_button", "wait 1000", "item LlSideMenu 3");
+            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
+            var scorecard = device.Screen();
+            var anna = Store.FindByEmail("anna@example.com");
+            Assert.Single(anna.Workouts, w => w.VideoId == 1 && w.AvgHeartRate == 130);
+            Assert.Equal(int.Parse(won.Groups[1].Value), anna.Points.Last(p => p.Reason == "Prize wheel").Points);
+            Assert.Contains("#txtReward \"" + Store.RedeemablePoints(anna) + "\"", scorecard);
         }
 
         [Fact]

@@ -81,7 +81,8 @@ namespace FenveTro.MVVM.ViewModels
         public BloodPressureMeasurementsModel BloodPressureModel { get => bloodPressureModel; set => SetProperty(ref bloodPressureModel, value); }
         public BloodSugarMeasurementModel BloodSugarModel { get => bloodSugarModel; set => SetProperty(ref bloodSugarModel, value); }
         public A1CMeasurementModel A1CModel { get => a1cModel; set => SetProperty(ref a1cModel, value); }
-        public MeasurementBaseModel CurrentMeasurement { get => currentMeasurement; set => SetProperty(ref currentMeasurement, value); }
+        // Told each time it is set: the body part screens clear their fields before setting it, the same part again included.
+        public MeasurementBaseModel CurrentMeasurement { get => currentMeasurement; set { currentMeasurement = value; RaisePropertyChanged(); } }
         public List<MeasurementChartValueModel> ChartValues { get => chartValues; set => SetProperty(ref chartValues, value ?? new List<MeasurementChartValueModel>()); }
 
         T Load<T>(string group) where T : class => Call<T>(HttpMethod.Get, "api/measurements/" + group);

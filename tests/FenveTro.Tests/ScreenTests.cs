@@ -213,6 +213,10 @@ namespace FenveTro.Tests
             var neck = device.Screen();
             Assert.Contains("Stiff neck after sleeping badly.", neck);
             Assert.Contains("TextView \"NECK\"", neck);
+
+            // The part already chosen, tapped again, keeps its notes.
+            device.Send("tap btnNeck");
+            Assert.Contains("Stiff neck after sleeping badly.", device.Screen());
         }
 
         [Fact]

@@ -39,6 +39,22 @@ namespace FenveTro.Tests
             return device;
         }
 
+        /// <summary>The tracker, which opens on the scorecard, after the pop-up of a prize level passed since the last visit.</summary>
+        protected static string Scorecard(AppDevice device)
+        {
+            device.Send("item LlSideMenu 3");
+            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
+            return device.Screen();
+        }
+
+        /// <summary>A subscriber logged in on the scorecard.</summary>
+        protected AppDevice TrackerDevice()
+        {
+            var device = LoggedInDevice();
+            Scorecard(device);
+            return device;
+        }
+
         protected AppDevice StartDevice(string appVersion = "1.0.0", params string[] environment) => new AppDevice(DataDir, Url, appVersion, environment);
 
         /// <summary>A picture file of that size (a PNG's signature and header) for the gallery or the camera to hand over.</summary>

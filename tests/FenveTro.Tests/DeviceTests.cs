@@ -56,9 +56,7 @@ namespace FenveTro.Tests
         [Fact]
         public void PainSliderDraggedSetsTheRatingTheServerStores()
         {
-            using var device = LoggedInDevice();
-            device.Send("item LlSideMenu 3");
-            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
+            using var device = TrackerDevice();
             device.Send("tap btnMeasurement", "item listViewMenuList 2", "drag btnSlider 0 690");
             Assert.Contains("#btnSlider \"4\"", device.Screen());
             Assert.Equal(4, Store.FindByEmail("anna@example.com").Measurements.Last().Value);

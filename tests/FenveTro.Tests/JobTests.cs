@@ -20,19 +20,10 @@ namespace FenveTro.Tests
             "tap rlReferralSources", "item picker 2", "dialog positive", "tap btncontinue",
         };
 
-        // The tracker opens on the scorecard, after the pop-up of a prize level passed since the last visit.
-        private static string Scorecard(AppDevice device)
-        {
-            device.Send("item LlSideMenu 3");
-            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
-            return device.Screen();
-        }
-
         [Fact]
         public void FirstBloodSugarAndPressureValuesSaveAndBothPressureGraphsHavePoints()
         {
-            using var device = LoggedInDevice();
-            Scorecard(device);
+            using var device = TrackerDevice();
             device.Send("tap btnMeasurement", "item listViewMenuList 4", "tap btnUpdateBefore", "type etBeforeEdit 120\\n");
             var sugar = device.Screen();
             Assert.Contains("#etBeforeEdit \"120\"", sugar);
@@ -50,8 +41,7 @@ namespace FenveTro.Tests
         [Fact]
         public void TheNextClaimShowsTheSavedState()
         {
-            using var device = LoggedInDevice();
-            Scorecard(device);
+            using var device = TrackerDevice();
             device.Send("tap btnLeaderboard", "tap btnRedeem", "item lvPrizes 0", "tap btnRedeem", "type txtName Anna Berg", "type txtAd1 1 Main St",
                 "type txtCity Springfield", "type txtZip 12345", "item spinnerState 1", "tap btnSubmit", "tap btnBackToLeader",
                 "tap btnRedeem", "item lvPrizes 0", "tap btnRedeem");

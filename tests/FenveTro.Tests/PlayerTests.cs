@@ -50,9 +50,8 @@ namespace FenveTro.Tests
             device.Send("swipe 300 400 300 1000", "wait 8000");
             var won = Regex.Match(device.Screen(), "#prizePointLabel \"(\\d+)\"");
             Assert.True(won.Success);
-            device.Send("tap continue_button", "wait 1000", "item LlSideMenu 3");
-            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
-            var scorecard = device.Screen();
+            device.Send("tap continue_button", "wait 1000");
+            var scorecard = Scorecard(device);
             var anna = Store.FindByEmail("anna@example.com");
             Assert.Single(anna.Workouts, w => w.VideoId == 1 && w.AvgHeartRate == 130);
             Assert.Equal(int.Parse(won.Groups[1].Value), anna.Points.Last(p => p.Reason == "Prize wheel").Points);

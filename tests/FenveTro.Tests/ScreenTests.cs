@@ -9,14 +9,6 @@ namespace FenveTro.Tests
     /// <summary>Screens whose views now sit where their code looks for them.</summary>
     public class ScreenTests : AppTest
     {
-        private AppDevice TrackerDevice()
-        {
-            var device = LoggedInDevice();
-            device.Send("item LlSideMenu 3");
-            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
-            return device;
-        }
-
         private AppDevice DeviceOf(string email, string password)
         {
             var device = StartDevice();

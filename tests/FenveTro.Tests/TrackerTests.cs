@@ -5,15 +5,6 @@ namespace FenveTro.Tests
 {
     public class TrackerTests : AppTest
     {
-        private AppDevice TrackerDevice()
-        {
-            var device = LoggedInDevice();
-            // Tracker opens the scorecard; the prize level passed since the last visit comes first.
-            device.Send("item LlSideMenu 3");
-            if (device.Screen().StartsWith("activity: ClaimPrizePopupView")) device.Send("tap buttonClose");
-            return device;
-        }
-
         [Fact]
         public void ScorecardAndWorkoutLogsComeFromTheStore()
         {

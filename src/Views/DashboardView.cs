@@ -1731,6 +1731,7 @@ namespace FenveTro.Android.Views
             }
 
             isOnGetStarted = true;
+            contentUri = global::Android.Net.Uri.Parse(getStarted.GetStarted.MobileCDNObjectName);
 
             SetExoVideoUri(getStarted.GetStarted.FormattedTitle, getStarted.GetStarted.CDNObjectName, getStarted.GetStarted.ThumbnailUrl, simpleExoPlayerViewGetStarted, flGetStartedRoot, rlMediaController, mediaRouteButtonGetStarted);
 
@@ -3635,8 +3636,10 @@ namespace FenveTro.Android.Views
             try
             {
                 // The cast device is seeked to the local position before the local player is
-                // released. Otherwise the remote video would start over.
-                if (this.simpleExoPlayerViewForCast.Player != null && simpleExoPlayerViewForCast.Player.CurrentPosition > 0)
+                // released. Otherwise the remote video would start over. Only while that player
+                // lives: the view keeps the released one, and each status update while playing
+                // calls this again.
+                if (simpleExoPlayer != null && this.simpleExoPlayerViewForCast.Player != null && simpleExoPlayerViewForCast.Player.CurrentPosition > 0)
                 {
                     castHelper.SeekTo(simpleExoPlayerViewForCast.Player.CurrentPosition);
                 }

@@ -180,10 +180,12 @@ namespace Android.Gms.Cast.Framework
             context.CastStateChanged();
         }
 
+        // A session that is already ending is not ended again (a listener may ask while it is told of the end).
         public void EndCurrentSession(bool stopCasting)
         {
             var session = CurrentCastSession;
-            if (session == null) return;
+            if (session == null || session.Ending) return;
+            session.Ending = true;
             foreach (var l in listeners.ToArray()) l.OnSessionEnding(session);
             if (stopCasting) session.RemoteMediaClient.Stop();
             session.RemoteMediaClient.Disconnect();
@@ -199,6 +201,7 @@ namespace Android.Gms.Cast.Framework
         internal CastSession(string receiver) { ReceiverName = receiver; }
         internal string ReceiverName { get; }
         public bool IsConnected { get; internal set; }
+        internal bool Ending { get; set; }
         public RemoteMediaClient RemoteMediaClient { get; } = new RemoteMediaClient();
     }
 

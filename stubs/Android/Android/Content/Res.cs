@@ -24,7 +24,9 @@ namespace Android.Content.Res
 
     public class Configuration : Java.Lang.Object
     {
-        public ScreenLayout ScreenLayout = ScreenLayout.SizeNormal | ScreenLayout.LongYes;
+        // A phone's screen; env FENVETRO_SCREEN=Large or Xlarge makes the device a 7- or 10-inch tablet.
+        public ScreenLayout ScreenLayout = (Enum.TryParse("Size" + System.Environment.GetEnvironmentVariable("FENVETRO_SCREEN"), true, out ScreenLayout size)
+            && size > ScreenLayout.SizeNormal && size < ScreenLayout.SizeMask ? size : ScreenLayout.SizeNormal) | ScreenLayout.LongYes;
         public Orientation Orientation = Orientation.Portrait;
         public UiMode UiMode = UiMode.TypeNormal | UiMode.NightNo;
         public int ScreenWidthDp = 360, ScreenHeightDp = 640, SmallestScreenWidthDp = 360, DensityDpi = 480;

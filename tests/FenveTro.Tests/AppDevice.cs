@@ -10,7 +10,7 @@ namespace FenveTro.Tests
     {
         private readonly Process process;
 
-        /// <summary>environment: the device's settings, NAME=value (FENVETRO_BLE_DEVICES, FENVETRO_CAST_DEVICES).</summary>
+        /// <summary>environment: the device's settings, NAME=value (FENVETRO_BLE_DEVICES, FENVETRO_CAST_DEVICES, FENVETRO_SCREEN).</summary>
         public AppDevice(string dataDir, string server, string appVersion = "1.0.0", params string[] environment)
         {
             var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "FenveTro.Device.dll"))

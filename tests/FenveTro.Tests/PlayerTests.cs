@@ -83,6 +83,13 @@ namespace FenveTro.Tests
             Assert.Contains("#exo_duration \"25:00\"", device.Screen());
         }
 
+        /// <summary>Casts the playing video to the receiver, drags the remote seek bar to seekMs and pauses there; returns the screen.</summary>
+        private static string CastSoughtAndPaused(AppDevice device, string routeButton, int seekMs)
+        {
+            device.Send("wait 2000", "tap " + routeButton, "dialog 0", "wait 1000", "item exo_progress " + seekMs, "tap exo_play", "wait 2000");
+            return device.Screen();
+        }
+
         [Fact]
         public void WorkoutCastToAReceiverIsPausedAndSoughtThereAndComesBackWhenCastingStops()
         {
@@ -100,6 +107,87 @@ namespace FenveTro.Tests
             var local = device.Screen();
             Assert.Contains("#simpleExoPlayerView", local);
             Assert.Contains("#exo_position \"10:", local);
+        }
+
+        [Fact]
+        public void DdpTvCastShowsTheRemoteControlsThereAndPlaysOnLocallyWhenCastingStops()
+        {
+            StartServer();
+            using var device = StartDevice("1.0.0", "FENVETRO_CAST_DEVICES=Living Room TV");
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            device.Send("link https://fenvetronow/ddptv/1", "wait 1000", "tap btnPlay");
+            var paused = CastSoughtAndPaused(device, "mediaRouteButtonAndroidX", 300000);
+            Assert.Contains("#rlMediaController", paused);
+            Assert.DoesNotContain("#simpleExoPlayerView", paused);
+            Assert.Contains("#exo_position \"05:00\"", paused);
+
+            device.Send("tap mediaRouteButtonAndroidX", "dialog positive", "tap BodyFrameLayout");
+            var local = device.Screen();
+            Assert.DoesNotContain("#rlMediaController", local);
+            Assert.Contains("#simpleExoPlayerView", local);
+            Assert.Contains("#exo_position \"05:0", local);
+            Assert.Contains("#exo_pause", local);
+        }
+
+        [Fact]
+        public void NutritionVideoCastShowsTheRemoteControlsThereAndPlaysOnLocallyWhenCastingStops()
+        {
+            StartServer();
+            using var device = StartDevice("1.0.0", "FENVETRO_CAST_DEVICES=Living Room TV");
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            device.Send("link https://fenvetronow/nutritions/video/1", "wait 1000", "tap buttonContinue");
+            var paused = CastSoughtAndPaused(device, "media_route_button", 120000);
+            Assert.Contains("#rlMediaController", paused);
+            Assert.DoesNotContain("#simpleExoPlayerView", paused);
+            Assert.Contains("#exo_position \"02:00\"", paused);
+
+            device.Send("tap media_route_button", "dialog positive", "tap frame");
+            var local = device.Screen();
+            Assert.Contains("#simpleExoPlayerView", local);
+            Assert.Contains("#exo_position \"02:0", local);
+            Assert.Contains("#exo_pause", local);
+        }
+
+        [Fact]
+        public void FullScreenCastFromAPhonesDashboardTileComesBackPausedWhereTheReceiverStopped()
+        {
+            StartServer();
+            using var device = StartDevice("1.0.0", "FENVETRO_CAST_DEVICES=Living Room TV");
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            // On a phone a tile's play opens the video full screen (VideoPlayer); the nutrition tile is the fourth.
+            device.Send("wait 1000", "tap btnPlay 3");
+            var paused = CastSoughtAndPaused(device, "media_route_button", 120000);
+            Assert.StartsWith("activity: VideoPlayer", paused);
+            Assert.Contains("#rlMediaController", paused);
+            Assert.DoesNotContain("#exo_player_view", paused);
+            Assert.Contains("#exo_position \"02:00\"", paused);
+
+            device.Send("tap media_route_button", "dialog positive");
+            var local = device.Screen();
+            Assert.Contains("#exo_player_view", local);
+            Assert.Contains("#exo_position \"02:00\"", local);
+            Assert.Contains("#exo_play", local);
+        }
+
+        [Fact]
+        public void TabletDashboardTileCastShowsTheRemoteControlsInTheTileAndPlaysOnThereWhenCastingStops()
+        {
+            StartServer();
+            using var device = StartDevice("1.0.0", "FENVETRO_CAST_DEVICES=Living Room TV", "FENVETRO_SCREEN=Large");
+            LogIn(device, "anna@example.com", "Passw0rd!");
+            device.Send("wait 1000", "tap btnPlay 3");
+            var paused = CastSoughtAndPaused(device, "media_route_button 3", 120000);
+            Assert.StartsWith("activity: DashboardView", paused);
+            Assert.Single(Regex.Matches(paused, "#rlMediaController"));
+            Assert.Equal(3, Regex.Matches(paused, "#simpleExoPlayerViewGetStarted").Count);
+            Assert.Contains("#exo_position \"02:00\"", paused);
+
+            device.Send("tap media_route_button 3", "dialog positive", "tap rlVidFrame 3");
+            var local = device.Screen();
+            Assert.DoesNotContain("#rlMediaController", local);
+            Assert.Equal(4, Regex.Matches(local, "#simpleExoPlayerViewGetStarted").Count);
+            Assert.Contains("#exo_position \"02:0", local);
+            Assert.Contains("#exo_pause", local);
         }
     }
 }

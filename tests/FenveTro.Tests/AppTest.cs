@@ -30,11 +30,11 @@ namespace FenveTro.Tests
         protected static void LogIn(AppDevice device, string email, string password) =>
             device.Send("tap backToLogin", "type et_login_email " + email, "type et_login_password " + password, "tap btn_login_login");
 
-        /// <summary>The server started and a subscriber logged in on a first launch.</summary>
-        protected AppDevice LoggedInDevice()
+        /// <summary>The server started and a subscriber logged in on a first launch (the device given those settings).</summary>
+        protected AppDevice LoggedInDevice(params string[] environment)
         {
             StartServer();
-            var device = StartDevice();
+            var device = StartDevice("1.0.0", environment);
             LogIn(device, "anna@example.com", "Passw0rd!");
             return device;
         }

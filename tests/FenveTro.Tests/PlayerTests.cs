@@ -9,9 +9,7 @@ namespace FenveTro.Tests
     {
         private AppDevice WorkoutDetails(params string[] environment)
         {
-            StartServer();
-            var device = StartDevice("1.0.0", environment);
-            LogIn(device, "anna@example.com", "Passw0rd!");
+            var device = LoggedInDevice(environment);
             device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail");
             return device;
         }
@@ -19,12 +17,10 @@ namespace FenveTro.Tests
         [Fact]
         public void WorkoutPausesResumesAndPlayedToItsEndShowsTheMonitorsHeartRateAndOpensThePrizeWheel()
         {
-            StartServer();
+            using var device = LoggedInDevice("FENVETRO_BLE_DEVICES=Pulse=130");
             // A workout short enough to play to its end: the media host's 30-second clip.
             var video = Store.FindVideo(1);
             (video.Duration, video.VideoUrl, video.MobileVideoUrl) = (30, "/media/hls/program1-preview.m3u8", "/media/mp4/w1-preview.mp4");
-            using var device = StartDevice("1.0.0", "FENVETRO_BLE_DEVICES=Pulse=130");
-            LogIn(device, "anna@example.com", "Passw0rd!");
             device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail", "wait 10500", "item lvDevice 0", "wait 1500",
                 "tap btnStartSession", "dialog negative", "wait 4000", "tap simpleExoPlayerView", "tap exo_pause");
             var paused = device.Screen();
@@ -111,9 +107,7 @@ namespace FenveTro.Tests
         [Fact]
         public void DdpTvCastShowsTheRemoteControlsThereAndPlaysOnLocallyWhenCastingStops()
         {
-            StartServer();
-            using var device = StartDevice("1.0.0", "FENVETRO_CAST_DEVICES=Living Room TV");
-            LogIn(device, "anna@example.com", "Passw0rd!");
+            using var device = LoggedInDevice("FENVETRO_CAST_DEVICES=Living Room TV");
             device.Send("link https://fenvetronow/ddptv/1", "wait 1000", "tap btnPlay");
             var paused = CastSoughtAndPaused(device, "mediaRouteButtonAndroidX", 300000);
             Assert.Contains("#rlMediaController", paused);
@@ -131,9 +125,7 @@ namespace FenveTro.Tests
         [Fact]
         public void NutritionVideoCastShowsTheRemoteControlsThereAndPlaysOnLocallyWhenCastingStops()
         {
-            StartServer();
-            using var device = StartDevice("1.0.0", "FENVETRO_CAST_DEVICES=Living Room TV");
-            LogIn(device, "anna@example.com", "Passw0rd!");
+            using var device = LoggedInDevice("FENVETRO_CAST_DEVICES=Living Room TV");
             device.Send("link https://fenvetronow/nutritions/video/1", "wait 1000", "tap buttonContinue");
             var paused = CastSoughtAndPaused(device, "media_route_button", 120000);
             Assert.Contains("#rlMediaController", paused);
@@ -150,9 +142,7 @@ namespace FenveTro.Tests
         [Fact]
         public void FullScreenCastFromAPhonesDashboardTileComesBackPausedWhereTheReceiverStopped()
         {
-            StartServer();
-            using var device = StartDevice("1.0.0", "FENVETRO_CAST_DEVICES=Living Room TV");
-            LogIn(device, "anna@example.com", "Passw0rd!");
+            using var device = LoggedInDevice("FENVETRO_CAST_DEVICES=Living Room TV");
             // On a phone a tile's play opens the video full screen (VideoPlayer); the nutrition tile is the fourth.
             device.Send("wait 1000", "tap btnPlay 3");
             var paused = CastSoughtAndPaused(device, "media_route_button", 120000);
@@ -171,9 +161,7 @@ namespace FenveTro.Tests
         [Fact]
         public void TabletDashboardTileCastShowsTheRemoteControlsInTheTileAndPlaysOnThereWhenCastingStops()
         {
-            StartServer();
-            using var device = StartDevice("1.0.0", "FENVETRO_CAST_DEVICES=Living Room TV", "FENVETRO_SCREEN=Large");
-            LogIn(device, "anna@example.com", "Passw0rd!");
+            using var device = LoggedInDevice("FENVETRO_CAST_DEVICES=Living Room TV", "FENVETRO_SCREEN=Large");
             device.Send("wait 1000", "tap btnPlay 3");
             var paused = CastSoughtAndPaused(device, "media_route_button 3", 120000);
             Assert.StartsWith("activity: DashboardView", paused);

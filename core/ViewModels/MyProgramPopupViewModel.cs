@@ -35,7 +35,7 @@ namespace FenveTro.MVVM.ViewModels
             var w = WorkoutToAddProgram;
             week.ProgramVideos.Add(new ProgramListVideoModel
             {
-                WeekId = week.Id, Day = day, StartedOn = start, VideoId = w.VideoId, VideoName = w.VideoName, VideoDifficulty = w.VideoDifficulty,
+                WeekId = week.Id, Day = day, StartedOn = start, VideoId = w.VideoId, VideoName = w.VideoName, Duration = w.Duration, VideoDifficulty = w.VideoDifficulty,
                 IsWeeklyGuide = w.IsWeeklyGuide, SubsCanSee = w.SubsCanSee, SubsCanWatch = w.SubsCanWatch, ExpCanSee = w.ExpCanSee,
                 ExpCanWatch = w.ExpCanWatch, TrialCanSee = w.TrialCanSee, TrialCanWatch = w.TrialCanWatch, ProgramCreatedOn = w.ProgramCreatedOn
             });

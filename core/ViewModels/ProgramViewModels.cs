@@ -147,6 +147,8 @@ namespace FenveTro.MVVM.ViewModels
             if (ProgramModel == null || workout == null) return;
             var list = ProgramModel.ProgramVideos.Where(v => !(v.Day == workout.Day && v.IsCompleted == -1)).ToList();
             workout.IsEditing = true;
+            // The picked row carries no length; the workout's is in the list it was picked from.
+            workout.Duration = Videos.FirstOrDefault(v => v.Id == workout.VideoId)?.Duration ?? workout.Duration;
             list.Add(workout);
             Renumber(list);
         }

@@ -174,6 +174,7 @@ namespace FenveTro.Android.Views
                         VideoDifficulty = SelectedWorkout.Difficulty,
                         VideoId = SelectedWorkout.Id,
                         VideoName = SelectedWorkout.Title,
+                        Duration = SelectedWorkout.Duration,
                         ExpCanSee = SelectedWorkout.ExpCanSee,
                         ExpCanWatch = SelectedWorkout.ExpCanWatch,
                         TrialCanSee = SelectedWorkout.TrialCanSee,

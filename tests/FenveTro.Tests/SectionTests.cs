@@ -100,6 +100,12 @@ namespace FenveTro.Tests
             var week = device.Screen();
             Assert.StartsWith("activity: WorkoutsWeekPopupView", week);
             Assert.Contains("#listView1 [items=7]", week);
+
+            // + on Saturday, pick CORE BASICS: its row shows its length, after SAVE and reopening too.
+            device.Send("tap btnAdd 6", "item workouts 1");
+            Assert.Matches("\"CORE BASICS\"\\s+TextView \"30:00\"", device.Screen());
+            device.Send("tap btn_save", "tap btnOpenWeek");
+            Assert.Matches("\"CORE BASICS\"\\s+TextView \"30:00\"", device.Screen());
         }
 
         [Fact]

@@ -76,6 +76,7 @@ namespace FenveTro.Android.Views
         private IMvxMessenger messenger;
         private MvxSubscriptionToken _token2;
         private MvxSubscriptionToken _token3;
+        private MvxSubscriptionToken _token4;
         public DashboardViewModel VM => ViewModel as DashboardViewModel;
         public IDatabaseService DBService { get; set; }
 
@@ -246,11 +247,14 @@ namespace FenveTro.Android.Views
             // zone change while away.
             Session.AppTimeZone = TimeZoneInfo.Local;
             messenger = MvvmCross.Mvx.IoCProvider.Resolve<IMvxMessenger>();
-            // Both subscriptions are delivered on the main thread because their handlers show
-            // dialogs or finish the activity. The tokens must be kept alive in fields, or the
-            // messenger may drop them.
+            // All three subscriptions are delivered on the main thread because their handlers show
+            // dialogs, open the My Program pop-up or finish the activity. The tokens must be kept
+            // alive in fields, or the messenger may drop them.
             _token2 = messenger.SubscribeOnMainThread<AlertMessage>(ShowForbiddenContentDialog);
             _token3 = messenger.SubscribeOnMainThread<CloseSessionMessage>(CloseThis);
+            // A Workouts screen opened above this one opens the pop-up for its own details, so this one
+            // does only while no other screen listens.
+            _token4 = messenger.SubscribeOnMainThread<ShowMyProgramPopupMessage>(m => { if (messenger.CountSubscriptionsFor<ShowMyProgramPopupMessage>() == 1) OnMyProgramPopupOpen(m); });
 
             rlRoot = FindViewById<RelativeLayout>(Resource.Id.rlRoot);
 
@@ -687,6 +691,7 @@ namespace FenveTro.Android.Views
 
             messenger?.Unsubscribe<AlertMessage>(_token2);
             messenger?.Unsubscribe<CloseSessionMessage>(_token3);
+            messenger?.Unsubscribe<ShowMyProgramPopupMessage>(_token4);
             // The unsubscribes are wrapped because tiles not shown by this dashboard leave their
             // fields null. The first null field throws, and every unsubscribe after it in the
             // block is skipped.

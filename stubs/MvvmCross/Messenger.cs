@@ -43,7 +43,7 @@ namespace MvvmCross.Plugin.Messenger
         MvxSubscriptionToken SubscribeOnMainThread<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage;
         MvxSubscriptionToken SubscribeOnThreadPoolThread<TMessage>(Action<TMessage> deliveryAction, MvxReference reference = MvxReference.Weak, string tag = null) where TMessage : MvxMessage;
         void Unsubscribe<TMessage>(MvxSubscriptionToken mvxSubscriptionId) where TMessage : MvxMessage;
-        bool HasSubscriptionsFor<TMessage>() where TMessage : MvxMessage;
+        int CountSubscriptionsFor<TMessage>() where TMessage : MvxMessage;
         void Publish<TMessage>(TMessage message) where TMessage : MvxMessage;
         void Publish(MvxMessage message);
         void Publish(MvxMessage message, Type messageType);
@@ -113,9 +113,9 @@ namespace MvvmCross.Plugin.Messenger
             if (mvxSubscriptionId != null) Remove(typeof(TMessage), mvxSubscriptionId.Id);
         }
 
-        public bool HasSubscriptionsFor<TMessage>() where TMessage : MvxMessage
+        public int CountSubscriptionsFor<TMessage>() where TMessage : MvxMessage
         {
-            lock (_lock) { return _subs.TryGetValue(typeof(TMessage), out var l) && l.Any(s => s.IsAlive); }
+            lock (_lock) { return _subs.TryGetValue(typeof(TMessage), out var l) ? l.Count(s => s.IsAlive) : 0; }
         }
 
         public void Publish<TMessage>(TMessage message) where TMessage : MvxMessage => Publish(message, typeof(TMessage));

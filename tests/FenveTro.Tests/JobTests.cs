@@ -116,13 +116,18 @@ namespace FenveTro.Tests
         public void AWorkoutIsAddedToMyProgramFromItsDetails()
         {
             using var device = LoggedInDevice();
-            device.Send("link https://fenvetronow/workouts", "tap ivVideoThumbnail", "tap img_addtomyprogram");
+            // From the dashboard's next-workout tile: the added row shows the workout's length.
+            device.Send("tap ibShowDetail", "tap img_addtomyprogram", "tap btnAddOnDay 6");
             var popup = device.Screen();
             Assert.StartsWith("activity: MyProgramPopupView", popup);
             Assert.Contains("#tvWeekName \"WEEK 1\"", popup);
-            device.Send("tap btnAddOnDay 6", "tap btnSave");
+            Assert.DoesNotContain("\"0:00\"", popup);
+            // Then from WORKOUTS, above the dashboard: one pop-up, so SAVE goes back to the details.
+            device.Send("tap btnSave", "tap btnClose", "item LlSideMenu 2", "tap ivVideoThumbnail", "tap img_addtomyprogram", "tap btnAddOnDay 6", "tap btnSave");
             Assert.StartsWith("activity: VideosDetailView", device.Screen());
-            Assert.Contains(Store.UserProgram(Store.FindByEmail("anna@example.com")), v => v.Week == 0 && v.Day == 6 && v.VideoId == 1);
+            var saturday = Store.UserProgram(Store.FindByEmail("anna@example.com")).Where(v => v.Week == 0 && v.Day == 6).Select(v => v.VideoId).ToList();
+            Assert.Contains(1, saturday);
+            Assert.Contains(Store.Videos.First(v => v.Title == "Standing Balance").Id, saturday);
         }
 
         [Fact]

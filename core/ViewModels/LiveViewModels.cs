@@ -73,13 +73,13 @@ namespace FenveTro.MVVM.ViewModels
             if (a != null) { sessionId = a.SessionId; Points = a.Points; }
         }
 
-        /// <summary>Ends the session: stores the totals and the points (with or without a monitor).</summary>
+        /// <summary>Ends the session: stores the totals and the points (with or without a monitor) before the dashboard loads. Blocks.</summary>
         public void EndWorkoutSession(List<int> heartRates, int playedDuration, double calories, int kind, int pointsWithoutHrm, int pointsWithHrm, int bonus)
         {
             if (heartRates != null && !ReferenceEquals(heartRates, HeartRates)) { HeartRates.Clear(); HeartRates.AddRange(heartRates); }
             TotalPlayedDuration = playedDuration;
             TotalCaloriesBurned = calories;
-            System.Threading.Tasks.Task.Run(() => Save(true, pointsWithoutHrm + bonus, pointsWithHrm + bonus));
+            Save(true, pointsWithoutHrm + bonus, pointsWithHrm + bonus);
         }
 
         public IMvxCommand EndWorkoutSessionCommand => ShowDashboardCommand;

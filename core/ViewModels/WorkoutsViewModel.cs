@@ -13,6 +13,7 @@ namespace FenveTro.MVVM.ViewModels
     {
         AllWorkoutsResult allWorkouts = new AllWorkoutsResult();
         ObservableCollection<VideoResult> searchWorkouts = new ObservableCollection<VideoResult>();
+        string searchText;
 
         public AllWorkoutsResult AllWorkouts { get => allWorkouts; set => SetProperty(ref allWorkouts, value); }
         public ObservableCollection<VideoResult> SearchWorkouts { get => searchWorkouts; set => SetProperty(ref searchWorkouts, value); }
@@ -40,6 +41,9 @@ namespace FenveTro.MVVM.ViewModels
             }
             AllWorkouts = result;
         }
+
+        /// <summary>The search box's text; emptied (its X), the search is cleared.</summary>
+        public string SearchText { get => searchText; set { searchText = value; if (string.IsNullOrWhiteSpace(value)) Search(value); } }
 
         /// <summary>Workouts whose title has the text (GET api/workouts/search); empty text clears the search. Blocks.</summary>
         public void Search(string text)

@@ -24,16 +24,21 @@ namespace FenveTro.Tests
             using var device = LoggedInDevice();
             device.Send("link https://fenvetronow/workouts", "tap btnSearch", "type srchText chair\\n");
             var found = device.Screen();
-            // The search results stand between the header and the workouts by tag.
-            var results = found.Substring(found.IndexOf("#btnSearch"), found.IndexOf("#list ") - found.IndexOf("#btnSearch"));
+            // The search results stand under the box, ahead of the workouts by tag.
+            var results = found.Substring(0, found.IndexOf("#list "));
             Assert.Contains("#srchText \"chair\"", found);
             Assert.Contains("#tvVideoTitle \"CHAIR STRENGTH\"", results);
             Assert.DoesNotContain("MORNING STRETCH", results);
 
+            // X closes the box and its results, and empties the search.
             device.Send("tap btnClearText");
-            Assert.DoesNotContain("#searchFrame", device.Screen());
+            var cleared = device.Screen();
+            Assert.DoesNotContain("#searchFrame", cleared);
+            Assert.DoesNotContain("CHAIR STRENGTH", cleared.Substring(0, cleared.IndexOf("#list ")));
             device.Send("tap btnSearch");
-            Assert.Contains("#srchText \"\"", device.Screen());
+            var reopened = device.Screen();
+            Assert.Contains("#srchText \"\"", reopened);
+            Assert.DoesNotContain("CHAIR STRENGTH", reopened.Substring(0, reopened.IndexOf("#list ")));
         }
 
         [Fact]
@@ -115,6 +120,8 @@ namespace FenveTro.Tests
             var left = device.Screen();
             Assert.StartsWith("activity: DashboardView", left);
             Assert.DoesNotContain("crash:", left);
+            // The session is stored before the dashboard loads: its score has the live class's points.
+            Assert.Contains("#tvScorePoints \"" + Store.TotalPoints(Store.FindByEmail("anna@example.com")) + "\"", left);
         }
 
         [Fact]

@@ -40,6 +40,11 @@ namespace FenveTro.Tests
             device.Send("item listViewMenuList 3", "tap btnUpdateSyst", "type etSystEdit 121", "tap btnUpdateSyst");
             Assert.Contains("#etSystEdit \"121\"", device.Screen());
             Assert.Equal(121, anna.Measurements.Last(m => m.MeasurementTypeId == 2).Value);
+            // The keyboard's action key saves as UPDATE does.
+            device.Send("tap btnUpdateSyst", "type etSystEdit 128\\n", "tap btnUpdateDias", "type etDiasEdit 82\\n");
+            Assert.Contains("#etDiasEdit \"82\" [disabled]", device.Screen());
+            Assert.Equal(128, anna.Measurements.Last(m => m.MeasurementTypeId == 2).Value);
+            Assert.Equal(82, anna.Measurements.Last(m => m.MeasurementTypeId == 3).Value);
         }
     }
 }

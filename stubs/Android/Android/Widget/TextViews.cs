@@ -79,6 +79,8 @@ namespace Android.Widget
         {
             if (a.TryGetValue("text", out var t)) text = ResourceTable.ResolveText(t);
             if (a.TryGetValue("hint", out var h)) Hint = ResourceTable.ResolveText(h);
+            // android:imeOptions="actionDone": the action the keyboard's action key sends.
+            if (a.TryGetValue("imeOptions", out var ime) && ime.StartsWith("action") && Enum.TryParse(ime.Substring(6), out ImeAction action)) ImeOptions = action;
         }
         internal override string DumpText => Text;
 

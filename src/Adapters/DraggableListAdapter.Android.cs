@@ -30,6 +30,8 @@ namespace FenveTro.Android.Adapters
 
         public IEnumerable<MvxViewModel> Items { get; set; }
         public int mMobileCellPosition { get; set; }
+        private bool isSaving;
+        private bool savePending;
 
         public DraggableListAdapter(Activity context, IEnumerable<MvxViewModel> items, UserTagOrderFor userTagOrderFor,Action<string,string> OnAnalyticsEvent)
         {
@@ -307,6 +309,17 @@ namespace FenveTro.Android.Adapters
         /// </summary>
         private async void SaveWeek()
         {
+            if (isSaving)
+            {
+                savePending = true;
+                return;
+            }
+            isSaving = true;
+            try
+            {
+            do
+            {
+            savePending = false;
             var list = Items.Cast<ProgramListVideoModel>().ToList();
             WorkoutsWeekPopupViewModel popupWeekViewModel = new WorkoutsWeekPopupViewModel
             {
@@ -328,6 +341,12 @@ namespace FenveTro.Android.Adapters
                 Mvx.IoCProvider.Resolve<IMvxMessenger>()
                     .Publish<ProcessCalendarDragDropMessage>(new ProcessCalendarDragDropMessage(this, response));
             });
+            } while (savePending);
+            }
+            finally
+            {
+                isSaving = false;
+            }
         }
     }
 }

@@ -171,7 +171,7 @@ namespace FenveTro.Android.Adapters
                 castHelper.SeekTo(bardejov);
                 if (castHelper.GetRemotePlayerCurrentPosition() > 0)
                 {
-                    resultPosition = 1000L * bardejov / castHelper.GetRemotePlayerCurrentPosition();
+                    resultPosition = bardejov;
                 }
                 else
                 {
@@ -193,7 +193,7 @@ namespace FenveTro.Android.Adapters
                 castHelper.SeekTo(bardejov);
                 if (castHelper.GetRemotePlayerCurrentPosition() > 0)
                 {
-                    resultPosition = 1000L * bardejov / castHelper.GetRemotePlayerCurrentPosition();
+                    resultPosition = bardejov;
                 }
                 else
                 {
@@ -307,7 +307,9 @@ namespace FenveTro.Android.Adapters
             // the saved params.
             if (anchor.LayoutParameters.Height != height)
             {
-                anchor.LayoutParameters = new RelativeLayout.LayoutParams(width, height);
+                anchor.LayoutParameters = oldParams is FrameLayout.LayoutParams
+                    ? new FrameLayout.LayoutParams(width, height)
+                    : (ViewGroup.LayoutParams)new RelativeLayout.LayoutParams(width, height);
                 anchor.BringToFront();
             }
             else

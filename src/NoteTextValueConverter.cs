@@ -98,9 +98,9 @@ namespace FenveTro.Android
 
                     if (body != null)
                     {
-                        // The cast unboxes the parameter itself, so it must be a boxed
-                        // MeasurementType; a string parameter that parsed above throws here.
-                        s = ((FenveTro.MVVM.Enums.MeasurementType)parameter).GetDisplayNameOfMeasurementType().ToUpperInvariant();
+                        // The parsed integer is cast to MeasurementType, so a string or an int
+                        // parameter both work here.
+                        s = ((FenveTro.MVVM.Enums.MeasurementType)a).GetDisplayNameOfMeasurementType().ToUpperInvariant();
                         s += " HISTORICAL GRAPH";
                     }
                 }
@@ -109,7 +109,7 @@ namespace FenveTro.Android
                     var painful = value as PainMeasurementModel;
                     if (painful != null)
                     {
-                        s = ((FenveTro.MVVM.Enums.MeasurementType)parameter).GetDisplayNameOfMeasurementType().ToUpperInvariant();
+                        s = ((FenveTro.MVVM.Enums.MeasurementType)a).GetDisplayNameOfMeasurementType().ToUpperInvariant();
                         // Assumes the display name is at least seven characters long, otherwise
                         // Substring throws.
                         s = s.Substring(0, s.Length - 7);

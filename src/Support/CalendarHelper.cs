@@ -175,7 +175,7 @@ namespace FenveTro.Android.Support
                         }
                     }
                 }
-            });
+            }).Unwrap();
         }
 
         public async Task SyncWorkoutsChangesInDashboard()
@@ -198,9 +198,21 @@ namespace FenveTro.Android.Support
                         Calendar defaultCalendar = null;
                         foreach (var calendar in availableCalendars)
                         {
-                            // The last editable calendar in the list is the one used here. The
-                            // stored DefaultCalendar is not consulted.
+                            // The last editable calendar in the list is used here unless the
+                            // stored DefaultCalendar is found below.
                             if (calendar.CanEditEvents)
+                            {
+                                defaultCalendar = calendar;
+                            }
+                        }
+                        var defaultCalendarDB = DBService.GetItems<DefaultCalendar>();
+                        if (defaultCalendarDB.Count != 0)
+                        {
+                            defaultCalendarId = defaultCalendarDB[defaultCalendarDB.Count - 1].CalendarId;
+                        }
+                        foreach (var calendar in availableCalendars)
+                        {
+                            if (calendar.CanEditEvents && calendar.ExternalID == defaultCalendarId)
                             {
                                 defaultCalendar = calendar;
                             }
@@ -272,7 +284,7 @@ namespace FenveTro.Android.Support
                         }
 
                     }
-                });
+                }).Unwrap();
             }
         }
 
@@ -395,7 +407,11 @@ namespace FenveTro.Android.Support
                         }
                     }
                 }
-                CrossCalendars.Current.DeleteEventAsync(defaultCalendar, await CrossCalendars.Current.GetEventByIdAsync(selectedEventId));
+                var selectedEvent = await CrossCalendars.Current.GetEventByIdAsync(selectedEventId);
+                if (selectedEvent != null)
+                {
+                    await CrossCalendars.Current.DeleteEventAsync(defaultCalendar, selectedEvent);
+                }
             }
         }
 

@@ -199,6 +199,7 @@ namespace FenveTro.Android.Support
                         // the list dialog may be shown again with more names.
                         if (devices.Count > 0)
                         {
+                            var deviceSnapshot = devices.ToArray();
                             var deviceNames = new string[devices.Count];
                             for (int i = 0; i < devices.Count; i++)
                             {
@@ -213,7 +214,7 @@ namespace FenveTro.Android.Support
                                     // local player belongs to it.
                                     position = castHelperStateListener.GetLocalPlayerPosition();
 
-                                    SetupRemotePlaybackDevice(devices[index], position);
+                                    SetupRemotePlaybackDevice(deviceSnapshot[index], position);
                                     Play();
                                     // Seeking after Play resumes remote playback where the local
                                     // player stopped; SetMediaSource alone starts from the
@@ -374,7 +375,7 @@ namespace FenveTro.Android.Support
             for (int i = 0; i < remoteMediaPlayerList.Count; i++)
             {
                 var remotePlayer = remoteMediaPlayerList[i];
-                if (remotePlayer.UniqueIdentifier.Equals(p0.UniqueIdentifier))
+                if (remotePlayer.Equals(p0) || (remotePlayer.UniqueIdentifier != null && remotePlayer.UniqueIdentifier.Equals(p0.UniqueIdentifier)))
                 {
                     remoteMediaPlayerList.RemoveAt(i);
                     break;

@@ -136,6 +136,8 @@ namespace FenveTro.Android.Support
                     castContext.SessionManager.RemoveSessionManagerListener(this);
                 }
 
+                castContext.RemoveCastStateListener(this);
+
                 if (castContext.CastState == CastStates.Connected)
                 {
                     // Passing true also stops playback on the receiver when the session ends.
@@ -248,7 +250,7 @@ namespace FenveTro.Android.Support
         {
             var castSession = (CastSession)session;
             // The cast state listener is added only once a session exists and is removed again in
-            // OnSessionEnding.
+            // OnSessionEnding or Release.
             castContext.AddCastStateListener(this);
             var movieMetadata = new MediaMetadata(MediaMetadata.MediaTypeMovie);
             movieMetadata.PutString(MediaMetadata.KeyTitle, formattedTitle);

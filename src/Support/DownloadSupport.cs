@@ -9,6 +9,7 @@ using Square.OkHttp3;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,7 +33,7 @@ namespace FenveTro.Android.Support
 
         /// <summary>
         /// Streams url into a new GUID-named file under directoryName and returns its path; the
-        /// path is returned even when the request or copy throws.
+        /// path is returned even when the request or copy throws, unless the token cancels it.
         /// </summary>
         public static async Task<string> DownloadContent(string directoryName, IProgress<DownloadBytesProgress> progressReporter, string url,
             CancellationToken token)
@@ -77,7 +78,8 @@ namespace FenveTro.Android.Support
                     totalBytes = response.Body().ContentLength();
                     while (true)
                     {
-                        var bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
+                        token.ThrowIfCancellationRequested();
+                        var bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, token);
                         if (bytesRead == 0)
                         {
                             await Task.Yield();
@@ -99,6 +101,12 @@ namespace FenveTro.Android.Support
 
                 }
                 }
+                catch (OperationCanceledException)
+                {
+                    fileStream.Dispose();
+                    File.Delete(filename);
+                    throw;
+                }
                 catch (Exception  e)
                 {
                
@@ -110,6 +118,18 @@ namespace FenveTro.Android.Support
             fileStream.Flush();
             fileStream.Dispose();
             return filename;
+        }
+
+        /// <summary>
+        /// The bytes the files under path take, its subfolders included; 0 when it does not exist.
+        /// </summary>
+        public static long GetDirectorySize(string path)
+        {
+            if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
+            {
+                return 0;
+            }
+            return new DirectoryInfo(path).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
         }
 
         public static void DeleteAllFiles()

@@ -383,7 +383,8 @@ namespace FenveTro.Android.Support
                     if (viewStates == ViewStates.Visible)
                     {
                         // A new MediaPlayer is made each time the panels reappear. Any earlier one
-                        // is overwritten without being released here.
+                        // is released before being replaced.
+                        this.ekgMedia?.Release();
                         this.ekgMedia = MediaPlayer.Create(context, Session.GetResourceUri(context, Resource.Raw.Heartbeat));
                         this.ekgMedia.SeekTo(0);
                         this.ekgMedia.Start();
@@ -752,10 +753,10 @@ namespace FenveTro.Android.Support
 
         public static bool HandlePermissionRequestResult(Activity context, int requestCode, Permission[] grantResults)
         {
-            var granted = true;
+            var granted = grantResults.Length > 0;
 
             var resultText = "";
-            // An empty result array, which happens when a request is cancelled, counts as granted.
+            // An empty result array, which happens when a request is cancelled, counts as not granted.
             foreach (var result in grantResults)
             {
                 if (result != Permission.Granted)

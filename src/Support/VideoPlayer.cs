@@ -177,9 +177,9 @@ namespace FenveTro.Android.Support
         {
             base.OnResume();
 
-            // OnPause released the player; it is rebuilt only when a saved position above zero
-            // exists, and it stays paused.
-            if (_simpleExoPlayer == null && playerPosition > 0)
+            // OnPause released the player; it is rebuilt whenever it is missing, and it stays
+            // paused.
+            if (_simpleExoPlayer == null)
             {
                 PreparePlayer(false);
             }
@@ -239,9 +239,8 @@ namespace FenveTro.Android.Support
                         
 
                         Message msg;
-                        // The local position is used only when a cast helper exists and is not on
-                        // remote media.
-                        if (_castHelper != null && (!_castHelper.OnRemoteMedia))
+                        // The local position is used whenever playback is not on remote media.
+                        if (_castHelper == null || (!_castHelper.OnRemoteMedia))
                         {
                             msg = Message.Obtain(null, 3, _simpleExoPlayer != null ? _simpleExoPlayer.CurrentPosition : 0);
                             data.PutInt("playedDuration", _playedDuration);
@@ -259,7 +258,7 @@ namespace FenveTro.Android.Support
                         // The watched-second count goes out as obj of a separate message.
                         Message progressMsg = Message.Obtain(null, 4, _playedDuration);
                         data.PutInt("playedDuration", _playedDuration);
-                        data.PutInt("totalDuration", (int)_simpleExoPlayer.Duration);
+                        data.PutInt("totalDuration", _simpleExoPlayer != null ? (int)_simpleExoPlayer.Duration : 0);
                         progressMsg.Data = data;
                         MessageHandler.SendMessage(progressMsg);
                     }
@@ -493,7 +492,7 @@ namespace FenveTro.Android.Support
                         {
                             Bundle data = new Bundle();
                             Message msg;
-                            if (_castHelper != null && !_castHelper.OnRemoteMedia)
+                            if (_castHelper == null || !_castHelper.OnRemoteMedia)
                             {
                                 msg = Message.Obtain(null, 2, _simpleExoPlayer != null ? _simpleExoPlayer.CurrentPosition : 0);
                                 data.PutInt("playedDuration", _playedDuration);

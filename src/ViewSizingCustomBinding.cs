@@ -36,7 +36,7 @@ namespace FenveTro.Android
                 return;
             }
             var height = 0;
-            var programVideos = (List<ProgramListVideoModel>)value;
+            var programVideos = (List<ProgramListVideoModel>)value ?? new List<ProgramListVideoModel>();
             var displayMetrics = global::Android.Content.Res.Resources.System.DisplayMetrics;
             // Screens wider than 1000 pixels use 100 dp rows, others 50 dp. For example, 3 videos
             // at density 2.0 on a wide screen give 100 × 2.0 × 3 = 600 px.

@@ -312,8 +312,8 @@ namespace FenveTro.Android.Views
                 }
                 // Only the dashboard, user guide and my program branches clear the deep link here.
                 // The other sections leave it in SessionContext, so the screen they open can read
-                // the subsection, content id or type. A section that matches no branch still
-                // finishes this activity and leaves the content set.
+                // the subsection, content id or type. A section that matches no branch clears the
+                // content and leaves this activity open, as no screen replaces it.
                 if (SessionContext.DeepLinkingMessageContent.Section.ToLower().Equals("dashboard"))
                 {
                     SessionContext.DeepLinkingMessageContent = null;
@@ -378,6 +378,11 @@ namespace FenveTro.Android.Views
                     SessionContext.DeepLinkingMessageContent = null;
                     baseViewModel.ShowMyProgramCommand.Execute();
                 }
+                else
+                {
+                    SessionContext.DeepLinkingMessageContent = null;
+                    return;
+                }
                 // The activity always finishes after a deep link has been handled, so the target
                 // screen replaces it.
                 Finish();
@@ -436,9 +441,8 @@ namespace FenveTro.Android.Views
                                             case "ddptv":
                                                 if (arr_path.Length == 3) // has subsection
                                                 {
-                                                    // int.Parse throws on an id that is not a number,
-                                                    // and that exception escapes OnCreate.
-                                                    deepLinkedContent.ContentId = int.Parse(arr_path[2]);
+                                                    // An id that is not a number leaves the default id.
+                                                    deepLinkedContent.ContentId = int.TryParse(arr_path[2], out int ddptvId) ? ddptvId : default(int);
                                                 }
                                                 break;
                                             case "dashboard":
@@ -455,7 +459,7 @@ namespace FenveTro.Android.Views
                                                 if (arr_path.Length == 4) // has content type and id
                                                 {
                                                     deepLinkedContent.ContentType = arr_path[2];
-                                                    deepLinkedContent.ContentId = int.Parse(arr_path[3]);
+                                                    deepLinkedContent.ContentId = int.TryParse(arr_path[3], out int contentId) ? contentId : default(int);
                                                 }
                                                 break;
                                         }

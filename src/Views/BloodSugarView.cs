@@ -516,7 +516,7 @@ namespace FenveTro.Android.Views
 
         void BtnYear_Click(object sender, EventArgs e)
         {
-            plotView.Model.Series.Clear();
+            plotView.Model?.Series.Clear();
 
             List<MeasurementChartValueModel> val = viewModel.GetYearlyChartData().Where(x => x.Type == MeasurementType.BloodSugarBeforeMeal).ToList();
             LineSeries normalPointsSeries = new OxyPlot.Series.LineSeries();
@@ -577,7 +577,7 @@ namespace FenveTro.Android.Views
         }
         void BtnThreeMonths_Click(object sender, EventArgs e)
         {
-            plotView.Model.Series.Clear();
+            plotView.Model?.Series.Clear();
 
             List<MeasurementChartValueModel> val = viewModel.GetQuarterlyChartData().Where(x => x.Type == MeasurementType.BloodSugarBeforeMeal).ToList();
             LineSeries normalPointsSeries = new OxyPlot.Series.LineSeries();
@@ -626,7 +626,7 @@ namespace FenveTro.Android.Views
 
         void BtnToDate_Click(object sender, EventArgs e)
         {
-            plotView.Model.Series.Clear();
+            plotView.Model?.Series.Clear();
 
             List<MeasurementChartValueModel> val = viewModel.ChartValues.Where(x => x.Type == MeasurementType.BloodSugarBeforeMeal).ToList();
 

@@ -45,7 +45,8 @@ namespace FenveTro.Android.Views
         RelativeLayout rlRoot;
         /// <summary>
         /// True means the next press of the systolic button starts an edit. False means the field
-        /// is open and the next press saves it. The Done handler sets it back to true.
+        /// is open and the next press saves it. The Done handler and a tap outside the fields set
+        /// it back to true.
         /// </summary>
         bool isSystOnUpdate = true;
         bool isDiasOnUpdate = true;
@@ -225,6 +226,7 @@ namespace FenveTro.Android.Views
                     etDiasEdit.Text = this.oldDias;
                 }
 
+                isDiasOnUpdate = true;
                 etDiasEdit.Enabled = false;
                 btnUpdateDias.SetBackgroundResource(Resource.Drawable.uploadBtn);
 
@@ -233,6 +235,7 @@ namespace FenveTro.Android.Views
                     etSystEdit.Text = this.oldSyst;
                 }
 
+                isSystOnUpdate = true;
                 etSystEdit.Enabled = false;
                 btnUpdateSyst.SetBackgroundResource(Resource.Drawable.uploadBtn);
             }
@@ -304,6 +307,10 @@ namespace FenveTro.Android.Views
                                 this.etSystEdit.Text = this.oldSyst;
                                 ErrorHandling.ShowErrorMessage("Blood Pressure", this.Activity);
                             }
+                            else
+                            {
+                                this.oldSyst = null;
+                            }
 
                             // The field is disabled after every attempt, whether it succeeded or
                             // failed, so another edit needs the update button again.
@@ -366,6 +373,10 @@ namespace FenveTro.Android.Views
 
                                     this.etDiasEdit.Text = this.oldDias;
                                     ErrorHandling.ShowErrorMessage("Blood Pressure", this.Activity);
+                                }
+                                else
+                                {
+                                    this.oldDias = null;
                                 }
                                 textView.Enabled = false;
                                 PopupHelper.DismissLoadingDialog(this.Activity);

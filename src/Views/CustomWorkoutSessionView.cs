@@ -83,6 +83,8 @@ namespace FenveTro.Android.Views
 
         private PlotView plotView;
 
+        private ObservableSensorListener sensorListener;
+
         View btnComplete, btnYes, btnNo;
         View btnHrDetails;
         RelativeLayout rlStatsLayout, rlConfirmLayout;
@@ -183,7 +185,7 @@ namespace FenveTro.Android.Views
                 SensorManager sensorManager = SensorManager.FromContext(this);
                 var accelerationSensor = sensorManager.GetDefaultSensor(SensorType.LinearAcceleration);
 
-                ObservableSensorListener sensorListener = new ObservableSensorListener(sensorManager);
+                this.sensorListener = new ObservableSensorListener(sensorManager);
                 sensorManager.RegisterListener(sensorListener, accelerationSensor, SensorDelay.Normal);
 
                 currentTime = DateTimeOffset.Now;
@@ -314,6 +316,8 @@ namespace FenveTro.Android.Views
         {
             base.OnPause();
 
+            bool wasRunning = this.timer != null;
+
             //Stop the timer and keep video paused
             if (this.timer != null)
             {
@@ -347,7 +351,7 @@ namespace FenveTro.Android.Views
             }
             else
             {
-                if (!isDestroying)
+                if (!isDestroying && wasRunning)
                 {
                     //Start the timer for 180 secs for the user to resume the workout
                     this.pauseTimer = new System.Threading.Timer(TimerPause, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
@@ -421,6 +425,12 @@ namespace FenveTro.Android.Views
 
             messenger.Unsubscribe<CloseSessionMessage>(token);
             messenger = null;
+
+            if (this.sensorListener != null)
+            {
+                this.sensorListener.Dispose();
+                this.sensorListener = null;
+            }
 
             if (this.btnYes != null)
             {
@@ -963,6 +973,7 @@ namespace FenveTro.Android.Views
             }
             catch (Exception)
             {
+                this.isDeviceConnected = false;
                 // Any failure while finding the service or characteristic falls back to the scan
                 // timeout path, which rescans or reconnects.
                 Adapter_ScanTimeoutElapsed(sender, e);

@@ -1534,7 +1534,7 @@ namespace FenveTro.Android.Views
 
                     // If neither branch above ran, contentUri still holds the last video played on
                     // any tile and is tested here.
-                    if (!contentUri.ToString().Contains("m3u8"))
+                    if (contentUri == null || !contentUri.ToString().Contains("m3u8"))
                     {
                         contentType = Support.VideoPlayer.MediaContentType.Other;
                     }
@@ -1663,7 +1663,7 @@ namespace FenveTro.Android.Views
                         }
                     }
 
-                    if (!contentUri.ToString().Contains("m3u8"))
+                    if (contentUri == null || !contentUri.ToString().Contains("m3u8"))
                     {
                         contentType = Support.VideoPlayer.MediaContentType.Other;
                     }
@@ -2529,7 +2529,7 @@ namespace FenveTro.Android.Views
         {
             // This runs for every tile when the player ends, so it does nothing unless nutrition
             // was the tile playing. The cast helper is still released in every case.
-            if (simpleExoPlayer == null || dorvefenNut.Nutrition == null || !isOnNutrition)
+            if (simpleExoPlayer == null || dorvefenNut?.Nutrition == null || !isOnNutrition)
             {
                 castHelper?.Release();
                 return;
@@ -2579,7 +2579,7 @@ namespace FenveTro.Android.Views
 
         private void DorvefenNewsVid_Completion(object sender, EventArgs e)
         {
-            if (simpleExoPlayer == null || dorvefenNews.News == null || !isOnNews)
+            if (simpleExoPlayer == null || dorvefenNews?.News == null || !isOnNews)
             {
                 castHelper?.Release();
                 return;
@@ -2647,10 +2647,10 @@ namespace FenveTro.Android.Views
         /// </summary>
         private void StopTv(int? playedDuration = null, int? totalDuration = null, bool doRefreshPage = true)
         {
-            // The method returns early unless the TV tile has a TV item, or a prerequisite exists
+            // The method returns early unless the TV tile has a TV item or a prerequisite exists,
             // and the play button is hidden, meaning playback was started.
-            if (dorvefenTv?.TV == null && (viewModel?.AllDashboardData?.PreRequisite == null || btnPlayDorvefenTv == null
-                                      || btnPlayDorvefenTv.Visibility != ViewStates.Invisible))
+            if ((dorvefenTv?.TV == null && viewModel?.AllDashboardData?.PreRequisite == null) || btnPlayDorvefenTv == null
+                                      || btnPlayDorvefenTv.Visibility != ViewStates.Invisible)
             {
                 return;
             }
@@ -2703,12 +2703,12 @@ namespace FenveTro.Android.Views
                 var ivLoadingGetStart = v.FindViewById<ImageView>(Resource.Id.ivLoading);
                 var ivGetStartThumbnail = v.FindViewById<MvxCachedImageView>(Resource.Id.ivGetStartThumbnail);
 
-                // The first custom tile that fails this test returns from the whole method, so
-                // later tiles are not reset either.
-                if (customTileItem?.Custom == null && (viewModel?.AllDashboardData?.PreRequisite == null || btnPlayCustom == null
-                                                       || btnPlayCustom.Visibility != ViewStates.Invisible))
+                // A tile is skipped unless the custom tile has an item or a prerequisite exists,
+                // and its play button is hidden, meaning playback was started.
+                if ((customTileItem?.Custom == null && viewModel?.AllDashboardData?.PreRequisite == null) || btnPlayCustom == null
+                                                       || btnPlayCustom.Visibility != ViewStates.Invisible)
                 {
-                    return;
+                    continue;
                 }
 
                 if (isOnCustom)

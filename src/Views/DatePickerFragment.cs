@@ -67,8 +67,9 @@ namespace FenveTro.Android.Views
             if (profileVM != null)
             {
                 profileVM.Birthdate = e.Date;
-                // UserProfile is read here without a null check, so the profile path assumes it is
-                // already loaded.
+                // UserProfile may not be loaded yet; then only the view model's birthdate is set.
+                if (profileVM.UserProfile == null)
+                    return;
                 profileVM.UserProfile.Birthdate = profileVM.Birthdate;
                 var month = profileVM.Birthdate.Month;
                 var day = profileVM.Birthdate.Day;

@@ -696,12 +696,10 @@ namespace FenveTro.Android.Views
                     string.Format("Are you sure you want to download this content to your device?\nThe estimated size is {0}.",
                     DownloadHelper.SizeSuffix(fileSize)), "OK", async delegate
                     {
-                        var statFs = new StatFs(global::Android.OS.Environment.RootDirectory.Path);
-                        usedSpace = statFs.BlockCountLong * statFs.BlockSizeLong;
+                        usedSpace = DownloadSupport.GetDirectorySize(SessionContext.DownloadedContentBasePath);
                         var downloadLimit = viewModel.DBService.GetItem<DownloadLimit>();
-                        // The check adds the device's total system-partition size to the download,
-                        // so the limit is compared against that sum rather than against downloaded
-                        // content alone.
+                        // The check adds the space already used by downloaded content to the
+                        // download, so the limit is compared against that sum.
                         if (usedSpace + fileSize > downloadLimit.Limit)
                         {
                             PopupHelper.ShowAlertDialog(this, "", string.Format("You are exceeding your DORVEFEN YOGA application limit of {0}. Do you want to increase your DORVEFEN YOGA application limit and continue with the download?",

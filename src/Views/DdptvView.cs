@@ -38,6 +38,7 @@ namespace FenveTro.Android.Views
         /// </summary>
         private static MvxSubscriptionToken _token;
         private static MvxSubscriptionToken _token2;
+        private MvxSubscriptionToken _ownToken;
         private MvxSubscriptionToken _token3;
         EditText etSearch;
         FrameLayout flSearch;
@@ -87,6 +88,7 @@ namespace FenveTro.Android.Views
             // is set, and RefreshWorkouts only when it is empty.
             _token = _messenger.SubscribeOnMainThread<AlertMessage>(DisplayAlertDialog);
             _token2 = _messenger.SubscribeOnMainThread<AlertMessage>(async obj => await RefreshWorkouts(obj));
+            _ownToken = _token;
 
             View btnSubscribe = FindViewById(Resource.Id.buttonSubscribe);
             ImageView imgTag = FindViewById<ImageView>(Resource.Id.imgTag);
@@ -296,8 +298,11 @@ namespace FenveTro.Android.Views
 
             // The AlertMessage subscriptions last for the whole activity lifetime, not just while
             // it is visible, so they are removed only here.
-            _messenger.Unsubscribe<AlertMessage>(_token);
-            _messenger.Unsubscribe<AlertMessage>(_token2);
+            if (_token == _ownToken)
+            {
+                _messenger.Unsubscribe<AlertMessage>(_token);
+                _messenger.Unsubscribe<AlertMessage>(_token2);
+            }
 
             // Disposing the dialog background releases its native drawable when the activity is
             // destroyed.
@@ -321,6 +326,8 @@ namespace FenveTro.Android.Views
                 viewModel.GetVideos();
             }).ContinueWith(task =>
             {
+                RunOnUiThread(() =>
+                {
                 if (viewModel.HasException)
                 {
                     if (SessionContext.HasExpectationFailed)
@@ -338,6 +345,7 @@ namespace FenveTro.Android.Views
                         }
                     }
                 }
+                });
 
                 RunOnUiThread(() =>
                 {

@@ -149,9 +149,9 @@ namespace FenveTro.Android.Views
         {
             base.OnCreate(savedInstanceState);
 
-            // A fragment that has saved its state does not start a new download; it is dismissed
-            // instead.
-            if (!this.isBackgrounded)
+            // A fragment that has saved its state, or was restored from saved state, does not
+            // start a new download; it is dismissed instead.
+            if (!this.isBackgrounded && savedInstanceState == null)
             {
                 try
                 {
@@ -169,6 +169,8 @@ namespace FenveTro.Android.Views
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
+            if (this.activity == null)
+                return base.OnCreateDialog(savedInstanceState);
             AlertDialog.Builder builder = new AlertDialog.Builder(this.activity);
             // Workout dialogs get no content view and no progress handler. Only the other content
             // types show a progress bar and a Cancel button.
@@ -635,8 +637,8 @@ namespace FenveTro.Android.Views
                                 for (int x = 0; x < this.DownloadIds.Count; x++)
                                 {
                                     // Only the entry matching the broadcast's id is marked
-                                    // finished. Its path is read from the current cursor row.
-                                    if (this.DownloadIds[x].Key == id)
+                                    // finished. Its path is read from the cursor row with that id.
+                                    if (this.DownloadIds[x].Key == id && cursor.GetLong(cursor.GetColumnIndex(DownloadManager.ColumnId)) == id)
                                     {
                                         // Mark the download as finished
                                         this.DownloadIds[x] = new KeyValuePair<long, bool>(this.DownloadIds[x].Key, true);

@@ -651,10 +651,12 @@ namespace FenveTro.Android.Views
                     if (top < 0)
                     {
                         btnSliderBig.Layout(btnSliderBig.Left, 0, btnSliderBig.LayoutParameters.Width, btnSliderBig.Bottom);
+                        btnSliderBig.Text = "10";
                     }
                     else if (right > sliderWidth)
                     {
                         btnSliderBig.Layout(btnSliderBig.Left, flBigSlide.LayoutParameters.Height - btnSliderBig.LayoutParameters.Height, btnSliderBig.Right, flBigSlide.LayoutParameters.Height);
+                        btnSliderBig.Text = "0";
                     }
                     else
                     {
@@ -876,7 +878,7 @@ namespace FenveTro.Android.Views
                 // added before a first rating.
                 List<MeasurementUserNoteModel> noteList = viewModel.PainModel.Measurements.SelectMany(x => x.NoteList).Where(y => y.MeasurementTypeId == typeId).ToList();
 
-                if (plotView.Model != null)
+                if (plotView != null && plotView.Model != null)
                 {
                     plotView.Model.Series.Clear();
                 }

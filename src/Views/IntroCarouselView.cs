@@ -182,6 +182,7 @@ namespace FenveTro.Android.Views
             {
                 base.OnCreateView(inflater, container, savedInstanceState);
                 int pageResourceId = (int)introCarouselModel.Page;
+                bool newlyInflated = vRoot == null;
                 // The inflated root is cached so a second OnCreateView returns the same views
                 // instead of inflating again.
                 if (vRoot == null)
@@ -216,10 +217,10 @@ namespace FenveTro.Android.Views
                 var registerButton = vRoot.FindViewById<Button>(Resource.Id.introPageButton2);
                 var loginButton = vRoot.FindViewById<Button>(Resource.Id.backToLogin);
 
-                if (registerButton != null)
+                if (registerButton != null && newlyInflated)
                 {
-                    // Handlers are added on each OnCreateView call, and vRoot is reused, so
-                    // repeated calls stack extra handlers on the same buttons.
+                    // Handlers are added only when vRoot is first inflated, since vRoot is reused
+                    // on later calls and already holds them.
                     registerButton.Click += async (sender, e) =>
                     {
                         await viewModel.NavigationService.Navigate<RegisterViewModel>();
@@ -228,7 +229,7 @@ namespace FenveTro.Android.Views
                         Activity.Finish();
                     };
                 }
-                if (loginButton != null)
+                if (loginButton != null && newlyInflated)
                 {
                     loginButton.Click += async (sender, e) =>
                     {

@@ -161,6 +161,19 @@ namespace FenveTro.Android.Views
 
             PopupHelper.DismissLoadingDialog(this);
 
+            if (viewModel.LbResult == null)
+            {
+                if (SessionContext.HasExpectationFailed)
+                {
+                    await viewModel.Logout();
+                    SecurityContext.Clear();
+                    Finish();
+                    return;
+                }
+                ErrorHandling.ShowErrorMessage("Leaderboard", this);
+                return;
+            }
+
             LinearLayout lyGrp = FindViewById<LinearLayout>(Resource.Id.lyGrp);
             AndroidX.AppCompat.Widget.SwitchCompat org_switch = FindViewById<AndroidX.AppCompat.Widget.SwitchCompat>(Resource.Id.org_switchCompat);
 
@@ -225,17 +238,18 @@ namespace FenveTro.Android.Views
                 PopupHelper.ShowRecommendVersionDialog(this, null);
             }
 
-            // There is no return after Finish here, so the code below still runs while the
-            // activity is closing.
+            // After Finish the method returns, so nothing below runs while the activity is
+            // closing.
             if (SessionContext.HasExpectationFailed)
             {
                 await viewModel.Logout();
                 SecurityContext.Clear();
                 Finish();
+                return;
             }
 
             // These checks run after LbResult has already been read for the rank and list above. A
-            // null result would fail there before reaching this point.
+            // null result is caught before that read.
             if (viewModel.HasException || viewModel.LbResult == null)
             {
                 ErrorHandling.ShowErrorMessage("Leaderboard", this);

@@ -359,12 +359,12 @@ namespace FenveTro.Android.Views
                 TimeSpan checkZone = Session.AppTimeZone.BaseUtcOffset;
 
                 // The start time is treated as being in the app's time zone, and it is converted
-                // only when the base UTC offsets differ. The result is written back into the
-                // shared LiveWorkout, so a later resume sees equal zones only if the offsets
-                // really match. Differences caused by daylight saving are not covered, because
-                // only the base offsets are compared.
+                // only when the base UTC offsets differ. The result is kept in startTime only, so
+                // the shared LiveWorkout keeps the app-zone time for later resumes. Differences
+                // caused by daylight saving are not covered, because only the base offsets are
+                // compared.
                 if (!checkZone.Equals(deviceZone.BaseUtcOffset))
-                    startTime = SessionContext.LiveWorkout.EventStartTime = TimeZoneInfo.ConvertTime(SessionContext.LiveWorkout.EventStartTime, Session.AppTimeZone, deviceZone);
+                    startTime = TimeZoneInfo.ConvertTime(SessionContext.LiveWorkout.EventStartTime, Session.AppTimeZone, deviceZone);
 
                 timer = new Timer(OnTick, null, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1));
             }
@@ -577,6 +577,7 @@ namespace FenveTro.Android.Views
                 if (cancellationTokenSource != null)
                 {
                     cancellationTokenSource.Cancel();
+                    cancellationTokenSource = new CancellationTokenSource();
                     StopUpdates();
 
                     PopupHelper.DismissLoadingDialogHrm(this);
@@ -680,12 +681,11 @@ namespace FenveTro.Android.Views
         {
             analyticsService.LogClick("Re-scanHRMButton");
 
-            // The cached monitor is deleted only when its row belongs to the current user and was
-            // saved with an Id. Rows written with Id 1 have no UserId, so they never match this
-            // lookup.
+            // The cached monitor that ConnectCachedHrm would reconnect is deleted when it was
+            // saved with an Id, whether or not its row has a UserId.
             if (databaseService.Count<HeartrateMonitor>() > 0)
             {
-                var cachedDevice = databaseService.GetItem<HeartrateMonitor>(x => x.UserId == SecurityContext.UserId);
+                var cachedDevice = databaseService.GetItem<HeartrateMonitor>();
 
                 if (cachedDevice != null && cachedDevice.Id != 0)
                     databaseService.DeleteItem(cachedDevice);
@@ -942,9 +942,8 @@ namespace FenveTro.Android.Views
                                     connectParams = new ConnectParameters(false, true);
                                 }
                                 // This is the only connect call that passes the shared token, so
-                                // BtnCancelHrm_Click can cancel it. After a cancel the same source
-                                // is never replaced, so any later cached connect that uses it
-                                // would also be cancelled.
+                                // BtnCancelHrm_Click can cancel it. After a cancel the source is
+                                // replaced, so a later cached connect gets a fresh token.
                                 await adapter.ConnectToDeviceAsync(deviceFromDevicesDisc, connectParams, cancellationTokenSource.Token);
                             }
                             catch (Exception ex)
@@ -960,10 +959,11 @@ namespace FenveTro.Android.Views
                                 });
 
                                 BtnReScan_Click(btnReScan, new EventArgs());
+                                return;
                             }
 
-                            // The loading dialog and the pairing reward are reached even when the
-                            // connect call threw, because the catch does not return.
+                            // The loading dialog and the pairing reward are reached only when the
+                            // connect call did not throw, because the catch returns.
                             PopupHelper.DismissLoadingDialog(this);
 
                             deviceToConnect = deviceFromDevicesDisc;
@@ -1598,12 +1598,16 @@ namespace FenveTro.Android.Views
             RunOnUiThread(() =>
             {
                 vvEkg.SurfaceTextureListener = this;
-                // A new MediaPlayer replaces the previous one on every call without releasing it.
-                // It starts only once OnSurfaceTextureAvailable fires.
+                // A new MediaPlayer replaces the previous one on every call, and the previous one
+                // is released. It starts when the texture is available.
+                var previousEkgMedia = vvEkgMedia;
                 vvEkgMedia = MediaPlayer.Create(this, resourceId);
+                previousEkgMedia?.Release();
                 // This is a new player that has not started yet, so the IsPlaying check returns
                 // and nothing is stopped.
                 StopEkgVideo();
+                if (vvEkg.IsAvailable)
+                    OnSurfaceTextureAvailable(vvEkg.SurfaceTexture, vvEkg.Width, vvEkg.Height);
             });
         }
 

@@ -67,6 +67,7 @@ namespace FenveTro.Android.Views
         private IMvxMessenger messenger;
         private MvxSubscriptionToken token;
         private IAdapter adapter;
+        private ObservableSensorListener sensorListener;
         private int playedDuration;
         private bool liveWorkoutPlaying;
         private bool isDestroying;
@@ -158,7 +159,7 @@ namespace FenveTro.Android.Views
             {
                 var sm = SensorManager.FromContext(this);
                 var hrs = sm.GetDefaultSensor(SensorType.LinearAcceleration);
-                var hrl = new ObservableSensorListener(sm);
+                var hrl = sensorListener = new ObservableSensorListener(sm);
                 sm.RegisterListener(hrl, hrs, SensorDelay.Normal);
 
                 // This Rx pipeline is never subscribed to, so the buffered averages are not
@@ -193,8 +194,11 @@ namespace FenveTro.Android.Views
             }
             try
             {
-                // Adapter events are attached on every resume but removed only in OnDestroy. Each
-                // resume after the first adds another subscription.
+                // Adapter events are detached before being attached on every resume, so repeated
+                // resumes keep a single subscription.
+                this.adapter.ScanTimeoutElapsed -= Adapter_ScanTimeoutElapsed;
+                this.adapter.DeviceConnected -= Adapter_DeviceConnected;
+                this.adapter.DeviceConnectionLost -= Adapter_DeviceConnectionLost;
                 this.adapter.ScanTimeoutElapsed += Adapter_ScanTimeoutElapsed;
                 this.adapter.DeviceConnected += Adapter_DeviceConnected;
                 this.adapter.DeviceConnectionLost += Adapter_DeviceConnectionLost;
@@ -268,6 +272,12 @@ namespace FenveTro.Android.Views
             {
                 timer.Dispose();
                 timer = null;
+            }
+
+            if (sensorListener != null)
+            {
+                sensorListener.Dispose();
+                sensorListener = null;
             }
 
             messenger.Unsubscribe<CloseSessionMessage>(token);
@@ -422,6 +432,11 @@ namespace FenveTro.Android.Views
             int totalDuration = viewModel.TotalPlayedDuration;
             if (totalDuration > 0)
             {
+                if (this.liveWorkoutPlaying)
+                {
+                    BtnPlay_Click(this, new EventArgs());
+                }
+
                 if (timer != null)
                 {
                     timer.Dispose();

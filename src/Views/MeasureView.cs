@@ -651,6 +651,13 @@ namespace FenveTro.Android.Views
                     NoteList = null
                 };
                 viewModel.CurrentMeasurement = newMeasurementModel;
+                if (tvMeasure != null)
+                {
+                    tvMeasure.Text = FenveTro.MVVM.Enums.MeasurementTypeHelper.GetDisplayNameOfMeasurementType((FenveTro.MVVM.Enums.MeasurementType)typeId).ToUpperInvariant() + " MEASUREMENT";
+                }
+                tvCurrent.Text = "0 ''";
+                plotView?.Model?.Series?.Clear();
+                plotView?.InvalidatePlot(true);
             }
         }
 
@@ -661,6 +668,7 @@ namespace FenveTro.Android.Views
         private void RlRoot_Touch(object sender, View.TouchEventArgs e)
         {
             LayoutMethods.HideSoftInput(this.Activity);
+            isOnUpdate = true;
             btnUpdate.SetImageResource(Resource.Drawable.btn_check);
             tvCurrent.Visibility = ViewStates.Visible;
             etCurrentEdit.Visibility = ViewStates.Invisible;

@@ -220,7 +220,7 @@ namespace FenveTro.Android.Views
                     viewModel.MeasurementsWeight();
                 }).ContinueWith(task =>
                 {
-                    RunOnUiThread(() =>
+                    RunOnUiThread(async () =>
                     {
                         if (viewModel.HasException)
                         {
@@ -228,9 +228,11 @@ namespace FenveTro.Android.Views
                         }
                         if (SessionContext.HasExpectationFailed)
                         {
-                            viewModel.Logout();
+                            await viewModel.Logout();
                             SecurityContext.Clear();
                             Finish();
+                            PopupHelper.DismissLoadingDialog(this);
+                            return;
                         }
 
                         WeightView weightView = new WeightView
@@ -403,7 +405,7 @@ namespace FenveTro.Android.Views
                                 trans.AddToBackStack(null);
                                 // If the load failed, the transaction is simply never committed,
                                 // and the current fragment stays on screen.
-                                trans.Commit();
+                                trans.CommitAllowingStateLoss();
                                 SupportFragmentManager.ExecutePendingTransactions();
                             }
                             PopupHelper.DismissLoadingDialog(this);
@@ -432,7 +434,7 @@ namespace FenveTro.Android.Views
                                 };
                                 trans.Replace(Resource.Id.measurement_root, msrView);
                                 trans.AddToBackStack(null);
-                                trans.Commit();
+                                trans.CommitAllowingStateLoss();
                                 SupportFragmentManager.ExecutePendingTransactions();
                             }
                             PopupHelper.DismissLoadingDialog(this);
@@ -459,7 +461,7 @@ namespace FenveTro.Android.Views
                                 };
                                 trans.Replace(Resource.Id.measurement_root, injuryView);
                                 trans.AddToBackStack(null);
-                                trans.Commit();
+                                trans.CommitAllowingStateLoss();
                                 SupportFragmentManager.ExecutePendingTransactions();
                             }
                             PopupHelper.DismissLoadingDialog(this);
@@ -486,7 +488,7 @@ namespace FenveTro.Android.Views
                                 };
                                 trans.Replace(Resource.Id.measurement_root, bpView);
                                 trans.AddToBackStack(null);
-                                trans.Commit();
+                                trans.CommitAllowingStateLoss();
                                 SupportFragmentManager.ExecutePendingTransactions();
                             }
                             PopupHelper.DismissLoadingDialog(this);
@@ -513,7 +515,7 @@ namespace FenveTro.Android.Views
                                 };
                                 trans.Replace(Resource.Id.measurement_root, bloodSugarView);
                                 trans.AddToBackStack(null);
-                                trans.Commit();
+                                trans.CommitAllowingStateLoss();
                                 SupportFragmentManager.ExecutePendingTransactions();
                             }
                             PopupHelper.DismissLoadingDialog(this);
@@ -540,7 +542,7 @@ namespace FenveTro.Android.Views
                                 };
                                 trans.Replace(Resource.Id.measurement_root, aoneCView);
                                 trans.AddToBackStack(null);
-                                trans.Commit();
+                                trans.CommitAllowingStateLoss();
                                 SupportFragmentManager.ExecutePendingTransactions();
                             }
                             PopupHelper.DismissLoadingDialog(this);
@@ -589,7 +591,7 @@ namespace FenveTro.Android.Views
                 viewModel.MeasurementsWeight();
             }).ContinueWith(task =>
             {
-                RunOnUiThread(() =>
+                RunOnUiThread(async () =>
                 {
                     if (viewModel.HasException)
                     {
@@ -599,9 +601,11 @@ namespace FenveTro.Android.Views
                     // credentials are cleared and the activity is closed.
                     if (SessionContext.HasExpectationFailed)
                     {
-                        viewModel.Logout();
+                        await viewModel.Logout();
                         SecurityContext.Clear();
                         Finish();
+                        PopupHelper.DismissLoadingDialog(this);
+                        return;
                     }
 
                     WeightView weightView = new WeightView
@@ -610,7 +614,7 @@ namespace FenveTro.Android.Views
                     };
                     trans.Replace(Resource.Id.measurement_root, weightView);
                     trans.AddToBackStack(null);
-                    trans.Commit();
+                    trans.CommitAllowingStateLoss();
                     SupportFragmentManager.ExecutePendingTransactions();
 
                     PopupHelper.DismissLoadingDialog(this);

@@ -28,8 +28,8 @@ namespace FenveTro.Android.Views
         MvxSubscriptionToken token;
         readonly IMvxMessenger messenger = Mvx.IoCProvider.Resolve<IMvxMessenger>();
         /// <summary>
-        /// Set in OnPause when the preview was playing, so OnResume restarts it. Nothing shown
-        /// resets it to false.
+        /// Set in OnPause when the preview was playing, so OnResume restarts it. OnResume
+        /// resets it to false once playback is restarted.
         /// </summary>
         bool wasPlayingVideo;
 
@@ -105,7 +105,7 @@ namespace FenveTro.Android.Views
             messageBodyWeb.Settings.DisplayZoomControls = false;
             messageBodyWeb.SetWebViewClient(new WebViewClient());
             messageBodyWeb.Settings.JavaScriptEnabled = true;
-            messageBodyWeb.Settings.MixedContentMode = MixedContentHandling.AlwaysAllow;
+            messageBodyWeb.Settings.MixedContentMode = MixedContentHandling.NeverAllow;
 
             viewModel = (MessagesViewModel)ViewModel;
 
@@ -232,6 +232,7 @@ namespace FenveTro.Android.Views
 
             if (wasPlayingVideo)
             {
+                wasPlayingVideo = false;
                 videoView.Start();
             }
         }

@@ -106,8 +106,9 @@ namespace FenveTro.Android.Views
         }
         protected override void OnResume()
         {
-            // OnResume attaches the same handler again, so one tap can run BtnCancel_Click more
-            // than once.
+            // OnResume detaches the handler before attaching it, so one tap runs BtnCancel_Click
+            // only once.
+            btnCancel.Click -= BtnCancel_Click;
             btnCancel.Click += BtnCancel_Click;
             base.OnResume();
         }
@@ -147,6 +148,7 @@ namespace FenveTro.Android.Views
                     {
                         PopupHelper.ShowAlertDialog(this, "My Program",
                             "Unable to load your program.\n\nMake sure you are connected to the internet and try again.", "OK", null, "", null);
+                        return;
                     } 
                     else if (viewModel.ProgramModel.IsProgramCompleted)
                     {

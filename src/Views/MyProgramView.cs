@@ -157,11 +157,15 @@ namespace FenveTro.Android.Views
             }
             else
             {
-                // With no network the weeks are not built, so the loading dialog stays up, because
-                // it is only dismissed once week views exist.
+                // With no network the weeks are not built, so the loading dialog is dismissed here,
+                // because otherwise it is only dismissed once week views exist.
                 if (DownloadSupport.IsNetworkAvailable(this))
                 {
                     RefillMyProgram();
+                }
+                else
+                {
+                    PopupHelper.DismissLoadingDialog(this);
                 }
             }
 
@@ -218,7 +222,14 @@ namespace FenveTro.Android.Views
                 }
 
                 Session.FromSelection = false;
-                RefillMyProgram();
+                if (viewModel.HasException || viewModel.ProgramModel == null)
+                {
+                    PopupHelper.DismissLoadingDialog(this);
+                }
+                else
+                {
+                    RefillMyProgram();
+                }
             }
 
             ErrorHandling.Refresh += ErrorHandling_Refresh;

@@ -473,6 +473,8 @@ namespace FenveTro.Android.Views
             // The whole sequence runs on a worker thread; UI changes must go through
             // RunOnUiThread, as the button state does below.
             Task.Run(async () => {
+              try
+              {
                 PopupHelper.ShowLoadingDialog(this, "Acquiring Recipe Details");
 
                 RunOnUiThread(() => ibDownload.Enabled = false);
@@ -513,10 +515,7 @@ namespace FenveTro.Android.Views
                 PopupHelper.ShowAlertDialog(this, "",
                     $"Are you sure you want to download this content to your device?\nThe estimated size is {DownloadHelper.SizeSuffix(fileSize)}.", "OK", async (s, de) =>
                     {
-                        // The figure used as usedSpace is the total size of the root partition
-                        // (block count × block size), not the space this app occupies.
-                        StatFs stat = new StatFs(global::Android.OS.Environment.RootDirectory.Path);
-                        usedSpace = stat.BlockCountLong * stat.BlockSizeLong;
+                        usedSpace = DownloadSupport.GetDirectorySize(SessionContext.DownloadedContentBasePath);
                         var downloadLimit = viewModel.DBService.GetItem<DownloadLimit>();
 
                         // When the sum would pass the stored limit, the user may raise the limit
@@ -555,6 +554,18 @@ namespace FenveTro.Android.Views
                     }, "", null,
                     -1);
 
+              }
+              catch (Exception)
+              {
+                RunOnUiThread(() =>
+                {
+                    PopupHelper.DismissLoadingDialog(this);
+                    ibDownload.Enabled = true;
+                    ibDownload.SetImageBitmap(NotStored);
+                    PopupHelper.ShowAlertDialog(this, "", "Sorry, we couldn't fulfill your request.\nMake sure you are connected to the internet and try again.",
+                        "OK", null, "", null, "", null, -1);
+                });
+              }
             });
         }
         private async Task Download()

@@ -263,10 +263,9 @@ namespace FenveTro.Android.Views
                 $"Are you sure you want to download this content to your device?\nThe estimated size is {DownloadHelper.SizeSuffix(fileSize)}.");
             this.okHandler = async (s, de) =>
             {
-                var fs = new StatFs(global::Android.OS.Environment.RootDirectory.Path);
-                // The figure is block count times block size for the partition under the root
+                // The figure is the total size of the files under the downloaded content
                 // directory.
-                usedSpace = fs.BlockCountLong * fs.BlockSizeLong;
+                usedSpace = DownloadSupport.GetDirectorySize(MVVM.SessionContext.DownloadedContentBasePath);
                 var downloadLimit = this.viewModel.DBService.GetItem<DownloadLimit>();
 
                 // Compared with the stored limit; exceeding it asks the user before downloading.
@@ -394,9 +393,9 @@ namespace FenveTro.Android.Views
         public override bool OnKeyDown([GeneratedEnum] Keycode keyCode, KeyEvent e)
         {
             // Arrow keys turn pages only while the page image or its scroll view has focus;
-            // otherwise the key is reported unhandled.
+            // otherwise the key goes to the base handling.
             if (!ivPdf.HasFocus && !svPdf.HasFocus)
-                return false;
+                return base.OnKeyDown(keyCode, e);
 
             switch (keyCode)
             {

@@ -190,9 +190,9 @@ namespace FenveTro.Android.Views
                         {
                             songUri = viewModel.NutritionVideo.VideoUrl;
                         }
-                        else if (SecurityContext.LowBandwidthMobile && !SessionContext.WorkoutDetails.MobileVideoUrl.Contains("m3u8"))
+                        else if (SecurityContext.LowBandwidthMobile && !string.IsNullOrWhiteSpace(viewModel.NutritionVideo.MobileVideoUrl) && !viewModel.NutritionVideo.MobileVideoUrl.Contains("m3u8"))
                         {
-                            songUri = contentUri.ToString(); 
+                            songUri = viewModel.NutritionVideo.MobileVideoUrl; 
                         }
                         else
                         {
@@ -238,6 +238,11 @@ namespace FenveTro.Android.Views
                     }
                 }
             });
+
+            if (viewModel.HasException)
+            {
+                return;
+            }
 
             // castHelper stays null when casting is unsupported, so every later use of it is
             // null-checked.
@@ -484,11 +489,7 @@ namespace FenveTro.Android.Views
             PopupHelper.ShowAlertDialog(this, "", string.Format("Are you sure you want to download this content to your device?\nThe estimated size is {0}.", DownloadHelper.SizeSuffix(fileSize)),
                 "Ok", async (s, de) =>
                 {
-                    // usedSpace is the block count times the block size of the filesystem that
-                    // holds RootDirectory. With 4,096-byte blocks and 250,000 blocks, that is
-                    // 1,024,000,000 bytes.
-                    var statFs = new StatFs(global::Android.OS.Environment.RootDirectory.Path);
-                    usedSpace = statFs.BlockCountLong * statFs.BlockSizeLong;
+                    usedSpace = DownloadSupport.GetDirectorySize(SessionContext.DownloadedContentBasePath);
                     var downloadLimit = viewModel.DBService.GetItem<DownloadLimit>();
                     // The stored DownloadLimit is compared against usedSpace plus the new file. If
                     // the total would go over the limit, the user is asked before anything is

@@ -46,6 +46,8 @@ namespace FenveTro.Android.Views
         TextView txtNoResult;
         AlertDialog.Builder errorDialog;
         MvxSubscriptionToken _token3;
+        MvxSubscriptionToken _ownToken;
+        MvxSubscriptionToken _ownToken2;
         #endregion
 
         protected override async void OnCreate(Bundle bundle)
@@ -90,6 +92,8 @@ namespace FenveTro.Android.Views
 
                 _token = _messenger.SubscribeOnMainThread<AlertMessage>(DisplayAlertDialog);
                 _token2 = _messenger.SubscribeOnMainThread<AlertMessage>(RefreshWorkouts);
+                _ownToken = _token;
+                _ownToken2 = _token2;
                 btnClearText = FindViewById<Button>(Resource.Id.btnClearText);
 
                 VM = (NutritionViewModel)ViewModel;
@@ -237,8 +241,8 @@ namespace FenveTro.Android.Views
 
         
         /// <summary>
-        /// Handlers are attached on every resume, but RemoveHandlers runs only in OnDestroy, so a
-        /// pause and resume cycle attaches them again.
+        /// Handlers are attached on every resume; any previously attached ones are removed first,
+        /// so a pause and resume cycle keeps a single set.
         /// </summary>
         protected override async void OnResume()
         {
@@ -258,6 +262,7 @@ namespace FenveTro.Android.Views
                     PopupHelper.ShowRecommendVersionDialog(this, null);
                 }
 
+                this.RemoveHandlers();
                 this.AddHandlers();
                 _token3 = _messenger.SubscribeOnMainThread<ErrorOccuredMessage>(ErrorOccured);
 
@@ -277,14 +282,17 @@ namespace FenveTro.Android.Views
             base.OnDestroy();
             // _token2 is unsubscribed but not disposed or cleared; the next OnCreate still sees it
             // as non-null and unsubscribes it again.
-            if (null != _token)
+            if (null != _token && _token == _ownToken)
                 _messenger?.Unsubscribe<AlertMessage>(_token);
-            if (null != _token2)
+            if (null != _token2 && _token2 == _ownToken2)
                 _messenger?.Unsubscribe<AlertMessage>(_token2);
 
             _messenger = null;
-            _token?.Dispose();
-            _token = null;
+            if (_token == _ownToken)
+            {
+                _token?.Dispose();
+                _token = null;
+            }
             imgWorkoutHeader?.SetImageDrawable(null);
             imgWorkoutHeader?.Dispose();
             imgWorkoutHeader = null;

@@ -120,6 +120,7 @@ namespace FenveTro.Android.Views
 
             if (btnSave != null)
             {
+                btnSave.Click -= new EventHandler(btnSave_Click);
                 btnSave.Click += new EventHandler(btnSave_Click);
             }
         }
@@ -170,6 +171,8 @@ namespace FenveTro.Android.Views
                 errorDialog = new AlertDialog.Builder(this, Resource.Style.AlertDialogTheme);
                 errorDialog.SetMessage("Could not save workouts category. Make sure you are connected to the internet and try again.");
                 errorDialog.SetPositiveButton("Ok", (sen, de) => { });
+                btnSave.Click -= new EventHandler(btnSave_Click);
+                btnSave.Click += new EventHandler(btnSave_Click);
                 // A dialog is not shown on an activity that is already closing.
                 if (!IsFinishing)
                 {

@@ -227,7 +227,7 @@ namespace FenveTro.Android.Views
 			// calendar setting actually changed. If this await is moved, the captured value may be
 			// from before the data arrives.
 			await GetPreferencesData();
-			calendarPreferencesValue = viewModel.PrefResult.IsReminderOnAndroid;
+			calendarPreferencesValue = viewModel.PrefResult?.IsReminderOnAndroid ?? false;
 			// Setting the checkboxes in DisplayUI fires no handlers yet, but Save is still forced
 			// off here so a fresh screen always starts with nothing to save.
 			btnSave.Enabled = false;
@@ -449,7 +449,10 @@ namespace FenveTro.Android.Views
 		void CbReminder_CheckedChange(object sender, CheckedChangeEventArgs e)
 		{
 			var cb = (CheckBox)sender;
-			// Unlike the other handlers, this one does not check PrefResult for null.
+
+			if (viewModel.PrefResult == null)
+				return;
+
 			viewModel.PrefResult.IsReminderOnAndroid = cb.Checked;
 
 			// Setting Checked to the value it already holds raises no further change event, so
@@ -555,6 +558,9 @@ namespace FenveTro.Android.Views
 		/// </summary>
 		void TvHrminMaxValue_Click(object sender, EventArgs e)
 		{
+			if (viewModel.PrefResult == null)
+				return;
+
 			Dialog dialog = null;
 			NumberPicker numberPicker = null;
 			var isTvMinClicked = (TextView)sender == tvHrMinValue;
@@ -688,12 +694,13 @@ namespace FenveTro.Android.Views
 		private void ReleasePlayer()
 		{
 			// The position is read before Release, while the player still exists. This line and
-			// the controller call assume PreparePlayer succeeded.
-			playerPosition = simpleExoPlayer.CurrentPosition;
+			// the controller call are skipped when no player or controller was created.
+			if (simpleExoPlayer != null)
+				playerPosition = simpleExoPlayer.CurrentPosition;
 			simpleExoPlayer?.Release();
 			simpleExoPlayer = null;
 
-			prefencesMediaController.AbandonAudio();
+			prefencesMediaController?.AbandonAudio();
 			prefencesMediaController = null;
 		}
 

@@ -46,6 +46,7 @@ namespace FenveTro.Android.Views
 
         MvvmCross.Platforms.Android.Binding.Views.MvxSpinner spinnerSize;
         bool isInitialSelection = true;
+        bool handlersDetached;
 
         /// <summary>
         /// Async void so the prize lookup can run off the UI thread. Views are looked up only after
@@ -144,8 +145,7 @@ namespace FenveTro.Android.Views
             }
 
             spinLayout.Click += SpinLayout_Click;
-            // Handlers are attached in OnCreate but detached in OnPause. After a pause and resume,
-            // these controls no longer respond.
+            // Handlers are attached in OnCreate, detached in OnPause and attached again in OnResume.
             spinnerSize.ItemSelected += SpinnerState_ItemSelected;
             btnRedeem.Click += BtnRedeem_Click;
             btnClose.Click += BtnClose_Click;
@@ -161,6 +161,9 @@ namespace FenveTro.Android.Views
         {
             base.OnPause();
 
+            if (spinLayout == null)
+                return;
+
             if (btnStats != null)
             {
                 btnStats.Click -= btnStats_Click;
@@ -175,6 +178,32 @@ namespace FenveTro.Android.Views
             btnRedeem.Click -= BtnRedeem_Click;
             btnClose.Click -= BtnClose_Click;
             btnNotifyMe.Click -= BtnNotifyMe_ClickAsync;
+            handlersDetached = true;
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+
+            if (!handlersDetached)
+                return;
+
+            handlersDetached = false;
+
+            if (btnStats != null)
+            {
+                btnStats.Click += btnStats_Click;
+                btnMsr.Click += btnMsr_Click;
+                btnProgPic.Click += btnProgPic_Click;
+                btnAchi.Click += btnAchi_Click;
+                btnLeaderboard.Click += BtnLeaderboard_Click;
+            }
+
+            spinLayout.Click += SpinLayout_Click;
+            spinnerSize.ItemSelected += SpinnerState_ItemSelected;
+            btnRedeem.Click += BtnRedeem_Click;
+            btnClose.Click += BtnClose_Click;
+            btnNotifyMe.Click += BtnNotifyMe_ClickAsync;
         }
 
         void btnAchi_Click(object sender, EventArgs e)
@@ -272,13 +301,18 @@ namespace FenveTro.Android.Views
             if (viewModel.HasException)
             {
                 // An expectation-failed response ends the session: log out, clear credentials and
-                // close. Any other error returns with no message and no dialog dismissal here.
+                // close. Any other error dismisses the dialog and shows an error message.
                 if (SessionContext.HasExpectationFailed)
                 {
                     PopupHelper.DismissLoadingDialog(this);
                     viewModel.Logout();
                     SecurityContext.Clear();
                     Finish();
+                }
+                else
+                {
+                    PopupHelper.DismissLoadingDialog(this);
+                    PopupHelper.ShowAlertDialog(this, "", "There was an error while processing your request, please try again later.", "OK", null, "", null, "", null, -1);
                 }
 
                 return;
@@ -377,7 +411,7 @@ namespace FenveTro.Android.Views
 
                     // The button reads "not yet" when points are short or the size is out of
                     // stock. BtnRedeem_Click relies on that text.
-                    if (!hasEnoughPts || !pStockModel.StockQuantity)
+                    if (!hasEnoughPts || pStockModel?.StockQuantity != true)
                     {
                         btnRedeem.Text = GetString(Resource.String.prize_btn_redeem_notyetText);
                     }
@@ -395,7 +429,7 @@ namespace FenveTro.Android.Views
                         txtRedeem.Visibility = ViewStates.Invisible;
                     }
 
-                    if (pStockModel.StockQuantity)
+                    if (pStockModel?.StockQuantity == true)
                     {
                         txtStockText.Text = GetString(Resource.String.prize_in_stock);
                         ivStockStatus.SetImageResource(Resource.Drawable.ic_inStock);
@@ -407,7 +441,7 @@ namespace FenveTro.Android.Views
                     // Notify-me appears only for out-of-stock sizes when points are enough, and it
                     // replaces the close button. It is disabled if this size is already on the
                     // notify list.
-                    if (!pStockModel.StockQuantity)
+                    if (pStockModel?.StockQuantity != true)
                     {
                         txtStockText.Text = GetString(Resource.String.prize_out_of_stock);
                         ivStockStatus.SetImageResource(Resource.Drawable.ic_outOfStock);

@@ -369,7 +369,7 @@ namespace FenveTro.Android.Views
             // A velocity between 5000 and 6000 gives four turns over 6000 ms. A velocity between
             // 3000 and 5000 gives two turns over 4000 ms. Anything slower gives one turn over 2000
             // ms.
-            if (velocityY > 5000)
+            else if (velocityY > 5000)
             {
                 rotationCount *= 4;
                 bigRotateDuration = 6000;
@@ -571,7 +571,7 @@ namespace FenveTro.Android.Views
         { //make changes when wheel rotation ended 
             RunOnUiThread(async () =>
             {
-                if (!spinningSound.IsPlaying)
+                if (spinningSound == null || !spinningSound.IsPlaying)
                 {
                     if (spinningSound != null)
                     {

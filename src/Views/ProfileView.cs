@@ -235,8 +235,7 @@ namespace FenveTro.Android.Views
         }
         /// <summary>
         /// Click handlers are attached here and detached in OnPause, so every pause/resume pair
-        /// leaves one subscription on each. The birth-date handler is an anonymous delegate and
-        /// cannot be detached, so each resume adds another.
+        /// leaves one subscription on each, the birth-date handler included.
         /// </summary>
         protected override void OnResume()
         {
@@ -246,15 +245,10 @@ namespace FenveTro.Android.Views
 
             //date picker stuff
             birthDateAndTxt.Focusable = false;
-            birthDateAndTxt.Click += delegate
-            {
-                var newFragment = new DatePickerFragment(VM);
-                newFragment.Show(SupportFragmentManager, "datePicker");
-                // Copies FormattedBirthDate right after Show returns, before the user has picked a
-                // date, so this shows the value as it was when the picker opened.
-                birthDateAndTxt.Text = VM.FormattedBirthDate;
-                btnSave.Enabled = true;
-            };
+            birthDateAndTxt.Click += BirthDateAndTxt_Click;
+
+            fitnessSpinner.ItemSelected -= FitnessSpinner_ItemSelected;
+            fitnessSpinner.ItemSelected += FitnessSpinner_ItemSelected;
 
             btnSave.Click += BtnSave_Click;
             imgProfilePicture.Click += ImgProfile_Click;
@@ -278,10 +272,23 @@ namespace FenveTro.Android.Views
             btnProfile.Click -= btnProfile_Click;
             btnSupport.Click -= btnSupport_Click;
             fitnessSpinner.ItemSelected -= FitnessSpinner_ItemSelected;
+            birthDateAndTxt.Click -= BirthDateAndTxt_Click;
+            imgProfilePicture.Click -= ImgProfile_Click;
+            IvProfilePicture.Click -= ImgProfile_Click;
+        }
+
+        private void BirthDateAndTxt_Click(object sender, EventArgs e)
+        {
+            var newFragment = new DatePickerFragment(VM);
+            newFragment.Show(SupportFragmentManager, "datePicker");
+            // Copies FormattedBirthDate right after Show returns, before the user has picked a
+            // date, so this shows the value as it was when the picker opened.
+            birthDateAndTxt.Text = VM.FormattedBirthDate;
+            btnSave.Enabled = true;
         }
         /// <summary>
-        /// Text, radio, focus and picture-click handlers are removed here rather than in OnPause,
-        /// since DisplayUI attaches them once per load and not once per resume.
+        /// Text, radio and focus handlers are removed here rather than in OnPause, since DisplayUI
+        /// attaches them once per load and not once per resume.
         /// </summary>
         protected override void OnDestroy()
         {
@@ -474,7 +481,6 @@ namespace FenveTro.Android.Views
         }
         private void BtnCancel_Click(object sender, EventArgs e)
         {
-            btnSave.Enabled = false;
             builderPic.Dismiss();
         }
         /// <summary>
@@ -580,7 +586,7 @@ namespace FenveTro.Android.Views
                     // Parsed with the invariant culture, so "72.5" reads as 72.5 whatever the
                     // device locale. A comma decimal such as "72,5" makes the parse throw and
                     // disables Save.
-                    VM.UserProfile.Weight = double.Parse(txtWeight.Text, CultureInfo.InvariantCulture);
+                    VM.UserProfile.Weight = double.Parse(txtWeight.Text, NumberStyles.Float, CultureInfo.InvariantCulture);
                     btnSave.Enabled = true;
                 }
                 catch (Exception)
@@ -808,7 +814,7 @@ namespace FenveTro.Android.Views
                 txtEmail.Text = VM.UserProfile.Email;
                 txtBirthDate.Text = VM.FormattedBirthDate;
                 txtHeight.Text = VM.UserProfile.Height.ToString();
-                txtWeight.Text = VM.UserProfile.Weight.ToString();
+                txtWeight.Text = VM.UserProfile.Weight?.ToString(CultureInfo.InvariantCulture);
                 txtNickname.Text = VM.UserProfile.Nickname;
 
                 birthDateAndTxt.Text = VM.FormattedBirthDate;

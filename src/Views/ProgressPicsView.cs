@@ -262,6 +262,7 @@ namespace FenveTro.Android.Views
                     await vm.Logout();
                     SecurityContext.Clear();
                     Finish();
+                    return;
                 }
 
                 //Check if permission is granted to saving files in device
@@ -447,7 +448,12 @@ namespace FenveTro.Android.Views
         /// </summary>
         public async void HandleGalleryImageUpload(global::Android.Net.Uri uri)
         {
-            var positionModel = vm.ProgressPics.AllPositionPictures.Where(x => x.Position.Id == positionPictureModelPositionId).FirstOrDefault();
+            var positionModel = vm.ProgressPics?.AllPositionPictures?.Where(x => x.Position.Id == positionPictureModelPositionId).FirstOrDefault();
+            if (positionModel == null)
+            {
+                PopupHelper.DismissLoadingDialog(this);
+                return;
+            }
             var imgBytes = DownloadHelper.ReadFully(ContentResolver.OpenInputStream(uri));
 
             // Oversized files are rejected by IsImageFileSizeValid before any decode.
@@ -457,6 +463,7 @@ namespace FenveTro.Android.Views
 
                 if (bitmap == null)
                 {
+                    PopupHelper.DismissLoadingDialog(this);
                     return;
                 }
 
@@ -511,6 +518,10 @@ namespace FenveTro.Android.Views
                 positionModel.UploadPicture(imgBytes, positionModel.CreateThumbnail(imgBytes), positionPictureModelPositionId);
                 imgBytes = null;
                 #endregion
+            }
+            else
+            {
+                PopupHelper.DismissLoadingDialog(this);
             }
         }
 

@@ -304,14 +304,13 @@ namespace FenveTro.Android.Views
                 if (loginViewModel.LoginResult != null && !loginViewModel.LoginResult.PassedVersionControl)
                 {
                     // this shouldn't happen (this person can't log to us anyways), but just in case...
+                    this.DismissLoadingDialog();
                     return;
                 }
                 else if (loginViewModel.IsAuthorized)
                 {
 
-                    if (loginViewModel.LoginResult != null &&
-                        (!loginViewModel.LoginResult.PassedVersionControl || loginViewModel.LoginResult.IsMostRecentVer ||
-                        SessionContext.IsVersionAlreadyChecked))
+                    if (loginViewModel.LoginResult != null)
                     {
                         await Task.Run(() =>
                         {
@@ -355,7 +354,8 @@ namespace FenveTro.Android.Views
                 }
                 else
                 {
-                    Toast.MakeText(this, loginViewModel.LoginResult.Reason, ToastLength.Long).Show();
+                    this.DismissLoadingDialog();
+                    Toast.MakeText(this, loginViewModel.LoginResult?.Reason ?? "There is a problem connecting to the server. Please ensure your internet connection is active. If the problem persists try again later.", ToastLength.Long).Show();
                 }
             }
             else

@@ -244,6 +244,7 @@ namespace FenveTro.Android.Views
                 await vm.Logout();
                 FenveTro.MVVM.SecurityContext.Clear();
                 this.Finish();
+                return;
             }
 
             this.RunOnUiThread(() => 

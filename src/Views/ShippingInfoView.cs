@@ -429,6 +429,8 @@ namespace FenveTro.Android.Views
             }
 
             var country = (Country)spinnerCountry.Adapter.GetRawItem(e.Position);
+            if (country == null)
+                return;
 
             if (vm.States.Count > 0 && country != null)
                 {

@@ -72,10 +72,9 @@ namespace FenveTro.Android.Views
 
             if (SessionContext.RegisterModel.Birthdate == DateTime.MinValue)
             {
-                // Default that seeds the fields and the picker fallback when nothing is stored
-                // yet; because it is written to the model, the button check above can no longer
-                // tell later that no date was chosen.
-                SessionContext.RegisterModel.Birthdate = new DateTime(1980, 1, 1);
+                // Default that seeds the fields when nothing is stored yet; it is kept on this
+                // instance only, so the model still tells later that no date was chosen.
+                birthDate = new DateTime(1980, 1, 1);
             }
 
             SetTypefaces();

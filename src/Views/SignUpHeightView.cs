@@ -362,9 +362,9 @@ namespace FenveTro.Android.Views
                 };
             } else
             {
-                // Remove OK and CANCEL buttons
-                alertDialog.FindViewById(Resource.Id.button1).Visibility = ViewStates.Gone;
-                alertDialog.FindViewById(Resource.Id.button2).Visibility = ViewStates.Gone;
+                // Keep OK and CANCEL buttons shown
+                alertDialog.FindViewById(Resource.Id.button1).Visibility = ViewStates.Visible;
+                alertDialog.FindViewById(Resource.Id.button2).Visibility = ViewStates.Visible;
             }
 
             // Center dialog title
@@ -505,12 +505,14 @@ namespace FenveTro.Android.Views
             // selection never overwrites an earlier entry.
             SessionContext.RegisterModel.HeightMeterFeetPart = npPrevMeasurement0Value > 0 ? npPrevMeasurement0Value.ToString() : SessionContext.RegisterModel.HeightMeterFeetPart;
             SessionContext.RegisterModel.HeightCmInchPart = npPrevMeasurement0Value > 0 ? npPrevMeasurement1Value.ToString() : SessionContext.RegisterModel.HeightCmInchPart;
-            // This restores the pickers from the saved parts. int.Parse throws if a saved part is
+            // This restores the pickers from the saved parts. Nothing is restored if a saved part is
             // null or not numeric.
-            if (npPrevMeasurement0Value == 0 && numberPicker0 != null && numberPicker1 != null)
+            if (npPrevMeasurement0Value == 0 && numberPicker0 != null && numberPicker1 != null
+                && int.TryParse(SessionContext.RegisterModel.HeightMeterFeetPart, out int savedPart0)
+                && int.TryParse(SessionContext.RegisterModel.HeightCmInchPart, out int savedPart1))
             {
-                numberPicker0.Value = int.Parse(SessionContext.RegisterModel.HeightMeterFeetPart);
-                numberPicker1.Value = int.Parse(SessionContext.RegisterModel.HeightCmInchPart);
+                numberPicker0.Value = savedPart0;
+                numberPicker1.Value = savedPart1;
                 npPrevMeasurement0Value = numberPicker0.Value;
                 npPrevMeasurement1Value = numberPicker1.Value;
             }

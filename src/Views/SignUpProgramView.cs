@@ -53,15 +53,18 @@ namespace FenveTro.Android.Views
 
         /// <summary>
         /// async void: the views are looked up only after programs load. If the fragment detaches
-        /// while awaiting, activity is null when the adapter is built.
+        /// while awaiting, activity is null and setup is skipped.
         /// </summary>
         public override async void OnViewCreated(View view, Bundle savedInstanceState)
         {
             base.OnViewCreated(view, savedInstanceState);
 
-            PopupHelper.ShowLoadingDialog(Activity, "Loading");
+            var hostActivity = Activity;
+            PopupHelper.ShowLoadingDialog(hostActivity, "Loading");
             await activity.viewModel.GetPrograms();
-            PopupHelper.DismissLoadingDialog(Activity);
+            PopupHelper.DismissLoadingDialog(hostActivity);
+            if (activity == null)
+                return;
 
             ivBack = (ImageView)view.FindViewById(Resource.Id.ivBack);
             btnBack = (Button)view.FindViewById(Resource.Id.btnBack);

@@ -153,7 +153,13 @@ namespace FenveTro.Android.Views
             // through the cached activity field.
             PopupHelper.ShowLoadingDialog(Activity, "Loading");
 
-            var val = await activity.viewModel.IsGrouponUser(etEmail.Text);
+            var host = activity;
+            var val = await host.viewModel.IsGrouponUser(etEmail.Text);
+            if (activity == null)
+            {
+                PopupHelper.DismissLoadingDialog(host);
+                return;
+            }
             var res = val;
             // The null check comes only after viewModel has already been used in the await above.
             if (activity.viewModel == null || activity.viewModel.HasException)
@@ -181,9 +187,13 @@ namespace FenveTro.Android.Views
                 return;
             }
 
-            var val1 = await activity.viewModel.CheckEmailExistAsync(etEmail.Text);
+            var val1 = await host.viewModel.CheckEmailExistAsync(etEmail.Text);
             var resp = val1;
-            PopupHelper.DismissLoadingDialog(Activity);
+            PopupHelper.DismissLoadingDialog(host);
+            if (activity == null)
+            {
+                return;
+            }
 
             // An error is only reported by a toast; the flow then continues using whatever resp
             // holds.

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Android.Content;
 using Android.Graphics;
 using Android.OS;
@@ -121,7 +122,7 @@ namespace FenveTro.Android.Views
             if (string.IsNullOrWhiteSpace(newText))
                 measurementValue = 0;
             else
-                double.TryParse(newText, out measurementValue);
+                double.TryParse(newText.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out measurementValue);
 
             // Keeps the caret at the end after the text is replaced.
             etMeasurement.SetSelection(newText.Length);
@@ -151,11 +152,10 @@ namespace FenveTro.Android.Views
 
         void RlBtnSwitch_Click(object sender, EventArgs e)
         {
-            // The text views and the layouts share this handler, so only the imperial layout's id
-            // selects pounds. Tapping tvSwitchImperial itself, whose id differs, selects
-            // kilograms.
+            // The text views and the layouts share this handler, so both the imperial layout's id
+            // and tvSwitchImperial's id select pounds.
             var id = ((View)sender).Id;
-            var isImperialSet = (id == Resource.Id.rl_btn_switch_imperial); // Flag which tells if we just pressed Imperial(lbs) switch
+            var isImperialSet = (id == Resource.Id.rl_btn_switch_imperial || id == Resource.Id.tv_switch_imperial); // Flag which tells if we just pressed Imperial(lbs) switch
             if (!doNotUpdateMeasurement) // This is required since AfterTextChanged method alters user input and we want to keep it intact
             {
                 doNotUpdateMeasurement = true;

@@ -894,10 +894,13 @@ namespace FenveTro.Android.Views
                     }
 
                     LineSeries series = new LineSeries();
-                    // This path does not check WorkoutDetails for null before sorting it.
-                    foreach (var entry in workoutModel.WorkoutDetails.OrderBy(x => x.Time))
+                    // A workout with no heart-rate samples still gets an empty chart.
+                    if (workoutModel.WorkoutDetails != null)
                     {
-                        series.Points.Add(new DataPoint((float)workoutModel.CalculateDurationForHeartRate(entry.Time), entry.HeartRate));
+                        foreach (var entry in workoutModel.WorkoutDetails.OrderBy(x => x.Time))
+                        {
+                            series.Points.Add(new DataPoint((float)workoutModel.CalculateDurationForHeartRate(entry.Time), entry.HeartRate));
+                        }
                     }
                     plotView.Model = this.setPlotModel(series, 1, false, "(bpm)");
                 }
@@ -909,6 +912,7 @@ namespace FenveTro.Android.Views
                 await vm.Logout();
                 FenveTro.MVVM.SecurityContext.Clear();
                 Finish();
+                return;
             }
 
 

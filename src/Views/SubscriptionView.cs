@@ -536,13 +536,14 @@ namespace FenveTro.Android.Views
 
 
 
-            // HasExpectationFailed forces a logout. This block does not return, so the code below
-            // still runs against the cleared security context while the activity finishes.
+            // HasExpectationFailed forces a logout. This block returns, so the code below does not
+            // run against the cleared security context while the activity finishes.
             if (SessionContext.HasExpectationFailed)
 			{
                 await vm.Logout();
                 SecurityContext.Clear();
                 Finish();
+                return;
 			}
            
             SubscriptionResult model = vm.SubscriptionInfoResult;

@@ -167,11 +167,12 @@ namespace FenveTro.Android.Support
 
         public void SetSimpleExoPlayer(SimpleExoPlayer simpleExoPlayer)
         {
-            // The first player set is kept. Later calls are ignored, so the listener is never
-            // added twice and playerControlExo is never replaced.
-            if (this.simpleExoPlayer != null)
+            // A later player replaces the first, and the listener moves to it, so it is never
+            // added twice.
+            if (this.simpleExoPlayer == simpleExoPlayer)
                 return;
 
+            this.simpleExoPlayer?.RemoveListener(this as IPlayerEventListener);
             this.simpleExoPlayer = simpleExoPlayer;
             // This is created even for a null player. The later null check only skips adding the
             // listener.

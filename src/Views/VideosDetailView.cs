@@ -419,17 +419,24 @@ namespace FenveTro.Android.Views
             if (btnFavorite != null)
             {
                 btnFavorite.Click -= BtnFavorite_Click;
+                btnFavorite.FocusChange -= FavoriteButton_Focuschanged;
+            }
+
+            if (simpleExoPlayerView != null)
+            {
+                simpleExoPlayerView.FocusChange -= FlVideoRel_Focuschanged;
             }
 
             if (bluetoothAdapter != null && bluetoothAdapter.IsEnabled)
             {
                 StopScanning();
-                RemoveExternalHandlers();
+            }
 
-                if (lvDevice != null)
-                {
-                    lvDevice.ItemClick -= DeviceList_ItemClick;
-                }
+            RemoveExternalHandlers();
+
+            if (lvDevice != null)
+            {
+                lvDevice.ItemClick -= DeviceList_ItemClick;
             }
 
             // The EKG loop is stopped and the preview treated as finished, which releases the
@@ -602,6 +609,7 @@ namespace FenveTro.Android.Views
             if (cancellationTokenSource != null)
             {
                 cancellationTokenSource.Cancel();
+                cancellationTokenSource = new CancellationTokenSource();
                 await StopUpdates();
                 PopupHelper.DismissLoadingDialogHrm(this);
                 if (deviceToConnect != null)
@@ -742,8 +750,8 @@ namespace FenveTro.Android.Views
             analyticsService.LogClick("Re-scanHRMButton", viewModel.WorkoutDetails.Title);
             // The saved monitor is deleted so that the next scan timeout lists devices instead of
             // reconnecting to it.
-            var savedHrm = databaseService.GetItem<HeartrateMonitor>(x => x.UserId == FenveTro.MVVM.SecurityContext.UserId);
-            if (savedHrm?.Id != 0)
+            var savedHrm = databaseService.GetItem<HeartrateMonitor>();
+            if (savedHrm != null && savedHrm.Id != 0)
             {
                 databaseService.DeleteItem(savedHrm);
             }
@@ -1111,15 +1119,17 @@ namespace FenveTro.Android.Views
                                     catch (TaskCanceledException)
                                     {
                                         // Both a cancel and a connect failure dismiss the dialog
-                                        // and restart scanning. Execution then still continues
-                                        // below, so deviceToConnect gets set even after a failure.
+                                        // and restart scanning. Execution then returns, so
+                                        // deviceToConnect is not set after a failure.
                                         PopupHelper.DismissLoadingDialogHrm(this);
                                         BtnReScan_Click(btnReScan, new EventArgs());
+                                        return;
                                     }
                                     catch (Exception)
                                     {
                                         PopupHelper.DismissLoadingDialogHrm(this);
                                         BtnReScan_Click(btnReScan, new EventArgs());
+                                        return;
                                     }
 
                                     PopupHelper.DismissLoadingDialogHrm(this);
@@ -1499,8 +1509,7 @@ namespace FenveTro.Android.Views
             if (databaseService.Count<HeartrateMonitor>() > 0)
             {
                 // When a monitor row already exists, Id = 1 makes InsertUpdateItem overwrite that
-                // row instead of adding a second one. The row keeps its earlier UserId only
-                // through the update semantics of InsertUpdateItem.
+                // row instead of adding a second one. The overwritten row has no UserId.
                 savedHrm = new HeartrateMonitor()
                 {
                     DeviceAddress = nativeDevice.Address,
@@ -1510,8 +1519,7 @@ namespace FenveTro.Android.Views
             }
             else
             {
-                // The first saved monitor gets the current UserId, which BtnReScan_Click later
-                // uses to find and delete it.
+                // The first saved monitor gets the current UserId.
                 savedHrm = new HeartrateMonitor()
                 {
                     DeviceAddress = nativeDevice.Address,
@@ -1708,6 +1716,7 @@ namespace FenveTro.Android.Views
                 playerNeedsPrepare = true;
 
                 PlayerControlExo exoPlayerControl = new PlayerControlExo(simpleExoPlayer);
+                workoutMediaController?.SetSimpleExoPlayer(simpleExoPlayer);
             }
 
             if (workoutMediaController == null)
@@ -1995,16 +2004,11 @@ namespace FenveTro.Android.Views
                 PopupHelper.ShowAlertDialog(this, "", string.Format("Are you sure you want to download this content to your device?" +
                     "\nThe estimated size is {0}.", DownloadHelper.SizeSuffix(fileSize)), "OK", async (s, de) =>
                     {
-                        // This value is the total capacity of the root partition, block count
-                        // times block size, not free space. For example, 1,000,000 blocks × 4096
-                        // bytes = 4,096,000,000 bytes.
-                        var statFs = new StatFs(global::Android.OS.Environment.RootDirectory.Path);
-                        usedSpace = statFs.BlockCountLong * statFs.BlockSizeLong;
+                        usedSpace = DownloadSupport.GetDirectorySize(SessionContext.DownloadedContentBasePath);
                         var downloadLimit = databaseService.GetItem<DownloadLimit>();
 
-                        // The stored limit is compared against that capacity plus the new content.
-                        // With a limit of 4 GB, 4,096,000,000 + 312,000,000 exceeds it and the
-                        // user is asked to raise it.
+                        // The stored limit is compared against the downloaded content plus the new
+                        // content; past it, the user is asked to raise it.
                         if (usedSpace + fileSize > downloadLimit.Limit)
                         {
                             PopupHelper.ShowAlertDialog(this, "", string.Format("You are exceeding your FENVETRO application limit of {0}. Do you want to increase your FENVETRO application limit and continue with the download?",
@@ -2053,6 +2057,12 @@ namespace FenveTro.Android.Views
             }
             catch (Exception)
             {
+                RunOnUiThread(() =>
+                {
+                    PopupHelper.DismissLoadingDialog(this);
+                    ibDownload.Enabled = true;
+                    PopupHelper.ShowAlertDialog(this, "", "There is an error with downloading video, please try again later.", "OK", null, "", null, "", null);
+                });
             }
         }
 
@@ -2189,16 +2199,21 @@ namespace FenveTro.Android.Views
                 return;
             }
 
-            // The new media player only starts in OnSurfaceTextureAvailable. StopEkgVideo here
-            // stops the old one only if it is playing.
+            // The old player is released; the new one starts in OnSurfaceTextureAvailable, called
+            // at once when the texture is already available.
             RunOnUiThread(() =>
             {
                 vvEkg.SurfaceTextureListener = this;
 
+                vvEkgMedia?.Release();
                 vvEkgMedia = MediaPlayer.Create(this, resourceId);
                 vvEkgMedia.SeekTo(0);
 
                 StopEkgVideo();
+                if (vvEkg.IsAvailable)
+                {
+                    OnSurfaceTextureAvailable(vvEkg.SurfaceTexture, vvEkg.Width, vvEkg.Height);
+                }
             });
         }
 

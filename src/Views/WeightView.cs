@@ -442,9 +442,12 @@ namespace FenveTro.Android.Views
 
 		void btnYear_Click(object sender, EventArgs e)
 		{
-			// This assumes a chart model already exists, which FillFields ensures by drawing the
-			// monthly chart. The monthly handler also checks for null because it can run first.
-			plotView.Model.Series.Clear();
+			// A chart model exists only once a chart has been drawn, so the series are cleared
+			// only when one is present.
+			if (plotView.Model != null)
+			{
+				plotView.Model.Series.Clear();
+			}
 			List<MeasurementChartValueModel> HealthJournals = vm.GetYearlyChartData();
 
 			var normalPointsSeries = new LineSeries();
@@ -486,7 +489,10 @@ namespace FenveTro.Android.Views
 
 		void btnThreeMonths_Click(object sender, EventArgs e)
 		{
-			plotView.Model.Series.Clear();
+			if (plotView.Model != null)
+			{
+				plotView.Model.Series.Clear();
+			}
 			List<MeasurementChartValueModel> measurements = vm.GetQuarterlyChartData();
 
 			var normalPointsSeries = new LineSeries();
@@ -527,7 +533,10 @@ namespace FenveTro.Android.Views
 
 		void btnToDate_Click(object sender, EventArgs e)
 		{
-			plotView.Model.Series.Clear();
+			if (plotView.Model != null)
+			{
+				plotView.Model.Series.Clear();
+			}
 			List<MeasurementChartValueModel> measurements = vm.ChartValues;
 
 			var normalPointsSeries = new LineSeries();

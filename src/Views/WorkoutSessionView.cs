@@ -80,6 +80,7 @@ namespace FenveTro.Android.Views
         private IAnalyticsService analyticsService;
         private WorkoutSessionViewModel viewModel;
         private PlotView plotView;
+        private ObservableSensorListener sensorListener;
         private View btnHrDetails;
         private View btnComplete;
         private View btnResume;
@@ -340,7 +341,7 @@ namespace FenveTro.Android.Views
 
                 sensor = sm.GetDefaultSensor(SensorType.LinearAcceleration);
 
-                var hrListener = new ObservableSensorListener(sm);
+                var hrListener = sensorListener = new ObservableSensorListener(sm);
                 sm.RegisterListener(hrListener, sensor, SensorDelay.Normal);
 
                 currentTime = DateTimeOffset.Now;
@@ -443,6 +444,9 @@ namespace FenveTro.Android.Views
 
             messenger.Unsubscribe<CloseSessionMessage>(_token);
             messenger = null;
+
+            sensorListener?.Dispose();
+            sensorListener = null;
 
             adapter.DeviceConnected -= Adapter_DeviceConnected;
             adapter.ScanTimeoutElapsed -= Adapter_ScanTimeoutElapsed;
@@ -1002,7 +1006,7 @@ namespace FenveTro.Android.Views
                                         // to play, or, in the cast branch, while the remote player
                                         // is Playing with no local player and the Complete button
                                         // hidden. A paused workout adds no heart rate.
-                                        if (castHelper != null && castHelper.OnRemoteMedia == false)
+                                        if (castHelper == null || castHelper.OnRemoteMedia == false)
                                         {
                                             if (simpleExoPlayer != null && simpleExoPlayer.PlayWhenReady)
                                             {
@@ -1278,6 +1282,11 @@ namespace FenveTro.Android.Views
         /// </summary>
         private void PreparePlayer(bool playWhenReady)
         {
+            if (_contentUri == null)
+            {
+                return;
+            }
+
             var bandwidthMeter = new DefaultBandwidthMeter();
             var videoTrackSelectionFactory = new AdaptiveTrackSelection.Factory(bandwidthMeter);
             trackSelector = new DefaultTrackSelector(videoTrackSelectionFactory);
@@ -1411,7 +1420,7 @@ namespace FenveTro.Android.Views
             {
                 case Player.StateBuffering:
 
-                    if (castHelper != null && castHelper.OnRemoteMedia == false && vidProgress != null)
+                    if ((castHelper == null || castHelper.OnRemoteMedia == false) && vidProgress != null)
                     {
                         vidProgress.Visibility = ViewStates.Visible;
                     }
@@ -1436,7 +1445,7 @@ namespace FenveTro.Android.Views
 
                     // Falling to Idle after the first second of a streamed, not-downloaded workout
                     // ends the session. The user is told the data is kept locally.
-                    if (simpleExoPlayer != null && simpleExoPlayer.CurrentPosition > 1000 && castHelper != null && castHelper.OnRemoteMedia == false && viewModel.WorkoutDetails.IsDownloaded == false)
+                    if (simpleExoPlayer != null && simpleExoPlayer.CurrentPosition > 1000 && (castHelper == null || castHelper.OnRemoteMedia == false) && viewModel.WorkoutDetails.IsDownloaded == false)
                     {
                         btnResume.Visibility = btnComplete.Visibility = ViewStates.Invisible;
 
@@ -1564,7 +1573,7 @@ namespace FenveTro.Android.Views
             {
                 case Com.Google.Android.Exoplayer2.Player.StateBuffering:
 
-                    if (castHelper != null && castHelper.OnRemoteMedia == false && vidProgress != null)
+                    if ((castHelper == null || castHelper.OnRemoteMedia == false) && vidProgress != null)
                     {
                         vidProgress.Visibility = ViewStates.Visible;
                     }
@@ -1589,7 +1598,7 @@ namespace FenveTro.Android.Views
 
                     // Unlike OnStateChanged, this Idle path ends the session only after
                     // OnPlayerError flagged a connection loss.
-                    if (simpleExoPlayer != null && simpleExoPlayer.CurrentPosition > 1000 && castHelper != null && castHelper.OnRemoteMedia == false && lostConnection && viewModel.WorkoutDetails.IsDownloaded == false)
+                    if (simpleExoPlayer != null && simpleExoPlayer.CurrentPosition > 1000 && (castHelper == null || castHelper.OnRemoteMedia == false) && lostConnection && viewModel.WorkoutDetails.IsDownloaded == false)
                     {
                         btnResume.Visibility = btnComplete.Visibility = ViewStates.Invisible;
 

@@ -417,6 +417,7 @@ namespace FenveTro.Android.Views
             {
                 await NavigateTo<WorkoutSummaryViewModel>(true);
                 Finish();
+                return;
             }
 
             // The calorie counter starts 750 ms after the total time slides in.
@@ -479,13 +480,13 @@ namespace FenveTro.Android.Views
 
             // These animations and players are created in OnCreate after the first delay, so
             // destroying the activity before then leaves them null.
-            leftIn.Dispose();
+            leftIn?.Dispose();
             leftIn = null;
 
-            leftIn2.Dispose();
+            leftIn2?.Dispose();
             leftIn2 = null;
 
-            leftInFarther.Dispose();
+            leftInFarther?.Dispose();
             leftInFarther = null;
 
             // The final sound may still be playing, so it is stopped before it is released.

@@ -45,6 +45,7 @@ namespace FenveTro.Android.Views
         private static MvxSubscriptionToken _token2;
         private static MvxSubscriptionToken _token4;
         private static MvxSubscriptionToken _token5;
+        private static WorkoutsView _tokenOwner;
         private MvxSubscriptionToken _token3;
         bool cameFromSaveWeek = false;
         AlertDialog.Builder builder;
@@ -102,6 +103,7 @@ namespace FenveTro.Android.Views
                 _token2 = _messenger.SubscribeOnMainThread<AlertMessage>(RefreshWorkouts);
                 _token4 = _messenger.SubscribeOnMainThread<CloseSessionMessage>(CloseThis);
                 _token5 = _messenger.SubscribeOnMainThread<ShowMyProgramPopupMessage>(OnMyProgramPopupOpen);
+                _tokenOwner = this;
 
                 btnClearText = FindViewById<Button>(Resource.Id.btnClearText);
                 btnCustom = FindViewById<Button>(Resource.Id.btnCustom);
@@ -429,14 +431,15 @@ namespace FenveTro.Android.Views
             if (_messenger != null)
             {
                 // Each token is unsubscribed, disposed and cleared, so a later instance sees null
-                // and skips unsubscribing it again.
-                if (_token != null)
+                // and skips unsubscribing it again. The shared tokens are released only by the
+                // instance that registered them.
+                if (_token != null && _tokenOwner == this)
                 {
                     _messenger.Unsubscribe<AlertMessage>(_token);
                     _token.Dispose();
                     _token = null;
                 }
-                if (_token2 != null)
+                if (_token2 != null && _tokenOwner == this)
                 {
                     _messenger.Unsubscribe<AlertMessage>(_token2);
                     _token2.Dispose();
@@ -448,13 +451,13 @@ namespace FenveTro.Android.Views
                     _token3.Dispose();
                     _token3 = null;
                 }
-                if (_token4 != null)
+                if (_token4 != null && _tokenOwner == this)
                 {
                     _messenger.Unsubscribe<CloseSessionMessage>(_token4);
                     _token4.Dispose();
                     _token4 = null;
                 }
-                if (_token5 != null)
+                if (_token5 != null && _tokenOwner == this)
                 {
                     _messenger.Unsubscribe<ShowMyProgramPopupMessage>(_token5);
                     _token5.Dispose();
@@ -462,6 +465,8 @@ namespace FenveTro.Android.Views
                 }
 
             }
+            if (_tokenOwner == this)
+                _tokenOwner = null;
             _messenger = null;
             if (btnCustom != null)
             {

@@ -466,6 +466,7 @@ namespace FenveTro.Android.Views
             {
                 RunOnUiThread(() =>
                 {
+                    PopupHelper.DismissLoadingDialog(this);
                     if (result != null)
                     {
                         // Unsaved entries (Id 0, not marked -1) get their server Id by matching
@@ -551,6 +552,7 @@ namespace FenveTro.Android.Views
                     }
                     else
                     {
+                        PopupHelper.DismissLoadingDialog(this);
                         errorDialog = new AlertDialog.Builder(this, Resource.Style.MyCustomAlertDialogStyle);
                         errorDialog.SetTitle("My Program");
                         errorDialog.SetMessage("Could not save program changes.\nMake sure you are connected to the internet and try again.");

@@ -16,11 +16,12 @@ namespace Android.App
 
     // Downloads are fetched over HTTP into their destination in the background, one at a time in the order queued; each
     // ends with ACTION_DOWNLOAD_COMPLETE (success or failure), delivered before the next starts, and a query answers the
-    // status and local file of each, the latest changed first.
+    // id, status and local file of each, the latest changed first.
     public class DownloadManager : Java.Lang.Object
     {
         public const string ActionDownloadComplete = "android.intent.action.DOWNLOAD_COMPLETE";
         public const string ExtraDownloadId = "extra_download_id";
+        public const string ColumnId = "_id";
         public const string ColumnStatus = "status";
         public const string ColumnLocalUri = "local_uri";
         static readonly HttpClient http = new HttpClient();
@@ -97,8 +98,8 @@ namespace Android.App
         {
             lock (downloads)
             {
-                var rows = downloads.Where(d => query.Ids == null || query.Ids.Contains(d.Key)).Select(d => d.Value)
-                    .OrderByDescending(d => d.Changed).Select(d => ((int)d.Status, d.LocalUri)).ToList();
+                var rows = downloads.Where(d => query.Ids == null || query.Ids.Contains(d.Key))
+                    .OrderByDescending(d => d.Value.Changed).Select(d => (d.Key, (int)d.Value.Status, d.Value.LocalUri)).ToList();
                 return new DownloadCursor(rows);
             }
         }
@@ -111,17 +112,17 @@ namespace Android.App
 
         sealed class DownloadCursor : Java.Lang.Object, Android.Database.ICursor
         {
-            readonly List<(int Status, string LocalUri)> rows;
+            readonly List<(long Id, int Status, string LocalUri)> rows;
             int at = -1;
-            public DownloadCursor(List<(int Status, string LocalUri)> rows) { this.rows = rows; }
+            public DownloadCursor(List<(long Id, int Status, string LocalUri)> rows) { this.rows = rows; }
             public int Count => rows.Count;
-            public string[] GetColumnNames() => new[] { ColumnStatus, ColumnLocalUri };
+            public string[] GetColumnNames() => new[] { ColumnId, ColumnStatus, ColumnLocalUri };
             public bool MoveToNext() => ++at < rows.Count;
             public bool MoveToFirst() { at = 0; return rows.Count > 0; }
-            public string GetString(int columnIndex) => columnIndex == 0 ? rows[at].Status.ToString() : rows[at].LocalUri;
-            public int GetInt(int columnIndex) => columnIndex == 0 ? rows[at].Status : 0;
+            public string GetString(int columnIndex) => columnIndex == 2 ? rows[at].LocalUri : GetLong(columnIndex).ToString();
+            public int GetInt(int columnIndex) => (int)GetLong(columnIndex);
             public short GetShort(int columnIndex) => (short)GetInt(columnIndex);
-            public long GetLong(int columnIndex) => GetInt(columnIndex);
+            public long GetLong(int columnIndex) => columnIndex == 0 ? rows[at].Id : columnIndex == 1 ? rows[at].Status : 0;
             public int GetColumnIndex(string columnName) => Array.IndexOf(GetColumnNames(), columnName);
             public int GetColumnIndexOrThrow(string columnName) => GetColumnIndex(columnName) is int i && i >= 0 ? i : throw new ArgumentException(columnName);
             public void Close() { }

@@ -173,6 +173,7 @@ namespace Android.Views
         public TextureView(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public ISurfaceTextureListener SurfaceTextureListener { get; set; }
         public bool IsAvailable => false;
+        public Android.Graphics.SurfaceTexture SurfaceTexture => null;
         public interface ISurfaceTextureListener
         {
             void OnSurfaceTextureAvailable(Android.Graphics.SurfaceTexture surface, int width, int height);

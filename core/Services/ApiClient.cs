@@ -35,12 +35,13 @@ namespace FenveTro.MVVM.Services
 
         /// <summary>
         /// Sends body as JSON (a string is taken as JSON already) with the user's token. A failed
-        /// status is kept in SessionContext.StatusCode; no answer throws, with StatusCode 0.
+        /// status is kept in SessionContext.StatusCode; no answer throws, with StatusCode 0. A token
+        /// given is sent instead of the current one.
         /// </summary>
-        internal static Reply<T> Send<T>(HttpMethod method, string path, object body = null)
+        internal static Reply<T> Send<T>(HttpMethod method, string path, object body = null, string token = null)
         {
             using var request = new HttpRequestMessage(method, new Uri(new Uri(ServerAddress), path));
-            request.Headers.Authorization = Security.TokenHeader.Create();
+            request.Headers.Authorization = token != null ? new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token) : Security.TokenHeader.Create();
             if (body != null)
             {
                 var json = body as string ?? JsonConvert.SerializeObject(body);

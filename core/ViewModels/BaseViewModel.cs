@@ -183,9 +183,12 @@ namespace FenveTro.MVVM.ViewModels
         {
             try
             {
-                if (!string.IsNullOrEmpty(SecurityContext.Token))
+                // The token is read before the first await, so a caller that clears the
+                // SecurityContext without awaiting still logs this session out.
+                var token = SecurityContext.Token;
+                if (!string.IsNullOrEmpty(token))
                 {
-                    await Task.Run(() => ApiClient.Send<object>(HttpMethod.Post, "api/account/logout"));
+                    await Task.Run(() => ApiClient.Send<object>(HttpMethod.Post, "api/account/logout", token: token));
                 }
             }
             catch (Exception)

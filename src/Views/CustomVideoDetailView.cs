@@ -459,6 +459,7 @@ namespace FenveTro.Android.Views
 			if(cancellationTokenSource != null)
 			{
 				cancellationTokenSource.Cancel();
+				cancellationTokenSource = new CancellationTokenSource();
 				StopUpdates();
 
 				PopupHelper.DismissLoadingDialogHrm(this);
@@ -479,12 +480,11 @@ namespace FenveTro.Android.Views
 		{
 			analyticsService.LogClick("Re-scanHRMButton");
 
-			// Any remembered monitor for this user is forgotten, so the next scan timeout lists
-			// devices instead of auto-connecting.
+			// The remembered monitor is forgotten, whether or not its row has a UserId, so the
+			// next scan timeout lists devices instead of auto-connecting.
 			if(databaseService.Count<HeartrateMonitor>() > 0)
 			{
-				var hrMonitor = databaseService.GetItem<HeartrateMonitor>(x =>
-					x.UserId == SecurityContext.UserId);
+				var hrMonitor = databaseService.GetItem<HeartrateMonitor>();
 
 				if(hrMonitor != null && hrMonitor.Id != 0)
 				{
@@ -700,6 +700,7 @@ namespace FenveTro.Android.Views
 								});
 
 								BtnReScan_Click(btnReScan, new EventArgs());
+								return;
 							}
 
 							// The connecting dialog is dismissed by Adapter_DeviceConnected. This
@@ -859,8 +860,8 @@ namespace FenveTro.Android.Views
 			HeartrateMonitor hrMonitor;
 
 			// When any monitor row exists, the new row reuses Id 1 so InsertUpdateItem overwrites
-			// it. Only the first insert records the UserId, so at most one remembered monitor is
-			// kept.
+			// it. Only the first insert records the UserId; the overwritten row has none. At most
+			// one remembered monitor is kept.
 			if(databaseService.Count<HeartrateMonitor>() > 0)
 			{
 				hrMonitor = new HeartrateMonitor

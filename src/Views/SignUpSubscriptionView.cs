@@ -151,7 +151,8 @@ namespace FenveTro.Android.Views
         /// </summary>
         async void SetData()
         {
-            PopupHelper.ShowLoadingDialog(Activity, "Loading");
+            var hostActivity = Activity;
+            PopupHelper.ShowLoadingDialog(hostActivity, "Loading");
             try
             {
                 // Subscribers skip the fetch, and the list is shown as SessionContext already
@@ -162,7 +163,9 @@ namespace FenveTro.Android.Views
             catch (InvalidOperationException)
             {
             }
-            PopupHelper.DismissLoadingDialog(Activity);
+            PopupHelper.DismissLoadingDialog(hostActivity);
+            if (activity == null)
+                return;
             rvAdapter = new RvAdapter(SessionContext.FetchedProductList, RlSubscriptionPromotion_Click);
             RecyclerView.LayoutManager lm = new LinearLayoutManager(activity, LinearLayoutManager.Horizontal, false);
             rvSubscriptions.SetLayoutManager(lm);

@@ -63,7 +63,8 @@ namespace FenveTro.Tests
                 device.Send("type etFirstName Carla", "type etPhoneNumber 12");
                 Assert.Contains("#tvValidationError", device.Screen());
 
-                device.Send(SignUpToReferral.Skip(2).ToArray());
+                // A comma in the weight is its decimal point.
+                device.Send(SignUpToReferral.Skip(2).Select(c => c == "type et_measurement 150" ? "type et_measurement 72,5" : c).ToArray());
                 device.Send("tap btncontinue", "item rvPrograms 0");
                 Assert.Contains("fragment: SignUpSubscriptionView", device.Screen());
                 device.Send("item rvSubscriptions 0");
@@ -75,7 +76,7 @@ namespace FenveTro.Tests
             var user = Store.FindByEmail("carla@example.com");
             Assert.Equal("Trial", user.RoleType(System.DateTime.UtcNow));
             Assert.Equal((1990, 3, 7), (user.Birthdate.Value.Year, user.Birthdate.Value.Month, user.Birthdate.Value.Day));
-            Assert.Equal((1, 67, 150.0), (user.Gender, user.Height, user.Weight));
+            Assert.Equal((1, 67, 72.5), (user.Gender, user.Height, user.Weight));
 
             ClearAppData();
             using (var device = StartDevice())

@@ -21,6 +21,13 @@ namespace FenveTro.Tests
 
             device.Send("link https://fenvetronow/ddptv");
             Assert.StartsWith("activity: DdptvView", device.Screen());
+
+            // An id that is not a number opens the section's list, and a section the app does not
+            // know leaves later screens open.
+            device.Send("link https://fenvetronow/ddptv/abc");
+            Assert.StartsWith("activity: DdptvView", device.Screen());
+            device.Send("link https://fenvetronow/foo", "item LlSideMenu 1");
+            Assert.StartsWith("activity: MyProgramView", device.Screen());
         }
 
         [Fact]

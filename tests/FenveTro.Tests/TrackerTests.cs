@@ -23,7 +23,7 @@ namespace FenveTro.Tests
         }
 
         [Fact]
-        public void WeighInAndBloodPressureAreStoredAndReadBack()
+        public void WeighInBodyMeasureAndBloodPressureAreStoredAndReadBack()
         {
             using var device = TrackerDevice();
             device.Send("tap btnMeasurement");
@@ -36,6 +36,13 @@ namespace FenveTro.Tests
             Assert.Contains("#txtCurWeight \"138.5\"", device.Screen());
             var anna = Store.FindByEmail("anna@example.com");
             Assert.Equal(138.5, anna.Measurements.Last(m => m.MeasurementTypeId == 31).Value);
+
+            // A body part with no measure yet is the one shown and saved.
+            device.Send("item listViewMenuList 1", "tap btnWaist");
+            Assert.Contains("#tvMeasure \"WAIST MEASUREMENT\"", device.Screen());
+            device.Send("tap btnUpdate", "type etCurrentEdit 40\\n");
+            Assert.Contains("#btnWaist \"40 ''\"", device.Screen());
+            Assert.Equal(40, anna.Measurements.Last(m => m.MeasurementTypeId == 23).Value);
 
             device.Send("item listViewMenuList 3", "tap btnUpdateSyst", "type etSystEdit 121", "tap btnUpdateSyst");
             Assert.Contains("#etSystEdit \"121\"", device.Screen());

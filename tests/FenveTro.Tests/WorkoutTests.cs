@@ -13,6 +13,10 @@ namespace FenveTro.Tests
             Assert.StartsWith("activity: VideosDetailView", details);
             Assert.Contains("#tvVideoDetailsTitle \"MORNING STRETCH\"", details);
             Assert.Contains("#tvVideoDetailsSubTitle \"25:00\"", details);
+
+            // With no monitor saved, RESCAN after the scan's timeout scans again.
+            device.Send("wait 10500", "tap btnReScan");
+            Assert.DoesNotContain("crash:", device.Screen());
         }
     }
 }

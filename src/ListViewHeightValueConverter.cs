@@ -15,8 +15,8 @@ namespace FenveTro.Android
     {
         //This would be a dictionary, but I'm not sure there's enough of a difference between
         //the screens to make that a worthwhile effort.
-        static readonly int[] cvtn = { 270, 220 };
-        static readonly int[] pp = { 300, 150 };
+        static readonly int[] listRowHeights = { 270, 220 };
+        static readonly int[] pictureRowHeights = { 300, 150 };
 
         public static int Convert(object value, int layoutSize)
         {
@@ -27,28 +27,29 @@ namespace FenveTro.Android
                 return 0;
             }
 
-            int rc = 0;
+            int height = 0;
 
             if (value is System.Collections.ObjectModel.ObservableCollection<CategorizedVideoResult>)
             {
                 // For example, 3 categorized videos at layoutSize 2 give 3 * 220 = 660. Unlisted
                 // collection types give 0.
-                rc = ((System.Collections.ObjectModel.ObservableCollection<CategorizedVideoResult>)value).Count * cvtn[layoutSize - 1];
+                height = ((System.Collections.ObjectModel.ObservableCollection<CategorizedVideoResult>)value).Count * listRowHeights[layoutSize - 1];
             }
             else
                 if (value is System.Collections.ObjectModel.ObservableCollection<TaggedNutritionModel>)
             {
-                rc = ((System.Collections.ObjectModel.ObservableCollection<TaggedNutritionModel>)value).Count * cvtn[layoutSize - 1];
+                height = ((System.Collections.ObjectModel.ObservableCollection<TaggedNutritionModel>)value).Count * listRowHeights[layoutSize - 1];
             }
             else
                 if (value is System.Collections.ObjectModel.ObservableCollection<PositionPictureModel>)
             {
-                // Pictures use the pp table: 4 pictures at layoutSize 1 give 4 * 300 = 1200.
-                rc = ((System.Collections.ObjectModel.ObservableCollection<PositionPictureModel>)value).Count * pp[layoutSize - 1];
+                // Pictures use the pictureRowHeights table: 4 pictures at layoutSize 1 give
+                // 4 * 300 = 1200.
+                height = ((System.Collections.ObjectModel.ObservableCollection<PositionPictureModel>)value).Count * pictureRowHeights[layoutSize - 1];
             }
 
 
-            return rc;
+            return height;
         }
     }
 }

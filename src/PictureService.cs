@@ -73,7 +73,7 @@ namespace FenveTro.Android
             // These are milliseconds since year 0001 in local time, not Unix time. They are used
             // only as the title.
             long dateTaken = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-            global::Android.Net.Uri equip = null;
+            global::Android.Net.Uri imageUri = null;
             try
             {
                 ContentValues values = new ContentValues();
@@ -81,11 +81,11 @@ namespace FenveTro.Android
                 values.Put(MediaStore.Images.ImageColumns.Title, dateTaken.ToString());
 
                 //now save into the media store
-                equip = cr.Insert(global::Android.Provider.MediaStore.Images.Media.ExternalContentUri, values);
+                imageUri = cr.Insert(global::Android.Provider.MediaStore.Images.Media.ExternalContentUri, values);
 
                 if (bm != null)
                 {
-                    Stream outstream = cr.OpenOutputStream(equip);
+                    Stream outstream = cr.OpenOutputStream(imageUri);
                     try
                     {
                         // The quality here is fixed at 72, independent of ReduceProgressImageSize.
@@ -98,16 +98,16 @@ namespace FenveTro.Android
                 }
                 else
                 {
-                    cr.Delete(equip, null, null);
-                    equip = null;
+                    cr.Delete(imageUri, null, null);
+                    imageUri = null;
                 }
             }
             catch (Exception)
             {
-                if (equip != null)
+                if (imageUri != null)
                 {
                     // don't leave an orphan entry in the MediaStore
-                    cr.Delete(equip, null, null);
+                    cr.Delete(imageUri, null, null);
                 }
             }
         }

@@ -65,14 +65,14 @@ namespace FenveTro.Android.Adapters
             int diffInDays = (now.Date - programStartedOn.Date).Days;
             // Adds the start weekday (Sunday is 0) to the days into the current week. Example:
             // started Friday (5), 10 days later gives 10 % 7 + 5 = 8.
-            int dayPlusDomoDay = diffInDays % 7 + (int)programStartedOn.DayOfWeek;
+            int weekdaySum = diffInDays % 7 + (int)programStartedOn.DayOfWeek;
             // Weekday number for today in the schedule, 0 to 6; in the example 8 % 7 = 1.
-            currentDayInWeek = dayPlusDomoDay % 7;
+            currentDayInWeek = weekdaySum % 7;
             // Weeks are counted from 1. In the example 10 / 7 + 1 = 2.
             currentWeekNumber = (int)(diffInDays / 7) + 1;
             // A sum past 6 means the count has run past Saturday into the next schedule week, so
             // the example ends up in week 3.
-            if (dayPlusDomoDay > 6)
+            if (weekdaySum > 6)
             {
                 currentWeekNumber++;
             }

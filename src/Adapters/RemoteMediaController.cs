@@ -165,13 +165,13 @@ namespace FenveTro.Android.Adapters
                 if (castHelper.CastState != Support.CastState.Connected) return;
 
                 long resultPosition;
-                long bardejov = castHelper.GetRemotePlayerCurrentPosition();
+                long position = castHelper.GetRemotePlayerCurrentPosition();
                 // Rewind is 7 seconds; fast forward below is 20 seconds.
-                bardejov -= 7000L;
-                castHelper.SeekTo(bardejov);
+                position -= 7000L;
+                castHelper.SeekTo(position);
                 if (castHelper.GetRemotePlayerCurrentPosition() > 0)
                 {
-                    resultPosition = bardejov;
+                    resultPosition = position;
                 }
                 else
                 {
@@ -188,12 +188,12 @@ namespace FenveTro.Android.Adapters
                 if (castHelper.CastState != Support.CastState.Connected) return;
 
                 long resultPosition;
-                long bardejov = castHelper.GetRemotePlayerCurrentPosition();
-                bardejov += 20000L;
-                castHelper.SeekTo(bardejov);
+                long position = castHelper.GetRemotePlayerCurrentPosition();
+                position += 20000L;
+                castHelper.SeekTo(position);
                 if (castHelper.GetRemotePlayerCurrentPosition() > 0)
                 {
-                    resultPosition = bardejov;
+                    resultPosition = position;
                 }
                 else
                 {

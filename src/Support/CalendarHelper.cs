@@ -424,9 +424,9 @@ namespace FenveTro.Android.Support
                 var eventsDb = GetDBEventsFromCurrentDay();
                 if (eventsDb != null)
                 {
-                    foreach (var eventy in eventsDb)
+                    foreach (var localEvent in eventsDb)
                     {
-                        await RemoveEventByEventId(context.ContentResolver, eventy.EventId);
+                        await RemoveEventByEventId(context.ContentResolver, localEvent.EventId);
                     }
                 }
             }
@@ -487,13 +487,13 @@ namespace FenveTro.Android.Support
                     // again.
                     DBService.DeleteItems<CalendarEvent>();
                     DBService.DeleteItems<DefaultCalendar>();
-                    foreach (Plugin.Calendars.Abstractions.CalendarEvent eventy in events)
+                    foreach (Plugin.Calendars.Abstractions.CalendarEvent calendarEvent in events)
                     {
                         // Entries are recognised by the fixed description, so the user's own
                         // events in the same calendar are not removed.
-                        if (eventy.Description == "Get on the mat and own it!")
+                        if (calendarEvent.Description == "Get on the mat and own it!")
                         {
-                            await CrossCalendars.Current.DeleteEventAsync(defaultCalendar, eventy);
+                            await CrossCalendars.Current.DeleteEventAsync(defaultCalendar, calendarEvent);
                         }
                     }
 

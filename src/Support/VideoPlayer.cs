@@ -391,7 +391,7 @@ namespace FenveTro.Android.Support
                     bandwidthMeter, 0, 0, true);
 
 
-            Com.Google.Android.Exoplayer2.Upstream.DefaultDataSourceFactory dataSourc =
+            Com.Google.Android.Exoplayer2.Upstream.DefaultDataSourceFactory localDataSourceFactory =
                 new Com.Google.Android.Exoplayer2.Upstream.DefaultDataSourceFactory(this,
                     Com.Google.Android.Exoplayer2.Util.Util.GetUserAgent(this, "Workout"));
 
@@ -407,7 +407,7 @@ namespace FenveTro.Android.Support
                     if (_contentUri.ToString().Contains(this.FilesDir.AbsolutePath))
                     {
                         return new Com.Google.Android.Exoplayer2.Source.ExtractorMediaSource(_contentUri,
-                            dataSourc,
+                            localDataSourceFactory,
                             ext, null, null);
                     }
                     return new Com.Google.Android.Exoplayer2.Source.ExtractorMediaSource(_contentUri,

@@ -909,12 +909,12 @@ namespace FenveTro.Android.Views
                                 }
 
 
-                                var fdb = double.Parse(tvHr.Text);
+                                var heartRate = double.Parse(tvHr.Text);
                                 // Colour rule: at or above the upper bound is red with the warning
                                 // icon, from the lower bound up to the upper is green, below is
                                 // white. For example, with a zone of 120 to 150, a reading of 150
                                 // is red and 120 is green.
-                                if (fdb >= this.targetUB)
+                                if (heartRate >= this.targetUB)
                                 {
                                     RunOnUiThread(new Action(() =>
                                     {
@@ -929,7 +929,7 @@ namespace FenveTro.Android.Views
                                         }
                                     }));
                                 }
-                                else if (fdb >= this.targetLB)
+                                else if (heartRate >= this.targetLB)
                                 {
                                     RunOnUiThread(new Action(() =>
                                     {

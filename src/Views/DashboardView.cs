@@ -661,8 +661,8 @@ namespace FenveTro.Android.Views
             // tile was playing. CheckIfVideosPlaying uses the last customTileItem.
             foreach (var v in listCustomChildView)
             {
-                var ssewg = v.FindViewById<SimpleExoPlayerView>(Resource.Id.simpleExoPlayerViewGetStarted);
-                if (ssewg != null && ssewg.Player != null && ssewg.Player.PlayWhenReady)
+                var getStartedPlayerView = v.FindViewById<SimpleExoPlayerView>(Resource.Id.simpleExoPlayerViewGetStarted);
+                if (getStartedPlayerView != null && getStartedPlayerView.Player != null && getStartedPlayerView.Player.PlayWhenReady)
                 {
                     customWasPlaying = true;
                 }

@@ -1386,11 +1386,11 @@ namespace FenveTro.Android.Views
                 case MediaContentType.Hls:
                     return new Com.Google.Android.Exoplayer2.Source.Hls.HlsMediaSource(contentUri, mediaDataSourceFactory, null, null);
                 case MediaContentType.Other:
-                    var defaulMediaSourceFactory = new Com.Google.Android.Exoplayer2.Extractor.DefaultExtractorsFactory();
+                    var extractorsFactory = new Com.Google.Android.Exoplayer2.Extractor.DefaultExtractorsFactory();
                     if (contentUri.ToString().Contains(this.FilesDir.AbsolutePath))
-                        return new ExtractorMediaSource(contentUri, dataSourceFactory, defaulMediaSourceFactory, null, null);
+                        return new ExtractorMediaSource(contentUri, dataSourceFactory, extractorsFactory, null, null);
                     else
-                        return new ExtractorMediaSource(contentUri, mediaDataSourceFactory, defaulMediaSourceFactory, null, null);
+                        return new ExtractorMediaSource(contentUri, mediaDataSourceFactory, extractorsFactory, null, null);
                 default:
                     return new Com.Google.Android.Exoplayer2.Source.Hls.HlsMediaSource(contentUri, mediaDataSourceFactory, null, null);
             }

@@ -32,8 +32,8 @@ namespace FenveTro.Android.Views
         {
             titleTop = title;
             text = privacyOrTermsText;
-            SignUpPrivacyAndTermsView signUpStep1View = new SignUpPrivacyAndTermsView();
-            return signUpStep1View;
+            SignUpPrivacyAndTermsView signUpPrivacyAndTermsView = new SignUpPrivacyAndTermsView();
+            return signUpPrivacyAndTermsView;
         }
 
         

@@ -31,7 +31,7 @@ namespace FenveTro.Android.Views
     public class SupportView : BaseOActivity
     {
         Button btnDownloadNav, btnSubs, btnPref, btnProfile, btnSupport;
-        SupportViewModel aal;
+        SupportViewModel viewModel;
 
         protected override void OnCreate(Bundle bundle)
         {
@@ -43,7 +43,7 @@ namespace FenveTro.Android.Views
             
             // The cast assumes MvvmCross bound a SupportViewModel to this activity; any other view
             // model type throws here.
-            aal = (SupportViewModel)ViewModel;
+            viewModel = (SupportViewModel)ViewModel;
 
             btnDownloadNav = FindViewById<Button>(Resource.Id.btnDownload);
             btnSubs = FindViewById<Button>(Resource.Id.btnSubs);
@@ -100,25 +100,25 @@ namespace FenveTro.Android.Views
             // The loading dialog is posted to the UI thread before the settings command runs, so
             // it appears while the next screen is built.
             RunOnUiThread(() => PopupHelper.ShowLoadingDialog(this, "Loading"));
-            aal.ShowSettingsCommand.Execute(null);
+            viewModel.ShowSettingsCommand.Execute(null);
             Finish();
         }
 
         private void btnSubs_Click(object sender, EventArgs e)
         {
-            aal.ShowSubscriptionCommand.Execute(null);
+            viewModel.ShowSubscriptionCommand.Execute(null);
             Finish();
         }
 
         private void btnPref_Click(object sender, EventArgs e)
         {
-            aal.ShowPreferencesCommand.Execute(null);
+            viewModel.ShowPreferencesCommand.Execute(null);
             Finish();
         }
 
         private void btnProfile_Click(object sender, EventArgs e)
         {
-            aal.ShowProfileCommand.Execute(null);
+            viewModel.ShowProfileCommand.Execute(null);
             Finish();
         }
 
@@ -126,7 +126,7 @@ namespace FenveTro.Android.Views
         {
             // Even the button for the current screen runs its command and finishes, which opens a
             // new support screen in place of this one.
-            aal.ShowSupportCommand.Execute(null);
+            viewModel.ShowSupportCommand.Execute(null);
             Finish();
         }
         

@@ -1173,8 +1173,8 @@ namespace FenveTro.Android.Views
 
                     RunOnUiThread(() =>
                     {
-                        var mmainLoop = new global::Android.OS.Handler(Looper.MainLooper);
-                        mmainLoop.Post(() =>
+                        var mainHandler = new global::Android.OS.Handler(Looper.MainLooper);
+                        mainHandler.Post(() =>
                         {
                             Toast.MakeText(this, "There was a problem reconnecting to the heart rate monitor. We will keep trying.", ToastLength.Long).Show();
                         });

@@ -213,7 +213,7 @@ namespace FenveTro.Android.Adapters
             {
                 btnPlay.SetImageResource(Resource.Drawable.exo_controls_pause);
                 // The old timer is replaced with a new one that starts from the current progress.
-                seekBarTimer = new RemoteSeekBarTimer(activity, (int)progressBar.Max, 100, progressBar, castHelper);
+                seekBarTimer = new RemoteSeekBarTimer(activity, progressBar.Max, 100, progressBar, castHelper);
                 seekBarTimer.Start();
                 castHelper.Play();
             }

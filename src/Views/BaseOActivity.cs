@@ -163,8 +163,8 @@ namespace FenveTro.Android.Views
                 // Free space is measured on both the system root volume and external storage, and
                 // the two are summed. Block count times block size is done in long, so large
                 // volumes do not overflow an int.
-                var bytesAvailable = (long)stat.AvailableBlocksLong * (long)stat.BlockSizeLong;
-                var bytesAvailableEx = (long)stat2.AvailableBlocksLong * (long)stat2.BlockSizeLong;
+                var bytesAvailable = stat.AvailableBlocksLong * stat.BlockSizeLong;
+                var bytesAvailableEx = stat2.AvailableBlocksLong * stat2.BlockSizeLong;
                 long total = bytesAvailable + bytesAvailableEx;
 
                 // The default download limit is a tenth of the combined free space. For example, 8

@@ -45,7 +45,7 @@ namespace FenveTro.Android.Views
             var display = Resources.DisplayMetrics;
             var attrs = Window.Attributes;
             attrs.Height = display.HeightPixels - 10;
-            attrs.Width = (int)display.WidthPixels - 10;
+            attrs.Width = display.WidthPixels - 10;
             Window.Attributes = attrs;
 
             videoView = FindViewById<VideoView>(Resource.Id.videoView);

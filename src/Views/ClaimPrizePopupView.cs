@@ -30,7 +30,7 @@ namespace FenveTro.Android.Views
             var attrs = Window.Attributes;
             attrs.X = 20;
             attrs.Height = display.HeightPixels - 100;
-            attrs.Width = (int)display.WidthPixels - 100;
+            attrs.Width = display.WidthPixels - 100;
             Window.Attributes = attrs;
 
             rlRoot = FindViewById<RelativeLayout>(Resource.Id.rlRoot);

@@ -105,12 +105,12 @@ namespace FenveTro.Android.Views
             BmpStored = BitmapFactory.DecodeResource(Resources, Resource.Drawable.qa_added);
             BmpNotStored = BitmapFactory.DecodeResource(Resources, Resource.Drawable.qa_add);
 
-            WindowManagerLayoutParams attributes = ((Activity)this).Window.Attributes;
+            WindowManagerLayoutParams attributes = this.Window.Attributes;
             attributes.Height = Resources.DisplayMetrics.HeightPixels;
             attributes.Width = Resources.DisplayMetrics.WidthPixels;
-            ((Activity)this).Window.Attributes = attributes;
+            this.Window.Attributes = attributes;
 
-            btnPlay = ((Activity)this).FindViewById(Resource.Id.btnPlay);
+            btnPlay = this.FindViewById(Resource.Id.btnPlay);
             btnPlay.Visibility = ViewStates.Invisible;
 
             var tvDetailTitle = FindViewById<TextView>(Resource.Id.tvDetailsTitle);
@@ -122,7 +122,7 @@ namespace FenveTro.Android.Views
             ivDetailLoading = FindViewById<ImageView>(Resource.Id.ivDetailLoading);
             pbVid = FindViewById<ProgressBar>(Resource.Id.pbVid);
             rlRoot = FindViewById<RelativeLayout>(Resource.Id.rlRoot);
-            btnCancel = ((Activity)this).FindViewById(Resource.Id.btnCancel);
+            btnCancel = this.FindViewById(Resource.Id.btnCancel);
             ibDownload = FindViewById<ImageButton>(Resource.Id.ibDownload);
 
             simpleExoPlayerView = FindViewById<Com.Google.Android.Exoplayer2.UI.PlayerView>(Resource.Id.simpleExoPlayerView);
@@ -304,8 +304,7 @@ namespace FenveTro.Android.Views
                 else
                 {
 
-                    int result = (int)message.Obj;
-                    playerPosition = result;
+                    playerPosition = (int)message.Obj;
                 }
 
                 PreparePlayer(false);

@@ -115,7 +115,7 @@ namespace FenveTro.Android.Views
             paras = listView.LayoutParameters;
 
             builder = new Dialog(this, Resource.Style.Custom_Alert_Dialog);
-            View view = ((Activity)this).LayoutInflater.Inflate(Resource.Layout.DDPAlertDlgLayout, null);
+            View view = this.LayoutInflater.Inflate(Resource.Layout.DDPAlertDlgLayout, null);
             TextView dlgMsg = view.FindViewById<TextView>(Resource.Id.textdlgmsg);
             dlgMsg.SetTypeface(Session.FontDcc, TypefaceStyle.Normal);
 

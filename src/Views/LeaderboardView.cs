@@ -263,7 +263,7 @@ namespace FenveTro.Android.Views
             // value is equal or has grown, the text is set directly.
             if(SessionContext.AvailablePoints > viewModel.LbResult.UserRedeemablePoints)
             {
-                AnimateTextView((int)SessionContext.AvailablePoints, (int)viewModel.LbResult.UserRedeemablePoints);
+                AnimateTextView(SessionContext.AvailablePoints, viewModel.LbResult.UserRedeemablePoints);
             }
             else
             {

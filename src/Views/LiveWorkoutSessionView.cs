@@ -682,8 +682,7 @@ namespace FenveTro.Android.Views
                                     // The rate is taken from the second byte of each update, so
                                     // the shown value is always 0–255. Updates of one byte or
                                     // fewer are dropped by the length check above.
-                                    string incomingHR = bytes[1].ToString();
-                                    txtHr.Text = incomingHR;
+                                    txtHr.Text = bytes[1].ToString();
 
                                     // Colouring and sampling happen only while the class is
                                     // playing. While paused, the number still updates but keeps

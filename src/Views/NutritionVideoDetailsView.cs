@@ -285,8 +285,7 @@ namespace FenveTro.Android.Views
             // so playback can resume from that point.
             VideoPlayer.MessageHandler = new Handler((Message message) =>
             {
-                int position = (int)message.Obj;
-                playerPosition = position;
+                playerPosition = (int)message.Obj;
             });
 
             // The player is only rebuilt, paused, when playback had already moved past the start.

@@ -129,7 +129,7 @@ namespace FenveTro.Android.Views
             // InvariantCulture keeps the thousands separator fixed, so 12345 always shows as
             // "12,345".
             prizePointLabel.Text = string.Format(CultureInfo.InvariantCulture, "{0:N0}", SessionContext.PrwhBonusPts);
-            pointsText.Text = string.Format(CultureInfo.InvariantCulture, "{0:N0}", (int)SessionContext.PrwhRedeemablePts);
+            pointsText.Text = string.Format(CultureInfo.InvariantCulture, "{0:N0}", SessionContext.PrwhRedeemablePts);
             doubleTxt.Visibility = ViewStates.Invisible;
 
             PopupHelper.DismissLoadingDialog(this);
@@ -719,7 +719,7 @@ namespace FenveTro.Android.Views
                 // example, 1200 plus 300 counts from 1200 to 1500 over 4000 ms.
                 int to = (int)(SessionContext.PrwhRedeemablePts + SessionContext.PrwhBonusPts);
 
-                valueAnimator = ValueAnimator.OfInt((int)SessionContext.PrwhRedeemablePts, to);
+                valueAnimator = ValueAnimator.OfInt(SessionContext.PrwhRedeemablePts, to);
                 valueAnimator.SetDuration(4000);
                 valueAnimator.Update += ValueAnimator_Update;
                 valueAnimator.AnimationEnd += ValueAnimator_AnimationEnd;

@@ -187,8 +187,7 @@ namespace FenveTro.Android.Views
                 return;
             }
 
-            var val1 = await host.viewModel.CheckEmailExistAsync(etEmail.Text);
-            var resp = val1;
+            var resp = await host.viewModel.CheckEmailExistAsync(etEmail.Text);
             PopupHelper.DismissLoadingDialog(host);
             if (activity == null)
             {

@@ -203,14 +203,14 @@ namespace FenveTro.Android
                 // -1 hides it in both cases.
                 if (!isDayPassed & isWorkoutEnabled && vm.IsCompleted != -1)
                 {
-                    backgroundDrawable = diffAlternative == 0 ? 2131231888 : diffAlternative;
+                    backgroundDrawable = diffAlternative == 0 ? Resource.Drawable.trashcan : diffAlternative;
                 }
             }
             else
             {
                 if (!isDayPassed & isWorkoutEnabled && vm.IsCompleted != -1 && vm.IsCompleted != 2)
                 {
-                    backgroundDrawable = diffAlternative == 0 ? 2131231888 : diffAlternative;
+                    backgroundDrawable = diffAlternative == 0 ? Resource.Drawable.trashcan : diffAlternative;
                 }
             }
 

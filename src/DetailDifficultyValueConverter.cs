@@ -16,24 +16,24 @@ namespace FenveTro.Android
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             var programDetailType = (int)value;
-            var bgDrawable = 2131231090;
+            var bgDrawable = Resource.Drawable.difficulty_level_easy_202X52;
 
             switch (programDetailType)
             {
                 case 1:
-                    bgDrawable = 2131231090;
+                    bgDrawable = Resource.Drawable.difficulty_level_easy_202X52;
                     break;
                 case 2:
-                    bgDrawable = 2131231091;
+                    bgDrawable = Resource.Drawable.difficulty_level_medium_202X52;
                     break;
                 case 3:
-                    bgDrawable = 2131231092;
+                    bgDrawable = Resource.Drawable.difficulty_level_hard_202X52;
                     break;
                 case 4:
-                    bgDrawable = 2131231093;
+                    bgDrawable = Resource.Drawable.difficulty_level_scary_202X52;
                     break;
                 case 5:
-                    bgDrawable = 2131231094;
+                    bgDrawable = Resource.Drawable.difficulty_level_veryscary_202X52;
                     break;
             }
 

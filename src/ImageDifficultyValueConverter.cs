@@ -23,19 +23,19 @@ namespace FenveTro.Android
                 switch (difficultyLevel)
                 {
                     case 1:
-                        bgDrawable = 2131231178;
+                        bgDrawable = Resource.Drawable.difficulty_video_1;
                         break;
                     case 2:
-                        bgDrawable = 2131230827;
+                        bgDrawable = Resource.Drawable.difficulty_video_2;
                         break;
                     case 3:
-                        bgDrawable = 2131231931;
+                        bgDrawable = Resource.Drawable.difficulty_video_3;
                         break;
                     case 4:
-                        bgDrawable = 2131231729;
+                        bgDrawable = Resource.Drawable.difficulty_video_4;
                         break;
                     case 5:
-                        bgDrawable = 2131231051;
+                        bgDrawable = Resource.Drawable.difficulty_video_5;
                         break;
                 }
             }
@@ -44,13 +44,13 @@ namespace FenveTro.Android
                 switch (difficultyLevel)
                 {
                     case 0:
-                        bgDrawable = 2131231465;
+                        bgDrawable = Resource.Drawable.difficulty_nutrition_0;
                         break;
                     case 1:
-                        bgDrawable = 2131231921;
+                        bgDrawable = Resource.Drawable.difficulty_nutrition_1;
                         break;
                     case 2:
-                        bgDrawable = 2131231109;
+                        bgDrawable = Resource.Drawable.difficulty_nutrition_2;
                         break;
                 }
             }

@@ -15,11 +15,7 @@ namespace FenveTro.Android
     {
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            int backgroundDrawable = 0;
-
-            backgroundDrawable = 2131231929;
-
-            return backgroundDrawable;
+            return Resource.Drawable.week_current_bg;
         }
     }
 }

@@ -178,7 +178,7 @@ namespace FenveTro.Android.Support
             var builder = new NotificationCompat.Builder(this, "CustomWorkoutChannel")
                 .SetContentTitle("FLOWFIT NOW")
                 .SetContentText("Custom Workout")
-                .SetSmallIcon(2131623936)
+                .SetSmallIcon(Resource.Mipmap.ic_launcher)
                 .SetContentIntent(BuildIntentToShowWorkoutActivity(notificationRequestCode))
                 .SetOngoing(true)
                 .AddAction(BuildPauseAction(notificationRequestCode))

@@ -1304,14 +1304,14 @@ namespace FenveTro.Android.Views
 
                 int uniqueId = (DateTime.Now - DateTime.MinValue).Milliseconds;
 
-                var notification = new NotificationCompat.Builder(this, "location_notification")
+                var notification = new NotificationCompat.Builder(this, CHANNEL_ID)
                                     .SetContentTitle("DORVEFEN YOGA NOW")
                                     .SetContentIntent(BuildIntentToShowWorkoutActivity(uniqueId))
                                     .SetSmallIcon(Resource.Mipmap.ic_launcher)
                                     .SetContentText("Your workout has been paused.");
 
                 var mNotificationManager = NotificationManagerCompat.From(this);
-                mNotificationManager.Notify(1000, notification.Build());
+                mNotificationManager.Notify(NOTIFICATION_ID, notification.Build());
                 //we have informed the user that video has been paused for 3 minutes.
             }
         }

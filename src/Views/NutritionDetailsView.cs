@@ -224,8 +224,8 @@ namespace FenveTro.Android.Views
                 {
                     // Both durations stay 0 if the player returns no extras, and BtnClose_Click
                     // then logs zero watched time.
-                    playerDuration = data.Extras.GetLong("played_duration");
-                    totalDuration = data.Extras.GetLong("total_duration");
+                    playerDuration = data.Extras.GetLong(VideoPlayer.PlayedDuration);
+                    totalDuration = data.Extras.GetLong(VideoPlayer.TotalDuration);
                 }
             }
         }

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace FenveTro.Tests
 {
-    /// <summary>Jobs that stopped in the core or the server: prize wheel, measurements, shipping, program days, previews, gifts, categories, favourites.</summary>
+    /// <summary>Jobs that run through the core and the server: prize wheel, measurements, shipping, program days, previews, gifts, categories, favourites.</summary>
     public class JobTests : AppTest
     {
         private static string[] SignUp(string email) => new[]

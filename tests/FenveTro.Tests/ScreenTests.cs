@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FenveTro.Tests
 {
-    /// <summary>Screens whose views now sit where their code looks for them.</summary>
+    /// <summary>Each screen shows the views its code looks up, filled from the server.</summary>
     public class ScreenTests : AppTest
     {
         private AppDevice DeviceOf(string email, string password)

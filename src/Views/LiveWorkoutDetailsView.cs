@@ -1600,9 +1600,8 @@ namespace FenveTro.Android.Views
                 vvEkg.SurfaceTextureListener = this;
                 // A new MediaPlayer replaces the previous one on every call, and the previous one
                 // is released. It starts when the texture is available.
-                var previousEkgMedia = vvEkgMedia;
+                vvEkgMedia?.Release();
                 vvEkgMedia = MediaPlayer.Create(this, resourceId);
-                previousEkgMedia?.Release();
                 // This is a new player that has not started yet, so the IsPlaying check returns
                 // and nothing is stopped.
                 StopEkgVideo();

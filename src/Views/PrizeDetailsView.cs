@@ -133,6 +133,16 @@ namespace FenveTro.Android.Views
                 btnLeaderboard.SetBackgroundResource(Resource.Drawable.ic_selected);
 
 
+            AttachHandlers();
+
+            UpdateUi();
+        }
+
+        /// <summary>
+        /// Handlers are attached in OnCreate, detached in OnPause and attached again in OnResume.
+        /// </summary>
+        void AttachHandlers()
+        {
             // The menu buttons are attached only when btnStats was found in the inflated layout.
             // The other four are assumed present whenever it is.
             if (btnStats != null)
@@ -145,13 +155,10 @@ namespace FenveTro.Android.Views
             }
 
             spinLayout.Click += SpinLayout_Click;
-            // Handlers are attached in OnCreate, detached in OnPause and attached again in OnResume.
             spinnerSize.ItemSelected += SpinnerState_ItemSelected;
             btnRedeem.Click += BtnRedeem_Click;
             btnClose.Click += BtnClose_Click;
             btnNotifyMe.Click += BtnNotifyMe_ClickAsync;
-
-            UpdateUi();
         }
 
         /// <summary>
@@ -189,21 +196,7 @@ namespace FenveTro.Android.Views
                 return;
 
             handlersDetached = false;
-
-            if (btnStats != null)
-            {
-                btnStats.Click += btnStats_Click;
-                btnMsr.Click += btnMsr_Click;
-                btnProgPic.Click += btnProgPic_Click;
-                btnAchi.Click += btnAchi_Click;
-                btnLeaderboard.Click += BtnLeaderboard_Click;
-            }
-
-            spinLayout.Click += SpinLayout_Click;
-            spinnerSize.ItemSelected += SpinnerState_ItemSelected;
-            btnRedeem.Click += BtnRedeem_Click;
-            btnClose.Click += BtnClose_Click;
-            btnNotifyMe.Click += BtnNotifyMe_ClickAsync;
+            AttachHandlers();
         }
 
         void btnAchi_Click(object sender, EventArgs e)

@@ -258,21 +258,20 @@ namespace FenveTro.Android.Views
                 {
                     btnStartSession.Visibility = ViewStates.Invisible;
 
-                    // On normal-size screens the method returns early, so neither the countdown
-                    // nor any of the Bluetooth setup below runs from OnCreate. OnResume still
-                    // wires the Bluetooth handlers.
-                    if (Session.ScreenLayout == ScreenLayout.SizeNormal)
-                        return;
+                    // Normal-size screens skip the countdown; the Bluetooth setup below runs on
+                    // every screen.
+                    if (Session.ScreenLayout != ScreenLayout.SizeNormal)
+                    {
+                        //show countdown
+                        rlCountdown.Visibility = tvNextLive.Visibility = ViewStates.Visible;
 
-                    //show countdown
-                    rlCountdown.Visibility = tvNextLive.Visibility = ViewStates.Visible;
-
-                    //start countdown
-                    startTime = SessionContext.LiveWorkout.EventStartTime;
-                    // OnResume also creates this timer when none exists. This guard keeps a second
-                    // ticking timer from being created.
-                    if (timer == null)
-                        timer = new Timer(OnTick, null, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1));
+                        //start countdown
+                        startTime = SessionContext.LiveWorkout.EventStartTime;
+                        // OnResume also creates this timer when none exists. This guard keeps a
+                        // second ticking timer from being created.
+                        if (timer == null)
+                            timer = new Timer(OnTick, null, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(1));
+                    }
                 }
                 else
                 {

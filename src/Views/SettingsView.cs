@@ -337,6 +337,7 @@ namespace FenveTro.Android.Views
             {
                 case MotionEventActions.Down:
                     _viewX = e.Event.GetX();
+                    newLimitTouch = databaseService.GetItem<DownloadLimit>().Limit;
                     break;
                 case MotionEventActions.Move:
                     // RawX is in screen coordinates and _viewX is the finger's offset inside the
@@ -348,8 +349,8 @@ namespace FenveTro.Android.Views
                     MoveSliderButton();
                     break;
                 // The limit is saved only when the finger lifts, and newLimitTouch holds the value
-                // from the last move. A tap with no move saves whatever value was left over from
-                // earlier, which starts at 0.
+                // from the last move. A tap with no move saves the stored limit again, as the
+                // touch down reads it.
                 case MotionEventActions.Up:
                     UpdateDownloadLimit(newLimitTouch);
                     break;

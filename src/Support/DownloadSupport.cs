@@ -32,8 +32,9 @@ namespace FenveTro.Android.Support
         public static List<long> DownloadIds { get; set; }
 
         /// <summary>
-        /// Streams url into a new GUID-named file under directoryName and returns its path; the
-        /// path is returned even when the request or copy throws, unless the token cancels it.
+        /// Streams url into a new GUID-named file under directoryName and returns its path; when
+        /// the request or copy throws or the token cancels it, the file is deleted and the
+        /// exception goes to the caller.
         /// </summary>
         public static async Task<string> DownloadContent(string directoryName, IProgress<DownloadBytesProgress> progressReporter, string url,
             CancellationToken token)
@@ -55,8 +56,7 @@ namespace FenveTro.Android.Support
                 var receivedBytes = 0;
                 var totalBytes = 0L;
 
-                // The file is opened before the request, so a failed download still leaves an
-                // empty or partial file at the returned path.
+                // The file is opened before the request; a failed download deletes it again.
                 var fileStream = File.OpenWrite(filename);
 
                 var request = new Request.Builder().Url(url).Build();
@@ -101,20 +101,13 @@ namespace FenveTro.Android.Support
 
                 }
                 }
-                catch (OperationCanceledException)
+                catch (Exception  e)
                 {
                     fileStream.Dispose();
                     File.Delete(filename);
                     throw;
                 }
-                catch (Exception  e)
-                {
-               
 
-                }
-
-            // Flush and Dispose run after the catch so the file is closed on both the success and
-            // failure paths.
             fileStream.Flush();
             fileStream.Dispose();
             return filename;

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace FenveTro.Tests
@@ -73,6 +74,11 @@ namespace FenveTro.Tests
             Assert.StartsWith("activity: DdptvDetailsView", details);
             Assert.Contains("#tvDetailsTitle \"SLOW START\"", details);
 
+            // A download whose thumbnail the media host lacks is not kept as downloaded.
+            Store.DdpTv.Single(v => v.Id == 1).ImageUrl = "/media/img/missing.jpg";
+            device.Send("back", "tap ivVideoThumbnail", "tap ibDownload", "dialog positive", "dialog positive", "wait 3000", "back", "tap ivVideoThumbnail");
+            Assert.Contains("#ibDownload [image=qa_add]", device.Screen());
+
             device.Send("link https://fenvetronow/nutritions", "tap ivNutritionThumbnail");
             var recipe = device.Screen();
             Assert.StartsWith("activity: NutritionDetailsView", recipe);
@@ -83,7 +89,13 @@ namespace FenveTro.Tests
         public void PreferencesAreSavedAndSubscriptionShowsTheStatusFromDates()
         {
             using var device = LoggedInDevice();
-            device.Send("item LlSideMenu 8", "tap btnPreferencesHome", "tap cbMetric", "tap btnSave");
+            device.Send("item LlSideMenu 8");
+            var limit = Regex.Match(device.Screen(), "#txtStorage1 \"[^\"]*\"").Value;
+            // A tap on the download limit's slider, with no drag, keeps the saved limit.
+            device.Send("tap btnSlider", "item LlSideMenu 0", "item LlSideMenu 8");
+            Assert.Contains(limit, device.Screen());
+
+            device.Send("tap btnPreferencesHome", "tap cbMetric", "tap btnSave");
             Assert.Contains("toast: Preferences saved.", device.Screen());
             Assert.True(Store.FindByEmail("anna@example.com").IsHeightMetric);
 
@@ -118,11 +130,13 @@ namespace FenveTro.Tests
         [Fact]
         public void LiveTileOpensTheLiveWorkoutDetails()
         {
-            using var device = LoggedInDevice();
-            device.Send("tap ivLiveThumbnail");
+            using var device = LoggedInDevice("FENVETRO_BLE_DEVICES=Pulse=130");
+            device.Send("tap ivLiveThumbnail", "wait 10500");
             var live = device.Screen();
             Assert.StartsWith("activity: LiveWorkoutDetailsView", live);
             Assert.Contains("#tvSessionTitle \"LIVE STRETCH\"", live);
+            // On a phone, before the event starts, the scan still finds the monitor.
+            Assert.Contains("#lvDevice [items=1]", live);
         }
 
         [Fact]

@@ -75,7 +75,14 @@ namespace FenveTro.Android.Support
             // called by hand with the first connected device.
             if (adapter.ConnectedDevices.Count == 0)
             {
-                await adapter.StartScanningForDevicesAsync();
+                try
+                {
+                    await adapter.StartScanningForDevicesAsync();
+                }
+                catch (Exception ex)
+                {
+                    Console.Write(ex.Message);
+                }
             }
             else
             {
@@ -356,19 +363,19 @@ namespace FenveTro.Android.Support
 
             if (adapter.ConnectedDevices.Count > 0)
             {
-                var services = await e.Device.GetServicesAsync();
-                foreach (var service in services)
+                try
                 {
-                    if (service.Name == "Heart Rate")
+                    var services = await e.Device.GetServicesAsync();
+                    foreach (var service in services)
                     {
-                        App.Current.State.SelectedService = await e.Device.GetServiceAsync(service.Id);
-                        break;
+                        if (service.Name == "Heart Rate")
+                        {
+                            App.Current.State.SelectedService = await e.Device.GetServiceAsync(service.Id);
+                            break;
+                        }
                     }
-                }
 
-                if (App.Current.State.SelectedService != null)
-                {
-                    try
+                    if (App.Current.State.SelectedService != null)
                     {
                         // This is the standard Bluetooth Heart Rate Measurement characteristic.
                         characteristic = await App.Current.State.SelectedService.GetCharacteristicAsync(Guid.Parse("00002a37-0000-1000-8000-00805f9b34fb"));
@@ -377,10 +384,10 @@ namespace FenveTro.Android.Support
                         // connection adds one more subscription, but OnDestroy removes only one.
                         characteristic.ValueUpdated += Characteristic_ValueUpdated;
                     }
-                    catch (Exception ex)
-                    {
-                        Console.Write(ex.Message);
-                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.Write(ex.Message);
                 }
             }
         }
@@ -405,9 +412,8 @@ namespace FenveTro.Android.Support
                 }
 
                 Console.WriteLine("----------------" + heartRate.ToString());
-                // The averaged heart rate is published only when the eighth reading arrives, not
-                // on later ones.
-                if (heartRateArray.Count == 8)
+                // The averaged heart rate is published from the eighth reading on.
+                if (heartRateArray.Count >= 8)
                 {
                     var avgHR = (int)heartRateArray.Average();
                     _messenger.Publish(new UpdateHrMessage(this, avgHR));
@@ -419,6 +425,10 @@ namespace FenveTro.Android.Support
             adapter.ScanTimeoutElapsed -= Adapter_ScanTimeoutElapsed;
             adapter.DeviceConnected -= Adapter_DeviceConnected;
             adapter.DeviceConnectionLost -= Adapter_DeviceConnectionLost;
+
+            // The timer runs until the service goes, whether or not the workout was paused.
+            timer?.Dispose();
+            timer = null;
 
             if (characteristic != null)
             {

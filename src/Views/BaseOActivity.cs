@@ -281,10 +281,12 @@ namespace FenveTro.Android.Views
             return true;
         }
 
-        private void HandleOnMessageReceived(object sender, PointsEarnedMessage message)
+        // The session's client outlives the activity that attached this handler, so the handler
+        // holds no activity and shows the toast on the current one.
+        private static void HandleOnMessageReceived(object sender, PointsEarnedMessage message)
         {
             System.Console.WriteLine("got message from points signalR server: " + message.PointsValue + " " + message.PopupMessage);
-            PopupHelper.ShowPointsToast(this, message.PointsValue, message.PopupMessage);
+            PopupHelper.ShowPointsToast(null, message.PointsValue, message.PopupMessage);
         }
 
         private void TvExpired_Click(object sender, EventArgs e)

@@ -157,11 +157,15 @@ namespace FenveTro.Android.Views
         class IntroCarouselPageFragment : MvxFragment
         {
             private readonly BaseViewModel viewModel;
-            private readonly IntroCarouselModel introCarouselModel;
+            private IntroCarouselModel introCarouselModel;
             private SimpleExoPlayerView simpleExoPlayerView;
             private SimpleExoPlayer simpleExoPlayer;
             private readonly DefaultTrackSelector trackSelector;
             private ViewGroup vRoot;
+
+            // Android re-creates a restored page with this constructor; its page comes back
+            // through the arguments that the other constructor saved.
+            public IntroCarouselPageFragment() : this(new BaseViewModel(), null) { }
 
             public IntroCarouselPageFragment(
                 BaseViewModel viewModel,
@@ -169,6 +173,12 @@ namespace FenveTro.Android.Views
             {
                 this.viewModel = viewModel;
                 this.introCarouselModel = introCarouselModel;
+                if (introCarouselModel != null)
+                {
+                    Arguments = new Bundle();
+                    Arguments.PutInt("page", (int)introCarouselModel.Page);
+                    Arguments.PutString("video", introCarouselModel.VideoFileName);
+                }
 
                 // The track selector is built once per fragment and reused if the player is
                 // recreated.
@@ -181,6 +191,7 @@ namespace FenveTro.Android.Views
             public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
             {
                 base.OnCreateView(inflater, container, savedInstanceState);
+                introCarouselModel ??= new IntroCarouselModel { Page = (Pages)Arguments.GetInt("page"), VideoFileName = Arguments.GetString("video") };
                 int pageResourceId = (int)introCarouselModel.Page;
                 bool newlyInflated = vRoot == null;
                 // The inflated root is cached so a second OnCreateView returns the same views

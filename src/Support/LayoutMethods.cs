@@ -55,8 +55,8 @@ namespace FenveTro.Android.Support
         public static void ShowSoftInput(this Activity activity, View view = null)
         {
             var im = (InputMethodManager)activity.GetSystemService(Context.InputMethodService);
-            // When no view is passed, a view is picked but the keyboard is not shown in this call.
-            // It is shown only for a view passed in that accepts focus.
+            // When no view is passed, the focused view or the window's root is used. The keyboard
+            // is shown for that view once it accepts focus.
             if (view == null)
             {
 
@@ -79,7 +79,7 @@ namespace FenveTro.Android.Support
                     }
                 }
             }
-            else if (view != null)
+            if (view != null)
             {
                 if (view.RequestFocus())
                 {

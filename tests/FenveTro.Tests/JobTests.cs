@@ -116,6 +116,8 @@ namespace FenveTro.Tests
         public void AWorkoutIsAddedToMyProgramFromItsDetails()
         {
             using var device = LoggedInDevice();
+            // The next workout and the first in WORKOUTS follow the day of the week.
+            var next = Regex.Match(device.Screen(), "#tvOverlayText \"([^\"]+)\"").Groups[1].Value;
             // From the dashboard's next-workout tile: the added row shows the workout's length.
             device.Send("tap ibShowDetail", "tap img_addtomyprogram", "tap btnAddOnDay 6");
             var popup = device.Screen();
@@ -124,10 +126,12 @@ namespace FenveTro.Tests
             Assert.DoesNotContain("\"0:00\"", popup);
             // Then from WORKOUTS, above the dashboard: one pop-up, so SAVE goes back to the details.
             device.Send("tap btnSave", "tap btnClose", "item LlSideMenu 2", "tap ivVideoThumbnail", "tap img_addtomyprogram", "tap btnAddOnDay 6", "tap btnSave");
-            Assert.StartsWith("activity: VideosDetailView", device.Screen());
+            var details = device.Screen();
+            Assert.StartsWith("activity: VideosDetailView", details);
+            var picked = Regex.Match(details, "#tvVideoDetailsTitle \"(.*)\"").Groups[1].Value;
             var saturday = Store.UserProgram(Store.FindByEmail("anna@example.com")).Where(v => v.Week == 0 && v.Day == 6).Select(v => v.VideoId).ToList();
-            Assert.Contains(1, saturday);
-            Assert.Contains(Store.Videos.First(v => v.Title == "Standing Balance").Id, saturday);
+            Assert.Contains(Store.Videos.First(v => v.Title.ToUpperInvariant() == next).Id, saturday);
+            Assert.Contains(Store.Videos.First(v => v.Title.ToUpperInvariant() == picked).Id, saturday);
         }
 
         [Fact]
